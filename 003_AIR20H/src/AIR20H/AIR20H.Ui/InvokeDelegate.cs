@@ -1,0 +1,4 @@
+namespace AIR20H.Ui
+{
+    internal delegate void InvokeDelegate();
+}

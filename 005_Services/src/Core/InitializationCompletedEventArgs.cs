@@ -1,0 +1,11 @@
+using System;
+
+namespace Fdi.Ui.Presentation {
+    class InitializationCompletedEventArgs : EventArgs {
+        internal Exception Exception { get; private set; }
+
+        internal InitializationCompletedEventArgs(Exception exception) {
+            Exception = exception;
+        }
+    }
+}
