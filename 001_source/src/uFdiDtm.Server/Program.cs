@@ -34,6 +34,7 @@ namespace uFdiDtm.Host
             }
 
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
+            AppDomain.CurrentDomain.DomainUnload += CurrentDomain_DomainUnload;
 
             // Initilize uFdiDtm.Host object
             Initialize();
@@ -42,6 +43,7 @@ namespace uFdiDtm.Host
             StartService();
             Logger.LogDebug("uFdiDtm.Host", "start service finished...");
             Console.ReadKey();
+            StopService();
         }
 
         private static void CurrentDomain_DomainUnload(object sender, EventArgs e)
@@ -123,7 +125,7 @@ namespace uFdiDtm.Host
             StartService(ipAddress, port, "SessionServices", typeof(SessionService.SessionService), typeof(ISessionService), ref _SessionHost);
 
             // Start Device model services
-            StartService(ipAddress, port, "DeviceModelServices", typeof(FdiDeviceModelService), typeof(IFdiDeviceModelService), ref _DeviceModelServicesHost);
+            StartService(ipAddress, "6665", "DeviceModelServices", typeof(FdiDeviceModelService), typeof(IFdiDeviceModelService), ref _DeviceModelServicesHost);
         }
 
         /// <summary>Stops running uFdiDtm.Host. </summary>

@@ -17,8 +17,11 @@ namespace uFdiDtm.Host.Common
             netTcpBinding.Security.Mode = SecurityMode.None;
             netTcpBinding.ReceiveTimeout = TimeSpan.MaxValue;
             netTcpBinding.OpenTimeout = TimeSpan.MaxValue;
-            netTcpBinding.ReliableSession.InactivityTimeout = TimeSpan.MaxValue;
-            netTcpBinding.SendTimeout = TimeSpan.MaxValue;
+            if (netTcpBinding.ReliableSession != null)
+            {
+                netTcpBinding.ReliableSession.InactivityTimeout = TimeSpan.MaxValue;
+            }
+            netTcpBinding.SendTimeout = TimeSpan.FromMilliseconds(int.MaxValue);
             netTcpBinding.ReaderQuotas.MaxArrayLength = int.MaxValue;
             netTcpBinding.ReaderQuotas.MaxStringContentLength = int.MaxValue;
             netTcpBinding.MaxReceivedMessageSize = int.MaxValue; 
