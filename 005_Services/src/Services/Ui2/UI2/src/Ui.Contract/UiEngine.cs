@@ -16,6 +16,21 @@ namespace Fdi.Ui
 	/// </summary>
 	public sealed class UiEngine
 	{
+		/// <summary>
+		/// Runs the private constructor once: the UID schema set, then the default view factory (absent where Fdi.Ui.View2 cannot load).
+		/// </summary>
+		static UiEngine()
+		{
+			try
+			{
+				new UiEngine();
+			}
+			catch (Exception e)
+			{
+				System.Diagnostics.Trace.WriteLine("UiEngine: default view factory not available: " + e.Message);
+			}
+		}
+
 		private UiEngine()
 		{
 			try

@@ -54,6 +54,30 @@ namespace Fdi.Ui
 		public const int FailedToCreateUipHostWindow = 48;
 		public const int UnknownUipServiceError = 49;
 
+		// Names the engine uses for the codes above.
+		public const int NoViewsFactoryMenuFound = FailedToCreateRootMenuView;
+		public const int DisplayChangeFailed = InvalidLayoutInformation;
+		public const int InitializationFailed = FailedToSubscribeForLayouts;
+		public const int InternalError = FailedToSubscribeForLayouts;
+		public const int ErrorCreateLayoutSubscription = FailedToCreateSubscriptionChannel;
+		public const int ErrorInvalidSubscriptionId = InvalidSubscriptionIdReceived;
+		public const int FailedToHandleActionRequest = InvalidActionRequest;
+		public const int ActionReturnedError = ActionExecutionFailed;
+		public const int OtherUidParsingError = InvalidLayoutInformation;
+		public const int UidRendererFailure = UidRendererDoomed;
+		public const int InvalidState = UipInUnexpectedStateException;
+		public const int InvalidInternalState = UipInUnexpectedStateException;
+		public const int UIPConstructionError = GetUipStartupInfoFailed;
+		public const int UipNotFound = FailedToLoadUipAssembly;
+		public const int HostUipServiceError = FailedToHostUipService;
+		public const int HostProcessStartError = FailedToLaunchUipHostProcess;
+		public const int HostProcessInitializeTimeoutError = UipHostProcessStartupTimeout;
+		public const int UipReportedExceptionWhileWaitingForUipOpening = FailedToShowUip;
+		public const int UipClosedBeforeCompletingOpen = UipOpeningAborted;
+		public const int UnexpectedExceptionWhileClosingUip = FailedToCloseUip;
+		public const int UipRejectedCloseRequest = UipRefusesToClose;
+		public const int UipCrashedUnexpectedly = UipHostProcessCrashed;
+
 		private const int NextErrorCode = 50;
 
 		private readonly int _errorCode;
