@@ -14,6 +14,8 @@ using uFDI.Infrastructure.Dtm.Ui;
 using uFDI.Infrastructure.Frame;
 using FdiContext = Fdi.Ui.ViewModel.DeviceContext;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Fdi.Ui.Tests")]
+
 namespace Fdi.Ui
 {
     /// <summary>Kinds of layout content that the rendering settings treat alike.</summary>

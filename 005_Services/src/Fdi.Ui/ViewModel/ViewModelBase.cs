@@ -165,7 +165,10 @@ namespace Fdi.Ui.ViewModel
 
         public RegionInfo CurrentCountry => this._RendererState.CurrentCountry;
 
-        public LocalizedResources LocalizedResources => this._RendererState.LocalizedResources;
+        /// <summary>
+        /// Gets the view factory's localized resources; without them (no view factory) every lookup gives null.
+        /// </summary>
+        internal LocalizedLookup LocalizedResources => new LocalizedLookup(this._RendererState.LocalizedResources);
 
         internal Dispatcher OwnerThread => this._RendererState.Dispatcher;
 
@@ -202,7 +205,7 @@ namespace Fdi.Ui.ViewModel
 
         protected void OnPropertyChanged(string propertyName) => this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 
-        protected string GetLocalizedString(string key) => this.LocalizedResources?[key] as string ?? key;
+        protected string GetLocalizedString(string key) => this.LocalizedResources[key] as string ?? key;
 
         protected void Trace(TraceEventTypes eventType, string message) => this._RendererState.Trace.TraceEvent(eventType, message);
 
@@ -219,6 +222,21 @@ namespace Fdi.Ui.ViewModel
                 this.Trace(TraceEventTypes.Error, "Failed to dispose " + objectToDispose + ": " + e);
             }
         }
+    }
+
+    /// <summary>
+    /// Looks keys up in localized resources that may be missing.
+    /// </summary>
+    internal readonly struct LocalizedLookup
+    {
+        private readonly LocalizedResources _Resources;
+
+        internal LocalizedLookup(LocalizedResources resources)
+        {
+            this._Resources = resources;
+        }
+
+        internal object this[object key] => this._Resources == null ? null : this._Resources[key];
     }
 
     /// <summary>
