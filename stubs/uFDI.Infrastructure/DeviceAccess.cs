@@ -14,7 +14,10 @@ namespace uFDI.Infrastructure.DeviceAccess
     {
         Good, Bad, GoodLocalOverride, GoodEdited, GoodPostActionFailed, GoodDependentValueChanged, UncertainInitialValue,
         BadOutOfRange, BadKeyboardEntryMode, BadDeviceNotCommissioned, BadCommunicationError, BadInvalidNode,
-        UnableToDownloadObject, OperationCancelled, MethodCallAborted
+        UnableToDownloadObject, OperationCancelled, MethodCallAborted,
+        CommandExecuted, CommandExecutionFailed,
+        UIC_E_ABORT_BY_USER, UIC_E_CANCELLED, UIC_E_INTERUPTED, UIC_E_NECESSARY_DEVICE_TYPE_UNKNOWN, UIC_E_NOT_IMPLEMENTED, UIC_E_OUT_OF_MEMORY,
+        Success = Good, UIC_E_SUCCESS = Good, NONE = Good
     }
 
     /// <summary>Addresses a node of the device model by its path; online (device) or offline (dataset).</summary>
