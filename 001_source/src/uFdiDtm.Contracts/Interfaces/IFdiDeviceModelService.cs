@@ -362,7 +362,29 @@ namespace uFdiDtm.Interfaces
     /// <summary>
     /// The callback contract of the device model services.
     /// </summary>
+    /// <remarks>
+    /// Mono's WCF builds a callback contract from the callback interface's own methods only (an inherited
+    /// operation fails with "Object does not match target type"), so the operations are declared here again.
+    /// </remarks>
     public interface IFdiDeviceModelServiceCallback : IPackageInstanceCallbackService
     {
+        [OperationContract(AsyncPattern = true)]
+        new IAsyncResult BeginTransaction(Guid callIdentifier, List<CSTransactionRequest> requests, AsyncCallback callback, object asyncState);
+        new List<CSTransactionResponse> EndTransaction(IAsyncResult asyncResult);
+
+        [OperationContract(IsOneWay = true)]
+        new void CancelTransaction(Guid callIdentifier);
+
+        [OperationContract(IsOneWay = true)]
+        new void OnDataChangeCallback(SubscriptionId subscriptionId, uDTMList<ChangeNotificationData> values);
+
+        [OperationContract(IsOneWay = true)]
+        new void OnHandleActionRequestCallback(object sender, BuiltinArgs builtinArgs);
+
+        [OperationContract(IsOneWay = true)]
+        new void OnHandleUpDownloadDialogRequestCallback(Guid transactionId, DialogRequest dialogRequest);
+
+        [OperationContract(IsOneWay = true)]
+        new void OnWarningMessageDialogCallback(string messageText, string details);
     }
 }
