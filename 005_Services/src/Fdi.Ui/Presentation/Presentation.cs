@@ -68,6 +68,7 @@ namespace Fdi.Ui.Presentation
         private readonly DeviceContext _DeviceContext;
         private readonly IUidRendererState _RendererState;
         private ActionT[] _InitActions;
+        private ActionT[] _PreEditActions;
         private ActionT[] _PostEditActions;
         private ActionT[] _ExitActions;
         private int _Usages;
@@ -87,22 +88,24 @@ namespace Fdi.Ui.Presentation
         internal void SetActions(ActionListT initActions, ActionListT preEditActions, ActionListT postEditActions, ActionListT exitActions)
         {
             this._InitActions = initActions?.Action;
+            this._PreEditActions = preEditActions?.Action;
             this._PostEditActions = postEditActions?.Action;
             this._ExitActions = exitActions?.Action;
         }
 
         /// <summary>
-        /// The first user of the menu runs its init actions.
+        /// The first user of the menu runs its init actions, then its pre-edit actions.
         /// </summary>
         internal void InitializeUsage(Action<bool> continuation)
         {
-            if (this._Usages++ > 0 || this._InitActions == null || this._InitActions.Length == 0)
+            ActionT[] actions = (this._InitActions ?? new ActionT[0]).Concat(this._PreEditActions ?? new ActionT[0]).ToArray();
+            if (this._Usages++ > 0 || actions.Length == 0)
             {
                 continuation(true);
                 return;
             }
 
-            this._DeviceContext.ExecuteAction(this._InitActions[0].Label, this._InitActions[0].Help, this._InitActions, ActionType.ImplicitAction, succeeded =>
+            this._DeviceContext.ExecuteAction(actions[0].Label, actions[0].Help, actions, ActionType.ImplicitAction, succeeded =>
             {
                 if (!succeeded)
                 {

@@ -146,8 +146,9 @@ namespace Fdi.Ui.ViewModel
                 }
             }
 
-            if (window == null && view != null)
+            if (window == null)
             {
+                this._RendererState.Trace.TraceEvent(TraceEventTypes.Error, $"Action '{label}' not started: its pending-action window could not be shown.");
                 Finish(false);
                 return;
             }

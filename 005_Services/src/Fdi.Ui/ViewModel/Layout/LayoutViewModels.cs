@@ -199,16 +199,30 @@ namespace Fdi.Ui.ViewModel.Layout
                     viewModel = table;
                     view = this._RendererState.ViewFactory.CreateUidTableView(table);
                     break;
+                case MenuReferenceT menuReference when menuReference.StyleSpecified && menuReference.Style == MenuStyleT.Group:
+                    var group = new MenuLayoutViewModel(this._RendererState, this.DeviceContext, this.LayoutContext, this, menuReference);
+                    viewModel = group;
+                    view = this._RendererState.ViewFactory.CreateUidGroupView(group);
+                    break;
                 case MenuReferenceT menuReference:
                     var menu = new InLayoutMenuViewModel(this._RendererState, this.DeviceContext, this, this.LayoutContext, menuReference);
                     viewModel = menu;
-                    view = menuReference.StyleSpecified && menuReference.Style == MenuStyleT.Group
-                        ? this._RendererState.ViewFactory.CreateUidGroupView(this) : this._RendererState.ViewFactory.CreateInLayoutMenuView(menu);
+                    view = this._RendererState.ViewFactory.CreateInLayoutMenuView(menu);
                     break;
                 case ActionT action when this.GetContentRenderingOption(style, ContentType.Action) != RenderingOption.None:
                     var actionViewModel = new ActionMenuItemViewModel(this._RendererState, this.DeviceContext, this, action);
                     viewModel = actionViewModel;
                     view = this._RendererState.ViewFactory.CreateInLayoutMenuItemView(actionViewModel);
+                    break;
+                case PluginT plugin when this.GetContentRenderingOption(style, ContentType.Plugin) != RenderingOption.None:
+                    var pluginViewModel = new PlugInMenuItemViewModel(this._RendererState, plugin);
+                    viewModel = pluginViewModel;
+                    view = this._RendererState.ViewFactory.CreateUidPluginView(pluginViewModel);
+                    break;
+                case string text when this.GetContentRenderingOption(style, ContentType.Text) != RenderingOption.None:
+                    var textViewModel = new SingleLayoutItemViewModel(this._RendererState, this, text, this.LayoutContext.IsModal);
+                    viewModel = textViewModel;
+                    view = this._RendererState.ViewFactory.CreateUidTextView(textViewModel);
                     break;
                 default:
                     viewModel = null;
@@ -446,9 +460,9 @@ namespace Fdi.Ui.ViewModel.Layout
     }
 
     /// <summary>
-    /// A single layout item (a table, a parameter in a menu) shown in a window of its own when selected.
+    /// A single layout item (a table, a parameter in a menu) shown in a window of its own when selected; a text item of a layout is shown in place.
     /// </summary>
-    internal sealed class SingleLayoutItemViewModel : ViewModelBase, IMenuItemViewModel, ISingleLayoutItemWindowViewModel
+    internal sealed class SingleLayoutItemViewModel : ViewModelBase, IMenuItemViewModel, ISingleLayoutItemWindowViewModel, ITextViewModel
     {
         private readonly IUidRendererState _RendererState;
         private readonly MenuLayoutViewModelBase _Parent;
