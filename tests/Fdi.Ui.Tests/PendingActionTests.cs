@@ -50,6 +50,8 @@ namespace Fdi.Ui.Tests
             Assert.Equal(ActionResponseType.AcknowledgementResponse, this.Next().ItemElementName);
             this.Request(p => new InfoRequestViewModel(p, new InfoRequestT { Message = "m" }));
             Assert.Equal(ActionResponseType.InfoResponse, this.Next().ItemElementName);
+            this.Request(p => new DelayRequestViewModel(p, new DelayMessageRequestT { Message = "m", SecondsToWait = 60 })).Dispose();
+            Assert.Equal(ActionResponseType.DelayMessageResponse, this.Next().ItemElementName);
         }
 
         [Fact]
