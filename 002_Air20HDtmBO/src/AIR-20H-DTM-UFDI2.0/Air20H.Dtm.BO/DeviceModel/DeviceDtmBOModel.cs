@@ -177,12 +177,13 @@ namespace AIR20H.Bo.DTMBO.DeviceModel
         /// <summary>Unloads the package instance and ends the session.</summary>
         public void Dispose()
         {
+            this._Log.Info("DeviceDtmBOModel (+) Dispose " + this.InstanceId);
             this._SignalTimer?.Dispose();
             try
             {
-                if (this.InstanceId != null)
+                if (this.InstanceId != null && !this.FdiService.UnloadPackageInstance(this.InstanceId, TimeSpan.FromSeconds(5)))
                 {
-                    this.FdiService.UnloadPackageInstance(this.InstanceId);
+                    this._Log.Error("DeviceDtmBOModel::Dispose: no answer to the unload of " + this.InstanceId);
                 }
             }
             catch (Exception exception)
@@ -192,6 +193,7 @@ namespace AIR20H.Bo.DTMBO.DeviceModel
 
             this.PackageInfo = null;
             this.FdiService.Dispose();
+            this._Log.Info("DeviceDtmBOModel (-) Dispose");
         }
 
         #region Local methods

@@ -4,6 +4,7 @@ namespace AIR20H.Bo.DTMBO.DeviceModel
     using System.Collections.Generic;
     using System.Linq;
     using System.ServiceModel;
+    using System.Threading;
     using System.Threading.Tasks;
     using uDTM.Common;
     using uDTMBase.DeviceDtm;
@@ -83,6 +84,13 @@ namespace AIR20H.Bo.DTMBO.DeviceModel
         /// <param name="activeSignalInterval">The signal interval asked for; the one granted on return.</param>
         public void Connect(ClientAppInfo clientAppInfo, ref int activeSignalInterval)
         {
+            int interval = activeSignalInterval;
+            activeSignalInterval = WithoutContext(() => this.Open(clientAppInfo, interval));
+        }
+
+        /// <summary>Opens both services and registers a session; returns the signal interval granted.</summary>
+        private int Open(ClientAppInfo clientAppInfo, int activeSignalInterval)
+        {
             var binding = new NetTcpBinding(SecurityMode.None) { MaxReceivedMessageSize = int.MaxValue, ReceiveTimeout = TimeSpan.MaxValue, SendTimeout = TimeSpan.FromMilliseconds(int.MaxValue) };
             binding.ReaderQuotas.MaxArrayLength = binding.ReaderQuotas.MaxStringContentLength = int.MaxValue;
             var context = new InstanceContext(this);
@@ -91,28 +99,36 @@ namespace AIR20H.Bo.DTMBO.DeviceModel
             this._SessionId = this._SessionService.Register(clientAppInfo, ref activeSignalInterval);
             this._DeviceModelService.Initialize(this._SessionId);
             this._Log.Info(string.Format("FdiService::Connect: session {0}, signal interval {1} ms", this._SessionId, activeSignalInterval));
+            return activeSignalInterval;
         }
 
         /// <summary>Tells the server that the session is alive.</summary>
-        public void SignalActiveSession() => this._SessionService.SignalActiveSession(this._SessionId);
+        public void SignalActiveSession() => WithoutContext(() => { this._SessionService.SignalActiveSession(this._SessionId); return true; });
 
-        /// <summary>Unregisters the session and closes both services.</summary>
+        /// <summary>Unregisters the session and closes both channels (aborted when the close is not answered in time).</summary>
         public void Dispose()
         {
+            try
+            {
+                if (this._SessionService != null && ((ICommunicationObject)this._SessionService).State == CommunicationState.Opened)
+                {
+                    WithoutContext(() => { this._SessionService.Unregister(this._SessionId); return true; });
+                }
+            }
+            catch (Exception exception)
+            {
+                this._Log.Exception("FdiService::Dispose: Unregister failed", exception);
+            }
+
             foreach (var channel in new object[] { this._DeviceModelService, this._SessionService }.OfType<ICommunicationObject>())
             {
                 try
                 {
-                    if (channel == this._SessionService && channel.State == CommunicationState.Opened)
-                    {
-                        this._SessionService.Unregister(this._SessionId);
-                    }
-
-                    channel.Close();
+                    channel.Close(TimeSpan.FromSeconds(2));
                 }
                 catch (Exception exception)
                 {
-                    this._Log.Exception("FdiService::Dispose: closing a service failed", exception);
+                    this._Log.Exception("FdiService::Dispose: close failed", exception);
                     channel.Abort();
                 }
             }
@@ -124,15 +140,24 @@ namespace AIR20H.Bo.DTMBO.DeviceModel
 
         /// <summary>Gets the catalog items of a package repository.</summary>
         public IEnumerable<CatalogItem> GetCatalogs(string repositoryPath) =>
-            this._DeviceModelService.EndGetCatalogs(this._DeviceModelService.BeginGetCatalogs(this._SessionId, repositoryPath, null, null));
+            this._DeviceModelService.EndGetCatalogs(Inner(this.Begin((id, cb) => this._DeviceModelService.BeginGetCatalogs(this._SessionId, repositoryPath, cb, null), null, null)));
 
         /// <summary>Loads a package instance; the server reaches the device through this client's callbacks.</summary>
         public PackageInstanceInfo LoadPackageInstance(LoadPackageInfo loadPackageInfo) =>
-            this._DeviceModelService.EndLoadPackageInstance(this._DeviceModelService.BeginLoadPackageInstance(this._SessionId, loadPackageInfo, null, null));
+            this._DeviceModelService.EndLoadPackageInstance(Inner(this.Begin((id, cb) => this._DeviceModelService.BeginLoadPackageInstance(this._SessionId, loadPackageInfo, cb, null), null, null)));
 
-        /// <summary>Unloads a package instance.</summary>
-        public void UnloadPackageInstance(string instanceId) =>
-            this._DeviceModelService.EndUnloadPackageInstance(this._DeviceModelService.BeginUnloadPackageInstance(this._SessionId, instanceId, null, null));
+        /// <summary>Unloads a package instance; false when the server did not answer in time (ending the session unloads it too).</summary>
+        public bool UnloadPackageInstance(string instanceId, TimeSpan timeout)
+        {
+            var operation = this.Begin((id, cb) => this._DeviceModelService.BeginUnloadPackageInstance(this._SessionId, instanceId, cb, null), null, null);
+            if (!operation.AsyncWaitHandle.WaitOne(timeout))
+            {
+                return false;
+            }
+
+            this._DeviceModelService.EndUnloadPackageInstance(Inner(operation));
+            return true;
+        }
 
         /// <summary>Begins to get a UIP of a package (the server's GetUipStream).</summary>
         public IAsyncResult BeginGetUipPackageStream(Guid uuid, string packageId, string packagePath, AsyncCallback callback, object asyncState) =>
@@ -152,7 +177,7 @@ namespace AIR20H.Bo.DTMBO.DeviceModel
         {
             var asyncOperation = (AsyncOperation)operation;
             asyncOperation.Cancel();
-            this._DeviceModelService.Cancel(instanceId, asyncOperation.TransactionId);
+            WithoutContext(() => { this._DeviceModelService.Cancel(instanceId, asyncOperation.TransactionId); return true; });
         }
 
         public IAsyncResult BeginBrowse(string instanceId, EditContextReference editContext, NodeSpecifier node, AsyncCallback callback, object asyncState) =>
@@ -231,13 +256,13 @@ namespace AIR20H.Bo.DTMBO.DeviceModel
         public string EndTransfer(IAsyncResult asyncResult) => this._DeviceModelService.EndTransfer(Inner(asyncResult));
 
         public IAsyncResult BeginInvokeAction(string instanceId, EditContextReference editContext, Guid invokeActionId, NodeSpecifier node, AsyncCallback callback, object asyncState) =>
-            this.Begin((id, cb) => this._DeviceModelService.BeginInvokeAction(this._SessionId, instanceId, editContext, invokeActionId, node, cb, null), callback, asyncState);
+            this.Begin((id, cb) => this._DeviceModelService.BeginInvokeAction(this._SessionId, instanceId, editContext, id, node, cb, null), callback, asyncState, null, invokeActionId);
 
         public DataValue EndInvokeAction(IAsyncResult asyncResult) => this._DeviceModelService.EndInvokeAction(Inner(asyncResult));
 
         /// <summary>Answers a builtin request of a running action.</summary>
         public void SendActionResponse(string instanceId, Guid transactionId, ActionResponseInfo response) =>
-            this._DeviceModelService.SendActionResponse(this._SessionId, instanceId, transactionId, response);
+            WithoutContext(() => { this._DeviceModelService.SendActionResponse(this._SessionId, instanceId, transactionId, response); return true; });
 
         public IAsyncResult BeginGetParameter(string instanceId, EditContextReference editContext, ParameterFilter filter, AsyncCallback callback, object asyncState) =>
             this.Begin((id, cb) => this._DeviceModelService.BeginGetParameter(this._SessionId, instanceId, editContext, filter, cb, null), callback, asyncState);
@@ -307,16 +332,31 @@ namespace AIR20H.Bo.DTMBO.DeviceModel
         /// <summary>Gets the WCF result of a call begun here.</summary>
         private static IAsyncResult Inner(IAsyncResult asyncResult) => ((AsyncOperation)asyncResult).InnerResult;
 
-        /// <summary>Begins a service call with a new transaction id; the caller's callback gets the <see cref="AsyncOperation" />.</summary>
-        private IAsyncResult Begin(Func<Guid, AsyncCallback, IAsyncResult> begin, AsyncCallback callback, object asyncState, object userData = null)
+        /// <summary>Begins a service call under a transaction id (a new one unless given); the caller's callback gets the <see cref="AsyncOperation" />.</summary>
+        private IAsyncResult Begin(Func<Guid, AsyncCallback, IAsyncResult> begin, AsyncCallback callback, object asyncState, object userData = null, Guid? transactionId = null)
         {
-            var operation = new AsyncOperation(Guid.NewGuid(), asyncState) { UserData = userData };
-            operation.InnerResult = begin(operation.TransactionId, result =>
+            var operation = new AsyncOperation(transactionId ?? Guid.NewGuid(), asyncState) { UserData = userData };
+            operation.InnerResult = WithoutContext(() => begin(operation.TransactionId, result =>
             {
                 operation.InnerResult = result;
                 callback?.Invoke(operation);
-            });
+            }));
             return operation;
+        }
+
+        /// <summary>Runs a call outside the caller's synchronization context (a UI thread's), so that WCF completes it on its own threads.</summary>
+        private static T WithoutContext<T>(Func<T> call)
+        {
+            var context = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(null);
+            try
+            {
+                return call();
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(context);
+            }
         }
 
         /// <summary>Sends each request to the device until the transaction is cancelled.</summary>
