@@ -17,6 +17,11 @@ namespace uFdiDtm.Interfaces
     /// <summary>
     /// The device model services of uFdiDtm.Server: package catalog, package instances and their device model.
     /// </summary>
+    /// <remarks>
+    /// Mono's duplex channel hands replies to the requests in the order they were sent, so a client keeps one
+    /// two-way call at a time on a channel; the Cancel* and Send*Response calls that continue or end a pending
+    /// Begin* are one-way for that.
+    /// </remarks>
     [ServiceContract(SessionMode = SessionMode.Required, CallbackContract = typeof(IFdiDeviceModelServiceCallback))]
     public interface IFdiDeviceModelService
     {
@@ -162,28 +167,22 @@ namespace uFdiDtm.Interfaces
         IAsyncResult BeginApplyValuesOfTemplate(Guid sessionId, string instanceId, string templateName, AsyncCallback callback, object asyncState);
         void EndApplyValuesOfTemplate(IAsyncResult asyncResult);
 
-        [FaultContract(typeof(InvalidInstanceIdException))]
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void CancelBrowse(string instanceId, Guid transactionId);
 
-        [FaultContract(typeof(InvalidInstanceIdException))]
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void CancelInvokeAction(string instanceId, Guid transactionId);
 
-        [FaultContract(typeof(InvalidInstanceIdException))]
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void CancelRead(string instanceId, Guid transactionId);
 
-        [FaultContract(typeof(InvalidInstanceIdException))]
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void CancelWrite(string instanceId, Guid transactionId);
 
-        [FaultContract(typeof(InvalidSessionException))]
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void SendActionResponse(Guid sessionId, string instanceId, Guid transactionId, ActionResponseInfo response);
 
-        [FaultContract(typeof(InvalidSessionException))]
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void SendUpDownloadDialogResponse(Guid sessionId, string instanceId, Guid transactionId, DialogResponse response);
 
         [FaultContract(typeof(InvalidSessionException))]
@@ -200,8 +199,7 @@ namespace uFdiDtm.Interfaces
         IAsyncResult BeginSetParameter(Guid sessionId, string instanceId, IEnumerable<FdiParameter> parameters, AsyncCallback callback, object asyncState);
         IEnumerable<SetParameterResult> EndSetParameter(IAsyncResult asyncResult);
 
-        [FaultContract(typeof(InvalidInstanceIdException))]
-        [OperationContract]
+        [OperationContract(IsOneWay = true)]
         void Cancel(string instanceId, Guid transactionId);
 
         [FaultContract(typeof(InvalidSessionException))]

@@ -31,6 +31,7 @@ namespace uFdiDtm.Implementation.ServiceHandler
         #region Fields
 
         private readonly Dictionary<string, PackageInstance> _Instances = new Dictionary<string, PackageInstance>();
+        private readonly SemaphoreSlim _TransactionGate = new SemaphoreSlim(1);
 
         #endregion
 
@@ -111,7 +112,7 @@ namespace uFdiDtm.Implementation.ServiceHandler
                     throw new InvalidDeviceTypeException("Package " + package.Id + " has no variant " + loadPackageInfo.DeviceVariant);
                 }
 
-                var instance = new PackageInstance(Guid.NewGuid().ToGuidString(), new DeviceModel(package, loadPackageInfo.DeviceVariant), packageInstanceCallback);
+                var instance = new PackageInstance(Guid.NewGuid().ToGuidString(), new DeviceModel(package, loadPackageInfo.DeviceVariant), packageInstanceCallback, _TransactionGate);
                 lock (_Instances) _Instances[instance.InstanceId] = instance;
                 Logger.LogInfo("uFdiDtm.Implementation.ServiceHandler.DeviceModelHandler.LoadPackageInstance", package.Id + " as " + instance.InstanceId);
                 return new PackageInstanceInfo

@@ -25,6 +25,7 @@ namespace uFdiDtm.Implementation.ServiceHandler
 
         private readonly Dictionary<Guid, Work> _Works = new Dictionary<Guid, Work>();
         private readonly Dictionary<Guid, Subscription> _Subscriptions = new Dictionary<Guid, Subscription>();
+        private readonly SemaphoreSlim _TransactionGate;
         private int _LastItemId;
 
         #endregion
@@ -47,8 +48,10 @@ namespace uFdiDtm.Implementation.ServiceHandler
             public readonly Dictionary<uint, string> Sent = new Dictionary<uint, string>();
         }
 
-        public PackageInstance(string instanceId, DeviceModel model, IPackageInstanceCallbackService callback)
+        /// <param name="transactionGate">One transaction at a time on the session's callback channel: Mono hands replies to requests in their order.</param>
+        public PackageInstance(string instanceId, DeviceModel model, IPackageInstanceCallbackService callback, SemaphoreSlim transactionGate)
         {
+            _TransactionGate = transactionGate;
             this.InstanceId = instanceId;
             this.Model = model;
             this.Callback = callback;
@@ -88,15 +91,27 @@ namespace uFdiDtm.Implementation.ServiceHandler
                 if (!this.CommunicationEnabled) throw new InvalidOperationException("The communication is disabled");
                 if (work.Cancelled) throw new OperationCanceledException();
                 var request = new List<CSTransactionRequest> { new CSTransactionRequest { CommandNumber = command, Data = data } };
-                IAsyncResult pending = this.Callback.BeginTransaction(work.Id, request, null, null);
+                _TransactionGate.Wait();
+                IAsyncResult pending;
+                try
+                {
+                    pending = this.Callback.BeginTransaction(work.Id, request, null, null);
+                }
+                catch
+                {
+                    _TransactionGate.Release();
+                    throw;
+                }
+
                 WaitHandle.WaitAny(new[] { pending.AsyncWaitHandle, work.Signal });
-                if (work.Cancelled)
+                if (work.Cancelled && !pending.IsCompleted)
                 {
                     this.Callback.CancelTransaction(work.Id);
+                    ThreadPool.RegisterWaitForSingleObject(pending.AsyncWaitHandle, (state, timedOut) => this.EndTransaction(pending), null, -1, true);
                     throw new OperationCanceledException();
                 }
 
-                CSTransactionResponse response = this.Callback.EndTransaction(pending).Single();
+                CSTransactionResponse response = this.EndTransaction(pending).Single();
                 if (response.ResponseCode != 0) throw new HartException(response.ResponseCode);
                 return response.Data ?? new byte[0];
             };
@@ -218,6 +233,18 @@ namespace uFdiDtm.Implementation.ServiceHandler
         }
 
         #region Private
+
+        private List<CSTransactionResponse> EndTransaction(IAsyncResult pending)
+        {
+            try
+            {
+                return this.Callback.EndTransaction(pending);
+            }
+            finally
+            {
+                _TransactionGate.Release();
+            }
+        }
 
         private object Wait(Work work, Action request)
         {
