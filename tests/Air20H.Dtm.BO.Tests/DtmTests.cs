@@ -44,7 +44,7 @@ namespace Air20H.Dtm.BO.Tests
             }
         }
 
-        [Fact(Skip = Hangs)]
+        [Fact]
         public void SaveThenLoadKeepsAnOfflineValueAndTheLanguage()
         {
             var stream = new ComStream();

@@ -20,7 +20,10 @@ namespace AIR20H.Bo.DTMBO.DeviceModel
     using uFdiDtm.Interfaces;
 
     /// <summary>The DTM's WCF client of uFdiDtm.Server: its session and device model services, and their callbacks.
-    /// Each Begin returns an <see cref="AsyncOperation" /> that carries the call's transaction id for Cancel.</summary>
+    /// Each Begin returns an <see cref="AsyncOperation" /> that carries the call's transaction id for Cancel.
+    /// Mono's duplex channel hands replies to the calls waiting in the order they were sent: the device model calls
+    /// are queued and sent one at a time, each when the one before is answered (the one-way Cancel and SendActionResponse
+    /// go at once), and the session calls are sent one at a time.</summary>
     [CallbackBehavior(ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
     public class FdiService : IFdiDeviceModelServiceCallback, ISessionServicesCallback, IDisposable
     {
@@ -49,6 +52,12 @@ namespace AIR20H.Bo.DTMBO.DeviceModel
 
         /// <summary>The session id the server gave.</summary>
         private Guid _SessionId;
+
+        /// <summary>The device model call waiting for its reply, then those waiting to be sent.</summary>
+        private readonly Queue<Action> _Calls = new Queue<Action>();
+
+        /// <summary>Held by the session call in progress.</summary>
+        private readonly object _SessionLock = new object();
 
         #endregion
 
@@ -91,8 +100,7 @@ namespace AIR20H.Bo.DTMBO.DeviceModel
         /// <summary>Opens both services and registers a session; returns the signal interval granted.</summary>
         private int Open(ClientAppInfo clientAppInfo, int activeSignalInterval)
         {
-            var binding = new NetTcpBinding(SecurityMode.None) { MaxReceivedMessageSize = int.MaxValue, ReceiveTimeout = TimeSpan.MaxValue, SendTimeout = TimeSpan.FromMilliseconds(int.MaxValue) };
-            binding.ReaderQuotas.MaxArrayLength = binding.ReaderQuotas.MaxStringContentLength = int.MaxValue;
+            var binding = ClientBinding.Create();
             var context = new InstanceContext(this);
             this._SessionService = new DuplexChannelFactory<ISessionService>(context, binding, new EndpointAddress(SessionServicesAddress)).CreateChannel();
             this._DeviceModelService = new DuplexChannelFactory<IFdiDeviceModelService>(context, binding, new EndpointAddress(DeviceModelServicesAddress)).CreateChannel();
@@ -103,7 +111,7 @@ namespace AIR20H.Bo.DTMBO.DeviceModel
         }
 
         /// <summary>Tells the server that the session is alive.</summary>
-        public void SignalActiveSession() => WithoutContext(() => { this._SessionService.SignalActiveSession(this._SessionId); return true; });
+        public void SignalActiveSession() => this.SessionCall(() => this._SessionService.SignalActiveSession(this._SessionId));
 
         /// <summary>Unregisters the session and closes both channels (aborted when the close is not answered in time).</summary>
         public void Dispose()
@@ -112,7 +120,7 @@ namespace AIR20H.Bo.DTMBO.DeviceModel
             {
                 if (this._SessionService != null && ((ICommunicationObject)this._SessionService).State == CommunicationState.Opened)
                 {
-                    WithoutContext(() => { this._SessionService.Unregister(this._SessionId); return true; });
+                    this.SessionCall(() => this._SessionService.Unregister(this._SessionId));
                 }
             }
             catch (Exception exception)
@@ -140,31 +148,31 @@ namespace AIR20H.Bo.DTMBO.DeviceModel
 
         /// <summary>Gets the catalog items of a package repository.</summary>
         public IEnumerable<CatalogItem> GetCatalogs(string repositoryPath) =>
-            this._DeviceModelService.EndGetCatalogs(Inner(this.Begin((id, cb) => this._DeviceModelService.BeginGetCatalogs(this._SessionId, repositoryPath, cb, null), null, null)));
+            Result<IEnumerable<CatalogItem>>(this.Begin((id, cb) => this._DeviceModelService.BeginGetCatalogs(this._SessionId, repositoryPath, cb, null), r => this._DeviceModelService.EndGetCatalogs(r), null, null));
 
         /// <summary>Loads a package instance; the server reaches the device through this client's callbacks.</summary>
         public PackageInstanceInfo LoadPackageInstance(LoadPackageInfo loadPackageInfo) =>
-            this._DeviceModelService.EndLoadPackageInstance(Inner(this.Begin((id, cb) => this._DeviceModelService.BeginLoadPackageInstance(this._SessionId, loadPackageInfo, cb, null), null, null)));
+            Result<PackageInstanceInfo>(this.Begin((id, cb) => this._DeviceModelService.BeginLoadPackageInstance(this._SessionId, loadPackageInfo, cb, null), r => this._DeviceModelService.EndLoadPackageInstance(r), null, null));
 
         /// <summary>Unloads a package instance; false when the server did not answer in time (ending the session unloads it too).</summary>
         public bool UnloadPackageInstance(string instanceId, TimeSpan timeout)
         {
-            var operation = this.Begin((id, cb) => this._DeviceModelService.BeginUnloadPackageInstance(this._SessionId, instanceId, cb, null), null, null);
+            var operation = this.Begin((id, cb) => this._DeviceModelService.BeginUnloadPackageInstance(this._SessionId, instanceId, cb, null), r => this._DeviceModelService.EndUnloadPackageInstance(r), null, null);
             if (!operation.AsyncWaitHandle.WaitOne(timeout))
             {
                 return false;
             }
 
-            this._DeviceModelService.EndUnloadPackageInstance(Inner(operation));
+            Result<object>(operation);
             return true;
         }
 
         /// <summary>Begins to get a UIP of a package (the server's GetUipStream).</summary>
         public IAsyncResult BeginGetUipPackageStream(Guid uuid, string packageId, string packagePath, AsyncCallback callback, object asyncState) =>
-            this.Begin((id, cb) => this._DeviceModelService.BeginGetUipStream(this._SessionId, uuid, packageId, packagePath, cb, null), callback, asyncState);
+            this.Begin((id, cb) => this._DeviceModelService.BeginGetUipStream(this._SessionId, uuid, packageId, packagePath, cb, null), r => this._DeviceModelService.EndGetUipStream(r), callback, asyncState);
 
         /// <summary>Ends getting a UIP of a package.</summary>
-        public UipDownloadResult EndGetUipPackageStream(IAsyncResult asyncResult) => this._DeviceModelService.EndGetUipStream(Inner(asyncResult));
+        public UipDownloadResult EndGetUipPackageStream(IAsyncResult asyncResult) => Result<UipDownloadResult>(asyncResult);
 
         #endregion
 
@@ -181,109 +189,109 @@ namespace AIR20H.Bo.DTMBO.DeviceModel
         }
 
         public IAsyncResult BeginBrowse(string instanceId, EditContextReference editContext, NodeSpecifier node, AsyncCallback callback, object asyncState) =>
-            this.Begin((id, cb) => this._DeviceModelService.BeginBrowse(this._SessionId, instanceId, editContext, node, id, cb, null), callback, asyncState);
+            this.Begin((id, cb) => this._DeviceModelService.BeginBrowse(this._SessionId, instanceId, editContext, node, id, cb, null), r => this._DeviceModelService.EndBrowse(r), callback, asyncState);
 
-        public uDTMList<BrowseResult> EndBrowse(IAsyncResult asyncResult) => this._DeviceModelService.EndBrowse(Inner(asyncResult));
+        public uDTMList<BrowseResult> EndBrowse(IAsyncResult asyncResult) => Result<uDTMList<BrowseResult>>(asyncResult);
 
         public IAsyncResult BeginRead(string instanceId, EditContextReference editContext, uDTMList<ReadSpecifier> attributes, bool returnInnerErrorInfo, uint maxAge, AsyncCallback callback, object asyncState) =>
-            this.Begin((id, cb) => this._DeviceModelService.BeginRead(this._SessionId, instanceId, editContext, attributes, returnInnerErrorInfo, maxAge, id, cb, null), callback, asyncState);
+            this.Begin((id, cb) => this._DeviceModelService.BeginRead(this._SessionId, instanceId, editContext, attributes, returnInnerErrorInfo, maxAge, id, cb, null), r => this._DeviceModelService.EndRead(r), callback, asyncState);
 
-        public uDTMList<ReadResult> EndRead(IAsyncResult asyncResult) => this._DeviceModelService.EndRead(Inner(asyncResult));
+        public uDTMList<ReadResult> EndRead(IAsyncResult asyncResult) => Result<uDTMList<ReadResult>>(asyncResult);
 
         public IAsyncResult BeginWrite(string instanceId, EditContextReference editContext, uDTMList<WriteSpecifier> variables, bool returnInnerErrorInfo, AsyncCallback callback, object asyncState) =>
-            this.Begin((id, cb) => this._DeviceModelService.BeginWrite(this._SessionId, instanceId, editContext, variables, returnInnerErrorInfo, id, cb, null), callback, asyncState);
+            this.Begin((id, cb) => this._DeviceModelService.BeginWrite(this._SessionId, instanceId, editContext, variables, returnInnerErrorInfo, id, cb, null), r => this._DeviceModelService.EndWrite(r), callback, asyncState);
 
-        public uDTMList<WriteResult> EndWrite(IAsyncResult asyncResult) => this._DeviceModelService.EndWrite(Inner(asyncResult));
+        public uDTMList<WriteResult> EndWrite(IAsyncResult asyncResult) => Result<uDTMList<WriteResult>>(asyncResult);
 
         public IAsyncResult BeginCreateSubscription(string instanceId, EditContextReference editContext, uint requestedUpdateRate, AsyncCallback callback, object asyncState) =>
-            this.Begin((id, cb) => this._DeviceModelService.BeginCreateSubscription(this._SessionId, instanceId, editContext, requestedUpdateRate, cb, null), callback, asyncState);
+            this.Begin((id, cb) => this._DeviceModelService.BeginCreateSubscription(this._SessionId, instanceId, editContext, requestedUpdateRate, cb, null), r => this._DeviceModelService.EndCreateSubscription(r), callback, asyncState);
 
-        public SubscriptionData EndCreateSubscription(IAsyncResult asyncResult) => this._DeviceModelService.EndCreateSubscription(Inner(asyncResult));
+        public SubscriptionData EndCreateSubscription(IAsyncResult asyncResult) => Result<SubscriptionData>(asyncResult);
 
         public IAsyncResult BeginDeleteSubscription(string instanceId, SubscriptionId subscriptionId, AsyncCallback callback, object asyncState) =>
-            this.Begin((id, cb) => this._DeviceModelService.BeginDeleteSubscription(this._SessionId, instanceId, subscriptionId, cb, null), callback, asyncState);
+            this.Begin((id, cb) => this._DeviceModelService.BeginDeleteSubscription(this._SessionId, instanceId, subscriptionId, cb, null), r => this._DeviceModelService.EndDeleteSubscription(r), callback, asyncState);
 
-        public void EndDeleteSubscription(IAsyncResult asyncResult) => this._DeviceModelService.EndDeleteSubscription(Inner(asyncResult));
+        public void EndDeleteSubscription(IAsyncResult asyncResult) => Result<object>(asyncResult);
 
         public IAsyncResult BeginSubscribe(string instanceId, SubscriptionId subscriptionId, uDTMList<MonitoredItemSpecifier> items, bool returnInnerErrorInfo, AsyncCallback callback, object asyncState) =>
-            this.Begin((id, cb) => this._DeviceModelService.BeginSubscribe(this._SessionId, instanceId, subscriptionId, items, returnInnerErrorInfo, cb, null), callback, asyncState);
+            this.Begin((id, cb) => this._DeviceModelService.BeginSubscribe(this._SessionId, instanceId, subscriptionId, items, returnInnerErrorInfo, cb, null), r => this._DeviceModelService.EndSubscribe(r), callback, asyncState);
 
-        public uDTMList<SubscribeResult> EndSubscribe(IAsyncResult asyncResult) => this._DeviceModelService.EndSubscribe(Inner(asyncResult));
+        public uDTMList<SubscribeResult> EndSubscribe(IAsyncResult asyncResult) => Result<uDTMList<SubscribeResult>>(asyncResult);
 
         public IAsyncResult BeginUnsubscribe(string instanceId, SubscriptionId subscriptionId, uDTMList<MonitoredItemId> itemIds, AsyncCallback callback, object asyncState) =>
-            this.Begin((id, cb) => this._DeviceModelService.BeginUnsubscribe(this._SessionId, instanceId, subscriptionId, itemIds, cb, null), callback, asyncState);
+            this.Begin((id, cb) => this._DeviceModelService.BeginUnsubscribe(this._SessionId, instanceId, subscriptionId, itemIds, cb, null), r => this._DeviceModelService.EndUnsubscribe(r), callback, asyncState);
 
-        public uDTMList<UnsubscribeResult> EndUnsubscribe(IAsyncResult asyncResult) => this._DeviceModelService.EndUnsubscribe(Inner(asyncResult));
+        public uDTMList<UnsubscribeResult> EndUnsubscribe(IAsyncResult asyncResult) => Result<uDTMList<UnsubscribeResult>>(asyncResult);
 
         public IAsyncResult BeginCreateEditContext(string instanceId, EditContextReference parentEditContext, AsyncCallback callback, object asyncState) =>
-            this.Begin((id, cb) => this._DeviceModelService.BeginCreateEditContext(this._SessionId, instanceId, parentEditContext, cb, null), callback, asyncState);
+            this.Begin((id, cb) => this._DeviceModelService.BeginCreateEditContext(this._SessionId, instanceId, parentEditContext, cb, null), r => this._DeviceModelService.EndCreateEditContext(r), callback, asyncState);
 
-        public EditContextReference EndCreateEditContext(IAsyncResult asyncResult) => this._DeviceModelService.EndCreateEditContext(Inner(asyncResult));
+        public EditContextReference EndCreateEditContext(IAsyncResult asyncResult) => Result<EditContextReference>(asyncResult);
 
         public IAsyncResult BeginCloseEditContext(string instanceId, EditContextReference editContext, AsyncCallback callback, object asyncState) =>
-            this.Begin((id, cb) => this._DeviceModelService.BeginCloseEditContext(this._SessionId, instanceId, editContext, cb, null), callback, asyncState);
+            this.Begin((id, cb) => this._DeviceModelService.BeginCloseEditContext(this._SessionId, instanceId, editContext, cb, null), r => this._DeviceModelService.EndCloseEditContext(r), callback, asyncState);
 
-        public void EndCloseEditContext(IAsyncResult asyncResult) => this._DeviceModelService.EndCloseEditContext(Inner(asyncResult));
+        public void EndCloseEditContext(IAsyncResult asyncResult) => Result<object>(asyncResult);
 
         public IAsyncResult BeginCommitEditContext(string instanceId, EditContextReference editContext, bool applyChanges, AsyncCallback callback, object asyncState) =>
-            this.Begin((id, cb) => this._DeviceModelService.BeginCommitEditContext(this._SessionId, instanceId, editContext, applyChanges, cb, null), callback, asyncState);
+            this.Begin((id, cb) => this._DeviceModelService.BeginCommitEditContext(this._SessionId, instanceId, editContext, applyChanges, cb, null), r => this._DeviceModelService.EndCommitEditContext(r), callback, asyncState);
 
-        public CommitResult EndCommitEditContext(IAsyncResult asyncResult) => this._DeviceModelService.EndCommitEditContext(Inner(asyncResult));
+        public CommitResult EndCommitEditContext(IAsyncResult asyncResult) => Result<CommitResult>(asyncResult);
 
         public IAsyncResult BeginInitLock(string instanceId, NodeSpecifier node, string context, AsyncCallback callback, object asyncState) =>
-            this.Begin((id, cb) => this._DeviceModelService.BeginInitLock(this._SessionId, instanceId, node, context, cb, null), callback, asyncState);
+            this.Begin((id, cb) => this._DeviceModelService.BeginInitLock(this._SessionId, instanceId, node, context, cb, null), r => this._DeviceModelService.EndInitLock(r), callback, asyncState);
 
-        public void EndInitLock(IAsyncResult asyncResult) => this._DeviceModelService.EndInitLock(Inner(asyncResult));
+        public void EndInitLock(IAsyncResult asyncResult) => Result<object>(asyncResult);
 
         public IAsyncResult BeginExitLock(string instanceId, NodeSpecifier node, AsyncCallback callback, object asyncState) =>
-            this.Begin((id, cb) => this._DeviceModelService.BeginExitLock(this._SessionId, instanceId, node, cb, null), callback, asyncState);
+            this.Begin((id, cb) => this._DeviceModelService.BeginExitLock(this._SessionId, instanceId, node, cb, null), r => this._DeviceModelService.EndExitLock(r), callback, asyncState);
 
-        public void EndExitLock(IAsyncResult asyncResult) => this._DeviceModelService.EndExitLock(Inner(asyncResult));
+        public void EndExitLock(IAsyncResult asyncResult) => Result<object>(asyncResult);
 
         public IAsyncResult BeginInitDirectAccess(string instanceId, string context, AsyncCallback callback, object asyncState) =>
-            this.Begin((id, cb) => this._DeviceModelService.BeginInitDirectAccess(this._SessionId, instanceId, context, cb, null), callback, asyncState);
+            this.Begin((id, cb) => this._DeviceModelService.BeginInitDirectAccess(this._SessionId, instanceId, context, cb, null), r => this._DeviceModelService.EndInitDirectAccess(r), callback, asyncState);
 
-        public void EndInitDirectAccess(IAsyncResult asyncResult) => this._DeviceModelService.EndInitDirectAccess(Inner(asyncResult));
+        public void EndInitDirectAccess(IAsyncResult asyncResult) => Result<object>(asyncResult);
 
         public IAsyncResult BeginExitDirectAccess(string instanceId, bool invalidateCache, AsyncCallback callback, object asyncState) =>
-            this.Begin((id, cb) => this._DeviceModelService.BeginExitDirectAccess(this._SessionId, instanceId, invalidateCache, cb, null), callback, asyncState);
+            this.Begin((id, cb) => this._DeviceModelService.BeginExitDirectAccess(this._SessionId, instanceId, invalidateCache, cb, null), r => this._DeviceModelService.EndExitDirectAccess(r), callback, asyncState);
 
-        public void EndExitDirectAccess(IAsyncResult asyncResult) => this._DeviceModelService.EndExitDirectAccess(Inner(asyncResult));
+        public void EndExitDirectAccess(IAsyncResult asyncResult) => Result<object>(asyncResult);
 
         public IAsyncResult BeginTransfer(string instanceId, string sendData, AsyncCallback callback, object asyncState) =>
-            this.Begin((id, cb) => this._DeviceModelService.BeginTransfer(this._SessionId, instanceId, sendData, cb, null), callback, asyncState);
+            this.Begin((id, cb) => this._DeviceModelService.BeginTransfer(this._SessionId, instanceId, sendData, cb, null), r => this._DeviceModelService.EndTransfer(r), callback, asyncState);
 
-        public string EndTransfer(IAsyncResult asyncResult) => this._DeviceModelService.EndTransfer(Inner(asyncResult));
+        public string EndTransfer(IAsyncResult asyncResult) => Result<string>(asyncResult);
 
         public IAsyncResult BeginInvokeAction(string instanceId, EditContextReference editContext, Guid invokeActionId, NodeSpecifier node, AsyncCallback callback, object asyncState) =>
-            this.Begin((id, cb) => this._DeviceModelService.BeginInvokeAction(this._SessionId, instanceId, editContext, id, node, cb, null), callback, asyncState, null, invokeActionId);
+            this.Begin((id, cb) => this._DeviceModelService.BeginInvokeAction(this._SessionId, instanceId, editContext, id, node, cb, null), r => this._DeviceModelService.EndInvokeAction(r), callback, asyncState, null, invokeActionId);
 
-        public DataValue EndInvokeAction(IAsyncResult asyncResult) => this._DeviceModelService.EndInvokeAction(Inner(asyncResult));
+        public DataValue EndInvokeAction(IAsyncResult asyncResult) => Result<DataValue>(asyncResult);
 
         /// <summary>Answers a builtin request of a running action.</summary>
         public void SendActionResponse(string instanceId, Guid transactionId, ActionResponseInfo response) =>
             WithoutContext(() => { this._DeviceModelService.SendActionResponse(this._SessionId, instanceId, transactionId, response); return true; });
 
         public IAsyncResult BeginGetParameter(string instanceId, EditContextReference editContext, ParameterFilter filter, AsyncCallback callback, object asyncState) =>
-            this.Begin((id, cb) => this._DeviceModelService.BeginGetParameter(this._SessionId, instanceId, editContext, filter, cb, null), callback, asyncState);
+            this.Begin((id, cb) => this._DeviceModelService.BeginGetParameter(this._SessionId, instanceId, editContext, filter, cb, null), r => this._DeviceModelService.EndGetParameter(r), callback, asyncState);
 
-        public IEnumerable<FdiParameter> EndGetParameter(IAsyncResult asyncResult) => this._DeviceModelService.EndGetParameter(Inner(asyncResult));
+        public IEnumerable<FdiParameter> EndGetParameter(IAsyncResult asyncResult) => Result<IEnumerable<FdiParameter>>(asyncResult);
 
         /// <summary>Begins to set parameters of the offline dataset; the user data stays with the call until its End.</summary>
         public IAsyncResult BeginSetParameter(string instanceId, IEnumerable<FdiParameter> parameters, AsyncCallback callback, object asyncState, object userData) =>
-            this.Begin((id, cb) => this._DeviceModelService.BeginSetParameter(this._SessionId, instanceId, parameters, cb, null), callback, asyncState, userData);
+            this.Begin((id, cb) => this._DeviceModelService.BeginSetParameter(this._SessionId, instanceId, parameters, cb, null), r => this._DeviceModelService.EndSetParameter(r), callback, asyncState, userData);
 
-        public IEnumerable<SetParameterResult> EndSetParameter(IAsyncResult asyncResult) => this._DeviceModelService.EndSetParameter(Inner(asyncResult));
+        public IEnumerable<SetParameterResult> EndSetParameter(IAsyncResult asyncResult) => Result<IEnumerable<SetParameterResult>>(asyncResult);
 
         public IAsyncResult BeginEnableCommunication(string instanceId, AsyncCallback callback, object asyncState) =>
-            this.Begin((id, cb) => this._DeviceModelService.BeginEnableCommunication(this._SessionId, instanceId, cb, null), callback, asyncState);
+            this.Begin((id, cb) => this._DeviceModelService.BeginEnableCommunication(this._SessionId, instanceId, cb, null), r => this._DeviceModelService.EndEnableCommunication(r), callback, asyncState);
 
-        public bool EndEnableCommunication(IAsyncResult asyncResult) => this._DeviceModelService.EndEnableCommunication(Inner(asyncResult));
+        public bool EndEnableCommunication(IAsyncResult asyncResult) => Result<bool>(asyncResult);
 
         public IAsyncResult BeginDisableCommunication(string instanceId, DisableReason reason, AsyncCallback callback, object asyncState) =>
-            this.Begin((id, cb) => this._DeviceModelService.BeginDisableCommunication(this._SessionId, instanceId, reason, cb, null), callback, asyncState);
+            this.Begin((id, cb) => this._DeviceModelService.BeginDisableCommunication(this._SessionId, instanceId, reason, cb, null), r => this._DeviceModelService.EndDisableCommunication(r), callback, asyncState);
 
-        public bool EndDisableCommunication(IAsyncResult asyncResult) => this._DeviceModelService.EndDisableCommunication(Inner(asyncResult));
+        public bool EndDisableCommunication(IAsyncResult asyncResult) => Result<bool>(asyncResult);
 
         #endregion
 
@@ -329,19 +337,100 @@ namespace AIR20H.Bo.DTMBO.DeviceModel
 
         #region Local methods
 
-        /// <summary>Gets the WCF result of a call begun here.</summary>
-        private static IAsyncResult Inner(IAsyncResult asyncResult) => ((AsyncOperation)asyncResult).InnerResult;
+        /// <summary>Waits for the reply of a call begun here: its result, or its fault thrown.</summary>
+        private static T Result<T>(IAsyncResult asyncResult) => (T)((Task<object>)((AsyncOperation)asyncResult).InnerResult).GetAwaiter().GetResult();
 
-        /// <summary>Begins a service call under a transaction id (a new one unless given); the caller's callback gets the <see cref="AsyncOperation" />.</summary>
-        private IAsyncResult Begin(Func<Guid, AsyncCallback, IAsyncResult> begin, AsyncCallback callback, object asyncState, object userData = null, Guid? transactionId = null)
+        /// <summary>Queues a service call whose End returns nothing.</summary>
+        private IAsyncResult Begin(Func<Guid, AsyncCallback, IAsyncResult> begin, Action<IAsyncResult> end, AsyncCallback callback, object asyncState) =>
+            this.Begin(begin, result =>
+            {
+                end(result);
+                return null;
+            }, callback, asyncState);
+
+        /// <summary>Queues a service call under a transaction id (a new one unless given): it is sent when the calls before it are answered.
+        /// Its End is called as soon as the reply is there (Mono's proxy lets each End follow its own Begin only), and the operation
+        /// completes with the result; the caller's callback gets the <see cref="AsyncOperation" /> on a worker.</summary>
+        private IAsyncResult Begin(Func<Guid, AsyncCallback, IAsyncResult> begin, Func<IAsyncResult, object> end, AsyncCallback callback, object asyncState, object userData = null, Guid? transactionId = null)
         {
             var operation = new AsyncOperation(transactionId ?? Guid.NewGuid(), asyncState) { UserData = userData };
-            operation.InnerResult = WithoutContext(() => begin(operation.TransactionId, result =>
+            var reply = new TaskCompletionSource<object>();
+            operation.InnerResult = reply.Task;
+            Action<Func<object>> answered = result =>
             {
-                operation.InnerResult = result;
-                callback?.Invoke(operation);
-            }));
+                try
+                {
+                    reply.SetResult(result());
+                }
+                catch (Exception exception)
+                {
+                    reply.SetException(exception);
+                }
+
+                this.SendNext();
+                if (callback != null)
+                {
+                    Task.Run(() => callback(operation));
+                }
+            };
+            this.Send(() =>
+            {
+                try
+                {
+                    WithoutContext(() => begin(operation.TransactionId, result => answered(() => end(result))));
+                }
+                catch (Exception exception)
+                {
+                    answered(() => throw exception);
+                }
+            });
             return operation;
+        }
+
+        /// <summary>Sends a device model call now when no other waits for its reply, else queues it.</summary>
+        private void Send(Action call)
+        {
+            lock (this._Calls)
+            {
+                this._Calls.Enqueue(call);
+                if (this._Calls.Count > 1)
+                {
+                    return;
+                }
+            }
+
+            call();
+        }
+
+        /// <summary>The call sent was answered: sends the next one waiting.</summary>
+        private void SendNext()
+        {
+            Action next;
+            lock (this._Calls)
+            {
+                this._Calls.Dequeue();
+                if (this._Calls.Count == 0)
+                {
+                    return;
+                }
+
+                next = this._Calls.Peek();
+            }
+
+            next();
+        }
+
+        /// <summary>Runs a session call, one at a time, outside the caller's synchronization context.</summary>
+        private void SessionCall(Action call)
+        {
+            lock (this._SessionLock)
+            {
+                WithoutContext(() =>
+                {
+                    call();
+                    return true;
+                });
+            }
         }
 
         /// <summary>Runs a call outside the caller's synchronization context (a UI thread's), so that WCF completes it on its own threads.</summary>
