@@ -89,7 +89,7 @@ namespace uFdiDtm.Interfaces
 
             private Message Remember(Message message)
             {
-                if (message.Headers.MessageId != null)
+                if (message.Headers.MessageId != null && message.Headers.RelatesTo == null)
                 {
                     lock (_PendingRequests)
                     {
