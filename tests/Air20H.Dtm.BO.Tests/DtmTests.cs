@@ -19,7 +19,7 @@ namespace Air20H.Dtm.BO.Tests
 {
     public class DtmTests : IClassFixture<ServerFixture>
     {
-        private const string Hangs = "Under Mono the reply to a device model call begun with a callback arrives late, and a later unload or close is not answered: these hang until that is solved";
+        private const string Hangs = "Mono WCF (as the server's S7 data changes and S9 methods): a data change does not reach the DTM, and a method waits on at its first request although SendActionResponse was sent";
         private static readonly string Online = S(EditContextReference.OnlineParameters);
 
         [Fact]

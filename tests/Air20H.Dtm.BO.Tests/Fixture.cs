@@ -79,7 +79,7 @@ namespace Air20H.Dtm.BO.Tests
 
         public bool NotifyDtmEvent(EventTypes2 eventType, object eventArg)
         {
-            Events.Enqueue(Tuple.Create(eventType.ToString(), eventArg));
+            Events.Enqueue(Tuple.Create(Name(eventType), eventArg));
             return true;
         }
 
@@ -90,7 +90,10 @@ namespace Air20H.Dtm.BO.Tests
             else Events.Enqueue(Tuple.Create("NotifyUI", (object)response));
         }
 
-        public void Notify(StatusBarEventTypes eventType, string eventArg) => Events.Enqueue(Tuple.Create(eventType.ToString(), (object)eventArg));
+        public void Notify(StatusBarEventTypes eventType, string eventArg) => Events.Enqueue(Tuple.Create(Name(eventType), (object)eventArg));
+
+        /// <summary>The UI's name of an event: the first declared of the names the BO and the UI give it (Mono's ToString may give the BO's).</summary>
+        private static string Name<T>(T value) => typeof(T).GetFields(BindingFlags.Public | BindingFlags.Static).First(f => f.GetValue(null).Equals(value)).Name;
 
         public FdiResponse Wait(string invokeId) => ServerFixture.Until(() => Responses.TryGetValue(invokeId, out var r) ? r : null);
 
