@@ -19,7 +19,7 @@ namespace Air20H.Dtm.BO.Tests
 {
     public class DtmTests : IClassFixture<ServerFixture>
     {
-        private const string Hangs = "Mono WCF (as the server's S7 data changes and S9 methods): a data change does not reach the DTM, and a method waits on at its first request although SendActionResponse was sent";
+        private const string Hangs = "Mono WCF (as the server's S7 data changes): a subscription's transaction, sent while no call waits on the session channel, loses its reply";
         private static readonly string Online = S(EditContextReference.OnlineParameters);
 
         [Fact]
@@ -76,7 +76,7 @@ namespace Air20H.Dtm.BO.Tests
             }
         }
 
-        [Fact(Skip = Hangs)]
+        [Fact]
         public void UiRequestsAreAnsweredThroughNotifyUI()
         {
             using (var dtm = new Dtm(connect: true, ui: true))
@@ -99,17 +99,6 @@ namespace Air20H.Dtm.BO.Tests
 
                 bo.Write(id, "write", Online, S(new uDTMList<WriteSpecifier> { new WriteSpecifier(new NodeSpecifier("/message", true), new DataValue { Value = "HELLO" }) }), false);
                 Assert.Equal(StatusCode.Good, ((uDTMList<WriteResult>)data("write")).Single().StatusCode);
-
-                bo.CreateSubscription(id, "sub", Online, 100);
-                var subscription = ((SubscriptionData)data("sub")).SubscriptionId;
-                bo.Subscribe(id, "subscribe", S(subscription), S(new uDTMList<MonitoredItemSpecifier> { new MonitoredItemSpecifier(new NodeSpecifier("/pv", true), AttributeType.Value, 7, 100) }), false);
-                var item = ((uDTMList<SubscribeResult>)data("subscribe")).Single().MonitoredItemId;
-                dtm.Device.Set(1, 1, HartDevice.Device.Float(12.5f));
-                ui.Event<DataChangeNotifications>("DataChange", n => n.Values.Any(v => v.ClientHandle == 7 && Convert.ToSingle(v.Value.Value) == 12.5f));
-                bo.Unsubscribe(id, "unsubscribe", S(subscription), S(new uDTMList<MonitoredItemId> { item }));
-                data("unsubscribe");
-                bo.DeleteSubscription(id, "delete", S(subscription));
-                data("delete");
 
                 // an edit context on the device whose commit fails: the damping the device refuses is shown
                 bo.CreateEditContext(id, "context", Online);
@@ -142,12 +131,15 @@ namespace Air20H.Dtm.BO.Tests
                 data("ack");
                 request = ui.Event<BuiltinArgs>("ActionRequest", a => a.RequestType == "Input");
                 bo.SendActionResponse(id, "input", request.TransactionId, S(new ActionResponseInfo { Value = "2.5" }));
-                data("action");
+                request = ui.Event<BuiltinArgs>("ActionRequest", a => a.RequestType == "Info");
+                Assert.Equal("Damping is now 2.5 s", request.Message);
+                bo.SendActionResponse(id, "info", request.TransactionId, S(new ActionResponseInfo()));
+                Assert.Equal(2.5f, Convert.ToSingle(((DataValue)data("action")).Value));
                 Assert.Equal(2.5f, HartDevice.Device.ToFloat(dtm.Device.Answer(15, null, out byte code), 0));
 
                 // cancel: the action waiting at its acknowledge ends as cancelled
                 bo.InvokeAction("cancelled", id, Online, Guid.NewGuid(), setDamping);
-                ServerFixture.Until(() => ui.Events.Count(e => e.Item1 == "ActionRequest") == 3);
+                ServerFixture.Until(() => ui.Events.Count(e => e.Item1 == "ActionRequest") == 4);
                 bo.Cancel("cancelled");
                 Assert.Equal(ErrorCode.OperationCancelled, ui.Wait("cancelled").ErrorCode);
 
@@ -159,6 +151,28 @@ namespace Air20H.Dtm.BO.Tests
         }
 
         [Fact(Skip = Hangs)]
+        public void SubscriptionsSendDataChangesToTheUi()
+        {
+            using (var dtm = new Dtm(connect: true, ui: true))
+            {
+                var bo = dtm.Bo;
+                var ui = dtm.Ui;
+                string id = dtm.InstanceId;
+                Func<string, object> data = invokeId => { var r = ui.Wait(invokeId); Assert.False(r.IsErrorResponse, invokeId + ": " + r.ErrorCode); return r.ResponseData; };
+                bo.CreateSubscription(id, "sub", Online, 100);
+                var subscription = ((SubscriptionData)data("sub")).SubscriptionId;
+                bo.Subscribe(id, "subscribe", S(subscription), S(new uDTMList<MonitoredItemSpecifier> { new MonitoredItemSpecifier(new NodeSpecifier("/pv", true), AttributeType.Value, 7, 100) }), false);
+                var item = ((uDTMList<SubscribeResult>)data("subscribe")).Single().MonitoredItemId;
+                dtm.Device.Set(1, 1, HartDevice.Device.Float(12.5f));
+                ui.Event<DataChangeNotifications>("DataChange", n => n.Values.Any(v => v.ClientHandle == 7 && Convert.ToSingle(v.Value.Value) == 12.5f));
+                bo.Unsubscribe(id, "unsubscribe", S(subscription), S(new uDTMList<MonitoredItemId> { item }));
+                data("unsubscribe");
+                bo.DeleteSubscription(id, "delete", S(subscription));
+                data("delete");
+            }
+        }
+
+        [Fact]
         public void PrepareToReleaseCommunicationIsRefusedWhileAnActionRuns()
         {
             using (var dtm = new Dtm(connect: true, ui: true))

@@ -36,6 +36,8 @@ namespace uFdiDtm.Server.Tests
     {
         public readonly Device Device;
         public readonly IFdiDeviceModelService S;
+        /// <summary>A second channel, as the DTM's for responses and cancels: Mono's session channel takes none while a call waits.</summary>
+        public readonly IFdiDeviceModelService Side;
         public readonly Guid Session;
         public readonly BlockingCollection<BuiltinArgs> Requests = new BlockingCollection<BuiltinArgs>();
         public readonly BlockingCollection<KeyValuePair<Guid, DialogRequest>> Dialogs = new BlockingCollection<KeyValuePair<Guid, DialogRequest>>();
@@ -48,8 +50,12 @@ namespace uFdiDtm.Server.Tests
         {
             Device = device ?? Device.CreateAir20H();
             Session = fixture.Session;
+            // Mono's server accepts no other connection while one is made and not opened: each is opened at once
             S = Connect(this);
             ((IContextChannel)S).OperationTimeout = TimeSpan.FromSeconds(30);
+            ((IContextChannel)S).Open();
+            Side = Connect(this);
+            ((IContextChannel)Side).Open();
         }
 
         public string Load(string variant = "AIR-20H") =>

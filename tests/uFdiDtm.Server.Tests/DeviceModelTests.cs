@@ -22,8 +22,7 @@ namespace uFdiDtm.Server.Tests
     public class DeviceModelTests : IClassFixture<DeviceModelFixture>
     {
         private static readonly EditContextReference Online = EditContextReference.OnlineParameters, Offline = EditContextReference.OfflineParameters;
-        private const string MonoLosesMessages = "Mono WCF: a server-to-client call waiting for its reply loses the reply, or a client call arriving meanwhile (see the callback contract remarks)";
-        private const string MonoHangs = "Mono WCF: hangs in a full run here (a second session's channel, or a method's requests while its call waits)";
+        private const string MonoLosesMessages = "Mono WCF: a subscription's transaction, sent while no call is open on the session channel, loses its reply to the channel's listener";
         private readonly DeviceModelFixture _Fixture;
         private readonly DeviceModelHartClient c;
 
@@ -90,13 +89,14 @@ namespace uFdiDtm.Server.Tests
             Assert.Throws<FaultException<InvalidDeviceTypeException>>(() => c.Load("AIR-30"));
         }
 
-        [Fact(Skip = MonoHangs)]
+        [Fact]
         public void S4_AWrongDeviceTypeFails()
         {
+            c.Load();
+            Assert.Equal("3C21", c.S.EndValidateDeviceType(c.S.BeginValidateDeviceType(c.Session, c.Id, null, null)));
             var other = new DeviceModelHartClient(_Fixture, Device.CreateAir20H(deviceType: 0x99));
             other.Load();
-            var fault = Assert.Throws<FaultException>(() => other.S.EndValidateDeviceType(other.S.BeginValidateDeviceType(other.Session, other.Id, null, null)));
-            Assert.Contains("3C99", fault.Message);
+            Fault("The device is of type 3C99", () => other.S.EndValidateDeviceType(other.S.BeginValidateDeviceType(other.Session, other.Id, null, null)));
         }
 
         [Fact]
@@ -134,7 +134,7 @@ namespace uFdiDtm.Server.Tests
             Assert.Throws<FaultException<FdiNothingToDoException>>(() => c.S.EndRead(c.S.BeginRead(c.Session, c.Id, Online, new uDTMList<ReadSpecifier>(), false, 0, Guid.NewGuid(), null, null)));
         }
 
-        [Fact(Skip = MonoLosesMessages)]
+        [Fact]
         public void S6_CancelReadEndsTheTransaction()
         {
             c.Load();
@@ -142,7 +142,7 @@ namespace uFdiDtm.Server.Tests
             Guid tx = Guid.NewGuid();
             IAsyncResult read = c.S.BeginRead(c.Session, c.Id, Online, new uDTMList<ReadSpecifier> { new ReadSpecifier(Node("/tag"), AttributeType.Value) }, false, 0, tx, null, null);
             Thread.Sleep(500);
-            c.S.CancelRead(c.Id, tx);
+            c.Side.CancelRead(c.Id, tx);
             ReadResult cancelled = c.S.EndRead(read)[0];
             Assert.True(StatusCode.OperationCancelled == cancelled.StatusCode, cancelled.ErrorInfo);
             Assert.Contains(tx, c.Cancelled);
@@ -211,7 +211,7 @@ namespace uFdiDtm.Server.Tests
             Fault("No such edit context", () => c.S.EndCloseEditContext(c.S.BeginCloseEditContext(c.Session, c.Id, outer, null, null)));
         }
 
-        [Fact(Skip = MonoHangs)]
+        [Fact]
         public void S9_MethodsRunStepByStepWithBuiltinRequests()
         {
             c.Load();
@@ -222,7 +222,7 @@ namespace uFdiDtm.Server.Tests
             {
                 Assert.True(c.Requests.TryTake(out BuiltinArgs request, 5000));
                 Assert.Equal(tx, request.TransactionId);
-                c.S.SendActionResponse(c.Session, c.Id, tx, new ActionResponseInfo { Value = answer });
+                c.Side.SendActionResponse(c.Session, c.Id, tx, new ActionResponseInfo { Value = answer });
                 return $"{request.RequestType}:{request.Value}:{request.Message}";
             }).ToList();
             Assert.Equal(new[] { "Acknowledge::Set the loop to manual before changing the damping.", "Input:1:Damping in seconds", "Info::Damping is now 4 s" }, requests);
@@ -238,7 +238,7 @@ namespace uFdiDtm.Server.Tests
 
             invoke = c.S.BeginInvokeAction(c.Session, c.Id, Online, tx, Node("/ActionSet/SetDamping"), null, null);
             Assert.True(c.Requests.TryTake(out _, 5000));
-            c.S.CancelInvokeAction(c.Id, tx);
+            c.Side.CancelInvokeAction(c.Id, tx);
             Fault("aborted", () => c.S.EndInvokeAction(invoke));
         }
 
@@ -251,7 +251,7 @@ namespace uFdiDtm.Server.Tests
             Assert.Equal("PT-300", Parameters("tag").Single().Value);
         }
 
-        [Fact(Skip = MonoLosesMessages)]
+        [Fact]
         public void S10_DownloadAsksAndWritesTheOfflineDataset()
         {
             c.Load();
@@ -262,7 +262,7 @@ namespace uFdiDtm.Server.Tests
                 IAsyncResult download = c.S.BeginDownload(c.Session, c.Id, Offline, null, null);
                 Assert.True(c.Dialogs.TryTake(out var dialog, 5000));
                 Assert.Equal(new[] { "Download", "Cancel" }, dialog.Value.Buttons);
-                c.S.SendUpDownloadDialogResponse(c.Session, c.Id, dialog.Key, new DialogResponse { SelectedButton = button });
+                c.Side.SendUpDownloadDialogResponse(c.Session, c.Id, dialog.Key, new DialogResponse { SelectedButton = button });
                 return c.S.EndDownload(download);
             }
 

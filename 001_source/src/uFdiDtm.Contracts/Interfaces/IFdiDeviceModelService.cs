@@ -20,7 +20,8 @@ namespace uFdiDtm.Interfaces
     /// <remarks>
     /// Mono's duplex channel hands replies to the requests in the order they were sent, so a client keeps one
     /// two-way call at a time on a channel; the Cancel* and Send*Response calls that continue or end a pending
-    /// Begin* are one-way for that.
+    /// Begin* are one-way for that, and go through a second channel of the session: Mono's session channel takes
+    /// no message while a call on it waits.
     /// </remarks>
     [ServiceContract(SessionMode = SessionMode.Required, CallbackContract = typeof(IFdiDeviceModelServiceCallback))]
     public interface IFdiDeviceModelService

@@ -273,7 +273,7 @@ namespace uFdiDtm.Implementation.ServiceHandler
         /// <summary>Cancels the work of an instance under a transaction id: its transaction at the client, a method, a dialog.</summary>
         public void Cancel(string instanceId, Guid transactionId)
         {
-            this.Get(instanceId).Cancel(transactionId);
+            this.Waiting(instanceId).Cancel(transactionId);
         }
 
         #endregion
@@ -389,7 +389,7 @@ namespace uFdiDtm.Implementation.ServiceHandler
         /// <summary>Answers the builtin request a method waits on.</summary>
         public void SendActionResponse(string instanceId, Guid transactionId, ActionResponseInfo response)
         {
-            this.Get(instanceId).Respond(transactionId, response);
+            this.Waiting(instanceId).Respond(transactionId, response);
         }
 
         #endregion
@@ -435,7 +435,7 @@ namespace uFdiDtm.Implementation.ServiceHandler
         /// <summary>Answers the up/download dialog a work waits on.</summary>
         public void SendUpDownloadDialogResponse(string instanceId, Guid transactionId, DialogResponse response)
         {
-            this.Get(instanceId).Respond(transactionId, response);
+            this.Waiting(instanceId).Respond(transactionId, response);
         }
 
         public IAsyncResult BeginGetListOfTemplates(string instanceId, AsyncCallback callback, object asyncState)
@@ -625,6 +625,12 @@ namespace uFdiDtm.Implementation.ServiceHandler
                 return _Instances.TryGetValue(instanceId ?? string.Empty, out PackageInstance instance) ? instance
                     : throw new InvalidInstanceIdException("No package instance " + instanceId + " in this session");
             }
+        }
+
+        /// <summary>The instance whose work a response or a cancel is for, loaded through this channel or another of the client's.</summary>
+        private PackageInstance Waiting(string instanceId)
+        {
+            return PackageInstance.Find(instanceId) ?? this.Get(instanceId);
         }
 
         /// <summary>Starts work on a thread of its own; the task is the IAsyncResult, with the caller's state.</summary>

@@ -23,6 +23,9 @@ namespace uFdiDtm.Implementation.ServiceHandler
     {
         #region Fields
 
+        /// <summary>The instances loaded in the server, by id: under Mono a session channel takes no message while a call
+        /// on it waits, so a client answers or cancels that call's work through another channel of its session.</summary>
+        private static readonly Dictionary<string, PackageInstance> _Loaded = new Dictionary<string, PackageInstance>();
         private readonly Dictionary<Guid, Work> _Works = new Dictionary<Guid, Work>();
         private readonly Dictionary<Guid, Subscription> _Subscriptions = new Dictionary<Guid, Subscription>();
         private readonly SemaphoreSlim _TransactionGate;
@@ -55,6 +58,13 @@ namespace uFdiDtm.Implementation.ServiceHandler
             this.InstanceId = instanceId;
             this.Model = model;
             this.Callback = callback;
+            lock (_Loaded) _Loaded[instanceId] = this;
+        }
+
+        /// <summary>A loaded instance of any session; null when there is none with this id.</summary>
+        public static PackageInstance Find(string instanceId)
+        {
+            lock (_Loaded) return _Loaded.TryGetValue(instanceId ?? string.Empty, out PackageInstance instance) ? instance : null;
         }
 
         public string InstanceId { get; }
@@ -106,8 +116,9 @@ namespace uFdiDtm.Implementation.ServiceHandler
                 WaitHandle.WaitAny(new[] { pending.AsyncWaitHandle, work.Signal });
                 if (work.Cancelled && !pending.IsCompleted)
                 {
+                    // the reply is awaited all the same: under Mono only a call in progress leaves it to the callback channel
                     this.Callback.CancelTransaction(work.Id);
-                    ThreadPool.RegisterWaitForSingleObject(pending.AsyncWaitHandle, (state, timedOut) => this.EndTransaction(pending), null, -1, true);
+                    this.EndTransaction(pending);
                     throw new OperationCanceledException();
                 }
 
@@ -223,6 +234,7 @@ namespace uFdiDtm.Implementation.ServiceHandler
         /// <summary>Stops the subscriptions and ends the waiting work.</summary>
         public void Dispose()
         {
+            lock (_Loaded) _Loaded.Remove(this.InstanceId);
             lock (_Subscriptions)
             {
                 _Subscriptions.Values.ToList().ForEach(s => s.Timer.Dispose());

@@ -22,8 +22,9 @@ namespace AIR20H.Bo.DTMBO.DeviceModel
     /// <summary>The DTM's WCF client of uFdiDtm.Server: its session and device model services, and their callbacks.
     /// Each Begin returns an <see cref="AsyncOperation" /> that carries the call's transaction id for Cancel.
     /// Mono's duplex channel hands replies to the calls waiting in the order they were sent: the device model calls
-    /// are queued and sent one at a time, each when the one before is answered (the one-way Cancel and SendActionResponse
-    /// go at once), and the session calls are sent one at a time.</summary>
+    /// are queued and sent one at a time, each when the one before is answered, and the session calls are sent one at a time.
+    /// Mono's session channel takes no message while a call on it waits: the one-way Cancel and SendActionResponse, which
+    /// such a call waits for, go at once through a second device model channel.</summary>
     [CallbackBehavior(ConcurrencyMode = ConcurrencyMode.Multiple, UseSynchronizationContext = false)]
     public class FdiService : IFdiDeviceModelServiceCallback, ISessionServicesCallback, IDisposable
     {
@@ -49,6 +50,9 @@ namespace AIR20H.Bo.DTMBO.DeviceModel
 
         /// <summary>The device model services proxy.</summary>
         private IFdiDeviceModelService _DeviceModelService;
+
+        /// <summary>The device model services proxy for Cancel and SendActionResponse.</summary>
+        private IFdiDeviceModelService _ResponseService;
 
         /// <summary>The session id the server gave.</summary>
         private Guid _SessionId;
@@ -106,6 +110,8 @@ namespace AIR20H.Bo.DTMBO.DeviceModel
             this._DeviceModelService = new DuplexChannelFactory<IFdiDeviceModelService>(context, binding, new EndpointAddress(DeviceModelServicesAddress)).CreateChannel();
             this._SessionId = this._SessionService.Register(clientAppInfo, ref activeSignalInterval);
             this._DeviceModelService.Initialize(this._SessionId);
+            this._ResponseService = new DuplexChannelFactory<IFdiDeviceModelService>(context, binding, new EndpointAddress(DeviceModelServicesAddress)).CreateChannel();
+            this._ResponseService.Initialize(this._SessionId);
             this._Log.Info(string.Format("FdiService::Connect: session {0}, signal interval {1} ms", this._SessionId, activeSignalInterval));
             return activeSignalInterval;
         }
@@ -128,7 +134,7 @@ namespace AIR20H.Bo.DTMBO.DeviceModel
                 this._Log.Exception("FdiService::Dispose: Unregister failed", exception);
             }
 
-            foreach (var channel in new object[] { this._DeviceModelService, this._SessionService }.OfType<ICommunicationObject>())
+            foreach (var channel in new object[] { this._ResponseService, this._DeviceModelService, this._SessionService }.OfType<ICommunicationObject>())
             {
                 try
                 {
@@ -185,7 +191,7 @@ namespace AIR20H.Bo.DTMBO.DeviceModel
         {
             var asyncOperation = (AsyncOperation)operation;
             asyncOperation.Cancel();
-            WithoutContext(() => { this._DeviceModelService.Cancel(instanceId, asyncOperation.TransactionId); return true; });
+            WithoutContext(() => { this._ResponseService.Cancel(instanceId, asyncOperation.TransactionId); return true; });
         }
 
         public IAsyncResult BeginBrowse(string instanceId, EditContextReference editContext, NodeSpecifier node, AsyncCallback callback, object asyncState) =>
@@ -270,7 +276,7 @@ namespace AIR20H.Bo.DTMBO.DeviceModel
 
         /// <summary>Answers a builtin request of a running action.</summary>
         public void SendActionResponse(string instanceId, Guid transactionId, ActionResponseInfo response) =>
-            WithoutContext(() => { this._DeviceModelService.SendActionResponse(this._SessionId, instanceId, transactionId, response); return true; });
+            WithoutContext(() => { this._ResponseService.SendActionResponse(this._SessionId, instanceId, transactionId, response); return true; });
 
         public IAsyncResult BeginGetParameter(string instanceId, EditContextReference editContext, ParameterFilter filter, AsyncCallback callback, object asyncState) =>
             this.Begin((id, cb) => this._DeviceModelService.BeginGetParameter(this._SessionId, instanceId, editContext, filter, cb, null), r => this._DeviceModelService.EndGetParameter(r), callback, asyncState);
