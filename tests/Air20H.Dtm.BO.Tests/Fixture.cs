@@ -31,11 +31,11 @@ namespace Air20H.Dtm.BO.Tests
         public ServerFixture()
         {
             string dir = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../001_source/src/uFdiDtm.Server/bin/Debug/net48"));
-            Until(() => !Listening(6664), 300000);
+            Until(() => !Listening(6664) && !Listening(6665), 300000);
             _Process = Process.Start(new ProcessStartInfo("script", "-qfec \"mono uFdiDtm.Server.exe\" /dev/null")
                 { WorkingDirectory = dir, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true });
             _Process.BeginOutputReadLine();
-            Until(() => Listening(6665));
+            Until(() => Listening(6664) && Listening(6665));
             int interval = 30000;
             _Keeper.Connect(new uFdiDtm.DataContracts.ClientAppInfo { ClientApplicationName = "EF9CFA7B - 6B04-460F-AF46-B8D7E484BB96" }, ref interval);
             _Signal = new Timer(s => _Keeper.SignalActiveSession(), null, 5000, 5000);

@@ -20,9 +20,11 @@ namespace uFdiDtm.Server.Tests
             "../../../../../001_source/src/uFdiDtm.Server/bin/Debug/net48"));
         private readonly Process _Process;
 
+        /// <summary>Starts the server once the one before has closed both ports (it closes SessionServices first).</summary>
         public ServerProcess()
         {
             WaitForPort(6664, false);
+            WaitForPort(6665, false);
             var info = new ProcessStartInfo("script", "-qfec \"mono uFdiDtm.Server.exe\" /dev/null")
             {
                 WorkingDirectory = ServerDir, UseShellExecute = false,
@@ -30,6 +32,7 @@ namespace uFdiDtm.Server.Tests
             };
             _Process = Process.Start(info);
             _Process.BeginOutputReadLine();
+            WaitForPort(6664, true);
             WaitForPort(6665, true);
         }
 
@@ -53,6 +56,7 @@ namespace uFdiDtm.Server.Tests
         {
             if (!_Process.HasExited) { PressKey(); if (!_Process.WaitForExit(10000)) _Process.Kill(); }
             WaitForPort(6664, false);
+            WaitForPort(6665, false);
         }
 
         public static T Connect<T>(object callback, int port, string service) =>
