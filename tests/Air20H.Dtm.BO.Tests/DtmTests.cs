@@ -100,6 +100,14 @@ namespace Air20H.Dtm.BO.Tests
                 bo.Write(id, "write", Online, S(new uDTMList<WriteSpecifier> { new WriteSpecifier(new NodeSpecifier("/message", true), new DataValue { Value = "HELLO" }) }), false);
                 Assert.Equal(StatusCode.Good, ((uDTMList<WriteResult>)data("write")).Single().StatusCode);
 
+                // a subscription without device reads (its data changes: SubscriptionsSendDataChangesToTheUi)
+                bo.CreateSubscription(id, "sub", Online, 100);
+                var subscription = ((SubscriptionData)data("sub")).SubscriptionId;
+                bo.Subscribe(id, "subscribe", S(subscription), S(new uDTMList<MonitoredItemSpecifier> { new MonitoredItemSpecifier(new NodeSpecifier("/nothing", true), AttributeType.Value, 7, 100) }), false);
+                Assert.Equal(StatusCode.BadInvalidNode, ((uDTMList<SubscribeResult>)data("subscribe")).Single().ResultCode);
+                bo.DeleteSubscription(id, "delete", S(subscription));
+                data("delete");
+
                 // an edit context on the device whose commit fails: the damping the device refuses is shown
                 bo.CreateEditContext(id, "context", Online);
                 string context = S((EditContextReference)data("context"));
