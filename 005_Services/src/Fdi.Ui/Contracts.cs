@@ -128,8 +128,10 @@ namespace Fdi.Ui
         Guid FunctionId { get; }
         string Title { get; }
         bool IsModal { get; }
+        TraceEventTypes TraceLevel { get; set; }
         UipStatus Status { get; }
         event EventHandler StatusChanged;
+        event EventHandler UipCrashed;
     }
 
     /// <summary>Receives the status and progress of a UI.</summary>

@@ -84,18 +84,28 @@ namespace Fdi.Ui.DefaultUipManager
     /// <summary>
     /// The UIP service: hands the host process's connection to its running UIP.
     /// </summary>
-    public abstract class UipServiceBase : IUipServiceContract
+    public abstract class UipServiceBase : IUipServiceContract, IDisposable
     {
         private readonly IUipInfo _UipInfo;
+        private IUipServiceCallbackContract _CallbackChannel;
 
         protected UipServiceBase(IUipInfo uipInfo)
         {
             this._UipInfo = uipInfo;
         }
 
-        public void Connect() => ((RunningUip)this._UipInfo).HostProcessConnectedToUipService(this.GetCallbackChannel(OperationContext.Current));
+        public void Connect()
+        {
+            this._CallbackChannel = this.GetCallbackChannel(OperationContext.Current);
+            ((RunningUip)this._UipInfo).HostProcessConnectedToUipService(this._CallbackChannel);
+        }
 
         public void Disconnect() => ((RunningUip)this._UipInfo).HostProcessDisconnectingFromUipService();
+
+        /// <summary>
+        /// Drops the host process's channel, so that RunningUip can go on to close the service host.
+        /// </summary>
+        public void Dispose() => (this._CallbackChannel as ICommunicationObject)?.Abort();
 
         protected abstract IUipServiceCallbackContract GetCallbackChannel(OperationContext operationContext);
     }
