@@ -15,6 +15,7 @@ using uFDI.Infrastructure.Frame;
 using FdiContext = Fdi.Ui.ViewModel.DeviceContext;
 
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Fdi.Ui.Tests")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Fdi.Ui.View2")]
 
 namespace Fdi.Ui
 {
@@ -40,7 +41,17 @@ namespace Fdi.Ui
         public const string NextTextKey = "RES_NEXT";
         public const string PendingActionHelpIconKey = "PendingActionHelpIcon";
         public const string StatusText_Bad_TypeMismatchKey = "StatusText_Bad_TypeMismatch";
+        public const string SelectWaveform = "RES_SELECT_WAVEFORM";
+        public const string GraphXAxisHeader = "RES_X";
+        public const string GraphYAxisHeader = "RES_Y";
+        public const string GraphKeyPointXAxisHeader = "RES_KEYPOINT_X";
+        public const string GraphKeyPointYAxisHeader = "RES_KEYPOINT_Y";
+        public const string EditGraphText = "RES_EDIT_GRAPH_TEXT";
+        public const string GraphKeyPointsHeader = "RES_KEYPOINTS_TEXT";
     }
+
+    /// <summary>Where a device window is shown in the host.</summary>
+    public enum Overlay { PopupOverlay }
 
     public enum UipStatus { None, Created, Operational, Deactivating, Deactivated, Disposed }
 
@@ -105,6 +116,9 @@ namespace Fdi.Ui
         /// Returns the renderer (a FrameworkElement to host); throws if its layout could not be rendered.
         /// </summary>
         IUidRenderer EndCreateUidRenderer(IAsyncResult asyncResult);
+
+        /// <summary>Shows the engine's windows; the charts hide while one of its overlays is shown.</summary>
+        IDeviceWindowFactory WindowFactory { get; }
     }
 
     /// <summary>
@@ -179,7 +193,7 @@ namespace Fdi.Ui
         void EndUipWindowClosed(IAsyncResult asyncResult);
 
         /// <summary>A device window is to be shown (content set) or hidden (content null) as an overlay of the host.</summary>
-        event Action<Guid, FrameworkElement, Overlay, bool> OverlayChanged;
+        event Action<Guid, FrameworkElement, Overlay, bool> OverlayEventHandlerCallback;
 
         /// <summary>The host is to block its own input (true) or free it (false) while a window commits.</summary>
         event Action<bool> PopupBusyChanged;

@@ -1,4 +1,6 @@
 using System;
+using System.Globalization;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Windows.Input;
 using System.Xml;
@@ -133,6 +135,58 @@ namespace Fdi.Ui.Common.Utilities
                 value = null;
                 return false;
             }
+        }
+
+        /// <summary>
+        /// Formats a value by a C printf format, as an EDD display format gives it (e.g. "%6.2f" or "6.2f").
+        /// </summary>
+        internal static string Printf(string format, double value, CultureInfo culture)
+        {
+            Match match = Regex.Match(format, @"%?([-+ 0#]*)(\d*)(?:\.(\d+))?[hlL]*([diuxXoeEfgG])");
+            if (!match.Success)
+            {
+                return value.ToString(culture);
+            }
+
+            string flags = match.Groups[1].Value;
+            int width = match.Groups[2].Value.Length > 0 ? int.Parse(match.Groups[2].Value) : 0;
+            string precision = match.Groups[3].Value;
+            char type = match.Groups[4].Value[0];
+            string text;
+            switch (type)
+            {
+                case 'd':
+                case 'i':
+                case 'u': text = ((long)value).ToString("D" + precision, culture); break;
+                case 'x':
+                case 'X': text = ((long)value).ToString(type + precision, culture); break;
+                case 'o': text = Convert.ToString((long)value, 8); break;
+                case 'f': text = value.ToString("F" + (precision.Length > 0 ? precision : "6"), culture); break;
+                case 'e':
+                case 'E': text = value.ToString(type + (precision.Length > 0 ? precision : "6"), culture); break;
+                default: text = value.ToString("G" + (precision.Length > 0 ? precision : "6"), culture); break;
+            }
+
+            if (flags.Contains("+") && value >= 0)
+            {
+                text = "+" + text;
+            }
+
+            if (flags.Contains("-"))
+            {
+                text = text.PadRight(width);
+            }
+            else if (flags.Contains("0") && text.Length < width)
+            {
+                int digits = text.StartsWith("-") || text.StartsWith("+") ? 1 : 0;
+                text = text.Insert(digits, new string('0', width - text.Length));
+            }
+            else
+            {
+                text = text.PadLeft(width);
+            }
+
+            return format.Substring(0, match.Index) + text + format.Substring(match.Index + match.Length);
         }
     }
 

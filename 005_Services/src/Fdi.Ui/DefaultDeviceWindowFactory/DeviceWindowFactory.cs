@@ -11,9 +11,6 @@ using uFDI.Infrastructure.Frame;
 
 namespace Fdi.Ui.DefaultDeviceWindowFactory
 {
-    /// <summary>Where a device window is shown in the host.</summary>
-    public enum Overlay { PopupOverlay }
-
     internal partial class EddWindowBase
     {
         /// <summary>Identifies the window's overlay in the host.</summary>
@@ -42,7 +39,14 @@ namespace Fdi.Ui.DefaultDeviceWindowFactory
             this._Culture = currentCulture ?? Thread.CurrentThread.CurrentUICulture;
         }
 
-        public event Action<Guid, FrameworkElement, Overlay, bool> OverlayChanged;
+        private Action<Guid, FrameworkElement, Overlay, bool> _OverlayEventHandlers;
+
+        /// <summary>Raised by OverlayEventHandlerCallback: the views hide their WinForms charts while an overlay is shown.</summary>
+        event Action<Guid, FrameworkElement, Overlay, bool> IDeviceWindowFactory.OverlayEventHandlerCallback
+        {
+            add => this._OverlayEventHandlers += value;
+            remove => this._OverlayEventHandlers -= value;
+        }
 
         public event Action<bool> PopupBusyChanged;
 
@@ -109,7 +113,7 @@ namespace Fdi.Ui.DefaultDeviceWindowFactory
             return result;
         }
 
-        internal void OverlayEventHandlerCallback(Guid invokeId, FrameworkElement content, Overlay overlay, bool show) => this.OverlayChanged?.Invoke(invokeId, content, overlay, show);
+        internal void OverlayEventHandlerCallback(Guid invokeId, FrameworkElement content, Overlay overlay, bool show) => this._OverlayEventHandlers?.Invoke(invokeId, content, overlay, show);
 
         internal void OverlayPopupHandlerCallback(bool busy) => this.PopupBusyChanged?.Invoke(busy);
 

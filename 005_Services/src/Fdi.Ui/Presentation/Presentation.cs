@@ -36,7 +36,7 @@ namespace Fdi.Ui.Presentation
 
         internal ViewsFactory DefaultViewFactory { get; }
 
-        internal IDeviceWindowFactory WindowFactory => this.ClientSite.WindowFactory;
+        public IDeviceWindowFactory WindowFactory => this.ClientSite.WindowFactory;
 
         public IAsyncResult BeginCreateUidRenderer(string nodePath, IEditContext editContext, Context context, TraceEventTypes traceLevel, AsyncCallback callback, object asyncState)
         {

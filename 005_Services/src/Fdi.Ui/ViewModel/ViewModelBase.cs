@@ -109,10 +109,6 @@ namespace Fdi.Ui.ViewModel
 
     public interface ITextViewModel : IViewModelBase { }
 
-    public interface IChartViewModel : IViewModelBase { }
-
-    public interface IGraphViewModel : IViewModelBase { }
-
     public interface IGridViewModel : IViewModelBase { }
 
     public interface IActionViewModel : IViewModelBase { }
