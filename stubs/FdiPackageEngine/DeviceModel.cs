@@ -1,4 +1,4 @@
-// Stand-in for the EDD engine of an FDI host: runs the device model of a package instance (browse, values
+// Stand-in for the EDD engine of an FDI host: runs the device model of a package instance (browse, menu layouts as UID, values
 // through HART commands with a cache, offline dataset, nested edit contexts, methods step by step, templates,
 // up/download, locks, edit mode, direct access). Every device value goes through the HartChannel its caller
 // gives; the engine never answers a command itself.
@@ -112,10 +112,10 @@ namespace FdiPackageEngine
                     : spec.Attribute == AttributeType.DataType ? node.Type.ToString() : null;
                 if (spec.Attribute == AttributeType.Value)
                 {
-                    value = this.Value(this.GetNode(node.Path, NodeKind.Variable), this.Find(editContext), maxAge, io, out edited);
+                    value = node.Kind == NodeKind.Menu ? this.Layout(node) : this.Value(this.GetNode(node.Path, NodeKind.Variable), this.Find(editContext), maxAge, io, out edited);
                 }
 
-                var dataValue = new DataValue { Value = value, DataType = spec.Attribute == AttributeType.Value ? node.Type : DataType.String, SourceTimestamp = DateTime.Now };
+                var dataValue = new DataValue { Value = value, DataType = spec.Attribute == AttributeType.Value && node.Kind != NodeKind.Menu ? node.Type : DataType.String, SourceTimestamp = DateTime.Now };
                 return new ReadResult { Value = dataValue, StatusCode = edited ? StatusCode.GoodEdited : StatusCode.Good };
             }
             catch (Exception e)
@@ -148,6 +148,18 @@ namespace FdiPackageEngine
             {
                 return new WriteResult { StatusCode = Status(e), ErrorInfo = e.Message };
             }
+        }
+
+        /// <summary>The UID layout of a menu (Client_UID_schema.xsd): its variables as parameters, its sub-menus as menu references, its methods as actions.</summary>
+        public string Layout(Node menu)
+        {
+            var items = menu.Items.Select(name => this.Package.Nodes.Values.First(n => n.Name == name)).Select(n => n.Kind == NodeKind.Variable
+                ? new XElement("Parameter", new XAttribute("NodePath", n.Path), new XAttribute("ReadOnly", !n.Writable), new XElement("Label", n.Label),
+                    n.Unit.Length > 0 ? new XElement("Unit", n.Unit) : null,
+                    n.Enum == null ? null : new XElement("EnumerationItemList", n.Enum.Select(e => new XElement("EnumerationItem", new XElement("Value", e.Key), new XElement("Label", e.Value)))))
+                : new XElement(n.Kind == NodeKind.Menu ? "Menu" : "Action", new XAttribute("NodePath", n.Path), n.Kind == NodeKind.Menu ? new XAttribute("Style", "Menu") : null, new XElement("Label", n.Label)));
+            return new XElement("UidLayoutInformation", new XElement("Menu", new XAttribute("NodePath", menu.Path), new XAttribute("Style", "Menu"),
+                new XElement("Label", menu.Label), new XElement("ItemList", items))).ToString();
         }
 
         /// <summary>Forgets the cached device values.</summary>

@@ -1,5 +1,6 @@
 // The FDT frame stand-in's example: drives the AIR-20H DTM (DeviceDtmBo) as a frame does, against uFdiDtm.Server
-// (started beforehand) and the HART device stand-in, and prints what came back.
+// (started beforehand) and the HART device stand-in, and prints what came back. With a function and the UI assembly as
+// arguments (where WPF is present), it opens that function's UI once the DTM communicates.
 namespace FdtFrame
 {
     using System;
@@ -11,7 +12,7 @@ namespace FdtFrame
 
     public static class Program
     {
-        public static int Main()
+        public static int Main(string[] args)
         {
             Regasm.Register(typeof(DeviceDtmBo));
             using (var categories = Registry.ClassesRoot.OpenSubKey(Regasm.ClsidKey(typeof(DeviceDtmBo)) + "\\Implemented Categories"))
@@ -31,6 +32,10 @@ namespace FdtFrame
             Console.WriteLine("Package instance: " + dtm.GetPackageInstanceInfo());
 
             Console.WriteLine("SetCommunication: {0}; device commands so far: {1}", dtm.SetCommunication(new HartChannel("HART_CHANNEL_1", 0, device), 0), string.Join(" ", device.Received));
+            if (args.Length == 2)
+            {
+                FunctionWindow.Show(dtm, args[0], args[1]);
+            }
 
             var stream = new ComStream();
             dtm.Save(stream, true);

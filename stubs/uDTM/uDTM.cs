@@ -164,14 +164,11 @@ namespace uDTM.Common.DataContracts
 
 namespace uDTM.Core
 {
+    using uDTM.Core2;
+    using uDTMBase.Common;
+
     /// <summary>The events the DTM sends its UIs; CloseCommRequested asks them to agree to a release.</summary>
     public enum EventTypes { Busy, Idle, CloseCommRequested, ShowUserDialog }
-
-    /// <summary>The UI's side of the BO-UI connection (first version).</summary>
-    public interface IUDtmBOConnector
-    {
-        bool NotifyDtmEvent(EventTypes eventType, string eventArg);
-    }
 
     /// <summary>The BO's side of the BO-UI connection (first version).</summary>
     public interface IUDtmUIConnector
@@ -179,6 +176,9 @@ namespace uDTM.Core
         void OnActiveXInit(string invokeId, IUDtmBOConnector uDTMBOConnector);
 
         void OnActiveXRelease(string invokeId);
+
+        /// <summary>Gets a copy of the DTM's info (language, user, state) for a UI the frame opens.</summary>
+        DtmInfo GetDtmInfo();
     }
 }
 
@@ -192,6 +192,12 @@ namespace uDTM.Core2
     {
         DataChange, ActionRequest, ShowWarningDialog, PackageInstanceInfoModified,
         OnDataChanged = DataChange, OnHandleActionRequested = ActionRequest, OnWarningMessageDialog = ShowWarningDialog, InvokeActionInProgress = PackageInstanceInfoModified
+    }
+
+    /// <summary>The UI's side of the BO-UI connection (first version): busy/idle and user dialogs.</summary>
+    public interface IUDtmBOConnector
+    {
+        bool NotifyDtmEvent(EventTypes eventType, string eventArg);
     }
 
     /// <summary>The UI's side of the BO-UI connection: events and FDI responses.</summary>
@@ -248,6 +254,14 @@ namespace uDTM.Core2
         void SendActionResponse(string instanceId, string invokeId, Guid transactionId, string response);
 
         void GetUipPackageStream(string invokeId, Guid uuid, string packageId, string packagePath);
+    }
+
+    /// <summary>A DTM UI as the frame opens it (the ActiveX the DTM names by its ProgId): Init with the DTM, the function to show and the frame's invoke id; Release when the frame closes it.</summary>
+    public interface IUDtmActiveXControl
+    {
+        void Init(IUDtmUIConnector2 dtm, string function, string invokeId);
+
+        void Release();
     }
 }
 

@@ -1,6 +1,7 @@
 // Stand-in for the uDTMBase assembly of the uDTM framework: the device DTM base class UDeviceDtm with the FDT frame's
 // calls (environment, init, user, language, communication, functions, persistence, release, abort, dispose) dispatched
-// to the hooks a DTM overrides, its persistence managers on a COM stream or property bag, and the DTM's info types.
+// to the hooks a DTM overrides, its persistence managers on a COM stream or property bag, the DTM's info types, and the
+// model a DTM UI implements (its views loaded per function, its connectors to the DTM).
 namespace uDTMBase.Common
 {
     using System;
@@ -26,6 +27,14 @@ namespace uDTMBase.Common
     public enum DataSetStatus { Loaded, InActiveForEdit = Loaded }
 
     public enum UserLevel { observer, @operator, maintenance, planningEngineer, administrator, OEM }
+
+    /// <summary>The states of the DTM's instance dataset (FDT dataset states).</summary>
+    public static class DtmDataState
+    {
+        public const string Default = "default";
+
+        public const string AllDataLoaded = "allDataLoaded";
+    }
 
     /// <summary>A language id: its number is the Windows LCID, its text the culture name (1049 and "ru-RU").</summary>
     public struct LanguageIdentifier
@@ -69,6 +78,9 @@ namespace uDTMBase.Common
         public Protocols Protocol { get; set; }
 
         public DTMState StateMachine { get; set; } = DTMState.DTM_NotInitialized;
+
+        /// <summary>Gets or sets the state of the instance dataset, one of <see cref="Common.DtmDataState" />.</summary>
+        public string DtmDataState { get; set; } = Common.DtmDataState.Default;
 
         public UserInfo UserInfo { get; set; }
 
@@ -281,6 +293,9 @@ namespace uDTMBase.Common
 namespace uDTMBase.DeviceDtm.DeviceModel
 {
     using System;
+    using uDTM.Common;
+    using uDTM.Core2;
+    using uDTMBase.Common;
 
     /// <summary>The device model a DTM creates: what the DTM framework asks of it.</summary>
     public interface IUDeviceDtmBOModel : IDisposable
@@ -297,6 +312,30 @@ namespace uDTMBase.DeviceDtm.DeviceModel
 
         bool EndDisableCommunication(IAsyncResult asyncResult);
     }
+
+    /// <summary>Takes the view a DTM UI loaded for a function (a WPF element) to host it.</summary>
+    public delegate void LoadViewCallback(object view);
+
+    /// <summary>The functions of a DTM that have a UI, named as the DTM names them.</summary>
+    public enum MenuGroup { About, OnlineMenuGroup, OfflineMenuGroup, Maintenance }
+
+    /// <summary>The model of a DTM UI: its log, the view of a function, and its connectors to the DTM.</summary>
+    public interface IUDeviceDtmUIModel : IDisposable
+    {
+        ILogger InitializeLogger();
+
+        IAsyncResult BeginLoadDeviceUI(string invokeId, DtmInfo dtmInfo, string menu, LoadViewCallback loadViewCallback, AsyncCallback callBack, object asyncState);
+
+        bool EndLoadDeviceUI(IAsyncResult asyncResult);
+
+        IAsyncResult BeginUnloadDeviceUI(Guid invokeId, AsyncCallback callBack, object asyncState);
+
+        bool EndUnloadDeviceUI(IAsyncResult asyncResult);
+
+        IUDtmBOConnector GetDtmBOConnector();
+
+        IUDtmBOConnector2 GetDtmBOConnector2();
+    }
 }
 
 namespace uDTMBase.DeviceDtm
@@ -310,6 +349,7 @@ namespace uDTMBase.DeviceDtm
     using uDTM.Common;
     using uDTM.Common.DataContracts;
     using uDTM.Core;
+    using uDTM.Core2;
     using uDTM.DataTypes;
     using uDTM.Hart.Core.DataTypes;
     using uDTMBase.Common;
@@ -531,6 +571,8 @@ namespace uDTMBase.DeviceDtm
         public void OnActiveXInit(string invokeId, IUDtmBOConnector uDTMBOConnector) => this._UiConnectors[invokeId] = uDTMBOConnector;
 
         public void OnActiveXRelease(string invokeId) => this._UiConnectors.Remove(invokeId);
+
+        public DtmInfo GetDtmInfo() => this._DtmInfo.Clone();
 
         #endregion
 

@@ -15,6 +15,7 @@ using uFDI.Infrastructure.Frame;
 using FdiContext = Fdi.Ui.ViewModel.DeviceContext;
 
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Fdi.Ui.Tests")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("AIR20H.Ui.Tests")]
 
 namespace Fdi.Ui
 {

@@ -197,9 +197,9 @@ namespace uFdiDtm.Common
                 return ErrorCode.OperationCancelled;
             }
 
-            if (exception is CommunicationException || exception is TimeoutException || exception is ObjectDisposedException)
+            if (!(exception is FaultException) && (exception is CommunicationException || exception is TimeoutException || exception is ObjectDisposedException))
             {
-                return exception is FaultException ? ErrorCode.UnexpectedError : ErrorCode.ServerNotAvailable;
+                return ErrorCode.ServerNotAvailable;
             }
 
             var codes = new Dictionary<Type, ErrorCode>

@@ -1,0 +1,160 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using Air20H.Dtm.BO.Tests;
+using Fdi.Ui.DataModel;
+using uDTM.Common;
+using uDTM.Core2;
+using uFDI.Infrastructure;
+using uFDI.Infrastructure.Datatypes;
+using uFDI.Infrastructure.DeviceAccess;
+using uFdiDtm.Common;
+using uFdiDtm.Common.Utility;
+using uFdiDtm.DataContracts.ActionManagement;
+using uFdiDtm.DeviceUI;
+using uFdiDtm.DeviceUI.Model;
+using Xunit;
+
+namespace AIR20H.Ui.Tests
+{
+    /// <summary>The BO's notices passed on to a UiDmsHandler as UIDeviceModel passes them (FDI responses, action requests, data changes).</summary>
+    public sealed class HandlerConnector : IUDtmBOConnector2
+    {
+        public UiDmsHandler Handler;
+
+        public bool NotifyDtmEvent(EventTypes2 eventType, object eventArg)
+        {
+            if (eventType == EventTypes2.ActionRequest) Handler.InvokeActionRequest(DataContractSerializer<BuiltinArgs>.Deserialize(eventArg.ToString()));
+            if (eventType == EventTypes2.DataChange)
+            {
+                var notifications = DataContractSerializer<DataChangeNotifications>.Deserialize(eventArg.ToString());
+                Handler.InvokeDataChangeCallback(notifications.SubscriptionId, notifications.Values);
+            }
+
+            return true;
+        }
+
+        public void NotifyUI(string response)
+        {
+            var fdiResponse = DataContractSerializer<FdiResponse>.Deserialize(response);
+            if (fdiResponse != null) Handler.InvokeFdiResponse(fdiResponse);
+        }
+
+        /// <summary>A UI of the DTM: its connector registered with the BO, its handler made as UIDeviceModel makes it.</summary>
+        public static UiDmsHandler Open(Dtm dtm, string invokeId)
+        {
+            var connector = new HandlerConnector();
+            dtm.Bo.OnActiveXInit(invokeId, connector);
+            return connector.Handler = new UiDmsHandler(dtm.Bo, new Logger("tests", Path.GetTempPath(), null));
+        }
+    }
+
+    public class UiDmsHandlerTests : IClassFixture<ServerFixture>
+    {
+        private static object Read(IDeviceModel model, string path) =>
+            model.EndRead(model.BeginRead(new uDTMList<ReadSpecifier> { new ReadSpecifier(new NodeSpecifier(path, true), AttributeType.Value) }, false, 0, null, null)).Single().Value.Value;
+
+        private static StatusCode Write(IDeviceModel model, string path, object value) =>
+            model.EndWrite(model.BeginWrite(new uDTMList<WriteSpecifier> { new WriteSpecifier(new NodeSpecifier(path, true), new DataValue { Value = value }) }, false, null, null)).Single().StatusCode;
+
+        private static string Response(ActionResponseType type, object content) =>
+            UidXmlSerializer.Serialize(new UidLayoutInformation { Item = new ActionResponseT { ItemElementName = type, Item = content } });
+
+        [Fact]
+        public void ReadsReachTheDeviceAndARootMenuGivesItsLayout()
+        {
+            using (var dtm = new Dtm(connect: true))
+            {
+                var handler = HandlerConnector.Open(dtm, "ui");
+                dtm.Device.Received.Clear();
+                Assert.Equal("PT-100", Read(handler, "/tag").ToString().Trim());
+                Assert.Contains((byte)13, dtm.Device.Received);
+
+                var menu = (MenuT)UidXmlSerializer.Deserialize((string)Read(handler, "/root_menu"), true, null).Item;
+                Assert.Equal("AIR-20H", menu.Label);
+                Assert.Contains("/maintenance_root_menu", menu.ItemList.OfType<MenuReferenceT>().Select(m => m.NodePath));
+                menu = (MenuT)UidXmlSerializer.Deserialize((string)Read(handler, "/maintenance_root_menu"), true, null).Item;
+                Assert.Equal("s", menu.ItemList.OfType<ParameterT>().First().Unit);
+                Assert.Equal("/ActionSet/SetDamping", menu.ItemList.OfType<ActionT>().Single().NodePath);
+            }
+        }
+
+        [Fact]
+        public void AWriteIsCommittedOrRevertedAndAFailedCommitTellsItsParameters()
+        {
+            using (var dtm = new Dtm(connect: true))
+            {
+                var handler = HandlerConnector.Open(dtm, "ui");
+                var context = new EditContext(handler, EditContextReference.OnlineParameters);
+                int changes = 0;
+                context.Changed += () => changes++;
+
+                Assert.Equal(StatusCode.Good, Write(context.DeviceModel, "/message", "HELLO"));
+                Assert.True(context.HasChanges);
+                context.EndCommit(context.BeginCommit(null, null));
+                Assert.False(context.HasChanges);
+                Assert.Equal(2, changes);
+                Assert.Equal("HELLO", Read(handler, "/message").ToString().Trim());
+
+                Write(context.DeviceModel, "/message", "OTHER");
+                context.EndRevert(context.BeginRevert(null, null));
+                Assert.False(context.HasChanges);
+                Assert.Equal("HELLO", Read(context.DeviceModel, "/message").ToString().Trim());
+
+                Write(context.DeviceModel, "/damping", 45f);
+                Assert.Contains("(damping)", Assert.Throws<FdiException>(() => context.EndCommit(context.BeginCommit(null, null))).Message);
+                Assert.True(context.HasChanges);
+                context.Dispose();
+            }
+        }
+
+        [Fact]
+        public void AnActionsRequestsReachItsHandlerAndItsResponsesEndIt()
+        {
+            using (var dtm = new Dtm(connect: true))
+            {
+                var handler = HandlerConnector.Open(dtm, "ui");
+                var requests = new BlockingCollection<Tuple<string, Action<string>>>();
+                IAsyncResult invocation = handler.BeginInvokeAction(new NodeSpecifier("/ActionSet/SetDamping", true), (request, send) => requests.Add(Tuple.Create(request, send)), null, null);
+
+                Func<Tuple<object, Action<string>>> next = () =>
+                {
+                    Assert.True(requests.TryTake(out var r, 20000));
+                    return Tuple.Create(((ActionRequestT)UidXmlSerializer.Deserialize(r.Item1, true, null).Item).Item, r.Item2);
+                };
+                var request = next();
+                Assert.IsType<AcknowledgementRequestT>(request.Item1);
+                request.Item2(Response(ActionResponseType.AcknowledgementResponse, new ResponseT()));
+                request = next();
+                Assert.Equal(FdiVariantType.Double, ((InputRequestT)request.Item1).InputValue.InitialValue.ItemElementName);
+                request.Item2(Response(ActionResponseType.InputResponse, new InputResponseT { InputValue = new VariantT { Item = 2.5, ItemElementName = FdiVariantType.Double } }));
+                request = next();
+                Assert.Equal("Damping is now 2.5 s", ((InfoRequestT)request.Item1).Message);
+                request.Item2(Response(ActionResponseType.InfoResponse, new ResponseT()));
+
+                Assert.Equal(2.5f, Convert.ToSingle(handler.EndInvokeAction(invocation).Value));
+            }
+        }
+
+        [Fact]
+        public void ARefusedRequestEndsInItsExceptionAndOtherInvokeIdsAreIgnored()
+        {
+            using (var dtm = new Dtm(connect: true))
+            {
+                var handler = HandlerConnector.Open(dtm, "ui");
+                var other = HandlerConnector.Open(dtm, "other ui");
+                IAsyncResult invocation = handler.BeginInvokeAction(new NodeSpecifier("/ActionSet/Nothing", true), (request, send) => { }, null, null);
+                Assert.Throws<FdiUnexpectedErrorException>(() => handler.EndInvokeAction(invocation)); // InvokeAction's faults name no FdiInvalidNodeException
+                var unknown = new SubscriptionId { Id = Guid.NewGuid() };
+                Assert.Throws<FdiInvalidSubscriptionIdException>(() => handler.EndDeleteSubscription(handler.BeginDeleteSubscription(unknown, null, null)));
+
+                // the other UI's read answered to both UIs; an answer to an unknown invoke id changes nothing
+                IAsyncResult read = other.BeginRead(new uDTMList<ReadSpecifier> { new ReadSpecifier(new NodeSpecifier("/tag", true), AttributeType.Value) }, false, 0, null, null);
+                handler.InvokeFdiResponse(new FdiResponse { InvokeId = "unknown", IsErrorResponse = true, ErrorCode = ErrorCode.InvalidNode });
+                other.InvokeFdiResponse(new FdiResponse { InvokeId = "unknown", IsErrorResponse = true, ErrorCode = ErrorCode.InvalidNode });
+                Assert.Equal("PT-100", other.EndRead(read).Single().Value.Value.ToString().Trim());
+            }
+        }
+    }
+}
