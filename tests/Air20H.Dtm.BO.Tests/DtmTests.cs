@@ -87,7 +87,7 @@ namespace Air20H.Dtm.BO.Tests
                 Func<string, object> data = invokeId => { var r = ui.Wait(invokeId); Assert.False(r.IsErrorResponse, invokeId + ": " + r.ErrorCode); return r.ResponseData; };
 
                 // device status to the status bar at the UI's start (health status method)
-                Assert.Equal("Device OK", ui.Event<string>("DEVICE_STATUS"));
+                Assert.Equal("Good", ui.Event<string>("DEVICE_STATUS"));
 
                 bo.Browse(id, "browse", Online, S(new NodeSpecifier("/maintenance_root_menu", true)));
                 Assert.Contains("Damping", ((uDTMList<BrowseResult>)data("browse")).Select(x => x.Label));

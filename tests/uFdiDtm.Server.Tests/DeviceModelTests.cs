@@ -231,7 +231,7 @@ namespace uFdiDtm.Server.Tests
 
             NodeSpecifier health = Node("/ActionSet/GetHealthStatus");
             c.S.EndInitLock(c.S.BeginInitLock(c.Session, c.Id, health, "GetHealthStatus", null, null));
-            Assert.Equal("Device OK", c.S.EndInvokeAction(c.S.BeginInvokeAction(c.Session, c.Id, Online, Guid.Empty, health, null, null)).Value);
+            Assert.Equal("Good", c.S.EndInvokeAction(c.S.BeginInvokeAction(c.Session, c.Id, Online, Guid.Empty, health, null, null)).Value);
             c.Device.Set(48, 0, new byte[] { 1 });
             Assert.Equal("Maintenance required", c.S.EndInvokeAction(c.S.BeginInvokeAction(c.Session, c.Id, Online, Guid.Empty, health, null, null)).Value);
             c.S.EndExitLock(c.S.BeginExitLock(c.Session, c.Id, health, null, null));

@@ -16,6 +16,7 @@ using FdiContext = Fdi.Ui.ViewModel.DeviceContext;
 
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Fdi.Ui.Tests")]
 [assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Fdi.Ui.View2")]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("AIR20H.Ui.Tests")]
 
 namespace Fdi.Ui
 {
