@@ -14,6 +14,7 @@ using uFdiDtm.Common.Utility;
 using uFdiDtm.DataContracts.ActionManagement;
 using uFdiDtm.DeviceUI;
 using uFdiDtm.DeviceUI.Model;
+using uFdiDtm.DeviceUI.ViewModel;
 using Xunit;
 
 namespace AIR20H.Ui.Tests
@@ -114,7 +115,8 @@ namespace AIR20H.Ui.Tests
         {
             using (var dtm = new Dtm(connect: true))
             {
-                var handler = HandlerConnector.Open(dtm, "ui");
+                var host = new DeviceUiHostViewModelBase();
+                var handler = new EditContext(HandlerConnector.Open(dtm, "ui"), EditContextReference.OnlineParameters) { DeviceUiHostViewModel = host }.DeviceModel;
                 var requests = new BlockingCollection<Tuple<string, Action<string>>>();
                 IAsyncResult invocation = handler.BeginInvokeAction(new NodeSpecifier("/ActionSet/SetDamping", true), (request, send) => requests.Add(Tuple.Create(request, send)), null, null);
 
@@ -124,6 +126,7 @@ namespace AIR20H.Ui.Tests
                     return Tuple.Create(((ActionRequestT)UidXmlSerializer.Deserialize(r.Item1, true, null).Item).Item, r.Item2);
                 };
                 var request = next();
+                Assert.True(host.IsActionInProgress);
                 Assert.IsType<AcknowledgementRequestT>(request.Item1);
                 request.Item2(Response(ActionResponseType.AcknowledgementResponse, new ResponseT()));
                 request = next();
@@ -134,6 +137,7 @@ namespace AIR20H.Ui.Tests
                 request.Item2(Response(ActionResponseType.InfoResponse, new ResponseT()));
 
                 Assert.Equal(2.5f, Convert.ToSingle(handler.EndInvokeAction(invocation).Value));
+                Assert.False(host.IsActionInProgress);
             }
         }
 

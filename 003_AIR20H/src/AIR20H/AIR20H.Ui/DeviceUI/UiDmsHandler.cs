@@ -93,6 +93,11 @@ namespace uFdiDtm.DeviceUI
         public event Action ParametersWritten;
 
         /// <summary>
+        /// Raised with true when this device model invokes an action, with false when the action has ended.
+        /// </summary>
+        public event Action<bool> ActionInProgressChanged;
+
+        /// <summary>
         /// Gets the Business Object's connector.
         /// </summary>
         public IUDtmUIConnector2 DtmUIConnector { get; private set; }
@@ -199,6 +204,7 @@ namespace uFdiDtm.DeviceUI
                 this._ActionRequestHandlers[invokeActionId] = actionRequestHandler;
             }
 
+            this.ActionInProgressChanged?.Invoke(true);
             return this.Send(invokeId => this.DtmUIConnector.InvokeAction(invokeId, this._InstanceId, Serialize(this.EditContextReference), invokeActionId, Serialize(node)), callback, asyncState, invokeActionId);
         }
 
@@ -209,7 +215,14 @@ namespace uFdiDtm.DeviceUI
                 this._ActionRequestHandlers.Remove((Guid)((DmsRequest)asyncResult).UserData);
             }
 
-            return (DataValue)this.End(asyncResult);
+            try
+            {
+                return (DataValue)this.End(asyncResult);
+            }
+            finally
+            {
+                this.ActionInProgressChanged?.Invoke(false);
+            }
         }
 
         public void CancelInvokeAction(IAsyncResult asyncResult)

@@ -34,6 +34,7 @@ namespace uFdiDtm.DeviceUI.Model
             EditContextReference editContextReference = uiDmsHandler.EndCreateEditContext(uiDmsHandler.BeginCreateEditContext(parentEditContext, null, null));
             this._UiDmsHandler = uiDmsHandler.GetDeviceModel(editContextReference);
             this._UiDmsHandler.ParametersWritten += this.OnParametersWritten;
+            this._UiDmsHandler.ActionInProgressChanged += this.OnActionInProgressChanged;
         }
 
         /// <summary>
@@ -137,6 +138,7 @@ namespace uFdiDtm.DeviceUI.Model
             }
 
             this._UiDmsHandler.ParametersWritten -= this.OnParametersWritten;
+            this._UiDmsHandler.ActionInProgressChanged -= this.OnActionInProgressChanged;
             this._UiDmsHandler.BeginCloseEditContext(null, null);
             this._UiDmsHandler = null;
         }
@@ -147,6 +149,18 @@ namespace uFdiDtm.DeviceUI.Model
         private void OnParametersWritten()
         {
             this.HasChanges = true;
+        }
+
+        /// <summary>
+        /// An action of this edit context starts or ends: the host that runs it stays out of the observer mode the Business Object announces to every UI.
+        /// </summary>
+        /// <param name="inProgress">true while the action runs</param>
+        private void OnActionInProgressChanged(bool inProgress)
+        {
+            if (this.DeviceUiHostViewModel != null)
+            {
+                this.DeviceUiHostViewModel.IsActionInProgress = inProgress;
+            }
         }
     }
 }
