@@ -176,6 +176,16 @@ namespace uFdiDtm.Common
     /// <summary>Maps the exceptions of the device model services to FDI response error codes.</summary>
     public static class ErrorCodeExtensions
     {
+        private static readonly Dictionary<Type, ErrorCode> _ErrorCodes = new Dictionary<Type, ErrorCode>
+        {
+            { typeof(InvalidSessionException), ErrorCode.InvalidSession }, { typeof(InvalidInstanceIdException), ErrorCode.InvalidInstanceId },
+            { typeof(FdiInvalidNodeException), ErrorCode.InvalidNode }, { typeof(FdiInvalidSubscriptionIdException), ErrorCode.InvalidSubscriptionId },
+            { typeof(FdiInvalidStateException), ErrorCode.InvalidState }, { typeof(FdiLockRequiredException), ErrorCode.LockRequired },
+            { typeof(FdiAlreadyLockedException), ErrorCode.AlreadyLocked }, { typeof(FdiNothingToDoException), ErrorCode.NothingToDo },
+            { typeof(FdiNotSupportedException), ErrorCode.NotSupported }, { typeof(FdiMaxAgeInvalidException), ErrorCode.MaxAgeInvalid },
+            { typeof(FdiTooManyOperationsException), ErrorCode.TooManyOperations }, { typeof(EnableCommunicationException), ErrorCode.CommunicationError }
+        };
+
         /// <summary>Gets the error code of an exception, of the fault detail when it is a WCF fault.</summary>
         /// <param name="exception">The exception.</param>
         /// <returns>The error code.</returns>
@@ -202,17 +212,30 @@ namespace uFdiDtm.Common
                 return ErrorCode.ServerNotAvailable;
             }
 
-            var codes = new Dictionary<Type, ErrorCode>
-            {
-                { typeof(InvalidSessionException), ErrorCode.InvalidSession }, { typeof(InvalidInstanceIdException), ErrorCode.InvalidInstanceId },
-                { typeof(FdiInvalidNodeException), ErrorCode.InvalidNode }, { typeof(FdiInvalidSubscriptionIdException), ErrorCode.InvalidSubscriptionId },
-                { typeof(FdiInvalidStateException), ErrorCode.InvalidState }, { typeof(FdiLockRequiredException), ErrorCode.LockRequired },
-                { typeof(FdiAlreadyLockedException), ErrorCode.AlreadyLocked }, { typeof(FdiNothingToDoException), ErrorCode.NothingToDo },
-                { typeof(FdiNotSupportedException), ErrorCode.NotSupported }, { typeof(FdiMaxAgeInvalidException), ErrorCode.MaxAgeInvalid },
-                { typeof(FdiTooManyOperationsException), ErrorCode.TooManyOperations }, { typeof(EnableCommunicationException), ErrorCode.CommunicationError }
-            };
             ErrorCode code;
-            return codes.TryGetValue(type, out code) ? code : ErrorCode.UnexpectedError;
+            return _ErrorCodes.TryGetValue(type, out code) ? code : ErrorCode.UnexpectedError;
+        }
+
+        /// <summary>Gets the FDI exception an error code stands for, the reverse of ToErrorCode; other codes give FdiUnexpectedErrorException.</summary>
+        /// <param name="errorCode">The error code.</param>
+        /// <param name="message">The message of the exception.</param>
+        /// <returns>The exception.</returns>
+        public static Exception ToFdiException(this ErrorCode errorCode, string message)
+        {
+            if (errorCode == ErrorCode.OperationCancelled)
+            {
+                return new OperationCanceledException(message);
+            }
+
+            foreach (var entry in _ErrorCodes)
+            {
+                if (entry.Value == errorCode && typeof(FdiException).IsAssignableFrom(entry.Key))
+                {
+                    return (Exception)Activator.CreateInstance(entry.Key, message);
+                }
+            }
+
+            return new FdiUnexpectedErrorException(message);
         }
     }
 

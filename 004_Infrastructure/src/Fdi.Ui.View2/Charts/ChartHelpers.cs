@@ -1,6 +1,5 @@
 using System;
 using System.ComponentModel;
-using System.Resources;
 using System.Windows;
 using System.Windows.Media;
 using ChartDirector;
@@ -24,7 +23,7 @@ namespace Fdi.Ui.View.Charts.ChartConstants
 namespace Fdi.Ui.View.Charts
 {
     /// <summary>
-    /// A pair of values whose second value may be changed in place.
+    /// A pair of values, shown by the chart views' item lists.
     /// </summary>
     public class CustomTuple<T1, T2>
     {
@@ -125,8 +124,7 @@ namespace Fdi.Ui.View.Charts
     {
         public static string GetLocalizedString(IGraphViewModel viewModel, string key)
         {
-            ResourceManager resources = viewModel.CurrentCulture.TwoLetterISOLanguageName == "ru" ? Resources.Resources_RU.ResourceManager : Properties.Resources.ResourceManager;
-            return resources.GetString(key, viewModel.CurrentCulture) ?? key;
+            return DefaultViewFactory.GetResourceManager(viewModel.CurrentCulture).GetString(key, viewModel.CurrentCulture) ?? key;
         }
     }
 }

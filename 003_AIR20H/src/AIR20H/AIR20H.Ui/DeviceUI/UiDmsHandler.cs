@@ -419,21 +419,7 @@ namespace uFdiDtm.DeviceUI
             }
 
             this._Log.Error(string.Format("UiDmsHandler::End : {0} failed with {1} {2}", response.ResponseType, response.ErrorCode, response.ResponseData));
-            string message = string.Format("{0} failed: {1} {2}", response.ResponseType, response.ErrorCode, response.ResponseData);
-            switch (response.ErrorCode)
-            {
-                case ErrorCode.OperationCancelled: throw new OperationCanceledException(message);
-                case ErrorCode.InvalidNode: throw new FdiInvalidNodeException(message);
-                case ErrorCode.InvalidSubscriptionId: throw new FdiInvalidSubscriptionIdException(message);
-                case ErrorCode.InvalidState: throw new FdiInvalidStateException(message);
-                case ErrorCode.LockRequired: throw new FdiLockRequiredException(message);
-                case ErrorCode.AlreadyLocked: throw new FdiAlreadyLockedException(message);
-                case ErrorCode.NothingToDo: throw new FdiNothingToDoException(message);
-                case ErrorCode.NotSupported: throw new FdiNotSupportedException(message);
-                case ErrorCode.MaxAgeInvalid: throw new FdiMaxAgeInvalidException(message);
-                case ErrorCode.TooManyOperations: throw new FdiTooManyOperationsException(message);
-                default: throw new FdiUnexpectedErrorException(message);
-            }
+            throw response.ErrorCode.ToFdiException(string.Format("{0} failed: {1} {2}", response.ResponseType, response.ErrorCode, response.ResponseData));
         }
 
         /// <summary>The UID action request of a builtin request: acknowledge, input (a list for enumerated values) or info.</summary>

@@ -121,7 +121,10 @@ namespace Fdi.Ui.View
 
     #endregion Public Methods
 
-    private static ResourceManager GetResourceManager(CultureInfo culture)
+    /// <summary>
+    /// The strings of the views for a culture: the Russian ones, or the default ones.
+    /// </summary>
+    internal static ResourceManager GetResourceManager(CultureInfo culture)
     {
       return culture.TwoLetterISOLanguageName == "ru" ? Resources.Resources_RU.ResourceManager : Properties.Resources.ResourceManager;
     }
