@@ -4,6 +4,7 @@
 // gives; the engine never answers a command itself.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Text.RegularExpressions;
@@ -112,7 +113,7 @@ namespace FdiPackageEngine
                     : spec.Attribute == AttributeType.DataType ? node.Type.ToString() : null;
                 if (spec.Attribute == AttributeType.Value)
                 {
-                    value = node.Kind == NodeKind.Menu ? this.Layout(node) : this.Value(this.GetNode(node.Path, NodeKind.Variable), this.Find(editContext), maxAge, io, out edited);
+                    value = node.Kind == NodeKind.Menu ? this.Layout(node, editContext, maxAge, io) : this.Value(this.GetNode(node.Path, NodeKind.Variable), this.Find(editContext), maxAge, io, out edited);
                 }
 
                 var dataValue = new DataValue { Value = value, DataType = spec.Attribute == AttributeType.Value && node.Kind != NodeKind.Menu ? node.Type : DataType.String, SourceTimestamp = DateTime.Now };
@@ -150,15 +151,21 @@ namespace FdiPackageEngine
             }
         }
 
-        /// <summary>The UID layout of a menu (Client_UID_schema.xsd): its variables as parameters, its sub-menus as menu references, its methods as actions.</summary>
-        public string Layout(Node menu)
+        /// <summary>
+        /// The UID layout of a menu (Client_UID_schema.xsd), with the package's styles: its variables as parameters with their
+        /// values in the edit context (none where the device can't be read), its sub-menus as menu references, its methods as
+        /// actions, its UIPs as plug-ins.
+        /// </summary>
+        public string Layout(Node menu, EditContextReference editContext, uint maxAge, HartChannel io)
         {
+            Context context = this.Find(editContext);
             var items = menu.Items.Select(name => this.Package.Nodes.Values.First(n => n.Name == name)).Select(n => n.Kind == NodeKind.Variable
                 ? new XElement("Parameter", new XAttribute("NodePath", n.Path), new XAttribute("ReadOnly", !n.Writable), new XElement("Label", n.Label),
-                    n.Unit.Length > 0 ? new XElement("Unit", n.Unit) : null,
+                    this.LayoutValue(n, context, maxAge, io), n.Unit.Length > 0 ? new XElement("Unit", n.Unit) : null,
                     n.Enum == null ? null : new XElement("EnumerationItemList", n.Enum.Select(e => new XElement("EnumerationItem", new XElement("Value", e.Key), new XElement("Label", e.Value)))))
-                : new XElement(n.Kind == NodeKind.Menu ? "Menu" : "Action", new XAttribute("NodePath", n.Path), n.Kind == NodeKind.Menu ? new XAttribute("Style", "Menu") : null, new XElement("Label", n.Label)));
-            return new XElement("UidLayoutInformation", new XElement("Menu", new XAttribute("NodePath", menu.Path), new XAttribute("Style", "Menu"),
+                : n.Kind == NodeKind.Plugin ? new XElement("Plugin", new XAttribute("NodePath", n.Path), new XAttribute("Id", (string)n.Element.Attribute("uip")), new XElement("Label", n.Label))
+                : new XElement(n.Kind == NodeKind.Menu ? "Menu" : "Action", new XAttribute("NodePath", n.Path), Style(n), new XElement("Label", n.Label)));
+            return new XElement("UidLayoutInformation", new XElement("Menu", new XAttribute("NodePath", menu.Path), Style(menu),
                 new XElement("Label", menu.Label), new XElement("ItemList", items))).ToString();
         }
 
@@ -382,6 +389,26 @@ namespace FdiPackageEngine
         private static BrowseResult Result(Node node, string label)
         {
             return new BrowseResult { Node = new NodeSpecifier(node.Path, true), Label = label, NodeClass = node.Kind.ToString(), HasChildren = node.Items.Count > 0 };
+        }
+
+        private static XAttribute Style(Node node)
+        {
+            return node.Element.Attribute("style") is XAttribute style ? new XAttribute("Style", style.Value) : null;
+        }
+
+        /// <summary>A variable's value in an edit context as a UID variant; null when it can't be read.</summary>
+        private XElement LayoutValue(Node node, Context context, uint maxAge, HartChannel io)
+        {
+            try
+            {
+                object value = this.Value(node, context, maxAge, io, out bool edited);
+                string variant = node.Type == DataType.Float ? "Float" : node.Type == DataType.String ? "String" : "UnsignedInteger";
+                return new XElement("Value", new XElement(variant, System.Convert.ToString(value, CultureInfo.InvariantCulture)));
+            }
+            catch (Exception)
+            {
+                return null;
+            }
         }
 
         private Context Find(EditContextReference editContext)

@@ -12,9 +12,9 @@ using uFDI.Infrastructure.DeviceAccess;
 
 namespace FdiPackageEngine
 {
-    public enum NodeKind { Menu, Variable, Method }
+    public enum NodeKind { Menu, Variable, Method, Plugin }
 
-    /// <summary>A node of the device model: a menu, a variable with its HART commands, or a method with its steps.</summary>
+    /// <summary>A node of the device model: a menu, a variable with its HART commands, a method with its steps, or a UIP named in a menu.</summary>
     public class Node
     {
         public string Name, Path, Label, Unit, Initial;

@@ -76,8 +76,11 @@ namespace AIR20H.Ui.Tests
                 Assert.Equal("AIR-20H", menu.Label);
                 Assert.Contains("/maintenance_root_menu", menu.ItemList.OfType<MenuReferenceT>().Select(m => m.NodePath));
                 menu = (MenuT)UidXmlSerializer.Deserialize((string)Read(handler, "/maintenance_root_menu"), true, null).Item;
-                Assert.Equal("s", menu.ItemList.OfType<ParameterT>().First().Unit);
+                Assert.Equal(new[] { MenuStyleT.Page, MenuStyleT.Dialog }, menu.ItemList.OfType<MenuReferenceT>().Select(m => m.Style).ToArray());
                 Assert.Equal("/ActionSet/SetDamping", menu.ItemList.OfType<ActionT>().Single().NodePath);
+                dtm.Device.Set(15, 0, HartDevice.Device.Float(2.5f));
+                var damping = ((MenuT)UidXmlSerializer.Deserialize((string)Read(handler, "/maintenance_page"), true, null).Item).ItemList.OfType<ParameterT>().Single();
+                Assert.Equal(new object[] { "s", 2.5f }, new[] { damping.Unit, damping.Value.Item });
             }
         }
 

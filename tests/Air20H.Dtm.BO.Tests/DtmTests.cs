@@ -90,7 +90,7 @@ namespace Air20H.Dtm.BO.Tests
                 Assert.Equal("Good", ui.Event<string>("DEVICE_STATUS"));
 
                 bo.Browse(id, "browse", Online, S(new NodeSpecifier("/maintenance_root_menu", true)));
-                Assert.Contains("Damping", ((uDTMList<BrowseResult>)data("browse")).Select(x => x.Label));
+                Assert.Contains("Range values", ((uDTMList<BrowseResult>)data("browse")).Select(x => x.Label));
 
                 dtm.Device.Received.Clear();
                 bo.Read(id, "read", Online, S(new uDTMList<ReadSpecifier> { new ReadSpecifier(new NodeSpecifier("/tag", true), AttributeType.Value) }), false, 0);

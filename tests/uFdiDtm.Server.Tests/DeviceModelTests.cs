@@ -104,7 +104,7 @@ namespace uFdiDtm.Server.Tests
         {
             c.Load();
             Assert.Equal(6, c.S.EndBrowse(c.S.BeginBrowse(c.Session, c.Id, Online, null, Guid.NewGuid(), null, null)).Count);
-            var variables = c.S.EndBrowse(c.S.BeginBrowse(c.Session, c.Id, Online, Node("/process_variables_root_menu"), Guid.NewGuid(), null, null));
+            var variables = c.S.EndBrowse(c.S.BeginBrowse(c.Session, c.Id, Online, Node("/process_variables_page"), Guid.NewGuid(), null, null));
             Assert.Equal(new[] { "/pv:Pressure:Variable", "/pv_unit:Pressure unit:Variable" }, variables.Select(b => $"{b.Node.NodePath}:{b.Label}:{b.NodeClass}"));
             var diagnostics = c.S.EndBrowse(c.S.BeginBrowse(c.Session, c.Id, Online, Node("/diagnostic_root_menu"), Guid.NewGuid(), null, null));
             Assert.Contains(diagnostics, b => b.Node.NodePath == "/ActionSet/GetHealthStatus" && b.NodeClass == "Method");
