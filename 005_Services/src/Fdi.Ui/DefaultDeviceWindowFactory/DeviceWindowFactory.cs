@@ -51,7 +51,8 @@ namespace Fdi.Ui.DefaultDeviceWindowFactory
         public event Action<bool> PopupBusyChanged;
 
         /// <summary>
-        /// Shows content in a new window; a window with OK/Apply/Cancel works in a nested edit context of the provider.
+        /// Shows content in a new window; a window with OK/Apply/Cancel works in a nested edit context of the provider,
+        /// closed with the window (which discards what OK or Apply did not commit).
         /// </summary>
         public IEddWindowBase CreateDeviceWindow(FrameworkElement content, IEditContext editContext, string title, bool isModal, bool showOkApplyCancel)
         {
@@ -62,6 +63,10 @@ namespace Fdi.Ui.DefaultDeviceWindowFactory
             {
                 this._Windows.Remove(window);
                 this.UpdateModalityStateOfAllWindows();
+                if (windowEditContext != editContext)
+                {
+                    (windowEditContext as IDisposable)?.Dispose();
+                }
             };
             this._Windows.Add(window);
             this.UpdateModalityStateOfAllWindows();

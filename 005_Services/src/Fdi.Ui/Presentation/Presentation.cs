@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Windows;
+using System.Windows.Controls;
 using Fdi.Ui.Common.Utilities;
 using Fdi.Ui.DataModel;
 using Fdi.Ui.Extensions;
@@ -221,7 +222,7 @@ namespace Fdi.Ui.Presentation
 
         internal IEddWindowBase DeviceWindow { get; }
 
-        internal IDisposable ViewModel { get; }
+        internal IDisposable ViewModel { get; set; }
     }
 
     /// <summary>
@@ -247,17 +248,46 @@ namespace Fdi.Ui.Presentation
                 return;
             }
 
+            // A dialog shows OK/Apply/Cancel over the nested edit context of its window: its content is built on a device context over that one.
+            var content = new ContentControl();
+            WindowInfo window = this.Open(menuReference.NodePath, null, content, deviceContext, menuReference.Label, isModal, isModal);
+            if (!isModal)
+            {
+                this.ShowDetails(window, content, deviceContext, parentViewModel, menuReference, false);
+                return;
+            }
+
+            new DeviceContext(this._RendererState, window.DeviceWindow.EditContext, (dialogContext, e) =>
+            {
+                if (this[menuReference.NodePath] != window)
+                {
+                    dialogContext.ReleaseReference();
+                }
+                else if (e != null)
+                {
+                    window.DeviceWindow.BeginClose(null, null);
+                    this._RendererState.ShowMessageBox(MessageBoxKind.FailedToInitializeMenu, "'" + menuReference.Label + "'");
+                }
+                else
+                {
+                    this.ShowDetails(window, content, dialogContext, parentViewModel, menuReference, true);
+                }
+            });
+        }
+
+        private void ShowDetails(WindowInfo window, ContentControl content, DeviceContext deviceContext, MenuLayoutViewModelBase parentViewModel, MenuReferenceT menuReference, bool isModal)
+        {
             var layoutContext = new UidLayoutContext((parentViewModel?.LayoutContext.NestingLevel ?? 0) + 1, isModal, false, false, false);
             var viewModel = new MenuLayoutViewModel(this._RendererState, deviceContext, layoutContext, parentViewModel, menuReference);
-            FrameworkElement view = this._RendererState.ViewFactory.CreateUidLayoutView(viewModel);
-            if (view == null)
+            window.ViewModel = viewModel;
+            content.Content = this._RendererState.ViewFactory.CreateUidLayoutView(viewModel);
+            if (content.Content == null)
             {
-                viewModel.Dispose();
+                window.DeviceWindow.BeginClose(null, null);
                 this._RendererState.ShowMessageBox(MessageBoxKind.FailedToInitializeMenu, "'" + menuReference.Label + "'");
                 return;
             }
 
-            WindowInfo window = this.Open(menuReference.NodePath, viewModel, view, deviceContext, menuReference.Label, isModal);
             viewModel.InitializeMenu(succeeded =>
             {
                 if (!succeeded)
@@ -277,10 +307,18 @@ namespace Fdi.Ui.Presentation
                 return;
             }
 
-            FrameworkElement view = this._RendererState.ViewFactory.CreateSingleLayoutItemWindowView(singleLayoutItemViewModel);
+            // A table shown as a link opens its own table view, disposed with the window.
+            TableViewModel table = singleLayoutItemViewModel.LayoutItem is MenuReferenceT menuReference && menuReference.StyleSpecified && menuReference.Style == MenuStyleT.Table
+                ? new TableViewModel(this._RendererState, deviceContext, new UidLayoutContext(parentViewModel.LayoutContext.NestingLevel + 1, singleLayoutItemViewModel.DisplayAsModal, false, false, false), parentViewModel, menuReference)
+                : null;
+            FrameworkElement view = table != null ? this._RendererState.ViewFactory.CreateUidTableView(table) : this._RendererState.ViewFactory.CreateSingleLayoutItemWindowView(singleLayoutItemViewModel);
             if (view != null)
             {
-                this.Open(key, null, view, deviceContext, singleLayoutItemViewModel.Label, singleLayoutItemViewModel.DisplayAsModal);
+                this.Open(key, table, view, deviceContext, singleLayoutItemViewModel.Label, singleLayoutItemViewModel.DisplayAsModal);
+            }
+            else
+            {
+                table?.Dispose();
             }
         }
 
@@ -300,15 +338,15 @@ namespace Fdi.Ui.Presentation
             }
         }
 
-        private WindowInfo Open(string key, IDisposable viewModel, FrameworkElement view, DeviceContext deviceContext, string title, bool isModal)
+        private WindowInfo Open(string key, IDisposable viewModel, FrameworkElement view, DeviceContext deviceContext, string title, bool isModal, bool showOkApplyCancel = false)
         {
-            IEddWindowBase deviceWindow = this._RendererState.DeviceInstanceUiManager.WindowFactory.CreateDeviceWindow(view, deviceContext.EditContext, title, isModal, false);
+            IEddWindowBase deviceWindow = this._RendererState.DeviceInstanceUiManager.WindowFactory.CreateDeviceWindow(view, deviceContext.EditContext, title, isModal, showOkApplyCancel);
             var window = new WindowInfo(deviceWindow, viewModel);
             this._Windows[key] = window;
             deviceWindow.Closed += (sender, e) =>
             {
                 this._Windows.Remove(key);
-                viewModel?.Dispose();
+                window.ViewModel?.Dispose();
             };
             return window;
         }

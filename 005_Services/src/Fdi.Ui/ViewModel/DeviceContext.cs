@@ -97,6 +97,11 @@ namespace Fdi.Ui.ViewModel
             pendingAction = new PendingActionViewModel(this._RendererState, abortCommand, label, help);
             FrameworkElement view = this._RendererState.ViewFactory.CreatePendingActionView(pendingAction);
             IEddWindowBase window = view == null ? null : this._RendererState.DeviceInstanceUiManager.WindowFactory.CreateDeviceWindow(view, this.EditContext, label, true, false);
+            if (window != null)
+            {
+                // Closing the window aborts the action as its Abort does.
+                window.Cancelled += (sender, e) => abortCommand.Execute(null);
+            }
 
             void Finish(bool succeeded)
             {

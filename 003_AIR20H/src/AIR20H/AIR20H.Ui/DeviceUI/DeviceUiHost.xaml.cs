@@ -483,12 +483,15 @@ namespace uFdiDtm.DeviceUI
         }
 
         /// <summary>
-        /// A window of the engine blocks (or frees) the host's own input.
+        /// A window of the engine blocks (or frees) the host's own input; the end of an Apply is reported from the thread that completes it.
         /// </summary>
         /// <param name="isBusy">true to block</param>
         private void OnPopupBusyChanged(bool isBusy)
         {
-            this.MainPanel.IsEnabled = !isBusy;
+            this.Dispatcher.BeginInvoke((Action)(() =>
+            {
+                this.MainPanel.IsEnabled = !isBusy;
+            }));
         }
 
         /// <summary>
