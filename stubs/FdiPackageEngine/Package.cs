@@ -75,6 +75,12 @@ namespace FdiPackageEngine
         public Dictionary<string, string> Values = new Dictionary<string, string>();
     }
 
+    /// <summary>A UIP a package names: its style, the folder of its files, its entry file (start element) and the CPU it names (null: MSIL).</summary>
+    public class PackageUip
+    {
+        public string Style, Folder, StartElement, Cpu;
+    }
+
     /// <summary>A device package: catalog data, entry points, variants, UIPs, templates and the device model's nodes by path.</summary>
     public class Package
     {
@@ -84,13 +90,13 @@ namespace FdiPackageEngine
         public List<KeyValuePair<string, string>> EntryPoints = new List<KeyValuePair<string, string>>();
         public List<string> Variants = new List<string>();
         public List<PackageTemplate> Templates = new List<PackageTemplate>();
-        public Dictionary<Guid, KeyValuePair<string, string>> Uips = new Dictionary<Guid, KeyValuePair<string, string>>();
+        public Dictionary<Guid, PackageUip> Uips = new Dictionary<Guid, PackageUip>();
         public Dictionary<string, Node> Nodes = new Dictionary<string, Node>();
 
-        /// <summary>The packages of a repository folder.</summary>
+        /// <summary>The packages of a repository folder, or the package of a package folder.</summary>
         public static List<Package> ReadRepository(string repositoryPath)
         {
-            return Directory.GetDirectories(repositoryPath).Where(d => File.Exists(System.IO.Path.Combine(d, "Package.xml"))).Select(Load).ToList();
+            return Directory.GetDirectories(repositoryPath).Prepend(repositoryPath).Where(d => File.Exists(System.IO.Path.Combine(d, "Package.xml"))).Select(Load).ToList();
         }
 
         /// <summary>The package of a repository with this id; null when there is none.</summary>
@@ -116,7 +122,7 @@ namespace FdiPackageEngine
                 {
                     case "EntryPoint": package.EntryPoints.Add(new KeyValuePair<string, string>(at(e, "path"), at(e, "label"))); break;
                     case "Variant": package.Variants.Add(name); break;
-                    case "Uip": package.Uips[Guid.Parse(at(e, "uuid"))] = new KeyValuePair<string, string>(at(e, "style"), at(e, "folder")); break;
+                    case "Uip": package.Uips[Guid.Parse(at(e, "uuid"))] = new PackageUip { Style = at(e, "style"), Folder = at(e, "folder"), StartElement = at(e, "startElement"), Cpu = at(e, "cpu") }; break;
                     case "Template":
                         package.Templates.Add(new PackageTemplate
                         {
@@ -161,17 +167,17 @@ namespace FdiPackageEngine
             }
         }
 
-        /// <summary>A UIP of a package (its folder zipped) or a custom UIP package: its style and bytes; null when unknown.</summary>
-        public static KeyValuePair<string, byte[]>? GetUip(Package package, Guid uuid)
+        /// <summary>A UIP of a package (its folder zipped) or a custom UIP package: its description and bytes; null when unknown.</summary>
+        public static KeyValuePair<PackageUip, byte[]>? GetUip(Package package, Guid uuid)
         {
             lock (_CustomUips)
             {
                 string custom = _CustomUips.FirstOrDefault(c => c.Value == uuid).Key;
-                if (custom != null) return new KeyValuePair<string, byte[]>("Custom", File.ReadAllBytes(custom));
+                if (custom != null) return new KeyValuePair<PackageUip, byte[]>(new PackageUip { Style = "Custom" }, File.ReadAllBytes(custom));
             }
 
             if (package == null || !package.Uips.TryGetValue(uuid, out var uip)) return null;
-            string folder = System.IO.Path.Combine(package.Folder, uip.Value);
+            string folder = System.IO.Path.Combine(package.Folder, uip.Folder);
             using (var stream = new MemoryStream())
             {
                 using (var zip = new ZipArchive(stream, ZipArchiveMode.Create, true))
@@ -183,7 +189,7 @@ namespace FdiPackageEngine
                     }
                 }
 
-                return new KeyValuePair<string, byte[]>(uip.Key, stream.ToArray());
+                return new KeyValuePair<PackageUip, byte[]>(uip, stream.ToArray());
             }
         }
     }

@@ -3,9 +3,11 @@ using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using Air20H.Dtm.BO.Tests;
+using Fdi.Ui;
 using Fdi.Ui.DataModel;
 using uDTM.Common;
 using uDTM.Core2;
+using uDTMBase.Common;
 using uFDI.Infrastructure;
 using uFDI.Infrastructure.Datatypes;
 using uFDI.Infrastructure.DeviceAccess;
@@ -158,6 +160,29 @@ namespace AIR20H.Ui.Tests
                 handler.InvokeFdiResponse(new FdiResponse { InvokeId = "unknown", IsErrorResponse = true, ErrorCode = ErrorCode.InvalidNode });
                 other.InvokeFdiResponse(new FdiResponse { InvokeId = "unknown", IsErrorResponse = true, ErrorCode = ErrorCode.InvalidNode });
                 Assert.Equal("PT-100", other.EndRead(read).Single().Value.Value.ToString().Trim());
+            }
+        }
+
+        [Fact]
+        public void TheUipClientSiteUnpacksTheUipPackageIntoAFolderOfTheUipsOwn()
+        {
+            using (var dtm = new Dtm())
+            {
+                string appData = Path.Combine(Path.GetTempPath(), "AIR20H-DTM-" + Guid.NewGuid());
+                var handler = HandlerConnector.Open(dtm, "ui");
+                var site = new UipClientSite(handler, new DtmInfo { AppDataPath = appData }, "ZALVORIO AIR-20H", null);
+                var uuid = new Guid("6d1b2f7e-2c43-4f7a-9a41-20a0c0de0001");
+                site.Titles[uuid] = "Device view";
+
+                UipStartupInfo info = site.EndGetUipStartupInfo(site.BeginGetUipStartupInfo(uuid, null, null));
+                string folder = Path.Combine(appData, "Uip", uuid.ToString());
+                Assert.Equal(Path.Combine(folder, "Air20H.Uip.xml"), info.AssemblyPath);
+                Assert.True(File.Exists(info.AssemblyPath));
+                Assert.Equal(folder, info.HostProperties.Single(p => p.Key == "LocalClientDataPath").Value);
+                Assert.Equal("MSIL", info.CpuInformation);
+                Assert.Equal("Device view", info.Title);
+                Assert.Same(handler, info.DeviceAccess.DeviceModel);
+                Directory.Delete(appData, true);
             }
         }
     }

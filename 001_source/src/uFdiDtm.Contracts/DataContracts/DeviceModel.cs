@@ -227,6 +227,14 @@ namespace uFdiDtm.DataContracts.Catalog
 
         [DataMember]
         public byte[] UipStream { get; set; }
+
+        /// <summary>The UIP's entry file (its start element) among the files of UipStream.</summary>
+        [DataMember]
+        public string StartElementName { get; set; }
+
+        /// <summary>The CPU the package names for the UIP (x86); null when it names none (MSIL).</summary>
+        [DataMember]
+        public string CpuInformation { get; set; }
     }
 }
 

@@ -64,7 +64,7 @@ namespace uFdiDtm.Implementation.ServiceHandler
             {
                 var uip = Package.GetUip(packageId == null ? null : Package.Find(Repository(pkgRepositoryPath), packageId), uuid)
                     ?? throw new InvalidInstanceIdException("No UIP " + uuid + " in package " + packageId);
-                return new UipDownloadResult { Uuid = uuid, Style = uip.Key, UipStream = uip.Value };
+                return new UipDownloadResult { Uuid = uuid, Style = uip.Key.Style, UipStream = uip.Value, StartElementName = uip.Key.StartElement, CpuInformation = uip.Key.Cpu };
             }, callback, asyncObject);
         }
 

@@ -12,6 +12,7 @@ namespace uFdiDtm.DeviceUI
     using Fdi.Ui;
     using Fdi.Ui.DataModel;
     using Fdi.Ui.DefaultDeviceWindowFactory;
+    using Fdi.Ui.DefaultUipManager;
     using Fdi.Ui.Presentation;
     using uDTM.Common;
     using uDTMBase.Common;
@@ -86,6 +87,21 @@ namespace uFdiDtm.DeviceUI
         /// </summary>
         private Dictionary<Guid, FrameworkElement> _Overlays = new Dictionary<Guid, FrameworkElement>();
 
+        /// <summary>
+        /// Field to store the client site of the UIP manager, giving the startup information of the package's UIPs
+        /// </summary>
+        private UipClientSite _UipClientSite;
+
+        /// <summary>
+        /// Field to store the Fdi.Ui engine's UIP manager, running the UIPs in the UIP host
+        /// </summary>
+        private IUipManager _UipManager;
+
+        /// <summary>
+        /// Field to store the UIPs the UIP manager started
+        /// </summary>
+        private List<IUipInfo> _Uips = new List<IUipInfo>();
+
         #endregion Private Fields
 
         /// <summary>
@@ -153,8 +169,8 @@ namespace uFdiDtm.DeviceUI
         #region Public Functions
 
         /// <summary>
-        /// Function: Creates the Fdi.Ui engine's device window factory and device instance UI manager in the DTM's language;
-        /// the first root menu is shown when the host is loaded.
+        /// Function: Creates the Fdi.Ui engine's device window factory and device instance UI manager in the DTM's language,
+        /// and its UIP manager; the first root menu is shown when the host is loaded.
         /// </summary>
         /// <returns>Returns true in success and false for failure cases</returns>
         public bool Initialize()
@@ -168,6 +184,9 @@ namespace uFdiDtm.DeviceUI
                 this._WindowFactory.PopupBusyChanged += this.OnPopupBusyChanged;
                 this._DeviceInstanceUiManager = UiEngine.CreateDeviceInstanceUiManager(this, new UidSettings(false, UidLayoutSettings.HartLayoutSettings), new RegionInfo(this._Culture.Name), this._Culture);
                 this.Loaded += this.OnLoaded;
+                this._UipClientSite = new UipClientSite(this._UiDmsHandler, this._DtmInfo, this._PackageInfo.CatalogItem.GetDeviceName(), this.Trace);
+                this._UipManager = UiEngine.CreateDefaultUipManager(this._UipClientSite, this._WindowFactory);
+                this._UipManager.UipCreated += (sender, e) => this._Uips.Add(e.UipInfo);
             }
             catch (Exception e)
             {
@@ -265,13 +284,25 @@ namespace uFdiDtm.DeviceUI
         }
 
         /// <summary>
-        /// Function: The engine opens the UIP a layout item names.
+        /// Function: The engine opens the UIP a layout item names: the UIP manager starts it in the UIP host, or activates it when it runs.
         /// </summary>
-        /// <param name="plugin">The UIP item of the layout</param>
+        /// <param name="plugin">The UIP item of the layout: the UIP's uuid and label</param>
         /// <param name="context">Online or Offline</param>
         public void OpenPlugin(PluginT plugin, Context context)
         {
-            this._Log.Error(string.Format("DeviceUiHost::OpenPlugin: the UIP {0} ({1}) is not offered by this DTM", plugin.Id, context));
+            Guid functionId = new Guid(plugin.Id);
+            this._UipClientSite.Titles[functionId] = plugin.Label;
+            this._UipManager.BeginOpenDtmUi(functionId, context, TraceEventTypes.Warning, new RegionInfo(this._Culture.Name), this._Culture, asyncResult =>
+            {
+                try
+                {
+                    this._UipManager.EndOpenDtmUi(asyncResult);
+                }
+                catch (Exception e)
+                {
+                    this._Log.Exception("DeviceUiHost::OpenPlugin: Failed to open the UIP " + plugin.Id, e);
+                }
+            }, null);
         }
 
         /// <summary>
@@ -293,7 +324,7 @@ namespace uFdiDtm.DeviceUI
         }
 
         /// <summary>
-        /// Closes the renderer and the edit context of the shown menu.
+        /// Closes the running UIPs, the renderer and the edit context of the shown menu.
         /// </summary>
         public void Dispose()
         {
@@ -499,6 +530,21 @@ namespace uFdiDtm.DeviceUI
         {
             if (isDisposable)
             {
+                foreach (IUipInfo uip in this._Uips)
+                {
+                    this._UipManager.BeginCloseDtmUi(uip.InvokeId, asyncResult =>
+                    {
+                        try
+                        {
+                            this._UipManager.EndCloseDtmUi(asyncResult);
+                        }
+                        catch (Exception e)
+                        {
+                            this._Log.Exception("DeviceUiHost::Dispose: Failed to close the UIP " + uip.FunctionId, e);
+                        }
+                    }, null);
+                }
+
                 this.CloseUidRenderer();
                 EditContext editContext = this._EditContextManager.ActiveEditContext;
                 this._EditContextManager.ActiveEditContext = null;

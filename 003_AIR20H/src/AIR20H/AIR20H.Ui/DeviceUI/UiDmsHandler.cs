@@ -17,6 +17,7 @@ namespace uFdiDtm.DeviceUI
     using uFdiDtm.Common.Utility;
     using uFdiDtm.DataContracts;
     using uFdiDtm.DataContracts.ActionManagement;
+    using uFdiDtm.DataContracts.Catalog;
 
     /// <summary>
     /// Class:UiDmsHandler is the device model of the Fdi.Ui engine for the package instance of the DTM.
@@ -55,6 +56,11 @@ namespace uFdiDtm.DeviceUI
         private string _InstanceId;
 
         /// <summary>
+        /// Field to store the catalog item of the package the instance runs: its package id and path
+        /// </summary>
+        private CatalogItem _CatalogItem;
+
+        /// <summary>
         /// Initializes a new instance of the UiDmsHandler class for the online parameters of the package instance the Business Object reports.
         /// </summary>
         /// <param name="dtmUIConnector">The Business Object's connector.</param>
@@ -69,6 +75,7 @@ namespace uFdiDtm.DeviceUI
             this.EditContextReference = EditContextReference.OnlineParameters;
             var packageInfo = DataContractSerializer<PackageInfo>.Deserialize(dtmUIConnector.GetPackageInstanceInfo(), null);
             this._InstanceId = packageInfo?.InstanceInfo?.InstanceId;
+            this._CatalogItem = packageInfo?.CatalogItem;
         }
 
         /// <summary>
@@ -84,6 +91,7 @@ namespace uFdiDtm.DeviceUI
             this._DataChangeCallbacks = owner._DataChangeCallbacks;
             this._ActionRequestHandlers = owner._ActionRequestHandlers;
             this._InstanceId = owner._InstanceId;
+            this._CatalogItem = owner._CatalogItem;
             this.EditContextReference = editContextReference;
         }
 
@@ -299,6 +307,32 @@ namespace uFdiDtm.DeviceUI
         }
 
         #endregion Edit contexts
+
+        #region UIP packages
+
+        /// <summary>
+        /// Function: Begins to get a UIP package of the instance's package from the Business Object.
+        /// </summary>
+        /// <param name="uuid">The UIP's uuid.</param>
+        /// <param name="callback">Called when the UIP package has arrived.</param>
+        /// <param name="asyncState">The caller's state.</param>
+        /// <returns>IAsyncResult</returns>
+        public IAsyncResult BeginGetUipPackageStream(Guid uuid, AsyncCallback callback, object asyncState)
+        {
+            return this.Send(invokeId => this.DtmUIConnector.GetUipPackageStream(invokeId, uuid, this._CatalogItem.PackageId, this._CatalogItem.PackagePath), callback, asyncState);
+        }
+
+        /// <summary>
+        /// Function: Gets the UIP package: its files zipped, its entry file and CPU information.
+        /// </summary>
+        /// <param name="asyncResult">The result of BeginGetUipPackageStream.</param>
+        /// <returns>The UIP package.</returns>
+        public UipDownloadResult EndGetUipPackageStream(IAsyncResult asyncResult)
+        {
+            return DataContractSerializer<UipDownloadResult>.Deserialize((string)this.End(asyncResult), new[] { typeof(string), typeof(byte[]) });
+        }
+
+        #endregion UIP packages
 
         #region Business Object notifications
 
