@@ -1,4 +1,4 @@
-// Stand-in for an FDT frame application: the parts of a frame a device DTM talks to (container with dataset locks,
+// Stand-in for an FDT frame application: the parts of a frame a device DTM talks to (container with dataset locks and user dialogs,
 // a HART communication channel to the HART device stand-in, COM stream and property bag for persistence, and
 // regasm's registration of the DTM's COM class), used by the example Program and by the DTM's tests.
 namespace FdtFrame
@@ -6,17 +6,24 @@ namespace FdtFrame
     using System;
     using System.Collections.Generic;
     using System.IO;
+    using System.Linq;
     using System.Runtime.InteropServices;
+    using System.Windows.Forms;
     using Jigfdt.COMInterop;
     using Jigfdt.fdt100;
     using Microsoft.Win32;
+    using uDTM.DataTypes;
+    using uDTMBase.Common;
 
-    /// <summary>The frame's container: one dataset lock per system tag, and the parameter change notices it got.</summary>
-    public class FrameContainer : IFdtContainer
+    /// <summary>The frame's container: one dataset lock per system tag, and the parameter change notices and user dialogs it got.</summary>
+    public class FrameContainer : IFdtContainer, IFdtDialog
     {
         private readonly HashSet<string> _Locked = new HashSet<string>();
 
         public List<string> ParameterChanges { get; } = new List<string>();
+
+        /// <summary>Gets the texts of the DTM's user dialogs the frame showed.</summary>
+        public List<string> UserDialogs { get; } = new List<string>();
 
         public bool LockDataSet(string systemTag)
         {
@@ -35,6 +42,15 @@ namespace FdtFrame
         }
 
         public void OnParameterChanged(string systemTag) => this.ParameterChanges.Add(systemTag);
+
+        /// <summary>Shows a DTM's user dialog (FDT user message XML): in a message box where the frame's window runs, else on the console.</summary>
+        public void UserDialog(string xmlDocument)
+        {
+            var message = Serializer<FDTUserMessage>.Deserialize(xmlDocument);
+            string text = string.Join(Environment.NewLine, message.TextLine.Select(x => x.String));
+            this.UserDialogs.Add(text);
+            if (Application.OpenForms.Count > 0) MessageBox.Show(text, message.Title); else Console.WriteLine("User dialog: {0}: {1}", message.Title, text);
+        }
     }
 
     /// <summary>A HART channel of a communication DTM, with HART devices at bus addresses.</summary>

@@ -29,6 +29,13 @@ namespace Jigfdt.fdt100
         void OnParameterChanged(string systemTag);
     }
 
+    /// <summary>The frame's dialog service (FDT IFdtDialog), which the frame's container implements: shows a DTM's user dialog.</summary>
+    public interface IFdtDialog
+    {
+        /// <summary>Shows an FDT user message (XML) to the user.</summary>
+        void UserDialog(string xmlDocument);
+    }
+
     /// <summary>A communication channel of the parent DTM (FDT IFdtCommunication) on which the DTM reaches its device.</summary>
     public interface IFdtCommunication
     {

@@ -555,8 +555,8 @@ namespace uDTMBase.DeviceDtm
             }
         }
 
-        /// <summary>Shows an FDT user message (XML) in the DTM's UIs.</summary>
-        public void ShowUserDialog(string message) => this.NotifyDtmEvent(EventTypes.ShowUserDialog, message);
+        /// <summary>Shows an FDT user message (XML) through the frame, the DTM's container.</summary>
+        public void ShowUserDialog(string message) => (this._FdtContainer as IFdtDialog)?.UserDialog(message);
 
         public byte[] Transaction(byte command, byte[] data, out byte responseCode)
         {

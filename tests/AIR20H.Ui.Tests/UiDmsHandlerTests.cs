@@ -105,6 +105,7 @@ namespace AIR20H.Ui.Tests
 
                 Write(context.DeviceModel, "/damping", 45f);
                 Assert.Contains("(damping)", Assert.Throws<FdiException>(() => context.EndCommit(context.BeginCommit(null, null))).Message);
+                Assert.Contains("(damping)", dtm.Container.UserDialogs.Single());
                 Assert.True(context.HasChanges);
                 context.Dispose();
             }

@@ -115,7 +115,7 @@ namespace Air20H.Dtm.BO.Tests
                 data("edit");
                 bo.CommitEditContext(id, "commit", context, true);
                 Assert.Equal("damping", ((CommitResult)data("commit")).FailedParameters.Single().Name);
-                Assert.Contains("(damping)", ui.Event<string>("ShowUserDialog"));
+                Assert.Contains("(damping)", dtm.Container.UserDialogs.Single());
                 bo.CloseEditContext(id, "close", context);
                 data("close");
 

@@ -6,6 +6,7 @@ namespace AIR20H.Ui
     using uDTM.Common;
     using uDTM.Core2;
     using uDTMBase.DeviceDtm.DeviceModel;
+    using uFdiDtm.DeviceUI;
 
     /// <summary>
     /// Class:DeviceDtmUI is the DTM's UI the frame creates by the ProgId the Business Object reports (ActivexProgId).
@@ -55,24 +56,43 @@ namespace AIR20H.Ui
         }
 
         /// <summary>
-        /// Function: The frame closes the UI: unloads the view, releases both connectors and disposes the model.
+        /// Function: The frame closes the UI: unloads the view; once its close has completed (a DeviceUiHost's renderer
+        /// teardown needs the Business Object's answers), releases both connectors and disposes the model.
         /// </summary>
         public void Release()
         {
             this._Log.Info("DeviceDtmUI (+) Release");
             this._UIDeviceModel.EndUnloadDeviceUI(this._UIDeviceModel.BeginUnloadDeviceUI(Guid.Parse(this._InvokeId), null, null));
             var view = this.Child as FrameworkElement;
+            var host = view as DeviceUiHost;
             if (view != null)
             {
                 view.SizeChanged -= this.childFrameworkElement_SizeChanged;
                 this.Child = null;
+                if (host != null)
+                {
+                    host.Closed += (sender, e) => this.ReleaseConnectors();
+                }
+
                 (view as IDisposable)?.Dispose();
             }
 
+            if (host == null)
+            {
+                this.ReleaseConnectors();
+            }
+
+            this._Log.Info("DeviceDtmUI (-) Release");
+        }
+
+        /// <summary>
+        /// Releases both connectors with the Business Object and disposes the model.
+        /// </summary>
+        private void ReleaseConnectors()
+        {
             this._DtmUIConnector.OnActiveXRelease(this._InvokeId);
             this._DtmUIConnector.OnActiveXRelease2(this._InvokeId);
             this._UIDeviceModel.Dispose();
-            this._Log.Info("DeviceDtmUI (-) Release");
         }
 
         /// <summary>

@@ -293,7 +293,12 @@ namespace uFdiDtm.DeviceUI
         }
 
         /// <summary>
-        /// Closes the renderer and the edit context of the shown menu.
+        /// Raised once the host's close has completed: the renderer's teardown got its answers.
+        /// </summary>
+        public event EventHandler Closed;
+
+        /// <summary>
+        /// Closes the renderer and the edit context of the shown menu; Closed is raised when the renderer has closed.
         /// </summary>
         public void Dispose()
         {
@@ -415,11 +420,13 @@ namespace uFdiDtm.DeviceUI
         /// <summary>
         /// Closes the renderer of the shown root menu.
         /// </summary>
-        private void CloseUidRenderer()
+        /// <param name="closed">Runs once the renderer has closed, or at once when none is shown</param>
+        private void CloseUidRenderer(Action closed = null)
         {
             IUidRenderer uidRenderer = this._UidRenderer;
             if (uidRenderer == null)
             {
+                closed?.Invoke();
                 return;
             }
 
@@ -436,6 +443,8 @@ namespace uFdiDtm.DeviceUI
                 {
                     this._Log.Exception("DeviceUiHost::CloseUidRenderer: Failed to close the renderer", e);
                 }
+
+                closed?.Invoke();
             }, null);
         }
 
@@ -499,7 +508,7 @@ namespace uFdiDtm.DeviceUI
         {
             if (isDisposable)
             {
-                this.CloseUidRenderer();
+                this.CloseUidRenderer(() => this.Closed?.Invoke(this, EventArgs.Empty));
                 EditContext editContext = this._EditContextManager.ActiveEditContext;
                 this._EditContextManager.ActiveEditContext = null;
                 if (editContext != null)
