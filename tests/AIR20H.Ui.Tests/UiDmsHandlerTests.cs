@@ -108,6 +108,13 @@ namespace AIR20H.Ui.Tests
                 Assert.False(context.HasChanges);
                 Assert.Equal("HELLO", Read(context.DeviceModel, "/message").ToString().Trim());
 
+                var dialog = new EditContext(handler, ((UiDmsHandler)context.DeviceModel).EditContextReference) { ParentEditContext = context };
+                Write(dialog.DeviceModel, "/message", "DIALOG");
+                dialog.EndCommit(dialog.BeginCommit(null, null));
+                Assert.True(context.HasChanges);
+                context.EndRevert(context.BeginRevert(null, null));
+                dialog.Dispose();
+
                 Write(context.DeviceModel, "/damping", 45f);
                 Assert.Contains("(damping)", Assert.Throws<FdiException>(() => context.EndCommit(context.BeginCommit(null, null))).Message);
                 Assert.Contains("(damping)", dtm.Container.UserDialogs.Single());

@@ -496,7 +496,9 @@ namespace uFdiDtm.DeviceUI
         /// <returns>The nested edit context</returns>
         private IEditContext ProvideEditContext(IEditContext parentEditContext)
         {
-            return this.CreateEditContext(((UiDmsHandler)parentEditContext.DeviceModel).EditContextReference);
+            EditContext editContext = this.CreateEditContext(((UiDmsHandler)parentEditContext.DeviceModel).EditContextReference);
+            editContext.ParentEditContext = parentEditContext as EditContext;
+            return editContext;
         }
 
         /// <summary>

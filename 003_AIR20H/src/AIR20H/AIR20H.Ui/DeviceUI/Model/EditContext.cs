@@ -58,6 +58,11 @@ namespace uFdiDtm.DeviceUI.Model
         public DeviceUiHostViewModelBase DeviceUiHostViewModel { get; set; }
 
         /// <summary>
+        /// Gets or sets the edit context this one is nested in (a window's with OK/Apply/Cancel): a good commit leaves the changes there.
+        /// </summary>
+        public EditContext ParentEditContext { get; set; }
+
+        /// <summary>
         /// Gets a value indicating whether the edit context holds changes.
         /// </summary>
         public bool HasChanges
@@ -101,6 +106,11 @@ namespace uFdiDtm.DeviceUI.Model
             if (commitResult != null && commitResult.ResultCode != StatusCode.Good)
             {
                 throw new FdiException("Commit failed for " + string.Join(", ", commitResult.FailedParameters.Select(p => string.Format("{0} ({1}): {2}", p.Label, p.Name, p.ErrorMessage))));
+            }
+
+            if (this.HasChanges && this.ParentEditContext != null)
+            {
+                this.ParentEditContext.HasChanges = true;
             }
 
             this.HasChanges = false;
