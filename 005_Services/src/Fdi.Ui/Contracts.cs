@@ -63,8 +63,8 @@ namespace Fdi.Ui
     {
         public UidLayoutSettings(IDictionary<Regex, MenuStyleT> rootMenusDefaultStyles, IDictionary<MenuStyleT, MenuRenderingSettings> menuRenderingSettings)
         {
-            this.RootMenusDefaultStyles = rootMenusDefaultStyles;
-            this.MenuRenderingSettings = menuRenderingSettings;
+            RootMenusDefaultStyles = rootMenusDefaultStyles;
+            MenuRenderingSettings = menuRenderingSettings;
         }
 
         /// <summary>The rules for HART devices: root menus are trees; windows, dialogs and tables open in windows.</summary>

@@ -29,8 +29,8 @@ namespace Fdi.Ui.View.Charts
     {
         public CustomTuple(T1 item1, T2 item2)
         {
-            this.Item1 = item1;
-            this.Item2 = item2;
+            Item1 = item1;
+            Item2 = item2;
         }
 
         public T1 Item1 { get; }
@@ -84,35 +84,35 @@ namespace Fdi.Ui.View.Charts
 
         public ChartSeriesDataItem(IChartSourceViewModel source, IChartParameterViewModel parameter, SolidColorBrush lineColor, bool showValue, double fontSize)
         {
-            this._Source = source;
-            this._Parameter = parameter;
-            this._ShowValue = showValue;
-            this.LineColor = lineColor;
-            this.FontSize = fontSize;
-            this._Parameter.PropertyChanged += this.OnParameterPropertyChanged;
+            _Source = source;
+            _Parameter = parameter;
+            _ShowValue = showValue;
+            LineColor = lineColor;
+            FontSize = fontSize;
+            _Parameter.PropertyChanged += OnParameterPropertyChanged;
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
 
-        public string Label => string.IsNullOrEmpty(this._Parameter.Label) ? this._Source.Label : this._Parameter.Label;
+        public string Label => string.IsNullOrEmpty(_Parameter.Label) ? _Source.Label : _Parameter.Label;
 
         public SolidColorBrush LineColor { get; }
 
         public double FontSize { get; }
 
         /// <summary>Whether the parameter's value (its pointer) is shown.</summary>
-        public Visibility ValueVisibility => this._ShowValue && this._Parameter.IsVisible ? Visibility.Visible : Visibility.Collapsed;
+        public Visibility ValueVisibility => _ShowValue && _Parameter.IsVisible ? Visibility.Visible : Visibility.Collapsed;
 
         public void Dispose()
         {
-            this._Parameter.PropertyChanged -= this.OnParameterPropertyChanged;
+            _Parameter.PropertyChanged -= OnParameterPropertyChanged;
         }
 
         private void OnParameterPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             if (e.PropertyName == "Label" || e.PropertyName == "IsVisible")
             {
-                this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(e.PropertyName == "Label" ? "Label" : "ValueVisibility"));
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(e.PropertyName == "Label" ? "Label" : "ValueVisibility"));
             }
         }
     }

@@ -11,8 +11,8 @@ namespace Fdi.Ui.View
     {
         public LabelHelpToolTipViewModel(string label, string help)
         {
-            this.Label = label;
-            this.Help = help;
+            Label = label;
+            Help = help;
         }
 
         public string Label { get; }
@@ -37,7 +37,7 @@ namespace Fdi.Ui.View
             var panel = new FrameworkElementFactory(typeof(StackPanel));
             panel.AppendChild(label);
             panel.AppendChild(help);
-            this.ContentTemplate = new DataTemplate(typeof(LabelHelpToolTipViewModel)) { VisualTree = panel };
+            ContentTemplate = new DataTemplate(typeof(LabelHelpToolTipViewModel)) { VisualTree = panel };
         }
     }
 }

@@ -33,19 +33,19 @@ namespace Fdi.Ui.View.GaugeControl
 
         public PointerValues(double oldValue, double newValue)
         {
-            this.OldValue = oldValue;
-            this._NewValue = newValue;
+            OldValue = oldValue;
+            _NewValue = newValue;
         }
 
         public double OldValue { get; private set; }
 
         public double NewValue
         {
-            get => this._NewValue;
+            get => _NewValue;
             set
             {
-                this.OldValue = this._NewValue;
-                this._NewValue = value;
+                OldValue = _NewValue;
+                _NewValue = value;
             }
         }
     }
@@ -70,21 +70,21 @@ namespace Fdi.Ui.View.GaugeControl
 
         public CircularGaugeControl()
         {
-            this.Content = this._PointerLayer;
+            Content = _PointerLayer;
         }
 
         #region Properties
 
         public GaugeType GaugeType
         {
-            get => (GaugeType)this.GetValue(GaugeTypeProperty);
-            set => this.SetValue(GaugeTypeProperty, value);
+            get => (GaugeType)GetValue(GaugeTypeProperty);
+            set => SetValue(GaugeTypeProperty, value);
         }
 
         public Visibility LegendVisibility
         {
-            get => (Visibility)this.GetValue(LegendVisibilityProperty);
-            set => this.SetValue(LegendVisibilityProperty, value);
+            get => (Visibility)GetValue(LegendVisibilityProperty);
+            set => SetValue(LegendVisibilityProperty, value);
         }
 
         public double Radius { get; set; }
@@ -152,32 +152,32 @@ namespace Fdi.Ui.View.GaugeControl
         /// <summary>The limits whose bands the scale shows; changing them redraws the bands.</summary>
         public ObservableCollection<BandRange> BandRangeCollection
         {
-            get => this._BandRangeCollection;
+            get => _BandRangeCollection;
             set
             {
-                if (this._BandRangeCollection != null)
+                if (_BandRangeCollection != null)
                 {
-                    this._BandRangeCollection.CollectionChanged -= this.OnBandRangesChanged;
+                    _BandRangeCollection.CollectionChanged -= OnBandRangesChanged;
                 }
 
-                this._BandRangeCollection = value;
+                _BandRangeCollection = value;
                 if (value != null)
                 {
-                    value.CollectionChanged += this.OnBandRangesChanged;
+                    value.CollectionChanged += OnBandRangesChanged;
                 }
 
-                this.SetDynamicColorBands();
+                SetDynamicColorBands();
             }
         }
 
         /// <summary>The pointers and their values: the pointers are shown and turned to the values.</summary>
         public ObservableCollection<CustomTuple<Path, PointerValues>> CurrentValueList
         {
-            get => this._CurrentValueList;
+            get => _CurrentValueList;
             set
             {
-                this._CurrentValueList = value;
-                this.UpdatePointers();
+                _CurrentValueList = value;
+                UpdatePointers();
             }
         }
 
@@ -188,22 +188,22 @@ namespace Fdi.Ui.View.GaugeControl
         /// <summary>Takes the bands anew from the limits, ordered by limit, and redraws them.</summary>
         public void SetDynamicColorBands()
         {
-            this._Bands = this._BandRangeCollection?.OrderBy(band => band.Limit).ToList() ?? new List<BandRange>();
-            this.InvalidateVisual();
+            _Bands = _BandRangeCollection?.OrderBy(band => band.Limit).ToList() ?? new List<BandRange>();
+            InvalidateVisual();
         }
 
         /// <summary>Draws the range indicator: the scale's arc and its bands.</summary>
         public void DrawRangeIndicator()
         {
-            this._ShowRangeIndicator = true;
-            this.SetDynamicColorBands();
+            _ShowRangeIndicator = true;
+            SetDynamicColorBands();
         }
 
         public void Dispose()
         {
-            this.BandRangeCollection = null;
-            this._CurrentValueList = null;
-            this._PointerLayer.Children.Clear();
+            BandRangeCollection = null;
+            _CurrentValueList = null;
+            _PointerLayer.Children.Clear();
         }
 
         #endregion
@@ -213,75 +213,75 @@ namespace Fdi.Ui.View.GaugeControl
         protected override Size MeasureOverride(Size constraint)
         {
             base.MeasureOverride(constraint);
-            return new Size(2 * this.Radius, 2 * this.Radius);
+            return new Size(2 * Radius, 2 * Radius);
         }
 
         protected override void OnRender(DrawingContext drawingContext)
         {
             base.OnRender(drawingContext);
-            var center = new Point(this.ActualWidth / 2, this.ActualHeight / 2);
-            drawingContext.DrawEllipse(new SolidColorBrush(this.GaugeBackgroundColor), new Pen(this.Foreground, 1), center, this.Radius, this.Radius);
+            var center = new Point(ActualWidth / 2, ActualHeight / 2);
+            drawingContext.DrawEllipse(new SolidColorBrush(GaugeBackgroundColor), new Pen(Foreground, 1), center, Radius, Radius);
 
-            if (this._ShowRangeIndicator)
+            if (_ShowRangeIndicator)
             {
-                this.DrawArc(drawingContext, center, this.RangeIndicatorRadius, this.RangeIndicatorThickness, new SolidColorBrush(this.MajorTickColor), this.MinValue, this.MaxValue);
-                double from = this.MinValue;
-                foreach (BandRange band in this._Bands)
+                DrawArc(drawingContext, center, RangeIndicatorRadius, RangeIndicatorThickness, new SolidColorBrush(MajorTickColor), MinValue, MaxValue);
+                double from = MinValue;
+                foreach (BandRange band in _Bands)
                 {
-                    this.DrawArc(drawingContext, center, this.RangeExternalIndicatorRadius, this.RangeExternalIndicatorThickness, ToBrush(band.Color), from, band.Limit);
+                    DrawArc(drawingContext, center, RangeExternalIndicatorRadius, RangeExternalIndicatorThickness, ToBrush(band.Color), from, band.Limit);
                     from = band.Limit;
                 }
             }
 
-            this.DrawScale(drawingContext, center);
+            DrawScale(drawingContext, center);
 
-            if (this.RangeIndicatorLightRadius > 0 && this._CurrentValueList?.Count > 0)
+            if (RangeIndicatorLightRadius > 0 && _CurrentValueList?.Count > 0)
             {
-                double value = this._CurrentValueList[0].Item2.NewValue;
-                BandRange band = this._Bands.FirstOrDefault(b => value <= b.Limit) ?? this._Bands.LastOrDefault();
+                double value = _CurrentValueList[0].Item2.NewValue;
+                BandRange band = _Bands.FirstOrDefault(b => value <= b.Limit) ?? _Bands.LastOrDefault();
                 Brush light = band == null ? Brushes.Transparent : ToBrush(band.Color);
-                drawingContext.DrawEllipse(light, new Pen(this.Foreground, 1), new Point(center.X, center.Y + this.RangeIndicatorLightOffset), this.RangeIndicatorLightRadius, this.RangeIndicatorLightRadius);
+                drawingContext.DrawEllipse(light, new Pen(Foreground, 1), new Point(center.X, center.Y + RangeIndicatorLightOffset), RangeIndicatorLightRadius, RangeIndicatorLightRadius);
             }
 
-            if (!string.IsNullOrEmpty(this.DialText))
+            if (!string.IsNullOrEmpty(DialText))
             {
-                FormattedText text = this.CreateText(this.DialText, this.DialTextFontSize, new SolidColorBrush(this.DialTextColor));
-                drawingContext.DrawText(text, new Point(center.X - text.Width / 2, center.Y + this.DialTextOffset - text.Height));
+                FormattedText text = CreateText(DialText, DialTextFontSize, new SolidColorBrush(DialTextColor));
+                drawingContext.DrawText(text, new Point(center.X - text.Width / 2, center.Y + DialTextOffset - text.Height));
             }
 
-            drawingContext.DrawEllipse(this.Foreground, null, center, this.PointerCapRadius / 2, this.PointerCapRadius / 2);
+            drawingContext.DrawEllipse(Foreground, null, center, PointerCapRadius / 2, PointerCapRadius / 2);
         }
 
         private void DrawScale(DrawingContext drawingContext, Point center)
         {
-            int majorCount = Math.Max(1, this.MajorDivisionsCount);
-            int minorCount = Math.Max(1, this.MinorDivisionsCount);
-            var majorPen = new Pen(new SolidColorBrush(this.MajorTickColor), this.MajorTickSize.Height);
-            var minorPen = new Pen(new SolidColorBrush(this.MinorTickColor), this.MinorTickSize.Height);
+            int majorCount = Math.Max(1, MajorDivisionsCount);
+            int minorCount = Math.Max(1, MinorDivisionsCount);
+            var majorPen = new Pen(new SolidColorBrush(MajorTickColor), MajorTickSize.Height);
+            var minorPen = new Pen(new SolidColorBrush(MinorTickColor), MinorTickSize.Height);
             for (int major = 0; major <= majorCount; major++)
             {
-                double value = this.MinValue + (this.MaxValue - this.MinValue) * major / majorCount;
-                double angle = this.ToAngle(value);
-                drawingContext.DrawLine(majorPen, PointAt(center, this.ScaleRadius - this.MajorTickSize.Width, angle), PointAt(center, this.ScaleRadius, angle));
+                double value = MinValue + (MaxValue - MinValue) * major / majorCount;
+                double angle = ToAngle(value);
+                drawingContext.DrawLine(majorPen, PointAt(center, ScaleRadius - MajorTickSize.Width, angle), PointAt(center, ScaleRadius, angle));
 
-                FormattedText label = this.CreateText(value.ToString("G4", this.Language.GetSpecificCulture()), this.ScaleLabelFontSize, new SolidColorBrush(this.ScaleLabelForeground));
-                label.MaxTextWidth = Math.Max(1, this.ScaleLabelSize.Width);
+                FormattedText label = CreateText(value.ToString("G4", Language.GetSpecificCulture()), ScaleLabelFontSize, new SolidColorBrush(ScaleLabelForeground));
+                label.MaxTextWidth = Math.Max(1, ScaleLabelSize.Width);
                 label.TextAlignment = TextAlignment.Center;
-                Point position = PointAt(center, this.ScaleLabelRadius, angle);
+                Point position = PointAt(center, ScaleLabelRadius, angle);
                 drawingContext.DrawText(label, new Point(position.X - label.MaxTextWidth / 2, position.Y - label.Height / 2));
 
                 for (int minor = 1; major < majorCount && minor < minorCount; minor++)
                 {
-                    double minorAngle = angle + this.ScaleSweepAngle / majorCount * minor / minorCount;
-                    drawingContext.DrawLine(minorPen, PointAt(center, this.ScaleRadius - this.MinorTickSize.Width, minorAngle), PointAt(center, this.ScaleRadius, minorAngle));
+                    double minorAngle = angle + ScaleSweepAngle / majorCount * minor / minorCount;
+                    drawingContext.DrawLine(minorPen, PointAt(center, ScaleRadius - MinorTickSize.Width, minorAngle), PointAt(center, ScaleRadius, minorAngle));
                 }
             }
         }
 
         private void DrawArc(DrawingContext drawingContext, Point center, double radius, double thickness, Brush brush, double fromValue, double toValue)
         {
-            double fromAngle = this.ToAngle(fromValue);
-            double toAngle = this.ToAngle(toValue);
+            double fromAngle = ToAngle(fromValue);
+            double toAngle = ToAngle(toValue);
             if (toAngle <= fromAngle)
             {
                 return;
@@ -296,42 +296,42 @@ namespace Fdi.Ui.View.GaugeControl
 
         private void UpdatePointers()
         {
-            if (this._CurrentValueList == null)
+            if (_CurrentValueList == null)
             {
                 return;
             }
 
-            foreach (CustomTuple<Path, PointerValues> pointer in this._CurrentValueList)
+            foreach (CustomTuple<Path, PointerValues> pointer in _CurrentValueList)
             {
-                if (!this._PointerLayer.Children.Contains(pointer.Item1))
+                if (!_PointerLayer.Children.Contains(pointer.Item1))
                 {
-                    this._PointerLayer.Children.Add(pointer.Item1);
+                    _PointerLayer.Children.Add(pointer.Item1);
                 }
 
                 RotateTransform rotation = (pointer.Item1.RenderTransform as TransformGroup)?.Children.OfType<RotateTransform>().FirstOrDefault();
                 if (rotation != null)
                 {
-                    rotation.Angle = this.ToAngle(pointer.Item2.NewValue);
+                    rotation.Angle = ToAngle(pointer.Item2.NewValue);
                 }
             }
 
-            this.InvalidateVisual();
+            InvalidateVisual();
         }
 
         /// <summary>The angle (clockwise from the right) of a value on the scale; NaN lies at the start of the scale.</summary>
         private double ToAngle(double value)
         {
-            if (double.IsNaN(value) || this.MaxValue <= this.MinValue)
+            if (double.IsNaN(value) || MaxValue <= MinValue)
             {
-                return this.ScaleStartAngle;
+                return ScaleStartAngle;
             }
 
-            double ratio = (Math.Min(Math.Max(value, this.MinValue), this.MaxValue) - this.MinValue) / (this.MaxValue - this.MinValue);
-            return this.ScaleStartAngle + ratio * this.ScaleSweepAngle;
+            double ratio = (Math.Min(Math.Max(value, MinValue), MaxValue) - MinValue) / (MaxValue - MinValue);
+            return ScaleStartAngle + ratio * ScaleSweepAngle;
         }
 
         private FormattedText CreateText(string text, double fontSize, Brush brush) =>
-            new FormattedText(text, CultureInfo.CurrentUICulture, this.FlowDirection, new Typeface(this.FontFamily, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal),
+            new FormattedText(text, CultureInfo.CurrentUICulture, FlowDirection, new Typeface(FontFamily, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal),
                 Math.Max(1, fontSize), brush, VisualTreeHelper.GetDpi(this).PixelsPerDip);
 
         private static Point PointAt(Point center, double radius, double angle)
@@ -344,7 +344,7 @@ namespace Fdi.Ui.View.GaugeControl
 
         private void OnBandRangesChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
-            this.SetDynamicColorBands();
+            SetDynamicColorBands();
         }
 
         #endregion

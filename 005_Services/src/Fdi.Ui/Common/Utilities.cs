@@ -14,31 +14,31 @@ namespace Fdi.Ui.Common
     /// </summary>
     public sealed class DelegateCommand : ICommand
     {
-        private readonly Action<object> _Execute;
-        private readonly Func<object, bool> _CanExecute;
+        private readonly Action<object> _execute;
+        private readonly Func<object, bool> _canExecute;
 
         public DelegateCommand(Action<object> execute, Func<object, bool> canExecute = null)
         {
-            this._Execute = execute ?? throw new ArgumentNullException(nameof(execute));
-            this._CanExecute = canExecute;
+            _execute = execute ?? throw new ArgumentNullException(nameof(execute));
+            _canExecute = canExecute;
         }
 
         public event EventHandler CanExecuteChanged;
 
-        public bool CanExecute(object parameter) => this._CanExecute == null || this._CanExecute(parameter);
+        public bool CanExecute(object parameter) => _canExecute == null || _canExecute(parameter);
 
         public void Execute(object parameter)
         {
-            if (this.CanExecute(parameter))
+            if (CanExecute(parameter))
             {
-                this._Execute(parameter);
+                _execute(parameter);
             }
         }
 
         /// <summary>
         /// Tells the bound controls that CanExecute may have changed.
         /// </summary>
-        public void FireCanExecuteChanged() => this.CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+        public void FireCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
     }
 
     internal static class EnumExtensions
@@ -54,25 +54,25 @@ namespace Fdi.Ui.Common.Utilities
     /// </summary>
     public sealed class ManualAsyncResult<T> : IAsyncResult
     {
-        private readonly AsyncCallback _Callback;
-        private readonly ManualResetEvent _WaitHandle = new ManualResetEvent(false);
-        private T _Result;
-        private Exception _Failure;
-        private int _Completed;
+        private readonly AsyncCallback _callback;
+        private readonly ManualResetEvent _waitHandle = new ManualResetEvent(false);
+        private T _result;
+        private Exception _failure;
+        private int _completed;
 
         public ManualAsyncResult(AsyncCallback callback, object asyncState)
         {
-            this._Callback = callback;
-            this.AsyncState = asyncState;
+            _callback = callback;
+            AsyncState = asyncState;
         }
 
         public object AsyncState { get; }
 
-        public WaitHandle AsyncWaitHandle => this._WaitHandle;
+        public WaitHandle AsyncWaitHandle => _waitHandle;
 
         public bool CompletedSynchronously => false;
 
-        public bool IsCompleted => this._Completed != 0;
+        public bool IsCompleted => _completed != 0;
 
         /// <summary>
         /// Gets the result; throws the exception the operation failed with.
@@ -81,31 +81,31 @@ namespace Fdi.Ui.Common.Utilities
         {
             get
             {
-                this._WaitHandle.WaitOne();
-                if (this._Failure != null)
+                _waitHandle.WaitOne();
+                if (_failure != null)
                 {
-                    throw this._Failure;
+                    throw _failure;
                 }
 
-                return this._Result;
+                return _result;
             }
         }
 
-        public void ReportCompletion(T result) => this.Complete(result, null);
+        public void ReportCompletion(T result) => Complete(result, null);
 
-        public void ReportFailure(Exception exception) => this.Complete(default(T), exception ?? new InvalidOperationException());
+        public void ReportFailure(Exception exception) => Complete(default(T), exception ?? new InvalidOperationException());
 
         private void Complete(T result, Exception failure)
         {
-            if (Interlocked.Exchange(ref this._Completed, 1) != 0)
+            if (Interlocked.Exchange(ref _completed, 1) != 0)
             {
                 throw new InvalidOperationException("The operation is already completed.");
             }
 
-            this._Result = result;
-            this._Failure = failure;
-            this._WaitHandle.Set();
-            this._Callback?.Invoke(this);
+            _result = result;
+            _failure = failure;
+            _waitHandle.Set();
+            _callback?.Invoke(this);
         }
     }
 

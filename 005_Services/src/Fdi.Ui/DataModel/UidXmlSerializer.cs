@@ -11,7 +11,7 @@ namespace Fdi.Ui.DataModel
     /// </summary>
     internal static class UidXmlSerializer
     {
-        private static readonly XmlSerializer _Serializer = new XmlSerializer(typeof(UidLayoutInformation));
+        private static readonly XmlSerializer _serializer = new XmlSerializer(typeof(UidLayoutInformation));
 
         /// <summary>
         /// Serializes a UID document.
@@ -22,7 +22,7 @@ namespace Fdi.Ui.DataModel
         {
             using (var writer = new StringWriter())
             {
-                _Serializer.Serialize(writer, layoutInformation);
+                _serializer.Serialize(writer, layoutInformation);
                 return writer.ToString();
             }
         }
@@ -47,7 +47,7 @@ namespace Fdi.Ui.DataModel
             {
                 using (XmlReader reader = XmlReader.Create(new StringReader(uidXml), settings))
                 {
-                    return (UidLayoutInformation)_Serializer.Deserialize(reader);
+                    return (UidLayoutInformation)_serializer.Deserialize(reader);
                 }
             }
             catch (InvalidOperationException e)
@@ -68,9 +68,9 @@ namespace Fdi.Ui.DataModel
     {
         internal DataUpdateEventArgs(string nodePath, uFDI.Infrastructure.DeviceAccess.DataValue value, StatusCode statusCode)
         {
-            this.NodePath = nodePath;
-            this.Value = value;
-            this.StatusCode = statusCode;
+            NodePath = nodePath;
+            Value = value;
+            StatusCode = statusCode;
         }
 
         internal string NodePath { get; }

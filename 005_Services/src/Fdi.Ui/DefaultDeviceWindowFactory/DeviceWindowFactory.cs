@@ -14,7 +14,7 @@ namespace Fdi.Ui.DefaultDeviceWindowFactory
     internal partial class EddWindowBase
     {
         /// <summary>Identifies the window's overlay in the host.</summary>
-        internal Guid InvokeId => this._invokeId;
+        internal Guid InvokeId => _invokeId;
 
         /// <summary>A modal window disables the windows below it.</summary>
         internal bool IsModal { get; set; }
@@ -25,27 +25,27 @@ namespace Fdi.Ui.DefaultDeviceWindowFactory
     /// </summary>
     internal sealed class DeviceWindowFactory : IDeviceWindowFactory
     {
-        private readonly EditContextProvider _EditContextProvider;
-        private readonly ITrace _Trace;
-        private readonly string _CaptionOfMessageBox;
-        private readonly CultureInfo _Culture;
-        private readonly List<EddWindowBase> _Windows = new List<EddWindowBase>();
+        private readonly EditContextProvider _editContextProvider;
+        private readonly ITrace _trace;
+        private readonly string _captionOfMessageBox;
+        private readonly CultureInfo _culture;
+        private readonly List<EddWindowBase> _windows = new List<EddWindowBase>();
 
         internal DeviceWindowFactory(EditContextProvider editContextProvider, ITrace trace, string captionOfMessageBox, CultureInfo currentCulture)
         {
-            this._EditContextProvider = editContextProvider;
-            this._Trace = trace;
-            this._CaptionOfMessageBox = captionOfMessageBox;
-            this._Culture = currentCulture ?? Thread.CurrentThread.CurrentUICulture;
+            _editContextProvider = editContextProvider;
+            _trace = trace;
+            _captionOfMessageBox = captionOfMessageBox;
+            _culture = currentCulture ?? Thread.CurrentThread.CurrentUICulture;
         }
 
-        private Action<Guid, FrameworkElement, Overlay, bool> _OverlayEventHandlers;
+        private Action<Guid, FrameworkElement, Overlay, bool> _overlayEventHandlers;
 
         /// <summary>Raised by OverlayEventHandlerCallback: the views hide their WinForms charts while an overlay is shown.</summary>
         event Action<Guid, FrameworkElement, Overlay, bool> IDeviceWindowFactory.OverlayEventHandlerCallback
         {
-            add => this._OverlayEventHandlers += value;
-            remove => this._OverlayEventHandlers -= value;
+            add => _overlayEventHandlers += value;
+            remove => _overlayEventHandlers -= value;
         }
 
         public event Action<bool> PopupBusyChanged;
@@ -56,34 +56,34 @@ namespace Fdi.Ui.DefaultDeviceWindowFactory
         /// </summary>
         public IEddWindowBase CreateDeviceWindow(FrameworkElement content, IEditContext editContext, string title, bool isModal, bool showOkApplyCancel)
         {
-            IEditContext windowEditContext = showOkApplyCancel ? this._EditContextProvider?.Invoke(editContext) ?? editContext : editContext;
-            var window = new EddWindowBase(this, windowEditContext, this._Culture) { Title = title, ShowOkApplyCancel = showOkApplyCancel, IsModal = isModal };
+            IEditContext windowEditContext = showOkApplyCancel ? _editContextProvider?.Invoke(editContext) ?? editContext : editContext;
+            var window = new EddWindowBase(this, windowEditContext, _culture) { Title = title, ShowOkApplyCancel = showOkApplyCancel, IsModal = isModal };
             window.ContentControl.Content = content;
             window.Closed += (sender, e) =>
             {
-                this._Windows.Remove(window);
-                this.UpdateModalityStateOfAllWindows();
+                _windows.Remove(window);
+                UpdateModalityStateOfAllWindows();
                 if (windowEditContext != editContext)
                 {
                     (windowEditContext as IDisposable)?.Dispose();
                 }
             };
-            this._Windows.Add(window);
-            this.UpdateModalityStateOfAllWindows();
-            this.OverlayEventHandlerCallback(window.InvokeId, window, Overlay.PopupOverlay, true);
+            _windows.Add(window);
+            UpdateModalityStateOfAllWindows();
+            OverlayEventHandlerCallback(window.InvokeId, window, Overlay.PopupOverlay, true);
             return window;
         }
 
         public IAsyncResult BeginShowMessageBox(MessageBoxKind messageBoxKind, MessageBoxImage image, MessageBoxButton button, IEditContext editContext, object[] args, AsyncCallback callback, object asyncState)
         {
             var result = new ManualAsyncResult<MessageBoxResult>(callback, asyncState);
-            var resources = new ResourceManager(this._Culture.TwoLetterISOLanguageName == "ru" ? "Fdi.Ui.Resources.Resources-RU" : "Fdi.Ui.Resources.Resources-EN", typeof(DeviceWindowFactory).Assembly);
-            string text = string.Format(this._Culture, resources.GetString("RES_" + messageBoxKind) ?? messageBoxKind.ToString(), args ?? new object[0]);
+            var resources = new ResourceManager(_culture.TwoLetterISOLanguageName == "ru" ? "Fdi.Ui.Resources.Resources-RU" : "Fdi.Ui.Resources.Resources-EN", typeof(DeviceWindowFactory).Assembly);
+            string text = string.Format(_culture, resources.GetString("RES_" + messageBoxKind) ?? messageBoxKind.ToString(), args ?? new object[0]);
             Dispatcher.CurrentDispatcher.BeginInvoke(new Action(() =>
             {
                 try
                 {
-                    result.ReportCompletion(MessageBox.Show(text, this._CaptionOfMessageBox, button, image));
+                    result.ReportCompletion(MessageBox.Show(text, _captionOfMessageBox, button, image));
                 }
                 catch (Exception e)
                 {
@@ -98,11 +98,11 @@ namespace Fdi.Ui.DefaultDeviceWindowFactory
         /// <summary>
         /// A modal UIP keeps the host busy while it is open.
         /// </summary>
-        public IAsyncResult BeginUipWindowOpened(IRemoteUipWindow uipWindow, AsyncCallback callback, object asyncState) => this.UipWindowChanged(uipWindow, true, callback, asyncState);
+        public IAsyncResult BeginUipWindowOpened(IRemoteUipWindow uipWindow, AsyncCallback callback, object asyncState) => UipWindowChanged(uipWindow, true, callback, asyncState);
 
         public void EndUipWindowOpened(IAsyncResult asyncResult) => _ = ((ManualAsyncResult<bool>)asyncResult).Result;
 
-        public IAsyncResult BeginUipWindowClosed(IRemoteUipWindow uipWindow, AsyncCallback callback, object asyncState) => this.UipWindowChanged(uipWindow, false, callback, asyncState);
+        public IAsyncResult BeginUipWindowClosed(IRemoteUipWindow uipWindow, AsyncCallback callback, object asyncState) => UipWindowChanged(uipWindow, false, callback, asyncState);
 
         public void EndUipWindowClosed(IAsyncResult asyncResult) => _ = ((ManualAsyncResult<bool>)asyncResult).Result;
 
@@ -111,29 +111,29 @@ namespace Fdi.Ui.DefaultDeviceWindowFactory
             var result = new ManualAsyncResult<bool>(callback, asyncState);
             if (uipWindow.UipInfo.IsModal)
             {
-                this.OverlayPopupHandlerCallback(opened);
+                OverlayPopupHandlerCallback(opened);
             }
 
             result.ReportCompletion(true);
             return result;
         }
 
-        internal void OverlayEventHandlerCallback(Guid invokeId, FrameworkElement content, Overlay overlay, bool show) => this._OverlayEventHandlers?.Invoke(invokeId, content, overlay, show);
+        internal void OverlayEventHandlerCallback(Guid invokeId, FrameworkElement content, Overlay overlay, bool show) => _overlayEventHandlers?.Invoke(invokeId, content, overlay, show);
 
-        internal void OverlayPopupHandlerCallback(bool busy) => this.PopupBusyChanged?.Invoke(busy);
+        internal void OverlayPopupHandlerCallback(bool busy) => PopupBusyChanged?.Invoke(busy);
 
         /// <summary>
         /// Enables the topmost modal window and the ones above it; disables the ones below.
         /// </summary>
         internal void UpdateModalityStateOfAllWindows()
         {
-            int topModal = this._Windows.FindLastIndex(w => w.IsModal);
-            for (int i = 0; i < this._Windows.Count; i++)
+            int topModal = _windows.FindLastIndex(w => w.IsModal);
+            for (int i = 0; i < _windows.Count; i++)
             {
-                this._Windows[i].IsEnabled = i >= topModal;
+                _windows[i].IsEnabled = i >= topModal;
             }
         }
 
-        internal void Trace(TraceEventTypes eventType, string message) => this._Trace?.TraceEvent(eventType, "DeviceWindowFactory", message);
+        internal void Trace(TraceEventTypes eventType, string message) => _trace?.TraceEvent(eventType, "DeviceWindowFactory", message);
     }
 }

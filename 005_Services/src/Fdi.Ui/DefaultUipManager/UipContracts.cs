@@ -86,26 +86,26 @@ namespace Fdi.Ui.DefaultUipManager
     /// </summary>
     public abstract class UipServiceBase : IUipServiceContract, IDisposable
     {
-        private readonly IUipInfo _UipInfo;
-        private IUipServiceCallbackContract _CallbackChannel;
+        private readonly IUipInfo _uipInfo;
+        private IUipServiceCallbackContract _callbackChannel;
 
         protected UipServiceBase(IUipInfo uipInfo)
         {
-            this._UipInfo = uipInfo;
+            _uipInfo = uipInfo;
         }
 
         public void Connect()
         {
-            this._CallbackChannel = this.GetCallbackChannel(OperationContext.Current);
-            ((RunningUip)this._UipInfo).HostProcessConnectedToUipService(this._CallbackChannel);
+            _callbackChannel = GetCallbackChannel(OperationContext.Current);
+            ((RunningUip)_uipInfo).HostProcessConnectedToUipService(_callbackChannel);
         }
 
-        public void Disconnect() => ((RunningUip)this._UipInfo).HostProcessDisconnectingFromUipService();
+        public void Disconnect() => ((RunningUip)_uipInfo).HostProcessDisconnectingFromUipService();
 
         /// <summary>
         /// Drops the host process's channel, so that RunningUip can go on to close the service host.
         /// </summary>
-        public void Dispose() => (this._CallbackChannel as ICommunicationObject)?.Abort();
+        public void Dispose() => (_callbackChannel as ICommunicationObject)?.Abort();
 
         protected abstract IUipServiceCallbackContract GetCallbackChannel(OperationContext operationContext);
     }
@@ -115,11 +115,11 @@ namespace Fdi.Ui.DefaultUipManager
     /// </summary>
     internal sealed class FaultHandledUipServiceCallbackProxy : IUipServiceCallbackContract
     {
-        private readonly IUipServiceCallbackContract _Inner;
+        private readonly IUipServiceCallbackContract _inner;
 
         internal FaultHandledUipServiceCallbackProxy(IUipServiceCallbackContract inner)
         {
-            this._Inner = inner;
+            _inner = inner;
         }
 
         private static T End<T>(Func<T> end)
@@ -135,19 +135,19 @@ namespace Fdi.Ui.DefaultUipManager
         }
 
         public IAsyncResult BeginCreateUipHostWindow(string assemblyPath, string title, bool isModal, string currentCountry, string currentCulture, AsyncCallback callback, object asyncState)
-            => this._Inner.BeginCreateUipHostWindow(assemblyPath, title, isModal, currentCountry, currentCulture, callback, asyncState);
-        public IntPtr EndCreateUipHostWindow(IAsyncResult asyncResult) => End(() => this._Inner.EndCreateUipHostWindow(asyncResult));
+            => _inner.BeginCreateUipHostWindow(assemblyPath, title, isModal, currentCountry, currentCulture, callback, asyncState);
+        public IntPtr EndCreateUipHostWindow(IAsyncResult asyncResult) => End(() => _inner.EndCreateUipHostWindow(asyncResult));
         public IAsyncResult BeginShowUip(string systemLabel, Context context, TraceEventTypes traceLevel, AsyncCallback callback, object asyncState)
-            => this._Inner.BeginShowUip(systemLabel, context, traceLevel, callback, asyncState);
-        public void EndShowUip(IAsyncResult asyncResult) => End(() => { this._Inner.EndShowUip(asyncResult); return true; });
-        public IAsyncResult BeginActivate(AsyncCallback callback, object asyncState) => this._Inner.BeginActivate(callback, asyncState);
-        public void EndActivate(IAsyncResult asyncResult) => End(() => { this._Inner.EndActivate(asyncResult); return true; });
-        public IAsyncResult BeginSetTraceLevel(TraceEventTypes traceLevel, AsyncCallback callback, object asyncState) => this._Inner.BeginSetTraceLevel(traceLevel, callback, asyncState);
-        public void EndSetTraceLevel(IAsyncResult asyncResult) => End(() => { this._Inner.EndSetTraceLevel(asyncResult); return true; });
-        public IAsyncResult BeginRequestClose(AsyncCallback callback, object asyncState) => this._Inner.BeginRequestClose(callback, asyncState);
-        public bool EndRequestClose(IAsyncResult asyncResult) => End(() => this._Inner.EndRequestClose(asyncResult));
-        public IAsyncResult BeginShutdown(AsyncCallback callback, object asyncState) => this._Inner.BeginShutdown(callback, asyncState);
-        public void EndShutdown(IAsyncResult asyncResult) => End(() => { this._Inner.EndShutdown(asyncResult); return true; });
+            => _inner.BeginShowUip(systemLabel, context, traceLevel, callback, asyncState);
+        public void EndShowUip(IAsyncResult asyncResult) => End(() => { _inner.EndShowUip(asyncResult); return true; });
+        public IAsyncResult BeginActivate(AsyncCallback callback, object asyncState) => _inner.BeginActivate(callback, asyncState);
+        public void EndActivate(IAsyncResult asyncResult) => End(() => { _inner.EndActivate(asyncResult); return true; });
+        public IAsyncResult BeginSetTraceLevel(TraceEventTypes traceLevel, AsyncCallback callback, object asyncState) => _inner.BeginSetTraceLevel(traceLevel, callback, asyncState);
+        public void EndSetTraceLevel(IAsyncResult asyncResult) => End(() => { _inner.EndSetTraceLevel(asyncResult); return true; });
+        public IAsyncResult BeginRequestClose(AsyncCallback callback, object asyncState) => _inner.BeginRequestClose(callback, asyncState);
+        public bool EndRequestClose(IAsyncResult asyncResult) => End(() => _inner.EndRequestClose(asyncResult));
+        public IAsyncResult BeginShutdown(AsyncCallback callback, object asyncState) => _inner.BeginShutdown(callback, asyncState);
+        public void EndShutdown(IAsyncResult asyncResult) => End(() => { _inner.EndShutdown(asyncResult); return true; });
     }
 
     internal static class Win32

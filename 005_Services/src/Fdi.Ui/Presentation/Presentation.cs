@@ -20,30 +20,30 @@ namespace Fdi.Ui.Presentation
     /// </summary>
     internal sealed class DeviceInstanceUiManager : IDeviceInstanceUiManager
     {
-        private readonly RegionInfo _CurrentCountry;
-        private readonly CultureInfo _CurrentCulture;
-        private readonly UidSettings _UidSettings;
+        private readonly RegionInfo _currentCountry;
+        private readonly CultureInfo _currentCulture;
+        private readonly UidSettings _uidSettings;
 
         internal DeviceInstanceUiManager(IDeviceInstanceUiManagerClientSite clientSite, ViewsFactory viewFactory, RegionInfo currentCountry, CultureInfo currentCulture, UidSettings uidSettings)
         {
-            this.ClientSite = clientSite ?? throw new ArgumentNullException(nameof(clientSite));
-            this.DefaultViewFactory = viewFactory;
-            this._CurrentCountry = currentCountry;
-            this._CurrentCulture = currentCulture;
-            this._UidSettings = uidSettings;
+            ClientSite = clientSite ?? throw new ArgumentNullException(nameof(clientSite));
+            DefaultViewFactory = viewFactory;
+            _currentCountry = currentCountry;
+            _currentCulture = currentCulture;
+            _uidSettings = uidSettings;
         }
 
         internal IDeviceInstanceUiManagerClientSite ClientSite { get; }
 
         internal ViewsFactory DefaultViewFactory { get; }
 
-        public IDeviceWindowFactory WindowFactory => this.ClientSite.WindowFactory;
+        public IDeviceWindowFactory WindowFactory => ClientSite.WindowFactory;
 
         public IAsyncResult BeginCreateUidRenderer(string nodePath, IEditContext editContext, Context context, TraceEventTypes traceLevel, AsyncCallback callback, object asyncState)
         {
             var result = new ManualAsyncResult<IUidRenderer>(callback, asyncState);
-            var renderer = new UidRenderer(nodePath, editContext, this, this.ClientSite.Trace, false, traceLevel, context,
-                this._CurrentCountry, this._CurrentCulture, this.DefaultViewFactory, this._UidSettings);
+            var renderer = new UidRenderer(nodePath, editContext, this, ClientSite.Trace, false, traceLevel, context,
+                _currentCountry, _currentCulture, DefaultViewFactory, _uidSettings);
             renderer.InitializationCompletedEvent += (sender, e) =>
             {
                 if (e.Exception == null)
@@ -66,20 +66,20 @@ namespace Fdi.Ui.Presentation
     /// </summary>
     internal sealed class MenuActionController : IDisposable
     {
-        private readonly DeviceContext _DeviceContext;
-        private readonly IUidRendererState _RendererState;
-        private ActionT[] _InitActions;
-        private ActionT[] _PreEditActions;
-        private ActionT[] _PostEditActions;
-        private ActionT[] _ExitActions;
-        private int _Usages;
+        private readonly DeviceContext _deviceContext;
+        private readonly IUidRendererState _rendererState;
+        private ActionT[] _initActions;
+        private ActionT[] _preEditActions;
+        private ActionT[] _postEditActions;
+        private ActionT[] _exitActions;
+        private int _usages;
 
         internal MenuActionController(DeviceContext deviceContext, IUidRendererState rendererState, MenuActionController parent)
         {
-            this._DeviceContext = deviceContext;
-            this._RendererState = rendererState;
-            this.InvokePostEditActions = parent?.InvokePostEditActions ?? true;
-            this.InvokeExitActions = parent?.InvokeExitActions ?? true;
+            _deviceContext = deviceContext;
+            _rendererState = rendererState;
+            InvokePostEditActions = parent?.InvokePostEditActions ?? true;
+            InvokeExitActions = parent?.InvokeExitActions ?? true;
         }
 
         internal bool InvokePostEditActions { get; set; }
@@ -88,10 +88,10 @@ namespace Fdi.Ui.Presentation
 
         internal void SetActions(ActionListT initActions, ActionListT preEditActions, ActionListT postEditActions, ActionListT exitActions)
         {
-            this._InitActions = initActions?.Action;
-            this._PreEditActions = preEditActions?.Action;
-            this._PostEditActions = postEditActions?.Action;
-            this._ExitActions = exitActions?.Action;
+            _initActions = initActions?.Action;
+            _preEditActions = preEditActions?.Action;
+            _postEditActions = postEditActions?.Action;
+            _exitActions = exitActions?.Action;
         }
 
         /// <summary>
@@ -99,18 +99,18 @@ namespace Fdi.Ui.Presentation
         /// </summary>
         internal void InitializeUsage(Action<bool> continuation)
         {
-            ActionT[] actions = (this._InitActions ?? new ActionT[0]).Concat(this._PreEditActions ?? new ActionT[0]).ToArray();
-            if (this._Usages++ > 0 || actions.Length == 0)
+            ActionT[] actions = (_initActions ?? new ActionT[0]).Concat(_preEditActions ?? new ActionT[0]).ToArray();
+            if (_usages++ > 0 || actions.Length == 0)
             {
                 continuation(true);
                 return;
             }
 
-            this._DeviceContext.ExecuteAction(actions[0].Label, actions[0].Help, actions, ActionType.ImplicitAction, succeeded =>
+            _deviceContext.ExecuteAction(actions[0].Label, actions[0].Help, actions, ActionType.ImplicitAction, succeeded =>
             {
                 if (!succeeded)
                 {
-                    this._Usages--;
+                    _usages--;
                 }
 
                 continuation(succeeded);
@@ -123,21 +123,21 @@ namespace Fdi.Ui.Presentation
         /// </summary>
         internal void UninitializeUsage(Action continuation)
         {
-            if (this._Usages == 0 || --this._Usages > 0)
+            if (_usages == 0 || --_usages > 0)
             {
                 continuation();
                 return;
             }
 
-            ActionT[] actions = (this.InvokePostEditActions ? this._PostEditActions ?? new ActionT[0] : new ActionT[0])
-                .Concat(this.InvokeExitActions ? this._ExitActions ?? new ActionT[0] : new ActionT[0]).ToArray();
+            ActionT[] actions = (InvokePostEditActions ? _postEditActions ?? new ActionT[0] : new ActionT[0])
+                .Concat(InvokeExitActions ? _exitActions ?? new ActionT[0] : new ActionT[0]).ToArray();
             if (actions.Length == 0)
             {
                 continuation();
                 return;
             }
 
-            this._DeviceContext.ExecuteAction(actions[0].Label, actions[0].Help, actions, ActionType.ImplicitAction, succeeded =>
+            _deviceContext.ExecuteAction(actions[0].Label, actions[0].Help, actions, ActionType.ImplicitAction, succeeded =>
             {
                 continuation();
                 return null;
@@ -149,10 +149,10 @@ namespace Fdi.Ui.Presentation
         /// </summary>
         public void Dispose()
         {
-            if (this._Usages > 0)
+            if (_usages > 0)
             {
-                this._Usages = 1;
-                this.UninitializeUsage(() => this._RendererState.Trace.TraceEvent(TraceEventTypes.Verbose, "Menu released while in use."));
+                _usages = 1;
+                UninitializeUsage(() => _rendererState.Trace.TraceEvent(TraceEventTypes.Verbose, "Menu released while in use."));
             }
         }
     }
@@ -162,13 +162,13 @@ namespace Fdi.Ui.Presentation
     /// </summary>
     internal sealed class ExceptionSafeViewsFactory : ViewsFactory
     {
-        private readonly ViewsFactory _Inner;
-        private readonly ITrace _Trace;
+        private readonly ViewsFactory _inner;
+        private readonly ITrace _trace;
 
         internal ExceptionSafeViewsFactory(ViewsFactory inner, ITrace trace)
         {
-            this._Inner = inner;
-            this._Trace = trace;
+            _inner = inner;
+            _trace = trace;
         }
 
         private T Create<T>(Func<T> create, object viewModel) where T : class
@@ -179,34 +179,34 @@ namespace Fdi.Ui.Presentation
             }
             catch (Exception e)
             {
-                this._Trace.TraceEvent(TraceEventTypes.Error, $"Failed to create the view of {viewModel}: {e}");
+                _trace.TraceEvent(TraceEventTypes.Error, $"Failed to create the view of {viewModel}: {e}");
                 return null;
             }
         }
 
-        public override void SetLocalizedResources(LocalizedResources localizesResources, CultureInfo currentCulture) => this._Inner.SetLocalizedResources(localizesResources, currentCulture);
-        public override FrameworkElement CreateRootMenuView(IRootMenuViewModel viewModel) => this.Create(() => this._Inner.CreateRootMenuView(viewModel), viewModel);
-        public override FrameworkElement CreateRootMenuItemView(IMenuItemViewModel viewModel) => this.Create(() => this._Inner.CreateRootMenuItemView(viewModel), viewModel);
-        public override FrameworkElement CreateUidLayoutView(IMenuLayoutViewModel viewModel) => this.Create(() => this._Inner.CreateUidLayoutView(viewModel), viewModel);
-        public override FrameworkElement CreateInLayoutMenuView(IInLayoutMenuViewModel viewModel) => this.Create(() => this._Inner.CreateInLayoutMenuView(viewModel), viewModel);
-        public override FrameworkElement CreateInLayoutMenuItemView(IMenuItemViewModel viewModel) => this.Create(() => this._Inner.CreateInLayoutMenuItemView(viewModel), viewModel);
-        public override FrameworkElement CreateUidPluginView(IPluginViewModel viewModel) => this.Create(() => this._Inner.CreateUidPluginView(viewModel), viewModel);
-        public override FrameworkElement CreateUidImageView(IImageViewModel viewModel) => this.Create(() => this._Inner.CreateUidImageView(viewModel), viewModel);
-        public override FrameworkElement CreateUidTextView(ITextViewModel viewModel) => this.Create(() => this._Inner.CreateUidTextView(viewModel), viewModel);
-        public override ITabView CreateUidTabView(UidLayoutSettings layoutSettings) => this.Create(() => this._Inner.CreateUidTabView(layoutSettings), layoutSettings);
-        public override FrameworkElement CreateUidPageView(IPageViewModel viewModel) => this.Create(() => this._Inner.CreateUidPageView(viewModel), viewModel);
-        public override FrameworkElement CreateUidGroupView(IMenuLayoutViewModel viewModel) => this.Create(() => this._Inner.CreateUidGroupView(viewModel), viewModel);
-        public override FrameworkElement CreateUidChartView(IChartViewModel viewModel) => this.Create(() => this._Inner.CreateUidChartView(viewModel), viewModel);
-        public override FrameworkElement CreateUidGraphView(IGraphViewModel viewModel) => this.Create(() => this._Inner.CreateUidGraphView(viewModel), viewModel);
-        public override FrameworkElement CreateUidParameterView(IParameterViewModelBase viewModel) => this.Create(() => this._Inner.CreateUidParameterView(viewModel), viewModel);
-        public override FrameworkElement CreateUidTableView(ITableViewModel viewModel) => this.Create(() => this._Inner.CreateUidTableView(viewModel), viewModel);
-        public override FrameworkElement CreateUidTableItemView(IViewModelBase viewModel) => this.Create(() => this._Inner.CreateUidTableItemView(viewModel), viewModel);
-        public override FrameworkElement CreateUidGridView(IGridViewModel viewModel) => this.Create(() => this._Inner.CreateUidGridView(viewModel), viewModel);
-        public override FrameworkElement CreateUidActionView(IActionViewModel viewModel) => this.Create(() => this._Inner.CreateUidActionView(viewModel), viewModel);
-        public override FrameworkElement CreateUidWindowButtonView(IWindowButtonViewModel viewModel) => this.Create(() => this._Inner.CreateUidWindowButtonView(viewModel), viewModel);
-        public override FrameworkElement CreateUidActionAreaView(IUipActionAreaViewModel viewModel) => this.Create(() => this._Inner.CreateUidActionAreaView(viewModel), viewModel);
-        public override FrameworkElement CreatePendingActionView(IPendingActionViewModel viewModel) => this.Create(() => this._Inner.CreatePendingActionView(viewModel), viewModel);
-        public override FrameworkElement CreateSingleLayoutItemWindowView(ISingleLayoutItemWindowViewModel viewModel) => this.Create(() => this._Inner.CreateSingleLayoutItemWindowView(viewModel), viewModel);
+        public override void SetLocalizedResources(LocalizedResources localizesResources, CultureInfo currentCulture) => _inner.SetLocalizedResources(localizesResources, currentCulture);
+        public override FrameworkElement CreateRootMenuView(IRootMenuViewModel viewModel) => Create(() => _inner.CreateRootMenuView(viewModel), viewModel);
+        public override FrameworkElement CreateRootMenuItemView(IMenuItemViewModel viewModel) => Create(() => _inner.CreateRootMenuItemView(viewModel), viewModel);
+        public override FrameworkElement CreateUidLayoutView(IMenuLayoutViewModel viewModel) => Create(() => _inner.CreateUidLayoutView(viewModel), viewModel);
+        public override FrameworkElement CreateInLayoutMenuView(IInLayoutMenuViewModel viewModel) => Create(() => _inner.CreateInLayoutMenuView(viewModel), viewModel);
+        public override FrameworkElement CreateInLayoutMenuItemView(IMenuItemViewModel viewModel) => Create(() => _inner.CreateInLayoutMenuItemView(viewModel), viewModel);
+        public override FrameworkElement CreateUidPluginView(IPluginViewModel viewModel) => Create(() => _inner.CreateUidPluginView(viewModel), viewModel);
+        public override FrameworkElement CreateUidImageView(IImageViewModel viewModel) => Create(() => _inner.CreateUidImageView(viewModel), viewModel);
+        public override FrameworkElement CreateUidTextView(ITextViewModel viewModel) => Create(() => _inner.CreateUidTextView(viewModel), viewModel);
+        public override ITabView CreateUidTabView(UidLayoutSettings layoutSettings) => Create(() => _inner.CreateUidTabView(layoutSettings), layoutSettings);
+        public override FrameworkElement CreateUidPageView(IPageViewModel viewModel) => Create(() => _inner.CreateUidPageView(viewModel), viewModel);
+        public override FrameworkElement CreateUidGroupView(IMenuLayoutViewModel viewModel) => Create(() => _inner.CreateUidGroupView(viewModel), viewModel);
+        public override FrameworkElement CreateUidChartView(IChartViewModel viewModel) => Create(() => _inner.CreateUidChartView(viewModel), viewModel);
+        public override FrameworkElement CreateUidGraphView(IGraphViewModel viewModel) => Create(() => _inner.CreateUidGraphView(viewModel), viewModel);
+        public override FrameworkElement CreateUidParameterView(IParameterViewModelBase viewModel) => Create(() => _inner.CreateUidParameterView(viewModel), viewModel);
+        public override FrameworkElement CreateUidTableView(ITableViewModel viewModel) => Create(() => _inner.CreateUidTableView(viewModel), viewModel);
+        public override FrameworkElement CreateUidTableItemView(IViewModelBase viewModel) => Create(() => _inner.CreateUidTableItemView(viewModel), viewModel);
+        public override FrameworkElement CreateUidGridView(IGridViewModel viewModel) => Create(() => _inner.CreateUidGridView(viewModel), viewModel);
+        public override FrameworkElement CreateUidActionView(IActionViewModel viewModel) => Create(() => _inner.CreateUidActionView(viewModel), viewModel);
+        public override FrameworkElement CreateUidWindowButtonView(IWindowButtonViewModel viewModel) => Create(() => _inner.CreateUidWindowButtonView(viewModel), viewModel);
+        public override FrameworkElement CreateUidActionAreaView(IUipActionAreaViewModel viewModel) => Create(() => _inner.CreateUidActionAreaView(viewModel), viewModel);
+        public override FrameworkElement CreatePendingActionView(IPendingActionViewModel viewModel) => Create(() => _inner.CreatePendingActionView(viewModel), viewModel);
+        public override FrameworkElement CreateSingleLayoutItemWindowView(ISingleLayoutItemWindowViewModel viewModel) => Create(() => _inner.CreateSingleLayoutItemWindowView(viewModel), viewModel);
     }
 
     /// <summary>
@@ -216,8 +216,8 @@ namespace Fdi.Ui.Presentation
     {
         internal WindowInfo(IEddWindowBase deviceWindow, IDisposable viewModel)
         {
-            this.DeviceWindow = deviceWindow;
-            this.ViewModel = viewModel;
+            DeviceWindow = deviceWindow;
+            ViewModel = viewModel;
         }
 
         internal IEddWindowBase DeviceWindow { get; }
@@ -230,15 +230,15 @@ namespace Fdi.Ui.Presentation
     /// </summary>
     internal sealed class WindowManager
     {
-        private readonly IUidRendererState _RendererState;
-        private readonly Dictionary<string, WindowInfo> _Windows = new Dictionary<string, WindowInfo>();
+        private readonly IUidRendererState _rendererState;
+        private readonly Dictionary<string, WindowInfo> _windows = new Dictionary<string, WindowInfo>();
 
         internal WindowManager(IUidRendererState rendererState)
         {
-            this._RendererState = rendererState;
+            _rendererState = rendererState;
         }
 
-        internal WindowInfo this[string nodePath] => this._Windows.TryGetValue(nodePath, out WindowInfo info) ? info : null;
+        internal WindowInfo this[string nodePath] => _windows.TryGetValue(nodePath, out WindowInfo info) ? info : null;
 
         internal void OpenDetailsWindow(DeviceContext deviceContext, MenuLayoutViewModelBase parentViewModel, MenuReferenceT menuReference, bool isModal)
         {
@@ -250,14 +250,14 @@ namespace Fdi.Ui.Presentation
 
             // A dialog shows OK/Apply/Cancel over the nested edit context of its window: its content is built on a device context over that one.
             var content = new ContentControl();
-            WindowInfo window = this.Open(menuReference.NodePath, null, content, deviceContext, menuReference.Label, isModal, isModal);
+            WindowInfo window = Open(menuReference.NodePath, null, content, deviceContext, menuReference.Label, isModal, isModal);
             if (!isModal)
             {
-                this.ShowDetails(window, content, deviceContext, parentViewModel, menuReference, false);
+                ShowDetails(window, content, deviceContext, parentViewModel, menuReference, false);
                 return;
             }
 
-            new DeviceContext(this._RendererState, window.DeviceWindow.EditContext, (dialogContext, e) =>
+            new DeviceContext(_rendererState, window.DeviceWindow.EditContext, (dialogContext, e) =>
             {
                 if (this[menuReference.NodePath] != window)
                 {
@@ -266,11 +266,11 @@ namespace Fdi.Ui.Presentation
                 else if (e != null)
                 {
                     window.DeviceWindow.BeginClose(null, null);
-                    this._RendererState.ShowMessageBox(MessageBoxKind.FailedToInitializeMenu, "'" + menuReference.Label + "'");
+                    _rendererState.ShowMessageBox(MessageBoxKind.FailedToInitializeMenu, "'" + menuReference.Label + "'");
                 }
                 else
                 {
-                    this.ShowDetails(window, content, dialogContext, parentViewModel, menuReference, true);
+                    ShowDetails(window, content, dialogContext, parentViewModel, menuReference, true);
                 }
             });
         }
@@ -278,13 +278,13 @@ namespace Fdi.Ui.Presentation
         private void ShowDetails(WindowInfo window, ContentControl content, DeviceContext deviceContext, MenuLayoutViewModelBase parentViewModel, MenuReferenceT menuReference, bool isModal)
         {
             var layoutContext = new UidLayoutContext((parentViewModel?.LayoutContext.NestingLevel ?? 0) + 1, isModal, false, false, false);
-            var viewModel = new MenuLayoutViewModel(this._RendererState, deviceContext, layoutContext, parentViewModel, menuReference);
+            var viewModel = new MenuLayoutViewModel(_rendererState, deviceContext, layoutContext, parentViewModel, menuReference);
             window.ViewModel = viewModel;
-            content.Content = this._RendererState.ViewFactory.CreateUidLayoutView(viewModel);
+            content.Content = _rendererState.ViewFactory.CreateUidLayoutView(viewModel);
             if (content.Content == null)
             {
                 window.DeviceWindow.BeginClose(null, null);
-                this._RendererState.ShowMessageBox(MessageBoxKind.FailedToInitializeMenu, "'" + menuReference.Label + "'");
+                _rendererState.ShowMessageBox(MessageBoxKind.FailedToInitializeMenu, "'" + menuReference.Label + "'");
                 return;
             }
 
@@ -293,7 +293,7 @@ namespace Fdi.Ui.Presentation
                 if (!succeeded)
                 {
                     window.DeviceWindow.BeginClose(null, null);
-                    this._RendererState.ShowMessageBox(MessageBoxKind.FailedToInitializeMenu, "'" + menuReference.Label + "'");
+                    _rendererState.ShowMessageBox(MessageBoxKind.FailedToInitializeMenu, "'" + menuReference.Label + "'");
                 }
             });
         }
@@ -309,12 +309,12 @@ namespace Fdi.Ui.Presentation
 
             // A table shown as a link opens its own table view, disposed with the window.
             TableViewModel table = singleLayoutItemViewModel.LayoutItem is MenuReferenceT menuReference && menuReference.StyleSpecified && menuReference.Style == MenuStyleT.Table
-                ? new TableViewModel(this._RendererState, deviceContext, new UidLayoutContext(parentViewModel.LayoutContext.NestingLevel + 1, singleLayoutItemViewModel.DisplayAsModal, false, false, false), parentViewModel, menuReference)
+                ? new TableViewModel(_rendererState, deviceContext, new UidLayoutContext(parentViewModel.LayoutContext.NestingLevel + 1, singleLayoutItemViewModel.DisplayAsModal, false, false, false), parentViewModel, menuReference)
                 : null;
-            FrameworkElement view = table != null ? this._RendererState.ViewFactory.CreateUidTableView(table) : this._RendererState.ViewFactory.CreateSingleLayoutItemWindowView(singleLayoutItemViewModel);
+            FrameworkElement view = table != null ? _rendererState.ViewFactory.CreateUidTableView(table) : _rendererState.ViewFactory.CreateSingleLayoutItemWindowView(singleLayoutItemViewModel);
             if (view != null)
             {
-                this.Open(key, table, view, deviceContext, singleLayoutItemViewModel.Label, singleLayoutItemViewModel.DisplayAsModal);
+                Open(key, table, view, deviceContext, singleLayoutItemViewModel.Label, singleLayoutItemViewModel.DisplayAsModal);
             }
             else
             {
@@ -324,7 +324,7 @@ namespace Fdi.Ui.Presentation
 
         internal void CloseAllWindows()
         {
-            foreach (WindowInfo window in this._Windows.Values.ToList())
+            foreach (WindowInfo window in _windows.Values.ToList())
             {
                 window.DeviceWindow.BeginClose(null, null);
             }
@@ -332,7 +332,7 @@ namespace Fdi.Ui.Presentation
 
         internal void EnableAllWindows(bool enabled)
         {
-            foreach (UIElement window in this._Windows.Values.Select(w => w.DeviceWindow).OfType<UIElement>())
+            foreach (UIElement window in _windows.Values.Select(w => w.DeviceWindow).OfType<UIElement>())
             {
                 window.IsEnabled = enabled;
             }
@@ -340,12 +340,12 @@ namespace Fdi.Ui.Presentation
 
         private WindowInfo Open(string key, IDisposable viewModel, FrameworkElement view, DeviceContext deviceContext, string title, bool isModal, bool showOkApplyCancel = false)
         {
-            IEddWindowBase deviceWindow = this._RendererState.DeviceInstanceUiManager.WindowFactory.CreateDeviceWindow(view, deviceContext.EditContext, title, isModal, showOkApplyCancel);
+            IEddWindowBase deviceWindow = _rendererState.DeviceInstanceUiManager.WindowFactory.CreateDeviceWindow(view, deviceContext.EditContext, title, isModal, showOkApplyCancel);
             var window = new WindowInfo(deviceWindow, viewModel);
-            this._Windows[key] = window;
+            _windows[key] = window;
             deviceWindow.Closed += (sender, e) =>
             {
-                this._Windows.Remove(key);
+                _windows.Remove(key);
                 window.ViewModel?.Dispose();
             };
             return window;

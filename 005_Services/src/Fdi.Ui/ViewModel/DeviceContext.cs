@@ -19,11 +19,11 @@ namespace Fdi.Ui.ViewModel
     {
         internal ActionExecutionInfo(string label, string help, ActionT[] actions, ActionType actionType, Func<bool, ActionExecutionInfo> completion)
         {
-            this.Label = label;
-            this.Help = help;
-            this.Actions = actions;
-            this.ActionType = actionType;
-            this.Completion = completion;
+            Label = label;
+            Help = help;
+            Actions = actions;
+            ActionType = actionType;
+            Completion = completion;
         }
 
         internal string Label { get; }
@@ -39,42 +39,42 @@ namespace Fdi.Ui.ViewModel
     /// </summary>
     internal sealed class DeviceContext
     {
-        private readonly IUidRendererState _RendererState;
-        private int _References;
+        private readonly IUidRendererState _rendererState;
+        private int _references;
 
         /// <summary>
         /// Creates the layout subscription of the edit context; creationCompleted is called on the owner thread.
         /// </summary>
         internal DeviceContext(IUidRendererState rendererState, IEditContext editContext, Action<DeviceContext, Exception> creationCompleted)
         {
-            this._RendererState = rendererState;
-            this.EditContext = editContext;
-            this.LayoutSubscriptionManager = new Fdi.Ui.DataModel.LayoutSubscriptionManager(editContext.DeviceModel, rendererState, e => creationCompleted(this, e));
+            _rendererState = rendererState;
+            EditContext = editContext;
+            LayoutSubscriptionManager = new Fdi.Ui.DataModel.LayoutSubscriptionManager(editContext.DeviceModel, rendererState, e => creationCompleted(this, e));
         }
 
         internal event EventHandler Uninitialized;
 
         internal IEditContext EditContext { get; }
 
-        internal IDeviceModel DeviceModel => this.EditContext.DeviceModel;
+        internal IDeviceModel DeviceModel => EditContext.DeviceModel;
 
         internal Fdi.Ui.DataModel.LayoutSubscriptionManager LayoutSubscriptionManager { get; }
 
-        internal bool IsOnline => this._RendererState.Context == Context.Online;
+        internal bool IsOnline => _rendererState.Context == Context.Online;
 
-        internal void AddReference() => this._References++;
+        internal void AddReference() => _references++;
 
         /// <summary>
         /// Releases one holder; the last one deletes the layout subscription and raises Uninitialized.
         /// </summary>
         internal void ReleaseReference()
         {
-            if (--this._References > 0)
+            if (--_references > 0)
             {
                 return;
             }
 
-            this.LayoutSubscriptionManager.Uninitialize(e => this.Uninitialized?.Invoke(this, EventArgs.Empty));
+            LayoutSubscriptionManager.Uninitialize(e => Uninitialized?.Invoke(this, EventArgs.Empty));
         }
 
         /// <summary>
@@ -89,14 +89,14 @@ namespace Fdi.Ui.ViewModel
             {
                 if (invocation != null)
                 {
-                    this.DeviceModel.CancelInvokeAction(invocation);
+                    DeviceModel.CancelInvokeAction(invocation);
                 }
 
                 pendingAction.CancelCurrentActionRequest();
             });
-            pendingAction = new PendingActionViewModel(this._RendererState, abortCommand, label, help);
-            FrameworkElement view = this._RendererState.ViewFactory.CreatePendingActionView(pendingAction);
-            IEddWindowBase window = view == null ? null : this._RendererState.DeviceInstanceUiManager.WindowFactory.CreateDeviceWindow(view, this.EditContext, label, true, false);
+            pendingAction = new PendingActionViewModel(_rendererState, abortCommand, label, help);
+            FrameworkElement view = _rendererState.ViewFactory.CreatePendingActionView(pendingAction);
+            IEddWindowBase window = view == null ? null : _rendererState.DeviceInstanceUiManager.WindowFactory.CreateDeviceWindow(view, EditContext, label, true, false);
             if (window != null)
             {
                 // Closing the window aborts the action as its Abort does.
@@ -110,7 +110,7 @@ namespace Fdi.Ui.ViewModel
                 ActionExecutionInfo next = completion?.Invoke(succeeded);
                 if (next != null)
                 {
-                    this.ExecuteAction(next.Label, next.Help, next.Actions, next.ActionType, next.Completion);
+                    ExecuteAction(next.Label, next.Help, next.Actions, next.ActionType, next.Completion);
                 }
             }
 
@@ -124,18 +124,18 @@ namespace Fdi.Ui.ViewModel
 
                 try
                 {
-                    invocation = this.DeviceModel.BeginInvokeAction(
-                        new NodeSpecifier(actions[index].NodePath, this.IsOnline),
-                        (request, sendResponse) => this._RendererState.Dispatcher.BeginInvoke(new Action(() => this.HandleActionRequest(pendingAction, request, sendResponse, invocation))),
-                        ar => this._RendererState.Dispatcher.BeginInvoke(new Action(() =>
+                    invocation = DeviceModel.BeginInvokeAction(
+                        new NodeSpecifier(actions[index].NodePath, IsOnline),
+                        (request, sendResponse) => _rendererState.Dispatcher.BeginInvoke(new Action(() => HandleActionRequest(pendingAction, request, sendResponse, invocation))),
+                        ar => _rendererState.Dispatcher.BeginInvoke(new Action(() =>
                         {
                             try
                             {
-                                this.DeviceModel.EndInvokeAction(ar);
+                                DeviceModel.EndInvokeAction(ar);
                             }
                             catch (Exception e)
                             {
-                                this._RendererState.Trace.TraceEvent(TraceEventTypes.Error, $"Action '{actions[index].NodePath}' failed: {e.Message}");
+                                _rendererState.Trace.TraceEvent(TraceEventTypes.Error, $"Action '{actions[index].NodePath}' failed: {e.Message}");
                                 Finish(false);
                                 return;
                             }
@@ -146,14 +146,14 @@ namespace Fdi.Ui.ViewModel
                 }
                 catch (Exception e)
                 {
-                    this._RendererState.Trace.TraceEvent(TraceEventTypes.Error, $"Action '{actions[index].NodePath}' could not be started: {e.Message}");
+                    _rendererState.Trace.TraceEvent(TraceEventTypes.Error, $"Action '{actions[index].NodePath}' could not be started: {e.Message}");
                     Finish(false);
                 }
             }
 
             if (window == null)
             {
-                this._RendererState.Trace.TraceEvent(TraceEventTypes.Error, $"Action '{label}' not started: its pending-action window could not be shown.");
+                _rendererState.Trace.TraceEvent(TraceEventTypes.Error, $"Action '{label}' not started: its pending-action window could not be shown.");
                 Finish(false);
                 return;
             }
@@ -174,16 +174,16 @@ namespace Fdi.Ui.ViewModel
                 }
                 catch (Exception e)
                 {
-                    this._RendererState.Trace.TraceEvent(TraceEventTypes.Warning, "Action request not answered: " + e.Message);
-                    this.DeviceModel.CancelInvokeAction(invocation);
+                    _rendererState.Trace.TraceEvent(TraceEventTypes.Warning, "Action request not answered: " + e.Message);
+                    DeviceModel.CancelInvokeAction(invocation);
                 }
             }, null);
 
-            UidLayoutInformation uid = UidXmlSerializer.Deserialize(request, this._RendererState.ValidateUidInput, this._RendererState.Trace);
+            UidLayoutInformation uid = UidXmlSerializer.Deserialize(request, _rendererState.ValidateUidInput, _rendererState.Trace);
             try
             {
-                pendingAction.HandleActionRequest(response, uid?.Item as ActionRequestT ?? new ActionRequestT(), this.EditContext,
-                    TraceEventTypes.Warning, this._RendererState.Context, this._RendererState.ViewFactory);
+                pendingAction.HandleActionRequest(response, uid?.Item as ActionRequestT ?? new ActionRequestT(), EditContext,
+                    TraceEventTypes.Warning, _rendererState.Context, _rendererState.ViewFactory);
             }
             catch (Exception e)
             {

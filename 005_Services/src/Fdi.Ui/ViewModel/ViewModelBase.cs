@@ -125,58 +125,58 @@ namespace Fdi.Ui.ViewModel
     /// </summary>
     public abstract class ViewModelBase : IViewModelBase
     {
-        private readonly IUidRendererState _RendererState;
-        private string _Label;
-        private string _Help;
-        private bool _Disposed;
+        private readonly IUidRendererState _rendererState;
+        private string _label;
+        private string _help;
+        private bool _disposed;
 
         internal ViewModelBase(IUidRendererState rendererState)
         {
-            this._RendererState = rendererState;
+            _rendererState = rendererState;
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
 
         public string Label
         {
-            get => this._Label;
+            get => _label;
             set
             {
-                this._Label = value;
-                this.OnPropertyChanged("Label");
+                _label = value;
+                OnPropertyChanged("Label");
             }
         }
 
         public string Help
         {
-            get => this._Help;
+            get => _help;
             set
             {
-                this._Help = value;
-                this.OnPropertyChanged("Help");
+                _help = value;
+                OnPropertyChanged("Help");
             }
         }
 
-        public CultureInfo CurrentCulture => this._RendererState.CurrentCulture;
+        public CultureInfo CurrentCulture => _rendererState.CurrentCulture;
 
-        public RegionInfo CurrentCountry => this._RendererState.CurrentCountry;
+        public RegionInfo CurrentCountry => _rendererState.CurrentCountry;
 
         /// <summary>
         /// Gets the view factory's localized resources; without them (no view factory) every lookup gives null.
         /// </summary>
-        internal LocalizedLookup LocalizedResources => new LocalizedLookup(this._RendererState.LocalizedResources);
+        internal LocalizedLookup LocalizedResources => new LocalizedLookup(_rendererState.LocalizedResources);
 
-        internal Dispatcher OwnerThread => this._RendererState.Dispatcher;
+        internal Dispatcher OwnerThread => _rendererState.Dispatcher;
 
         public void Dispose()
         {
-            if (this._Disposed)
+            if (_disposed)
             {
                 return;
             }
 
-            this._Disposed = true;
-            this.Dispose(true);
+            _disposed = true;
+            Dispose(true);
             GC.SuppressFinalize(this);
         }
 
@@ -194,18 +194,18 @@ namespace Fdi.Ui.ViewModel
         {
             if (updatedLayout is ItemBaseT item)
             {
-                this.Label = item.Label;
-                this.Help = item.Help;
+                Label = item.Label;
+                Help = item.Help;
             }
         }
 
-        protected void OnPropertyChanged(string propertyName) => this.PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        protected void OnPropertyChanged(string propertyName) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 
-        protected string GetLocalizedString(string key) => this.LocalizedResources[key] as string ?? key;
+        protected string GetLocalizedString(string key) => LocalizedResources[key] as string ?? key;
 
-        protected void Trace(TraceEventTypes eventType, string message) => this._RendererState.Trace.TraceEvent(eventType, message);
+        protected void Trace(TraceEventTypes eventType, string message) => _rendererState.Trace.TraceEvent(eventType, message);
 
-        protected void Trace(TraceEventTypes eventType, string source, string message) => this._RendererState.Trace?.TraceEvent(eventType, source, message);
+        protected void Trace(TraceEventTypes eventType, string source, string message) => _rendererState.Trace?.TraceEvent(eventType, source, message);
 
         protected void DisposeObject(object objectToDispose)
         {
@@ -215,7 +215,7 @@ namespace Fdi.Ui.ViewModel
             }
             catch (Exception e)
             {
-                this.Trace(TraceEventTypes.Error, "Failed to dispose " + objectToDispose + ": " + e);
+                Trace(TraceEventTypes.Error, "Failed to dispose " + objectToDispose + ": " + e);
             }
         }
     }
@@ -225,14 +225,14 @@ namespace Fdi.Ui.ViewModel
     /// </summary>
     internal readonly struct LocalizedLookup
     {
-        private readonly LocalizedResources _Resources;
+        private readonly LocalizedResources _resources;
 
         internal LocalizedLookup(LocalizedResources resources)
         {
-            this._Resources = resources;
+            _resources = resources;
         }
 
-        internal object this[object key] => this._Resources == null ? null : this._Resources[key];
+        internal object this[object key] => _resources == null ? null : _resources[key];
     }
 
     /// <summary>
@@ -242,9 +242,9 @@ namespace Fdi.Ui.ViewModel
     {
         public ButtonViewModel(string text, ICommand command, object commandParameter = null)
         {
-            this.Text = text;
-            this.Command = command;
-            this.CommandParameter = commandParameter;
+            Text = text;
+            Command = command;
+            CommandParameter = commandParameter;
         }
 
         public string Text { get; }

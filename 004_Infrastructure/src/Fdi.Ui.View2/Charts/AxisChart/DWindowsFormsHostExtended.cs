@@ -11,7 +11,7 @@ namespace Fdi.Ui.View.Charts.AxisChart
         protected override void OnRenderSizeChanged(SizeChangedInfo sizeInfo)
         {
             base.OnRenderSizeChanged(sizeInfo);
-            this.Child?.Invalidate();
+            Child?.Invalidate();
         }
     }
 }

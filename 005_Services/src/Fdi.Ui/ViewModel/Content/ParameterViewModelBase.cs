@@ -19,21 +19,21 @@ namespace Fdi.Ui.ViewModel.Content
     /// </summary>
     public class ParameterViewModelBase : ViewModelBase, IParameterViewModelBase
     {
-        private readonly IUidRendererState _RendererState;
-        private readonly DeviceContext _DeviceContext;
-        private ParameterT _Parameter;
-        private string _DisplayValue;
-        private ChangeState _ChangeState;
-        private ModificationState _ModificationState;
-        private ModificationFailure _ModificationFailure;
-        private bool _IsUpdatingServerValue;
+        private readonly IUidRendererState _rendererState;
+        private readonly DeviceContext _deviceContext;
+        private ParameterT _parameter;
+        private string _displayValue;
+        private ChangeState _changeState;
+        private ModificationState _modificationState;
+        private ModificationFailure _modificationFailure;
+        private bool _isUpdatingServerValue;
 
         internal ParameterViewModelBase(IUidRendererState rendererState, DeviceContext deviceContext, ParameterT parameter)
             : base(rendererState)
         {
-            this._RendererState = rendererState;
-            this._DeviceContext = deviceContext;
-            this.Update(parameter);
+            _rendererState = rendererState;
+            _deviceContext = deviceContext;
+            Update(parameter);
         }
 
         internal static IParameterViewModelBase CreateParameterViewModel(IUidRendererState rendererState, DeviceContext deviceContext, ParameterT parameter, MenuLayoutViewModelBase parent, bool isInActionRequest)
@@ -43,47 +43,47 @@ namespace Fdi.Ui.ViewModel.Content
 
         public bool IsReadOnly { get; private set; }
 
-        public string Unit => this._Parameter.Unit;
+        public string Unit => _parameter.Unit;
 
-        public EnumerationItemT[] EnumerationItems => this._Parameter.EnumerationItemList?.EnumerationItem;
+        public EnumerationItemT[] EnumerationItems => _parameter.EnumerationItemList?.EnumerationItem;
 
         /// <summary>
         /// Gets or sets the value as the user sees it; setting it writes the value.
         /// </summary>
         public string DisplayValue
         {
-            get => this._DisplayValue;
+            get => _displayValue;
             set
             {
-                this._DisplayValue = value;
-                this.OnPropertyChanged("DisplayValue");
-                this.WriteValue(value);
+                _displayValue = value;
+                OnPropertyChanged("DisplayValue");
+                WriteValue(value);
             }
         }
 
         public ChangeState ChangeState
         {
-            get => this._ChangeState;
+            get => _changeState;
             private set
             {
-                this._ChangeState = value;
-                this.OnPropertyChanged("ChangeState");
+                _changeState = value;
+                OnPropertyChanged("ChangeState");
             }
         }
 
         public ModificationState ModificationState
         {
-            get => this._ModificationState;
+            get => _modificationState;
             private set
             {
-                this._ModificationState = value;
-                this.OnPropertyChanged("ModificationState");
+                _modificationState = value;
+                OnPropertyChanged("ModificationState");
             }
         }
 
-        public ModificationFailure ModificationFailure => this._ModificationFailure;
+        public ModificationFailure ModificationFailure => _modificationFailure;
 
-        public bool IsUpdatingServerValue => this._IsUpdatingServerValue;
+        public bool IsUpdatingServerValue => _isUpdatingServerValue;
 
         internal override void Update(object updatedLayout)
         {
@@ -93,11 +93,11 @@ namespace Fdi.Ui.ViewModel.Content
             }
 
             base.Update(parameter);
-            this._Parameter = parameter;
-            if (this._ModificationState == ModificationState.NotInModification && this._ChangeState != ChangeState.Error)
+            _parameter = parameter;
+            if (_modificationState == ModificationState.NotInModification && _changeState != ChangeState.Error)
             {
-                this._DisplayValue = this.Format(parameter.Value);
-                this.OnPropertyChanged("DisplayValue");
+                _displayValue = Format(parameter.Value);
+                OnPropertyChanged("DisplayValue");
             }
         }
 
@@ -108,8 +108,8 @@ namespace Fdi.Ui.ViewModel.Content
                 return string.Empty;
             }
 
-            EnumerationItemT item = this.EnumerationItems?.FirstOrDefault(e => e.Value.ToString() == value.Item.ToString());
-            return item != null ? item.Label : Convert.ToString(value.Item, this.CurrentCulture);
+            EnumerationItemT item = EnumerationItems?.FirstOrDefault(e => e.Value.ToString() == value.Item.ToString());
+            return item != null ? item.Label : Convert.ToString(value.Item, CurrentCulture);
         }
 
         /// <summary>
@@ -118,25 +118,25 @@ namespace Fdi.Ui.ViewModel.Content
         private bool TryParse(string text, out DataValue dataValue)
         {
             dataValue = null;
-            EnumerationItemT item = this.EnumerationItems?.FirstOrDefault(e => e.Label == text);
+            EnumerationItemT item = EnumerationItems?.FirstOrDefault(e => e.Label == text);
             if (item != null)
             {
                 dataValue = new DataValue { Value = item.Value, DataType = DataType.Enumerated };
                 return true;
             }
 
-            FdiVariantType variantType = this._Parameter.Value?.ItemElementName ?? FdiVariantType.String;
+            FdiVariantType variantType = _parameter.Value?.ItemElementName ?? FdiVariantType.String;
             try
             {
                 switch (variantType)
                 {
                     case FdiVariantType.Duration:
-                        dataValue = new DataValue { Value = TimeSpan.Parse(text, this.CurrentCulture), DataType = DataType.String };
+                        dataValue = new DataValue { Value = TimeSpan.Parse(text, CurrentCulture), DataType = DataType.String };
                         break;
                     case FdiVariantType.Time:
                     case FdiVariantType.Date:
                     case FdiVariantType.DateTime:
-                        dataValue = new DataValue { Value = DateTime.Parse(text, this.CurrentCulture), DataType = DataType.DateTime };
+                        dataValue = new DataValue { Value = DateTime.Parse(text, CurrentCulture), DataType = DataType.DateTime };
                         break;
                     default:
                         var types = new[]
@@ -145,7 +145,7 @@ namespace Fdi.Ui.ViewModel.Content
                             (typeof(double), DataType.Double), (typeof(bool), DataType.Boolean), (typeof(string), DataType.String)
                         };
                         var (type, dataType) = types[(int)variantType];
-                        dataValue = new DataValue { Value = Convert.ChangeType(text, type, this.CurrentCulture), DataType = dataType };
+                        dataValue = new DataValue { Value = Convert.ChangeType(text, type, CurrentCulture), DataType = dataType };
                         break;
                 }
 
@@ -159,23 +159,23 @@ namespace Fdi.Ui.ViewModel.Content
 
         private void WriteValue(string text)
         {
-            if (this.IsReadOnly || !this.TryParse(text, out DataValue dataValue))
+            if (IsReadOnly || !TryParse(text, out DataValue dataValue))
             {
-                this.CompleteModification(ModificationFailure.InvalidUserInput);
+                CompleteModification(ModificationFailure.InvalidUserInput);
                 return;
             }
 
-            this.ModificationState = ModificationState.CompletingModification;
-            this._IsUpdatingServerValue = true;
-            var writes = new uDTMList<WriteSpecifier> { new WriteSpecifier(new NodeSpecifier(this._Parameter.NodePath, this._DeviceContext.IsOnline), dataValue) };
+            ModificationState = ModificationState.CompletingModification;
+            _isUpdatingServerValue = true;
+            var writes = new uDTMList<WriteSpecifier> { new WriteSpecifier(new NodeSpecifier(_parameter.NodePath, _deviceContext.IsOnline), dataValue) };
             try
             {
-                this._DeviceContext.DeviceModel.BeginWrite(writes, false, ar => this.OwnerThread.BeginInvoke(new Action(() => this.WriteCompleted(ar))), null);
+                _deviceContext.DeviceModel.BeginWrite(writes, false, ar => OwnerThread.BeginInvoke(new Action(() => WriteCompleted(ar))), null);
             }
             catch (Exception e)
             {
-                this.Trace(TraceEventTypes.Error, $"Failed to write '{this._Parameter.NodePath}': {e.Message}");
-                this.CompleteModification(ModificationFailure.WriteFailed);
+                Trace(TraceEventTypes.Error, $"Failed to write '{_parameter.NodePath}': {e.Message}");
+                CompleteModification(ModificationFailure.WriteFailed);
             }
         }
 
@@ -184,35 +184,35 @@ namespace Fdi.Ui.ViewModel.Content
             StatusCode status;
             try
             {
-                status = this._DeviceContext.DeviceModel.EndWrite(asyncResult).Single().StatusCode;
+                status = _deviceContext.DeviceModel.EndWrite(asyncResult).Single().StatusCode;
             }
             catch (Exception e)
             {
-                this.Trace(TraceEventTypes.Error, $"Failed to write '{this._Parameter.NodePath}': {e.Message}");
+                Trace(TraceEventTypes.Error, $"Failed to write '{_parameter.NodePath}': {e.Message}");
                 status = StatusCode.Bad;
             }
 
             bool written = status == StatusCode.Good || status == StatusCode.GoodEdited || status == StatusCode.GoodLocalOverride || status == StatusCode.GoodDependentValueChanged;
-            ActionT[] postEditActions = this._Parameter.PostEditActionList?.Action;
+            ActionT[] postEditActions = _parameter.PostEditActionList?.Action;
             if (!written || postEditActions == null || postEditActions.Length == 0)
             {
-                this.CompleteModification(written ? ModificationFailure.None : ModificationFailure.WriteFailed);
+                CompleteModification(written ? ModificationFailure.None : ModificationFailure.WriteFailed);
                 return;
             }
 
-            this._DeviceContext.ExecuteAction(postEditActions[0].Label, postEditActions[0].Help, postEditActions, ActionType.ImplicitAction, succeeded =>
+            _deviceContext.ExecuteAction(postEditActions[0].Label, postEditActions[0].Help, postEditActions, ActionType.ImplicitAction, succeeded =>
             {
-                this.CompleteModification(ModificationFailure.None);
+                CompleteModification(ModificationFailure.None);
                 return null;
             });
         }
 
         private void CompleteModification(ModificationFailure failure)
         {
-            this._IsUpdatingServerValue = false;
-            this._ModificationFailure = failure;
-            this.ChangeState = failure == ModificationFailure.None ? ChangeState.Changed : ChangeState.Error;
-            this.ModificationState = failure == ModificationFailure.None ? ModificationState.NotInModification : ModificationState.ModificationFailed;
+            _isUpdatingServerValue = false;
+            _modificationFailure = failure;
+            ChangeState = failure == ModificationFailure.None ? ChangeState.Changed : ChangeState.Error;
+            ModificationState = failure == ModificationFailure.None ? ModificationState.NotInModification : ModificationState.ModificationFailed;
         }
     }
 }

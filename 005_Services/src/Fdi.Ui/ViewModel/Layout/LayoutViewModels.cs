@@ -17,11 +17,11 @@ namespace Fdi.Ui.ViewModel.Layout
     {
         internal UidLayoutContext(int nestingLevel, bool isModal, bool isReview, bool isInTable, bool isMenuDisplay)
         {
-            this.NestingLevel = nestingLevel;
-            this.IsModal = isModal;
-            this.IsReview = isReview;
-            this.IsInTable = isInTable;
-            this.IsMenuDisplay = isMenuDisplay;
+            NestingLevel = nestingLevel;
+            IsModal = isModal;
+            IsReview = isReview;
+            IsInTable = isInTable;
+            IsMenuDisplay = isMenuDisplay;
         }
 
         internal int NestingLevel { get; }
@@ -36,17 +36,17 @@ namespace Fdi.Ui.ViewModel.Layout
     /// </summary>
     internal abstract class LayoutViewModelBase : ViewModelBase, ILayoutViewModelBase
     {
-        private readonly IUidRendererState _RendererState;
-        private bool _IsVisible = true;
+        private readonly IUidRendererState _rendererState;
+        private bool _isVisible = true;
 
         protected LayoutViewModelBase(DeviceContext deviceContext, MenuLayoutViewModelBase parent, UidLayoutContext layoutContext, IUidRendererState rendererState)
             : base(rendererState)
         {
-            this._RendererState = rendererState;
-            this.DeviceContext = deviceContext;
-            this.Parent = parent;
-            this.LayoutContext = layoutContext;
-            this.ReviewAttributeAggregator = new ReviewAttributeAggregator(parent?.ReviewAttributeAggregator);
+            _rendererState = rendererState;
+            DeviceContext = deviceContext;
+            Parent = parent;
+            LayoutContext = layoutContext;
+            ReviewAttributeAggregator = new ReviewAttributeAggregator(parent?.ReviewAttributeAggregator);
         }
 
         public event EventHandler LayoutUpdated;
@@ -69,31 +69,31 @@ namespace Fdi.Ui.ViewModel.Layout
 
         public bool IsVisible
         {
-            get => this._IsVisible;
+            get => _isVisible;
             set
             {
-                this._IsVisible = value;
-                this.OnPropertyChanged("IsVisible");
-                this.OnPropertyChanged("Visibility");
+                _isVisible = value;
+                OnPropertyChanged("IsVisible");
+                OnPropertyChanged("Visibility");
             }
         }
 
-        public Visibility Visibility => this.IsVisible ? Visibility.Visible : Visibility.Collapsed;
+        public Visibility Visibility => IsVisible ? Visibility.Visible : Visibility.Collapsed;
 
         /// <summary>Reads the layout anew; the update arrives through the layout subscription.</summary>
         public abstract void ForceLayoutUpdate();
 
         internal void UpdateLayoutAndRaiseLayoutUpdatedEvent(MenuT updatedLayout)
         {
-            this.Update(updatedLayout);
-            this.RaiseLayoutUpdatedEvent();
+            Update(updatedLayout);
+            RaiseLayoutUpdatedEvent();
         }
 
-        protected virtual void RaiseLayoutUpdatedEvent() => this.LayoutUpdated?.Invoke(this, EventArgs.Empty);
+        protected virtual void RaiseLayoutUpdatedEvent() => LayoutUpdated?.Invoke(this, EventArgs.Empty);
 
         protected MenuRenderingSettings GetRenderingSettings(MenuStyleT parentStyle)
         {
-            var settings = this._RendererState.LayoutSettings.MenuRenderingSettings;
+            var settings = _rendererState.LayoutSettings.MenuRenderingSettings;
             return settings.TryGetValue(parentStyle, out MenuRenderingSettings found) ? found : settings.Values.First();
         }
 
@@ -104,12 +104,12 @@ namespace Fdi.Ui.ViewModel.Layout
                 return RenderingOption.Default;
             }
 
-            return this.GetRenderingSettings(parentStyle).ChildMenuRenderingOptions.TryGetValue(childStyle.Value, out RenderingOption option) ? option : RenderingOption.None;
+            return GetRenderingSettings(parentStyle).ChildMenuRenderingOptions.TryGetValue(childStyle.Value, out RenderingOption option) ? option : RenderingOption.None;
         }
 
         protected MenuStyleT GetDefaultChildMenuStyle(MenuStyleT parentStyle, bool hasParameter)
         {
-            MenuRenderingSettings settings = this.GetRenderingSettings(parentStyle);
+            MenuRenderingSettings settings = GetRenderingSettings(parentStyle);
             return hasParameter ? settings.DefaultStyleOfChildMenu : settings.DefaultStyleOfEmptyChildMenu;
         }
 
@@ -127,12 +127,12 @@ namespace Fdi.Ui.ViewModel.Layout
 
         protected RenderingOption GetContentRenderingOption(MenuStyleT parentStyle, ContentType contentType)
         {
-            return this.GetRenderingSettings(parentStyle).ChildContentRenderingOptions.TryGetValue(contentType, out RenderingOption option) ? option : RenderingOption.None;
+            return GetRenderingSettings(parentStyle).ChildContentRenderingOptions.TryGetValue(contentType, out RenderingOption option) ? option : RenderingOption.None;
         }
 
         protected override void Dispose(bool disposing)
         {
-            ((IDisposable)this.ReviewAttributeAggregator).Dispose();
+            ((IDisposable)ReviewAttributeAggregator).Dispose();
             base.Dispose(disposing);
         }
     }
@@ -142,87 +142,87 @@ namespace Fdi.Ui.ViewModel.Layout
     /// </summary>
     internal class MenuLayoutViewModel : MenuLayoutViewModelBase, IMenuLayoutViewModel, IMenuItemViewModel
     {
-        private readonly IUidRendererState _RendererState;
-        private readonly ObservableCollection<IViewModelBase> _Children = new ObservableCollection<IViewModelBase>();
-        private DisplayOptions _DisplayOptions;
+        private readonly IUidRendererState _rendererState;
+        private readonly ObservableCollection<IViewModelBase> _children = new ObservableCollection<IViewModelBase>();
+        private DisplayOptions _displayOptions;
 
         internal MenuLayoutViewModel(IUidRendererState rendererState, DeviceContext deviceContext, UidLayoutContext layoutContext, MenuLayoutViewModelBase parentViewModel, MenuT menu, bool review, uint layoutSubscriptionHandle)
             : base(rendererState, deviceContext, parentViewModel, layoutContext, menu, review, layoutSubscriptionHandle, false)
         {
-            this._RendererState = rendererState;
+            _rendererState = rendererState;
         }
 
         internal MenuLayoutViewModel(IUidRendererState rendererState, DeviceContext deviceContext, UidLayoutContext layoutContext, MenuLayoutViewModelBase parentViewModel, MenuReferenceT menuReference)
             : base(rendererState, deviceContext, parentViewModel, layoutContext, menuReference, false)
         {
-            this._RendererState = rendererState;
+            _rendererState = rendererState;
         }
 
         /// <summary>
         /// Runs the init actions of the menu; its layout is shown from then on.
         /// </summary>
-        internal void InitializeMenu(Action<bool> continuation) => this.InitializeUsage(continuation);
+        internal void InitializeMenu(Action<bool> continuation) => InitializeUsage(continuation);
 
         #region IMenuItemViewModel (the parent of the layout's actions)
 
         MenuItemKind IMenuItemViewModel.MenuItemKind => MenuItemKind.Layout;
 
-        ICommand IMenuItemViewModel.ItemSelectedCommand => new DelegateCommand(parameter => this.ForceLayoutUpdate());
+        ICommand IMenuItemViewModel.ItemSelectedCommand => new DelegateCommand(parameter => ForceLayoutUpdate());
 
         DisplayOptions IMenuItemViewModel.DisplayOptions
         {
-            get => this._DisplayOptions;
-            set => this._DisplayOptions = value;
+            get => _displayOptions;
+            set => _displayOptions = value;
         }
 
-        void IMenuItemViewModel.InitializeUsage(Action<bool> continuation) => this.InitializeUsage(continuation);
+        void IMenuItemViewModel.InitializeUsage(Action<bool> continuation) => InitializeUsage(continuation);
 
-        void IMenuItemViewModel.UninitializeUsage(Action continuation) => this.UninitializeUsage(continuation);
+        void IMenuItemViewModel.UninitializeUsage(Action continuation) => UninitializeUsage(continuation);
 
         /// <summary>Selecting a shown layout reads it anew.</summary>
-        void IMenuItemViewModel.ItemSelected() => this.ForceLayoutUpdate();
+        void IMenuItemViewModel.ItemSelected() => ForceLayoutUpdate();
 
         #endregion
 
         public void CreateChildViewModelAndView(object newLayoutItem, out IViewModelBase viewModel, out UIElement view)
         {
-            MenuStyleT style = this.CurrentLayout != null && this.CurrentLayout.StyleSpecified ? this.CurrentLayout.Style : MenuStyleT.Window;
+            MenuStyleT style = CurrentLayout != null && CurrentLayout.StyleSpecified ? CurrentLayout.Style : MenuStyleT.Window;
             switch (newLayoutItem)
             {
                 case ParameterT parameter:
-                    var parameterViewModel = ParameterViewModelBase.CreateParameterViewModel(this._RendererState, this.DeviceContext, parameter, this, false);
+                    var parameterViewModel = ParameterViewModelBase.CreateParameterViewModel(_rendererState, DeviceContext, parameter, this, false);
                     viewModel = parameterViewModel;
-                    view = this._RendererState.ViewFactory.CreateUidParameterView(parameterViewModel);
+                    view = _rendererState.ViewFactory.CreateUidParameterView(parameterViewModel);
                     break;
                 case MenuReferenceT menuReference when menuReference.StyleSpecified && menuReference.Style == MenuStyleT.Table:
-                    var table = new TableViewModel(this._RendererState, this.DeviceContext, this.LayoutContext, this, menuReference);
+                    var table = new TableViewModel(_rendererState, DeviceContext, LayoutContext, this, menuReference);
                     viewModel = table;
-                    view = this._RendererState.ViewFactory.CreateUidTableView(table);
+                    view = _rendererState.ViewFactory.CreateUidTableView(table);
                     break;
                 case MenuReferenceT menuReference when menuReference.StyleSpecified && menuReference.Style == MenuStyleT.Group:
-                    var group = new MenuLayoutViewModel(this._RendererState, this.DeviceContext, this.LayoutContext, this, menuReference);
+                    var group = new MenuLayoutViewModel(_rendererState, DeviceContext, LayoutContext, this, menuReference);
                     viewModel = group;
-                    view = this._RendererState.ViewFactory.CreateUidGroupView(group);
+                    view = _rendererState.ViewFactory.CreateUidGroupView(group);
                     break;
                 case MenuReferenceT menuReference:
-                    var menu = new InLayoutMenuViewModel(this._RendererState, this.DeviceContext, this, this.LayoutContext, menuReference);
+                    var menu = new InLayoutMenuViewModel(_rendererState, DeviceContext, this, LayoutContext, menuReference);
                     viewModel = menu;
-                    view = this._RendererState.ViewFactory.CreateInLayoutMenuView(menu);
+                    view = _rendererState.ViewFactory.CreateInLayoutMenuView(menu);
                     break;
-                case ActionT action when this.GetContentRenderingOption(style, ContentType.Action) != RenderingOption.None:
-                    var actionViewModel = new ActionMenuItemViewModel(this._RendererState, this.DeviceContext, this, action);
+                case ActionT action when GetContentRenderingOption(style, ContentType.Action) != RenderingOption.None:
+                    var actionViewModel = new ActionMenuItemViewModel(_rendererState, DeviceContext, this, action);
                     viewModel = actionViewModel;
-                    view = this._RendererState.ViewFactory.CreateInLayoutMenuItemView(actionViewModel);
+                    view = _rendererState.ViewFactory.CreateInLayoutMenuItemView(actionViewModel);
                     break;
-                case PluginT plugin when this.GetContentRenderingOption(style, ContentType.Plugin) != RenderingOption.None:
-                    var pluginViewModel = new PlugInMenuItemViewModel(this._RendererState, plugin);
+                case PluginT plugin when GetContentRenderingOption(style, ContentType.Plugin) != RenderingOption.None:
+                    var pluginViewModel = new PlugInMenuItemViewModel(_rendererState, plugin);
                     viewModel = pluginViewModel;
-                    view = this._RendererState.ViewFactory.CreateUidPluginView(pluginViewModel);
+                    view = _rendererState.ViewFactory.CreateUidPluginView(pluginViewModel);
                     break;
-                case string text when this.GetContentRenderingOption(style, ContentType.Text) != RenderingOption.None:
-                    var textViewModel = new SingleLayoutItemViewModel(this._RendererState, this, text, this.LayoutContext.IsModal);
+                case string text when GetContentRenderingOption(style, ContentType.Text) != RenderingOption.None:
+                    var textViewModel = new SingleLayoutItemViewModel(_rendererState, this, text, LayoutContext.IsModal);
                     viewModel = textViewModel;
-                    view = this._RendererState.ViewFactory.CreateUidTextView(textViewModel);
+                    view = _rendererState.ViewFactory.CreateUidTextView(textViewModel);
                     break;
                 default:
                     viewModel = null;
@@ -230,22 +230,22 @@ namespace Fdi.Ui.ViewModel.Layout
                     return;
             }
 
-            this._Children.Add(viewModel);
+            _children.Add(viewModel);
         }
 
         public void RemoveChildViewModel(IViewModelBase viewModel)
         {
-            if (this._Children.Remove(viewModel))
+            if (_children.Remove(viewModel))
             {
-                this.DisposeObject(viewModel);
+                DisposeObject(viewModel);
             }
         }
 
         protected override void Dispose(bool disposing)
         {
-            foreach (IViewModelBase child in this._Children.ToList())
+            foreach (IViewModelBase child in _children.ToList())
             {
-                this.DisposeObject(child);
+                DisposeObject(child);
             }
 
             base.Dispose(disposing);
@@ -257,33 +257,33 @@ namespace Fdi.Ui.ViewModel.Layout
     /// </summary>
     internal sealed class RootMenuViewModel : MenuLayoutViewModelBase, IRootMenuViewModel
     {
-        private readonly IUidRendererState _RendererState;
-        private readonly ObservableCollection<IMenuItemViewModel> _Children = new ObservableCollection<IMenuItemViewModel>();
-        private DisplayOptions _DisplayOptions;
+        private readonly IUidRendererState _rendererState;
+        private readonly ObservableCollection<IMenuItemViewModel> _children = new ObservableCollection<IMenuItemViewModel>();
+        private DisplayOptions _displayOptions;
 
         internal RootMenuViewModel(IUidRendererState rendererState, uFDI.Infrastructure.Frame.IEditContext editContext, IDeviceWindowFactory windowFactory,
             DeviceContext deviceContext, UidLayoutContext layoutContext, MenuT menu, bool review, uint layoutSubscriptionHandle)
             : base(rendererState, deviceContext, null, layoutContext, menu, review, layoutSubscriptionHandle, true)
         {
-            this._RendererState = rendererState;
-            this.MenuItemKind = MenuItemKind.SubMenu;
-            this.Children = new ReadOnlyObservableCollection<IMenuItemViewModel>(this._Children);
-            this.ItemSelectedCommand = new DelegateCommand(parameter => this.ItemSelected());
+            _rendererState = rendererState;
+            MenuItemKind = MenuItemKind.SubMenu;
+            Children = new ReadOnlyObservableCollection<IMenuItemViewModel>(_children);
+            ItemSelectedCommand = new DelegateCommand(parameter => ItemSelected());
         }
 
         private RootMenuViewModel(IUidRendererState rendererState, RootMenuViewModel parent, MenuReferenceT menuReference)
             : base(rendererState, parent.DeviceContext, parent, parent.LayoutContext, menuReference, true)
         {
-            this._RendererState = rendererState;
-            this.Children = new ReadOnlyObservableCollection<IMenuItemViewModel>(this._Children);
-            this.ItemSelectedCommand = new DelegateCommand(parameter => this.ItemSelected());
+            _rendererState = rendererState;
+            Children = new ReadOnlyObservableCollection<IMenuItemViewModel>(_children);
+            ItemSelectedCommand = new DelegateCommand(parameter => ItemSelected());
             switch (menuReference.StyleSpecified ? menuReference.Style : MenuStyleT.Page)
             {
-                case MenuStyleT.Menu: this.MenuItemKind = MenuItemKind.SubMenu; break;
-                case MenuStyleT.Window: this.MenuItemKind = MenuItemKind.FloatingWindow; break;
+                case MenuStyleT.Menu: MenuItemKind = MenuItemKind.SubMenu; break;
+                case MenuStyleT.Window: MenuItemKind = MenuItemKind.FloatingWindow; break;
                 case MenuStyleT.Dialog:
-                case MenuStyleT.EditDisplay: this.MenuItemKind = MenuItemKind.Dialog; break;
-                default: this.MenuItemKind = MenuItemKind.Layout; break;
+                case MenuStyleT.EditDisplay: MenuItemKind = MenuItemKind.Dialog; break;
+                default: MenuItemKind = MenuItemKind.Layout; break;
             }
         }
 
@@ -295,11 +295,11 @@ namespace Fdi.Ui.ViewModel.Layout
 
         public DisplayOptions DisplayOptions
         {
-            get => this._DisplayOptions;
+            get => _displayOptions;
             set
             {
-                this._DisplayOptions = value;
-                this.OnPropertyChanged("DisplayOptions");
+                _displayOptions = value;
+                OnPropertyChanged("DisplayOptions");
             }
         }
 
@@ -308,13 +308,13 @@ namespace Fdi.Ui.ViewModel.Layout
             switch (newLayoutItem)
             {
                 case MenuReferenceT menuReference:
-                    viewModel = new RootMenuViewModel(this._RendererState, this, menuReference);
+                    viewModel = new RootMenuViewModel(_rendererState, this, menuReference);
                     break;
                 case ActionT action:
-                    viewModel = new ActionMenuItemViewModel(this._RendererState, this.DeviceContext, this, action);
+                    viewModel = new ActionMenuItemViewModel(_rendererState, DeviceContext, this, action);
                     break;
                 case PluginT plugin:
-                    viewModel = new PlugInMenuItemViewModel(this._RendererState, plugin);
+                    viewModel = new PlugInMenuItemViewModel(_rendererState, plugin);
                     break;
                 default:
                     viewModel = null;
@@ -322,38 +322,38 @@ namespace Fdi.Ui.ViewModel.Layout
                     return;
             }
 
-            this._Children.Add(viewModel);
-            view = this._RendererState.ViewFactory.CreateRootMenuItemView(viewModel);
+            _children.Add(viewModel);
+            view = _rendererState.ViewFactory.CreateRootMenuItemView(viewModel);
         }
 
-        void IMenuItemViewModel.InitializeUsage(Action<bool> continuation) => this.InitializeUsage(continuation);
+        void IMenuItemViewModel.InitializeUsage(Action<bool> continuation) => InitializeUsage(continuation);
 
-        void IMenuItemViewModel.UninitializeUsage(Action continuation) => this.UninitializeUsage(continuation);
+        void IMenuItemViewModel.UninitializeUsage(Action continuation) => UninitializeUsage(continuation);
 
         /// <summary>
         /// Opens the menu as its kind says: a window, a dialog, or the renderer's layout area.
         /// </summary>
         public void ItemSelected()
         {
-            switch (this.MenuItemKind)
+            switch (MenuItemKind)
             {
                 case MenuItemKind.FloatingWindow:
-                    this._RendererState.OpenDetailsWindow(this.DeviceContext, this.Parent, this.MenuReference, false);
+                    _rendererState.OpenDetailsWindow(DeviceContext, Parent, MenuReference, false);
                     break;
                 case MenuItemKind.Dialog:
-                    this._RendererState.OpenDetailsWindow(this.DeviceContext, this.Parent, this.MenuReference, true);
+                    _rendererState.OpenDetailsWindow(DeviceContext, Parent, MenuReference, true);
                     break;
                 case MenuItemKind.Layout:
-                    this._RendererState.DisplayWindow(this.MenuReference, this.Parent);
+                    _rendererState.DisplayWindow(MenuReference, Parent);
                     break;
             }
         }
 
         protected override void Dispose(bool disposing)
         {
-            foreach (IMenuItemViewModel child in this._Children.ToList())
+            foreach (IMenuItemViewModel child in _children.ToList())
             {
-                this.DisposeObject(child);
+                DisposeObject(child);
             }
 
             base.Dispose(disposing);
@@ -365,29 +365,29 @@ namespace Fdi.Ui.ViewModel.Layout
     /// </summary>
     internal sealed class TableViewModel : MenuLayoutViewModel, ITableViewModel
     {
-        private readonly IUidRendererState _RendererState;
-        private readonly ObservableCollection<IViewModelBase> _Rows = new ObservableCollection<IViewModelBase>();
+        private readonly IUidRendererState _rendererState;
+        private readonly ObservableCollection<IViewModelBase> _rows = new ObservableCollection<IViewModelBase>();
 
         internal TableViewModel(IUidRendererState rendererState, DeviceContext deviceContext, UidLayoutContext layoutContext, MenuLayoutViewModelBase parentViewModel,
             MenuT menu, bool review, uint layoutSubscriptionHandle, bool isReadOnly, bool isTransposed, bool isEmbedded)
             : base(rendererState, deviceContext, layoutContext, parentViewModel, menu, review, layoutSubscriptionHandle)
         {
-            this._RendererState = rendererState;
-            this.IsReadOnly = isReadOnly;
-            this.IsTransposed = isTransposed;
-            this.IsEmbedded = isEmbedded;
-            this.Rows = new ReadOnlyObservableCollection<IViewModelBase>(this._Rows);
-            this.CreateRows(menu);
-            this.InitializeUsage(succeeded => { });
+            _rendererState = rendererState;
+            IsReadOnly = isReadOnly;
+            IsTransposed = isTransposed;
+            IsEmbedded = isEmbedded;
+            Rows = new ReadOnlyObservableCollection<IViewModelBase>(_rows);
+            CreateRows(menu);
+            InitializeUsage(succeeded => { });
         }
 
         internal TableViewModel(IUidRendererState rendererState, DeviceContext deviceContext, UidLayoutContext layoutContext, MenuLayoutViewModelBase parentViewModel, MenuReferenceT menuReference)
             : base(rendererState, deviceContext, layoutContext, parentViewModel, menuReference)
         {
-            this._RendererState = rendererState;
-            this.IsEmbedded = true;
-            this.Rows = new ReadOnlyObservableCollection<IViewModelBase>(this._Rows);
-            this.InitializeUsage(succeeded => { });
+            _rendererState = rendererState;
+            IsEmbedded = true;
+            Rows = new ReadOnlyObservableCollection<IViewModelBase>(_rows);
+            InitializeUsage(succeeded => { });
         }
 
         public ReadOnlyObservableCollection<IViewModelBase> Rows { get; }
@@ -403,7 +403,7 @@ namespace Fdi.Ui.ViewModel.Layout
             base.Update(updatedLayout);
             if (updatedLayout is MenuT menu)
             {
-                this.CreateRows(menu);
+                CreateRows(menu);
             }
         }
 
@@ -412,49 +412,49 @@ namespace Fdi.Ui.ViewModel.Layout
         /// </summary>
         private void CreateRows(MenuT menu)
         {
-            if (this._Rows == null)
+            if (_rows == null)
             {
                 return;
             }
 
             object[] items = menu.ItemList ?? new object[0];
-            if (this._Rows.Count == items.Length)
+            if (_rows.Count == items.Length)
             {
                 for (int i = 0; i < items.Length; i++)
                 {
-                    (this._Rows[i] as ViewModelBase)?.Update(items[i]);
+                    (_rows[i] as ViewModelBase)?.Update(items[i]);
                 }
 
                 return;
             }
 
-            foreach (IViewModelBase row in this._Rows.ToList())
+            foreach (IViewModelBase row in _rows.ToList())
             {
-                this.DisposeObject(row);
+                DisposeObject(row);
             }
 
-            this._Rows.Clear();
+            _rows.Clear();
             foreach (object item in items)
             {
                 if (item is ParameterT parameter)
                 {
-                    this._Rows.Add(ParameterViewModelBase.CreateParameterViewModel(this._RendererState, this.DeviceContext, parameter, this, false));
+                    _rows.Add(ParameterViewModelBase.CreateParameterViewModel(_rendererState, DeviceContext, parameter, this, false));
                 }
                 else if (item is MenuReferenceT record)
                 {
-                    this._Rows.Add(new InLayoutMenuViewModel(this._RendererState, this.DeviceContext, this, this.LayoutContext, record));
+                    _rows.Add(new InLayoutMenuViewModel(_rendererState, DeviceContext, this, LayoutContext, record));
                 }
             }
         }
 
         protected override void Dispose(bool disposing)
         {
-            foreach (IViewModelBase row in this._Rows.ToList())
+            foreach (IViewModelBase row in _rows.ToList())
             {
-                this.DisposeObject(row);
+                DisposeObject(row);
             }
 
-            this.UninitializeUsage(() => { });
+            UninitializeUsage(() => { });
             base.Dispose(disposing);
         }
     }
@@ -464,22 +464,22 @@ namespace Fdi.Ui.ViewModel.Layout
     /// </summary>
     internal sealed class SingleLayoutItemViewModel : ViewModelBase, IMenuItemViewModel, ISingleLayoutItemWindowViewModel, ITextViewModel
     {
-        private readonly IUidRendererState _RendererState;
-        private readonly MenuLayoutViewModelBase _Parent;
-        private DisplayOptions _DisplayOptions;
+        private readonly IUidRendererState _rendererState;
+        private readonly MenuLayoutViewModelBase _parent;
+        private DisplayOptions _displayOptions;
 
         internal SingleLayoutItemViewModel(IUidRendererState rendererState, MenuLayoutViewModelBase parent, object layoutItem, bool displayAsModal)
             : base(rendererState)
         {
-            this._RendererState = rendererState;
-            this._Parent = parent;
-            this.LayoutItem = layoutItem;
-            this.DisplayAsModal = displayAsModal;
-            this.ItemSelectedCommand = new DelegateCommand(parameter => this.ItemSelected());
-            this.Update(layoutItem);
+            _rendererState = rendererState;
+            _parent = parent;
+            LayoutItem = layoutItem;
+            DisplayAsModal = displayAsModal;
+            ItemSelectedCommand = new DelegateCommand(parameter => ItemSelected());
+            Update(layoutItem);
             if (layoutItem is string text)
             {
-                this.Label = text;
+                Label = text;
             }
         }
 
@@ -487,17 +487,17 @@ namespace Fdi.Ui.ViewModel.Layout
 
         public bool DisplayAsModal { get; }
 
-        public MenuItemKind MenuItemKind => this.DisplayAsModal ? MenuItemKind.Dialog : MenuItemKind.Window;
+        public MenuItemKind MenuItemKind => DisplayAsModal ? MenuItemKind.Dialog : MenuItemKind.Window;
 
         public ICommand ItemSelectedCommand { get; }
 
         public DisplayOptions DisplayOptions
         {
-            get => this._DisplayOptions;
+            get => _displayOptions;
             set
             {
-                this._DisplayOptions = value;
-                this.OnPropertyChanged("DisplayOptions");
+                _displayOptions = value;
+                OnPropertyChanged("DisplayOptions");
             }
         }
 
@@ -505,7 +505,7 @@ namespace Fdi.Ui.ViewModel.Layout
 
         public void UninitializeUsage(Action continuation) => continuation();
 
-        public void ItemSelected() => this._RendererState.OpenSingleLayoutItemWindow(this, this._Parent.DeviceContext, this._Parent);
+        public void ItemSelected() => _rendererState.OpenSingleLayoutItemWindow(this, _parent.DeviceContext, _parent);
     }
 
     /// <summary>
@@ -513,17 +513,17 @@ namespace Fdi.Ui.ViewModel.Layout
     /// </summary>
     internal sealed class PlugInMenuItemViewModel : ViewModelBase, IMenuItemViewModel, IPluginViewModel
     {
-        private readonly IUidRendererState _RendererState;
-        private readonly PluginT _Plugin;
-        private DisplayOptions _DisplayOptions;
+        private readonly IUidRendererState _rendererState;
+        private readonly PluginT _plugin;
+        private DisplayOptions _displayOptions;
 
         internal PlugInMenuItemViewModel(IUidRendererState rendererState, PluginT plugin)
             : base(rendererState)
         {
-            this._RendererState = rendererState;
-            this._Plugin = plugin;
-            this.ItemSelectedCommand = new DelegateCommand(parameter => this.ItemSelected());
-            this.Update(plugin);
+            _rendererState = rendererState;
+            _plugin = plugin;
+            ItemSelectedCommand = new DelegateCommand(parameter => ItemSelected());
+            Update(plugin);
         }
 
         public MenuItemKind MenuItemKind => MenuItemKind.Action;
@@ -532,11 +532,11 @@ namespace Fdi.Ui.ViewModel.Layout
 
         public DisplayOptions DisplayOptions
         {
-            get => this._DisplayOptions;
+            get => _displayOptions;
             set
             {
-                this._DisplayOptions = value;
-                this.OnPropertyChanged("DisplayOptions");
+                _displayOptions = value;
+                OnPropertyChanged("DisplayOptions");
             }
         }
 
@@ -544,6 +544,6 @@ namespace Fdi.Ui.ViewModel.Layout
 
         public void UninitializeUsage(Action continuation) => continuation();
 
-        public void ItemSelected() => this._RendererState.DeviceInstanceUiManager.ClientSite.OpenPlugin(this._Plugin, this._RendererState.Context);
+        public void ItemSelected() => _rendererState.DeviceInstanceUiManager.ClientSite.OpenPlugin(_plugin, _rendererState.Context);
     }
 }

@@ -12,8 +12,8 @@ namespace Fdi.Ui.ViewModel.PendingAction
         internal InfoRequestViewModel(PendingActionViewModel pendingActionViewModel, InfoRequestT infoRequest)
             : base(pendingActionViewModel.RendererState)
         {
-            this.Prompt = infoRequest.Message;
-            this.Buttons = new[] { new ButtonViewModel(pendingActionViewModel.OkText, pendingActionViewModel.NextCommand) };
+            Prompt = infoRequest.Message;
+            Buttons = new[] { new ButtonViewModel(pendingActionViewModel.OkText, pendingActionViewModel.NextCommand) };
         }
 
         internal override string CreateResponseUidXml()
@@ -30,8 +30,8 @@ namespace Fdi.Ui.ViewModel.PendingAction
         internal ErrorRequestViewModel(PendingActionViewModel pendingActionViewModel, string errorMessage, Action okPressed)
             : base(pendingActionViewModel.RendererState)
         {
-            this.Prompt = errorMessage;
-            this.Buttons = new[] { new ButtonViewModel(pendingActionViewModel.OkText, new DelegateCommand(parameter => okPressed())) };
+            Prompt = errorMessage;
+            Buttons = new[] { new ButtonViewModel(pendingActionViewModel.OkText, new DelegateCommand(parameter => okPressed())) };
         }
 
         /// <summary>
