@@ -211,4 +211,23 @@ namespace Air20H.Dtm.BO.Tests
             Assert.Null(Registry.ClassesRoot.OpenSubKey(Regasm.ClsidKey(typeof(DeviceDtmBo))));
         }
     }
+
+    /// <summary>D1 across a server restart: each test starts and stops servers of its own.</summary>
+    public class ServerRestartTests
+    {
+        [Fact]
+        public void AfterTheServerShutDownSetCommunicationLoadsTheInstanceOnTheNextServer()
+        {
+            Dtm dtm;
+            using (new ServerFixture()) dtm = new Dtm(); // its key press: the DTM hears OnServiceShutdown
+            Assert.Null(dtm.Model.PackageInfo);
+            using (new ServerFixture())
+            using (dtm)
+            {
+                var connect = System.Threading.Tasks.Task.Run(() => dtm.Bo.SetCommunication(new HartChannel("HART_1", 0, dtm.Device), 0));
+                Assert.True(connect.Wait(60000) && connect.Result);
+                Assert.NotNull(dtm.Model.PackageInfo);
+            }
+        }
+    }
 }

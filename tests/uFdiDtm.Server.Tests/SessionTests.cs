@@ -28,12 +28,18 @@ namespace uFdiDtm.Server.Tests
         }
 
         [Fact]
-        public void RegisterWithAnotherClientIdFaults()
+        public void RegisterWithAnotherClientIdOrBesideASingleClientFaults()
         {
             using (new ServerProcess())
             {
                 var fault = Assert.Throws<FaultException<FdiException>>(() => new SessionClient().Register(1000, "another client"));
                 Assert.Contains("Invalid Client Request", fault.Message);
+
+                var single = new ClientAppInfo { ClientApplicationName = ServerProcess.ClientId, MachineName = "m", IsSingleClientOnly = true };
+                int interval = 0;
+                Assert.NotEqual(Guid.Empty, new SessionClient().Service.Register(single, ref interval));
+                fault = Assert.Throws<FaultException<FdiException>>(() => new SessionClient().Service.Register(single, ref interval));
+                Assert.Contains("Registration not allowed", fault.Message);
             }
         }
 

@@ -62,6 +62,7 @@ namespace uFdiDtm.Host.SessionManager
             catch (Exception ex)
             {
                 Logger.LogError("uFdiDtm.Host.SessionManagement.SessionManager.RegisterSession", ex.Message);
+                throw;
             }
 
             return sessionId;
@@ -218,7 +219,11 @@ namespace uFdiDtm.Host.SessionManager
             //Get all Invalid session 
             if (_SessionObjDictionary.Values != null)
             {
-                var invalidSessions = _SessionObjDictionary.Where(o => o.Value != null && o.Value.IsValidSession() == false);
+                List<KeyValuePair<string, SessionBase>> invalidSessions;
+                lock (_LockObject)
+                {
+                    invalidSessions = _SessionObjDictionary.Where(o => o.Value != null && o.Value.IsValidSession() == false).ToList();
+                }
 
                 if (invalidSessions != null && invalidSessions.Count() > 0)
                 {

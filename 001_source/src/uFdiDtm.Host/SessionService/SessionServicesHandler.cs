@@ -63,6 +63,7 @@ namespace uFdiDtm.Host.SessionService
             catch (Exception ex)
             {
                 Logger.LogError("uFdiDtm.Host.SessionService.SessionServicesHandler.Register", ex.Message);
+                throw;
             }
 
             return guid;
@@ -91,6 +92,8 @@ namespace uFdiDtm.Host.SessionService
                     sessionBase = existingSessions.FirstOrDefault(e => e.ResourceInfo.ClientAppInfo.MachineName == clientAppInfo.MachineName);
                 }
 
+                throw new FdiException("Registration not allowed: a single client is already registered on " + clientAppInfo.MachineName
+                    + (sessionBase != null ? " (session " + sessionBase.SessionId + ")" : string.Empty));
             }
         }
         /// <summary>

@@ -1442,6 +1442,7 @@ namespace AIR20H.Bo.DTMBO
             catch (Exception exception)
             {
                 this._Log.Exception("DeviceDtmBo::CommitEditContext:Failed to commit the requested editContext Item, Exception Occured {ex.Message}", exception);
+                this._DeviceDtmImpl.UnlockDataSet();
                 response.IsErrorResponse = true;
                 response.ErrorCode = exception.ToErrorCode();
                 response.ResponseData = exception == null ? null : exception.InnerException == null ? null : exception.InnerException.Message;
@@ -1772,11 +1773,18 @@ namespace AIR20H.Bo.DTMBO
                         }
                     }
                 }, null);
+                if (operation == null) throw new System.ServiceModel.CommunicationException("DeviceDtmBo::InvokeAction: Service Client proxy is null");
                 this._InvokeIdMap.Add(invokeId, operation);
             }
             catch (Exception exception)
             {
                 this._Log.Exception("DeviceDtmBo::Transfer:Failed to Transfer the Direct access  request,  Exception Occured {ex.Message}", exception);
+                if (this._DeviceModel != null)
+                {
+                    this._DeviceModel.IsActionInProgress = false;
+                    this.InvokeActionNotification(false);
+                }
+
                 FdiResponse fdiResponse = new FdiResponse()
                 {
                     InvokeId = invokeId,

@@ -263,7 +263,7 @@ namespace uFdiDtm.Implementation.ServiceHandler
             work.Signal.Reset();
             work.Response = null;
             request();
-            work.Signal.WaitOne();
+            if (!work.Cancelled) work.Signal.WaitOne();
             return work.Cancelled ? null : work.Response;
         }
 
@@ -295,6 +295,7 @@ namespace uFdiDtm.Implementation.ServiceHandler
                 KeyValuePair<uint, MonitoredItemSpecifier>[] items;
                 lock (subscription) items = subscription.Items.ToArray();
                 var changes = new uDTMList<ChangeNotificationData>();
+                var sentNow = new Dictionary<uint, string>();
                 this.Run(Guid.NewGuid(), work => items.Select(item =>
                 {
                     ReadResult result = this.Model.Read(new ReadSpecifier(item.Value.Node, item.Value.Attribute), subscription.EditContext, subscription.Id.RevisedUpdateRate, this.Channel(work));
@@ -303,7 +304,7 @@ namespace uFdiDtm.Implementation.ServiceHandler
                     {
                         if (subscription.Items.ContainsKey(item.Key) && (!subscription.Sent.TryGetValue(item.Key, out string sent) || sent != text))
                         {
-                            subscription.Sent[item.Key] = text;
+                            sentNow[item.Key] = text;
                             changes.Add(new ChangeNotificationData { ClientHandle = item.Value.ClientHandle, Value = result.Value, StatusCode = result.StatusCode });
                         }
                     }
@@ -311,6 +312,10 @@ namespace uFdiDtm.Implementation.ServiceHandler
                     return result;
                 }).ToList());
                 if (changes.Count > 0) this.Callback.OnDataChangeCallback(subscription.Id, changes);
+                lock (subscription)
+                {
+                    foreach (var sent in sentNow.Where(sent => subscription.Items.ContainsKey(sent.Key))) subscription.Sent[sent.Key] = sent.Value;
+                }
             }
             catch (Exception ex)
             {

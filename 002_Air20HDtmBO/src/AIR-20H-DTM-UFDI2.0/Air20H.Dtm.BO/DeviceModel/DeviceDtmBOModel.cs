@@ -246,6 +246,7 @@ namespace AIR20H.Bo.DTMBO.DeviceModel
         private void OnServiceShutdown()
         {
             this._SignalTimer?.Dispose();
+            this._SignalTimer = null;
             this.PackageInfo = null;
             this._DeviceDtm.NotifyStatusbarInfo(StatusBarEventTypes.ERROR_INFO, "uFdiDtm.Server shut down");
         }
