@@ -155,6 +155,27 @@ namespace AIR20H.Ui.Tests
         }
 
         [Fact]
+        public void AnEditContextsDeviceModelDisposedLeavesTheOwnersActionRunning()
+        {
+            using (var dtm = new Dtm(connect: true))
+            {
+                var handler = HandlerConnector.Open(dtm, "ui");
+                var context = handler.GetDeviceModel(handler.EndCreateEditContext(handler.BeginCreateEditContext(EditContextReference.OnlineParameters, null, null)));
+                var requests = new BlockingCollection<Action<string>>();
+                IAsyncResult invocation = handler.BeginInvokeAction(new NodeSpecifier("/ActionSet/SetDamping", true), (request, send) => requests.Add(send), null, null);
+                Assert.True(requests.TryTake(out var send1, 20000));
+                context.Dispose();
+
+                send1(Response(ActionResponseType.AcknowledgementResponse, new ResponseT()));
+                Assert.True(requests.TryTake(out var send2, 20000));
+                send2(Response(ActionResponseType.InputResponse, new InputResponseT { InputValue = new VariantT { Item = 2.5, ItemElementName = FdiVariantType.Double } }));
+                Assert.True(requests.TryTake(out var send3, 20000));
+                send3(Response(ActionResponseType.InfoResponse, new ResponseT()));
+                Assert.True(invocation.AsyncWaitHandle.WaitOne(20000));
+            }
+        }
+
+        [Fact]
         public void ARefusedRequestEndsInItsExceptionAndOtherInvokeIdsAreIgnored()
         {
             using (var dtm = new Dtm(connect: true))

@@ -364,7 +364,7 @@ namespace AIR20H.Ui
             {
                 bool retVal = false;
                 this._MenuType = menu;
-                this._ProgressBar.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, (Action)(() =>
+                this._ProgressBar.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, (Action)(() =>
                 {
                     if (menu == "About")
                     {
@@ -395,6 +395,8 @@ namespace AIR20H.Ui
 
                     var packageInfo = DataContractSerializer<PackageInfo>.Deserialize(packageInstanceInfo, null);
 
+                    this._OnlineRootMenus = new List<EntryPoint>();
+                    this._OfflineRootMenus = new List<EntryPoint>();
                     if (packageInfo != null && packageInfo.InstanceInfo != null && packageInfo.InstanceInfo.EntryPoints != null)
                     {
                         this.AddDeviceRootMenuList(packageInfo.InstanceInfo.EntryPoints, menu);

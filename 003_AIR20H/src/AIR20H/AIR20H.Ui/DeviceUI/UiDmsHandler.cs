@@ -61,6 +61,11 @@ namespace uFdiDtm.DeviceUI
         private CatalogItem _CatalogItem;
 
         /// <summary>
+        /// Field to store the device model whose requests an edit context's device model shares; null for that owner
+        /// </summary>
+        private UiDmsHandler _Owner;
+
+        /// <summary>
         /// Initializes a new instance of the UiDmsHandler class for the online parameters of the package instance the Business Object reports.
         /// </summary>
         /// <param name="dtmUIConnector">The Business Object's connector.</param>
@@ -85,6 +90,7 @@ namespace uFdiDtm.DeviceUI
         /// <param name="editContextReference">The edit context the requests run in.</param>
         private UiDmsHandler(UiDmsHandler owner, EditContextReference editContextReference)
         {
+            this._Owner = owner;
             this.DtmUIConnector = owner.DtmUIConnector;
             this._Log = owner._Log;
             this._PendingRequests = owner._PendingRequests;
@@ -400,10 +406,15 @@ namespace uFdiDtm.DeviceUI
         #endregion Business Object notifications
 
         /// <summary>
-        /// An instance of the Dispose.
+        /// An instance of the Dispose: the owner drops the shared requests; an edit context's device model leaves them to its owner.
         /// </summary>
         public void Dispose()
         {
+            if (this._Owner != null)
+            {
+                return;
+            }
+
             lock (this._PendingRequests)
             {
                 this._PendingRequests.Clear();

@@ -225,7 +225,7 @@ namespace AIR20H.Ui.ViewModel
 
             set
             {
-                if (_CommunicationStatus == CommunicationStatusConst.Connected)
+                if (_CommunicationStatus == CommunicationStatusConst.Connected || _CommunicationStatus == Strings.RUConnected)
                 {
                     _CommunicationInProgress = value;
                     OnPropertyChanged("CommunicationInProgress");
@@ -654,6 +654,11 @@ namespace AIR20H.Ui.ViewModel
                 {
                     _EditContextManager.ActiveEditContextChanged -= ActiveEditContextChanged;
                     _EditContextManager = null;
+                }
+                if (_ActiveEditContext != null)
+                {
+                    _ActiveEditContext.Changed -= OnEditContextChanged;
+                    _ActiveEditContext = null;
                 }
                 CommStatusIcon = null;
                 ChangesInDevice = null;
