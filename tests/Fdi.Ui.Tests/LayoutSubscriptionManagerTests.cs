@@ -74,10 +74,27 @@ namespace Fdi.Ui.Tests
         {
             var manager = this.Create();
             this._Device.SubscribeResults.Enqueue(StatusCode.BadInvalidNode);
-            manager.Subscribe(Path, this.OnUpdate);
+            uint handle = manager.Subscribe(Path, this.OnUpdate);
             Assert.True(this._State.PumpUntil(() => this._Updates.Count == 1));
             Assert.Equal(2, this._Device.Subscribed.Count);
             Assert.Equal("PV", this._Updates[0].Item2.Label);
+
+            // Once the retry succeeded, unsubscribing removes the monitored item.
+            manager.Unsubscribe(handle);
+            Assert.True(this._State.PumpUntil(() => this._Device.Unsubscribed.Count == 1));
+        }
+
+        [DispatcherFact]
+        public void SubscriptionUnsubscribedBeforeItsBatchIsSentLeavesTheOthersSubscribed()
+        {
+            var manager = this.Create();
+            this._Device.Layouts["/device"] = TestDeviceModel.Layout("/device", "Device");
+            uint handle = manager.Subscribe(Path, this.OnUpdate);
+            manager.Subscribe("/device", this.OnUpdate);
+            manager.Unsubscribe(handle);
+            Assert.True(this._State.PumpUntil(() => this._Updates.Count == 1));
+            Assert.Equal(StatusCode.Good, this._Updates[0].Item1);
+            Assert.Equal("Device", this._Updates[0].Item2.Label);
         }
 
         [DispatcherFact]

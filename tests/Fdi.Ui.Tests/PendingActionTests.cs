@@ -94,6 +94,8 @@ namespace Fdi.Ui.Tests
             Assert.Equal(8u, vm.StringLength);
             vm.Value = "PT-101";
             Assert.Equal("PT-101", ((InputResponseT)this.Next().Item).InputValue.Item);
+            vm.Value = string.Empty;
+            Assert.Equal(string.Empty, ((InputResponseT)this.Next().Item).InputValue.Item);
         }
 
         [Fact]

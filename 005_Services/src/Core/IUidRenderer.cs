@@ -442,6 +442,9 @@ namespace Fdi.Ui.Presentation {
                 _deviceContext.Uninitialized += (s, a) => { continuation(); };
                 _deviceContext.ReleaseReference();
             }
+            else {
+                continuation();
+            }
             if (_uidSettings != null) {
                 _uidSettings.PropertyChanged -= OnUidSettingPropertyChanged;
             }

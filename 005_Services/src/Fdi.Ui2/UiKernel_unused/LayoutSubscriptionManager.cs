@@ -227,6 +227,7 @@ namespace Fdi.Ui.DataModel
         {
             var pendingSubscribeRequests = _pendingSubscribeRequests;
             _pendingSubscribeRequests = null;
+            pendingSubscribeRequests.RemoveAll(subscription => subscription.UnsubscribeRequested);
 
             var monitoredItems = new uDTMList<MonitoredItemSpecifier>();
 
@@ -325,6 +326,7 @@ namespace Fdi.Ui.DataModel
                     case StatusCode.GoodEdited:
                     case StatusCode.GoodPostActionFailed:
                     case StatusCode.GoodDependentValueChanged:
+                        subscribe.RetryCount = 0;
                         break;
 
                     default:

@@ -101,7 +101,7 @@ namespace Fdi.Ui.ViewModel.PendingAction
             {
                 _uidRenderer = new UidRenderer(uidRequest.UidRef, editContext, rendererState.DeviceInstanceUiManager,
                     rendererState.Trace, true, traceLevel, context, CurrentCountry, CurrentCulture,
-                    rendererState.DeviceInstanceUiManager.DefaultViewFactory, rendererState.UidSettings, false);
+                    customViewFactory ?? rendererState.DeviceInstanceUiManager.DefaultViewFactory, rendererState.UidSettings, false);
             }
             catch (Exception e)
             {

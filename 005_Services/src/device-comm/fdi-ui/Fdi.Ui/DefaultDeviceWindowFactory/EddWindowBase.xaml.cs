@@ -325,7 +325,7 @@ namespace Fdi.Ui.DefaultDeviceWindowFactory
 
         private void OnRevertClick(object sender, RoutedEventArgs e)
         {
-            _editContext.BeginRevert(ar => CommitCompleted(ar, false), null);
+            _editContext.BeginRevert(ar => RevertCompleted(ar, false), null);
         }
 
         private void OnCancelClick(object sender, RoutedEventArgs e)

@@ -83,7 +83,7 @@ namespace Fdi.Ui.ViewModel.PendingAction
 
             set
             {
-                if (!string.IsNullOrEmpty(value))
+                if (value != null)
                 {
                     this._currentValue = value;
                     this.OnPropertyChanged("Value");
