@@ -73,81 +73,86 @@ namespace Fdi.Ui.View.Charts
                 if (sourcesGrouped == null || sourcesGrouped.Count <= 0 || sourcesGrouped[0].Item2 == null)
                     return;
 
-                // band Range
-                var bandRanges = sourcesGrouped[0].Item2;
-                var newbandCollection = new List<IChartSourceViewModel>();
-                bandRanges.ForEach(nb =>
+                // each group of sources has its own gauge, placed in this order by InitializeChart
+                for (int group = 0; group < sourcesGrouped.Count && group < GaugesPlaceHolder.Children.Count; group++)
                 {
-
-                    if (nb.LineType != null && ( // check type of line = { Guage Limit or Gauge limt shadow or Alarm limit or Alarm limit shadow}
-                        nb.LineType == LineTypeT.LIMIT ||
-                        nb.LineType == LineTypeT.LIMIT_SHADOW ||
-                        nb.LineType == LineTypeT.ALARM_LIMIT ||
-                        nb.LineType == LineTypeT.ALARM_LIMIT_SHADOW))
+                    var gauge = ((Grid)GaugesPlaceHolder.Children[group]).Children.OfType<CircularGaugeControl>().First();
+                    // band Range
+                    var bandRanges = sourcesGrouped[group].Item2;
+                    var newbandCollection = new List<IChartSourceViewModel>();
+                    bandRanges.ForEach(nb =>
                     {
-                        newbandCollection.Add(nb);
-                    }
-                });
 
-                //checking the new band range is changed or not.
-                bool isBandRangeChanged = false;
-                if (newbandCollection.Count < _Gauge.BandRangeCollection.Count || newbandCollection.Count > _Gauge.BandRangeCollection.Count)
-                {
-                    isBandRangeChanged = true;
-                }
-                else
-                {
-                    _Gauge.BandRangeCollection.ToList().ForEach(b =>
-                    {
-                        var load = newbandCollection.Where(nb => nb.Name == b.Name).FirstOrDefault();
-                        if (load == null || load.Parameters[0].Value != b.Limit || load.LineColor.Value != b.Color)
+                        if (nb.LineType != null && ( // check type of line = { Guage Limit or Gauge limt shadow or Alarm limit or Alarm limit shadow}
+                            nb.LineType == LineTypeT.LIMIT ||
+                            nb.LineType == LineTypeT.LIMIT_SHADOW ||
+                            nb.LineType == LineTypeT.ALARM_LIMIT ||
+                            nb.LineType == LineTypeT.ALARM_LIMIT_SHADOW))
                         {
-                            isBandRangeChanged = true;
+                            newbandCollection.Add(nb);
                         }
                     });
-                }
-                if (isBandRangeChanged)
-                {
-                    _Gauge.BandRangeCollection = new ObservableCollection<BandRange>();
-                    foreach (IChartSourceViewModel item in newbandCollection)
+
+                    //checking the new band range is changed or not.
+                    bool isBandRangeChanged = false;
+                    if (newbandCollection.Count < gauge.BandRangeCollection.Count || newbandCollection.Count > gauge.BandRangeCollection.Count)
                     {
-                        if (item.LineType != null)
+                        isBandRangeChanged = true;
+                    }
+                    else
+                    {
+                        gauge.BandRangeCollection.ToList().ForEach(b =>
                         {
-                            switch (item.LineType)
+                            var load = newbandCollection.Where(nb => nb.Name == b.Name).FirstOrDefault();
+                            if (load == null || load.Parameters[0].Value != b.Limit || load.LineColor.Value != b.Color)
                             {
-                                case LineTypeT.LIMIT:
-                                case LineTypeT.LIMIT_SHADOW:
-                                case LineTypeT.ALARM_LIMIT:
-                                case LineTypeT.ALARM_LIMIT_SHADOW:
-                                    _Gauge.BandRangeCollection.Add(new BandRange
-                                    {
-                                        Name = item.Name,
-                                        Color = item.LineColor.Value,
-                                        Limit = item.Parameters[0].Value
-                                    });
-                                    break;
+                                isBandRangeChanged = true;
+                            }
+                        });
+                    }
+                    if (isBandRangeChanged)
+                    {
+                        gauge.BandRangeCollection = new ObservableCollection<BandRange>();
+                        foreach (IChartSourceViewModel item in newbandCollection)
+                        {
+                            if (item.LineType != null)
+                            {
+                                switch (item.LineType)
+                                {
+                                    case LineTypeT.LIMIT:
+                                    case LineTypeT.LIMIT_SHADOW:
+                                    case LineTypeT.ALARM_LIMIT:
+                                    case LineTypeT.ALARM_LIMIT_SHADOW:
+                                        gauge.BandRangeCollection.Add(new BandRange
+                                        {
+                                            Name = item.Name,
+                                            Color = item.LineColor.Value,
+                                            Limit = item.Parameters[0].Value
+                                        });
+                                        break;
+                                }
+                            }
+                        }
+                        gauge.SetDynamicColorBands();
+                        gauge.UpdateLayout();
+                    }
+                    //Needle
+                    var needlelist = gauge.Tag as ObservableCollection<CustomTuple<Path, PointerValues>>;
+                    foreach (var source in sourcesGrouped[group].Item2)
+                    {
+                        if (source.Tag != null && needlelist != null && needlelist.Count() > 0)
+                        {
+                            var needle = needlelist.Where(whr => whr.Item1 == source.Tag as Path).FirstOrDefault();
+                            if (needle != null && needle.Item2 != null)
+                            {
+                                needle.Item2.NewValue = OnLoadPointerValue(source.Parameters[0]);
                             }
                         }
                     }
-                    _Gauge.SetDynamicColorBands();
-                    _Gauge.UpdateLayout();
+                    gauge.CurrentValueList = new ObservableCollection<CustomTuple<Path, PointerValues>>(needlelist);
+                    IC_NeedleValues.Items.Refresh();
+                    gauge.Tag = needlelist;
                 }
-                //Needle
-                var needlelist = _Gauge.Tag as ObservableCollection<CustomTuple<Path, PointerValues>>;
-                foreach (var source in sourcesGrouped[0].Item2)
-                {
-                    if (source.Tag != null && needlelist != null && needlelist.Count() > 0)
-                    {
-                        var needle = needlelist.Where(whr => whr.Item1 == source.Tag as Path).FirstOrDefault();
-                        if (needle != null && needle.Item2 != null)
-                        {
-                            needle.Item2.NewValue = OnLoadPointerValue(source.Parameters[0]);
-                        }
-                    }
-                }
-                _Gauge.CurrentValueList = new ObservableCollection<CustomTuple<Path, PointerValues>>(needlelist);
-                IC_NeedleValues.Items.Refresh();
-                _Gauge.Tag = needlelist;
             }
             else
             {
@@ -237,9 +242,9 @@ namespace Fdi.Ui.View.Charts
                     _Gauge.Tag = CollectionNeedle;
                     _Gauge.CurrentValueList = new ObservableCollection<CustomTuple<Path, PointerValues>>(CollectionNeedle);
                     IC_NeedleValues.ItemsSource = CollectionNeedle;
+                    _Gauge.DrawRangeIndicator();
                 }
             }
-            _Gauge?.DrawRangeIndicator();
             if (_Gauge?.LegendVisibility == Visibility.Visible)
             {
                 GaugesPlaceHolder.Columns = numberOfColumns;
@@ -556,6 +561,9 @@ namespace Fdi.Ui.View.Charts
         }
         public void Dispose()
         {
+            if (_disposed)
+                return;
+
             UninitializeChart();
             
             if (_viewModel != null)

@@ -166,11 +166,11 @@ namespace Fdi.Ui.View
                         }
                     }
                     waveform.PropertyChanged += new PropertyChangedEventHandler(this.WaveForm_PropertyChanged);
-
-                    if (_viewModel.VisibleWaveforms != null)
-                        _viewModel.VisibleWaveforms.CollectionChanged += OnWaveformsCollectionChanged;
                 }
             }
+
+            if (_viewModel.VisibleWaveforms != null)
+                _viewModel.VisibleWaveforms.CollectionChanged += OnWaveformsCollectionChanged;
             this.CreateChart();
         }
         /// <summary>
@@ -235,7 +235,7 @@ namespace Fdi.Ui.View
 
         private void ClearYAxisCollection()
         {
-            if (_YAxislabelCollection != null && _YAxislabelCollection.Count > 1)
+            if (_YAxislabelCollection != null && _YAxislabelCollection.Count > 0)
             {
                 _YAxislabelCollection.Clear();
             }
@@ -306,7 +306,12 @@ namespace Fdi.Ui.View
             {
                 if (waveformUiInfo.KeyPointsSeries == null)
                 {
-                    Layer keyPoints = this.CreateWaveformKeyPointPlot(waveformToAdd, waveformUiInfo);
+                    var keyPointsList = waveformToAdd.KeyPoints.Where(keyPoint => keyPoint != null).ToList();
+                    LineLayer keyPoints = _XYChart.addLineLayer();
+                    keyPoints.setUseYAxis(waveformUiInfo.YAxis);
+                    keyPoints.setXData(keyPointsList.Select(keyPoint => keyPoint.X).ToArray());
+                    int keyPointsColor = waveformUiInfo.Color == null ? 1 : (waveformUiInfo.Color.Color.R << 16) | (waveformUiInfo.Color.Color.G << 8) | waveformUiInfo.Color.Color.B;
+                    keyPoints.addDataSet(keyPointsList.Select(keyPoint => keyPoint.Y).ToArray(), keyPointsColor, waveformToAdd.Name);
                     waveformUiInfo.KeyPointsSeries = keyPoints;
                 }
                 else
@@ -602,6 +607,7 @@ namespace Fdi.Ui.View
                 if (this._AutoYAxisCount == 0)
                 {
                     Axis YAxis = _XYChart.addAxis(Chart.Left, this._YAxisoffsetCount);
+                    _AutoYaxis = YAxis;
                     chartViewer.syncLinearAxisWithViewPort(waveform.Name, YAxis);
                     this._YAxisoffsetCount = this._YAxisoffsetCount + 60;
                     _XYChart.setPlotArea(_YAxisoffsetCount, 20, _XYChart.getWidth() - (_YAxisoffsetCount + 20), _XYChart.getHeight() - 70);
@@ -643,7 +649,7 @@ namespace Fdi.Ui.View
                     }
                     else
                     {
-                        if (waveformXY != null)
+                        if (availAxis.Item2 != null)
                         {
                             waveformXY = availAxis.Item2;
                         }

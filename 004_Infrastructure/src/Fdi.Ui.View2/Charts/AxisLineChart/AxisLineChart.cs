@@ -481,8 +481,8 @@ public partial class AxisLineChart : ContentControl, IDisposable
     {
         if (axisViewModel != null && axisViewModel.Minimum.HasValue)
         {
-            var source = _viewModel.Sources.Where(whr => whr.VerticalAxis.Name.Equals(axisViewModel.Name)).FirstOrDefault();
-            var verticalAxis = GetVerticalAxis(source.VerticalAxis.Name);
+            var source = _viewModel.Sources.Where(whr => whr?.VerticalAxis != null && whr.VerticalAxis.Name.Equals(axisViewModel.Name)).FirstOrDefault();
+            var verticalAxis = source != null ? GetVerticalAxis(source.VerticalAxis.Name) : null;
 
             if (verticalAxis != null && verticalAxis.AxisMinValue > axisViewModel.Minimum.Value)
             {
@@ -659,6 +659,7 @@ public partial class AxisLineChart : ContentControl, IDisposable
             if (_AutoYAxisCount == 0)
             {
                 var autoAxis = _XYChart.addAxis(Chart.Left, _YAxisoffsetCount);
+                _AutoYaxis = autoAxis;
                 chartViewer.syncLinearAxisWithViewPort(source.Name, autoAxis);
                 _YAxisoffsetCount += 60;
                 _XYChart.setPlotArea(_YAxisoffsetCount, 20, _XYChart.getWidth() - (_YAxisoffsetCount + 30), _XYChart.getHeight() - 70,
@@ -818,6 +819,7 @@ public partial class AxisLineChart : ContentControl, IDisposable
             }
             else
             {
+                _AutoYaxis = _XYChart.yAxis();
                 _AutoYAxisCount++;
             }
 
