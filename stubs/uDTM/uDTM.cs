@@ -276,7 +276,7 @@ namespace uDTM.DataTypes
 
     public enum MessageType { Information, Warning, Question, Error, mtErrorOperation = Error }
 
-    public enum ResultMessage { Yes, No, Cancel, rmCancel = Cancel }
+    public enum ResultMessage { Yes, No, Cancel, Ok, rmCancel = Cancel }
 
     public class TextLine
     {

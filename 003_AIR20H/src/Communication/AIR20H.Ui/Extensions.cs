@@ -67,6 +67,9 @@ namespace AIR20H.Ui
                 case ResultMessage.Yes:
                     msgBoxResult = MessageBoxResult.Yes;
                     break;
+                case ResultMessage.Ok:
+                    msgBoxResult = MessageBoxResult.OK;
+                    break;
             }
             return msgBoxResult;
         }
