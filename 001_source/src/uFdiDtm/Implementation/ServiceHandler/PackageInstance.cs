@@ -314,7 +314,7 @@ namespace uFdiDtm.Implementation.ServiceHandler
                 if (changes.Count > 0) this.Callback.OnDataChangeCallback(subscription.Id, changes);
                 lock (subscription)
                 {
-                    foreach (var sent in sentNow.Where(sent => subscription.Items.ContainsKey(sent.Key))) subscription.Sent[sent.Key] = sent.Value;
+                    foreach (var sent in sentNow) if (subscription.Items.ContainsKey(sent.Key)) subscription.Sent[sent.Key] = sent.Value;
                 }
             }
             catch (Exception ex)
