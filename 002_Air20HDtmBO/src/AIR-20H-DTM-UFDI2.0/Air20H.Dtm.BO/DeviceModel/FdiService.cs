@@ -454,7 +454,7 @@ namespace AIR20H.Bo.DTMBO.DeviceModel
             }
         }
 
-        /// <summary>Sends each request to the device until the transaction is cancelled.</summary>
+        /// <summary>Sends each request to the device until the transaction is cancelled or the channel fails.</summary>
         private List<CSTransactionResponse> Transact(Guid callIdentifier, List<CSTransactionRequest> requests)
         {
             var responses = new List<CSTransactionResponse>();
@@ -469,7 +469,19 @@ namespace AIR20H.Bo.DTMBO.DeviceModel
                 }
 
                 byte responseCode;
-                byte[] data = this._Communication.Transaction(request.CommandNumber, request.Data, out responseCode);
+                byte[] data;
+                try
+                {
+                    data = this._Communication.Transaction(request.CommandNumber, request.Data, out responseCode);
+                }
+                catch (Exception exception)
+                {
+                    // the channel is gone (released or aborted): the transaction ends without the device's answers, which
+                    // the server takes as a communication error; a throw would not reach it (Mono drops it, .NET faults the channel)
+                    this._Log.Exception("FdiService::Transact: the device's channel failed", exception);
+                    break;
+                }
+
                 responses.Add(new CSTransactionResponse { CommandNumber = request.CommandNumber, ResponseCode = responseCode, Data = data });
             }
 
