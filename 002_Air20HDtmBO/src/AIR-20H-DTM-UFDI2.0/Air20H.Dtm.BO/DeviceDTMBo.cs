@@ -1940,7 +1940,7 @@ namespace AIR20H.Bo.DTMBO
             }
 
             uDTMList<ChangeNotificationData> changeNotificationData = new uDTMList<ChangeNotificationData>();                       
-            foreach (var data in (List<ChangeNotificationData>)values)
+            foreach (var data in values)
             {
                 if (data == null)
                 {
@@ -1954,10 +1954,10 @@ namespace AIR20H.Bo.DTMBO
                     data.StatusCode = uFDI.Infrastructure.DeviceAccess.StatusCode.Good;
                 }
 
-                ((List<ChangeNotificationData>)changeNotificationData).Add(data);
+                changeNotificationData.Add(data);
             }
                        
-            string data2 = uFdiDtm.Common.Utility.DataContractSerializer<DataChangeNotifications>.Serialize(new DataChangeNotifications { SubscriptionId = subscriptionId, Values = changeNotificationData });
+            string notifications = uFdiDtm.Common.Utility.DataContractSerializer<DataChangeNotifications>.Serialize(new DataChangeNotifications { SubscriptionId = subscriptionId, Values = changeNotificationData });
             foreach (var activexMap in this._ActiveXMap2.Values)
             {
                 if (activexMap == null)
@@ -1966,7 +1966,7 @@ namespace AIR20H.Bo.DTMBO
                     continue;
                 }
 
-                activexMap.NotifyDtmEvent(EventTypes2.OnDataChanged, data2);
+                activexMap.NotifyDtmEvent(EventTypes2.OnDataChanged, notifications);
             }            
         }
 
@@ -2104,10 +2104,10 @@ namespace AIR20H.Bo.DTMBO
                         {
                             try
                             {
-                                var result1 = this._DeviceModel.FdiService.EndInvokeAction(resultCallback);
-                                if (result1 != null && result1.Value != null)
+                                var healthStatus = this._DeviceModel.FdiService.EndInvokeAction(resultCallback);
+                                if (healthStatus != null && healthStatus.Value != null)
                                 {
-                                    this.NotifyStatusbarInfo(StatusBarEventTypes.ShowText, result1.Value.ToString());
+                                    this.NotifyStatusbarInfo(StatusBarEventTypes.ShowText, healthStatus.Value.ToString());
                                 }
                             }
                             catch (Exception exception)
