@@ -136,22 +136,22 @@ namespace AIR20H.Bo.DTMBO
                     }
                 }
 
-                var rootMenuPath = this._DeviceModel.PackageInfo.InstanceInfo.EntryPoints.Where(x => x.RootMenuPath.Equals("/maintenance_root_menu")).FirstOrDefault();
+                var maintenanceEntryPoint = this._DeviceModel.PackageInfo.InstanceInfo.EntryPoints.Where(x => x.RootMenuPath.Equals("/maintenance_root_menu")).FirstOrDefault();
 
-                if (rootMenuPath != null)
+                if (maintenanceEntryPoint != null)
                 {
-                    var functionLable = Strings.ENMaintenance;
+                    var functionLabel = Strings.ENMaintenance;
                     if (this._DeviceModel.LanguageId.ToString().Equals(Strings.RussionLanguageCode))
                     {
-                        functionLable = Strings.RUMaintenance;
+                        functionLabel = Strings.RUMaintenance;
                         this._AboutFunction.Label = Strings.RUAbout;
                     }
 
-                    var maintaineceFunction = new Function() { Name = "Maintenance", Label = functionLable, Help = "Help text for Maintenance", HasGUI = BooleanType.btTrue, FunctionId = 999, Resizable = BooleanType.btTrue, Printable = BooleanType.btFalse, Status = new uDTM.Common.DataContracts.Status() { Enabled = BooleanType.btTrue }, OperationMode = OperationMode.Online };
+                    var maintenanceFunction = new Function() { Name = "Maintenance", Label = functionLabel, Help = "Help text for Maintenance", HasGUI = BooleanType.btTrue, FunctionId = 999, Resizable = BooleanType.btTrue, Printable = BooleanType.btFalse, Status = new uDTM.Common.DataContracts.Status() { Enabled = BooleanType.btTrue }, OperationMode = OperationMode.Online };
 
                     if (this._DtmFunctions.Functions.FunctionList != null)
                     {
-                        this._DtmFunctions.Functions.FunctionList.Add(maintaineceFunction);
+                        this._DtmFunctions.Functions.FunctionList.Add(maintenanceFunction);
                     }
                 }
             }
@@ -221,8 +221,8 @@ namespace AIR20H.Bo.DTMBO
 
             //Hart DTM category implementation
 
-            var rsStr = EnumUtility.GetEnumDescription(BusProtocols.HART);
-            rSubKey = rkSubkey.CreateSubKey(rsStr, RegistryKeyPermissionCheck.ReadWriteSubTree);
+            var hartCategoryId = EnumUtility.GetEnumDescription(BusProtocols.HART);
+            rSubKey = rkSubkey.CreateSubKey(hartCategoryId, RegistryKeyPermissionCheck.ReadWriteSubTree);
             rSubKey.SetValue(string.Empty, BusProtocols.HART.ToString());
             rSubKey.Close();
         }
@@ -870,10 +870,10 @@ namespace AIR20H.Bo.DTMBO
         {
             this._Log.Info("DeviceDtmBo (+) Read - Invoke Id {invokeId}");
             EditContextReference editContext = uFdiDtm.Common.Utility.DataContractSerializer<EditContextReference>.Deserialize(editContextReference);
-            var attributesTORead = uFdiDtm.Common.Utility.DataContractSerializer<uDTMList<ReadSpecifier>>.Deserialize(attributesToRead);
+            var readSpecifiers = uFdiDtm.Common.Utility.DataContractSerializer<uDTMList<ReadSpecifier>>.Deserialize(attributesToRead);
             try
             {
-                IAsyncResult operation = this._DeviceModel.FdiService.BeginRead(instanceId, editContext, attributesTORead, returnInnerErrorInfo, maxAge, result =>
+                IAsyncResult operation = this._DeviceModel.FdiService.BeginRead(instanceId, editContext, readSpecifiers, returnInnerErrorInfo, maxAge, result =>
                 {
                     FdiResponse fdiResponse = new FdiResponse()
                     {
@@ -935,10 +935,10 @@ namespace AIR20H.Bo.DTMBO
         {
             this._Log.Info("DeviceDtmBo (+) Write - Invoke Id {invokeId}");
             EditContextReference editContext = uFdiDtm.Common.Utility.DataContractSerializer<EditContextReference>.Deserialize(editContextReference);
-            var variablesTOWrite = uFdiDtm.Common.Utility.DataContractSerializer<uDTMList<WriteSpecifier>>.Deserialize(variablesToWrite);
+            var writeSpecifiers = uFdiDtm.Common.Utility.DataContractSerializer<uDTMList<WriteSpecifier>>.Deserialize(variablesToWrite);
             try
             {
-                IAsyncResult operation = this._DeviceModel.FdiService.BeginWrite(instanceId, editContext, variablesTOWrite, returnInnerErrorInfo, result =>
+                IAsyncResult operation = this._DeviceModel.FdiService.BeginWrite(instanceId, editContext, writeSpecifiers, returnInnerErrorInfo, result =>
                 {
                     FdiResponse fdiResponse = new FdiResponse()
                     {
