@@ -369,7 +369,7 @@ namespace AIR20H.Bo.DTMBO
                 return;
             }
 
-            using (WritePersistManager pObj = new WritePersistManager(pStream, fClearDirty, this._Log))
+            using (WritePersistManager writePersistManager = new WritePersistManager(pStream, fClearDirty, this._Log))
             {
                 List<PersistantStorage> deviceDTMConfigFields = this.GetDataToPersist();
                 if (deviceDTMConfigFields == null)
@@ -378,7 +378,7 @@ namespace AIR20H.Bo.DTMBO
                 }
                 string data = Serializer<List<PersistantStorage>>.Serialize(deviceDTMConfigFields);
 
-                bool isSuccessful = pObj.Write("PersistenceData", data);
+                bool isSuccessful = writePersistManager.Write("PersistenceData", data);
                 if (!isSuccessful)
                 {
                     this._Log.Error("DeviceDtmBo:: (-) Save(UCOMIStream pStream, bool fClearDirty): Failed to save the dtm instance data to the stream");
@@ -407,7 +407,7 @@ namespace AIR20H.Bo.DTMBO
                 return;
             }
 
-            using (WritePersistManager pObj = new WritePersistManager(pPropBag, fClearDirty, fSaveAllProperties, this._Log))
+            using (WritePersistManager writePersistManager = new WritePersistManager(pPropBag, fClearDirty, fSaveAllProperties, this._Log))
             {
                 List<PersistantStorage> deviceDTMConfigFields = this.GetDataToPersist();
                 if (deviceDTMConfigFields == null)
@@ -416,7 +416,7 @@ namespace AIR20H.Bo.DTMBO
                 }
                 string data = Serializer<List<PersistantStorage>>.Serialize(deviceDTMConfigFields);
 
-                bool isSuccessful = pObj.Write("PersistenceData", data);
+                bool isSuccessful = writePersistManager.Write("PersistenceData", data);
                 if (!isSuccessful)
                 {
                     this._Log.Error("DeviceDtmBo:: (-) SaveSave(UCOMIPropertyBag pPropBag, bool fClearDirty, bool fSaveAllProperties): Failed to save the dtm instance data to the Propertybag stream");
@@ -459,8 +459,8 @@ namespace AIR20H.Bo.DTMBO
                 persistantStorageMap = Serializer<List<PersistantStorage>>.Deserialize(((string)data).Trim('\0'));
             }
 
-            PersistantStorage persitancefield = persistantStorageMap.Find(K => K.Key.Equals(@"DtmInfo"));
-            if (persitancefield == null)
+            PersistantStorage dtmInfoField = persistantStorageMap.Find(K => K.Key.Equals(@"DtmInfo"));
+            if (dtmInfoField == null)
             {
                 this._Log.Error("DeviceDtmBo::Load(UCOMIStream pStream) (-) Failed: Failed to get Dtm Info from the stream");
                 return;
@@ -475,14 +475,14 @@ namespace AIR20H.Bo.DTMBO
         /// <param name="persistantStorageMap">The persistant storage map.</param>
         private void LoadPersistedData(List<PersistantStorage> persistantStorageMap)
         {
-            PersistantStorage persitancefield = persistantStorageMap.Find(K => K.Key.Equals(@"DtmInfo"));
-            if (persitancefield == null)
+            PersistantStorage dtmInfoField = persistantStorageMap.Find(K => K.Key.Equals(@"DtmInfo"));
+            if (dtmInfoField == null)
             {
                 this._Log.Error("DeviceDtmBo::Load (-) Failed: Failed to get Dtm Info from the stream or Property Bag");
                 return;
             }
 
-            this._DtmInfo = Serializer<DtmInfo>.Deserialize(persitancefield.Value.ToString());
+            this._DtmInfo = Serializer<DtmInfo>.Deserialize(dtmInfoField.Value.ToString());
             base._DeviceModel = this.CreateDeviceModel();
             this._Package = new FdtDtmPackage(System.IO.Path.Combine(this._DtmInfo.Path, this._DtmInfo.AssemblyName), this._Log);
             this._Package.Load();
@@ -490,15 +490,15 @@ namespace AIR20H.Bo.DTMBO
             this._DeviceDtmImpl.IsInterpreterDtm = this._IsInterpreterDtm;
             this._DeviceDtmImpl.Load(persistantStorageMap);
 
-            PersistantStorage offlinePersitancefield = persistantStorageMap.Find(K => K.Key.Equals(@"OfflineData"));
+            PersistantStorage offlineDataField = persistantStorageMap.Find(K => K.Key.Equals(@"OfflineData"));
 
-            if (offlinePersitancefield == null)
+            if (offlineDataField == null)
             {
                 this._Log.Info("DeviceDtmBo::Load:offlineData not available in the persisted stream or property bag object");
             }
             else
             {                
-                var diOfflineData = uFdiDtm.Common.Utility.DataContractSerializer<DtmVariables>.Deserialize(offlinePersitancefield.Value.ToString());
+                var diOfflineData = uFdiDtm.Common.Utility.DataContractSerializer<DtmVariables>.Deserialize(offlineDataField.Value.ToString());
                 if (this._DeviceModel.PackageInfo != null && this._DeviceModel.PackageInfo.InstanceInfo != null)
                 {
                     IAsyncResult asyncResult = this._DeviceModel.BeginSetParameters(diOfflineData, error => { }, callback => { }, null);
@@ -543,8 +543,8 @@ namespace AIR20H.Bo.DTMBO
                 persistantStorageMap = Serializer<List<PersistantStorage>>.Deserialize((string)data);
             }
 
-            PersistantStorage persitancefield = persistantStorageMap.Find(K => K.Key.Equals(@"DtmInfo"));
-            if (persitancefield == null)
+            PersistantStorage dtmInfoField = persistantStorageMap.Find(K => K.Key.Equals(@"DtmInfo"));
+            if (dtmInfoField == null)
             {
                 this._Log.Error("DeviceDtmBo::Load(UCOMIPropertyBag pPropBag, UCOMIErrorLog pErrorLog) (-) Failed: Failed to get Dtm Info from the UCOMIPropertyBag");
                 return;
@@ -571,7 +571,7 @@ namespace AIR20H.Bo.DTMBO
                 return result;
             }
 
-            using (WritePersistManager pObj = new WritePersistManager(stream, false, this._Log))
+            using (WritePersistManager writePersistManager = new WritePersistManager(stream, false, this._Log))
             {
                 List<PersistantStorage> lexportPropertyFields = new List<PersistantStorage>();
 
@@ -594,7 +594,7 @@ namespace AIR20H.Bo.DTMBO
                 lexportPropertyFields.Add(new PersistantStorage { Key = @"OfflineData", Value = diOfflineData });
 
                 string data = Serializer<List<PersistantStorage>>.Serialize(lexportPropertyFields);
-                result = pObj.Write("PersistenceData", data);
+                result = writePersistManager.Write("PersistenceData", data);
                 if (!result)
                 {
                     this._Log.Error(string.Format("DeviceDtmBo::Export (-):  Failed to write to the stream"));
@@ -621,24 +621,24 @@ namespace AIR20H.Bo.DTMBO
                 return result;
             }
 
-            List<PersistantStorage> lPersitancefield = null;
+            List<PersistantStorage> persistedFields = null;
 
-            using (ReadPersistManager pObj = new ReadPersistManager(stream, this._Log))
+            using (ReadPersistManager readPersistManager = new ReadPersistManager(stream, this._Log))
             {
                 object data = null;
-                result = pObj.Read("PersistenceData", ref data);
+                result = readPersistManager.Read("PersistenceData", ref data);
                 if (!result)
                 {
                     this._Log.Error("DeviceDtmBo:: (-) Import (UCOMIStream stream): Failed to import dtm instance data,persistance data is null");
                     return false;
                 }
 
-                lPersitancefield = Serializer<List<PersistantStorage>>.Deserialize((string)data);
+                persistedFields = Serializer<List<PersistantStorage>>.Deserialize((string)data);
 
                 // dtm impl fields
                 if (this._DeviceDtmImpl != null)
                 {
-                    result = this._DeviceDtmImpl.Import(lPersitancefield);
+                    result = this._DeviceDtmImpl.Import(persistedFields);
                     if (!result)
                     {
                         this._Log.Error("DeviceDtmBo:: (-) Import (UCOMIStream stream): Failed to import dtm instance data");
@@ -646,7 +646,7 @@ namespace AIR20H.Bo.DTMBO
                     }
                 }
 
-                data = lPersitancefield.Find(K => K.Key.Equals(@"OfflineData")).Value;
+                data = persistedFields.Find(K => K.Key.Equals(@"OfflineData")).Value;
 
                 if (data == null)
                 {
