@@ -1915,15 +1915,15 @@ namespace AIR20H.Bo.DTMBO
             }
 
             var responseData = uFdiDtm.Common.Utility.DataContractSerializer<FdiResponse>.Serialize(response);
-            foreach (var activexMap in this._ActiveXMap2.Values)
+            foreach (var boConnector in this._ActiveXMap2.Values)
             {
-                if (activexMap == null)
+                if (boConnector == null)
                 {
                     this._Log.Error("DeviceDtmBo::InvokeUiResponse : boConnector is NULL.");
                     continue;
                 }
 
-                activexMap.NotifyUI(responseData);
+                boConnector.NotifyUI(responseData);
             }
         }
 
@@ -1958,15 +1958,15 @@ namespace AIR20H.Bo.DTMBO
             }
                        
             string notifications = uFdiDtm.Common.Utility.DataContractSerializer<DataChangeNotifications>.Serialize(new DataChangeNotifications { SubscriptionId = subscriptionId, Values = changeNotificationData });
-            foreach (var activexMap in this._ActiveXMap2.Values)
+            foreach (var boConnector in this._ActiveXMap2.Values)
             {
-                if (activexMap == null)
+                if (boConnector == null)
                 {
                     this._Log.Error("DeviceDtmBo::OnDataChangedCallback : boConnector is NULL.");
                     continue;
                 }
 
-                activexMap.NotifyDtmEvent(EventTypes2.OnDataChanged, notifications);
+                boConnector.NotifyDtmEvent(EventTypes2.OnDataChanged, notifications);
             }            
         }
 
@@ -1982,15 +1982,15 @@ namespace AIR20H.Bo.DTMBO
             }
 
             string msg = uFdiDtm.Common.Utility.DataContractSerializer<WarningMessageDialogData>.Serialize(new WarningMessageDialogData { MessageText = messageText, Details = details });
-            foreach (var activexMap in this._ActiveXMap2.Values)
+            foreach (var boConnector in this._ActiveXMap2.Values)
             {
-                if (activexMap == null)
+                if (boConnector == null)
                 {
                     this._Log.Error("DeviceDtmBo::OnWarningMessageDialog : boConnector is NULL.");
                     continue;
                 }
 
-                activexMap.NotifyDtmEvent(EventTypes2.OnWarningMessageDialog, msg);
+                boConnector.NotifyDtmEvent(EventTypes2.OnWarningMessageDialog, msg);
             }
 
             this._Log.Info("DeviceDtmBo (-) OnWarningMessageDialog");
@@ -2019,15 +2019,15 @@ namespace AIR20H.Bo.DTMBO
         {
             this._Log.Info("DeviceDtmBo (+) OnHandleActionRequested");
             string msg = uFdiDtm.Common.Utility.DataContractSerializer<BuiltinArgs>.Serialize(args);
-            foreach (var activexMap in this._ActiveXMap2.Values)
+            foreach (var boConnector in this._ActiveXMap2.Values)
             {
-                if (activexMap == null)
+                if (boConnector == null)
                 {
                     this._Log.Error("DeviceDtmBo::OnHandleActionRequested : boConnector is NULL.");
                     continue;
                 }
 
-                activexMap.NotifyDtmEvent(EventTypes2.OnHandleActionRequested, msg);
+                boConnector.NotifyDtmEvent(EventTypes2.OnHandleActionRequested, msg);
             }
 
             this._Log.Info("DeviceDtmBo (+) OnHandleActionRequested");
@@ -2208,15 +2208,15 @@ namespace AIR20H.Bo.DTMBO
         /// <param name="response">send response</param>
         private void InvokeActionNotification(bool response)
         {
-            foreach (var activexMap in this._ActiveXMap2.Values)
+            foreach (var boConnector in this._ActiveXMap2.Values)
             {
-                if (activexMap == null)
+                if (boConnector == null)
                 {
                     this._Log.Error("DeviceDtmBo::InvokeActionNotification: boConnector is NULL.");
                     continue;
                 }
 
-                activexMap.NotifyDtmEvent(EventTypes2.InvokeActionInProgress, response);
+                boConnector.NotifyDtmEvent(EventTypes2.InvokeActionInProgress, response);
             }
         }
         #endregion Local methods
