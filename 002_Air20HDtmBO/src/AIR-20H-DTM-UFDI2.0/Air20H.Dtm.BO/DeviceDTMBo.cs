@@ -157,9 +157,9 @@ namespace AIR20H.Bo.DTMBO
             }
         }
 
-        /// <summary>Hases the online menu.</summary>
+        /// <summary>Determines whether the entry points hold an online root menu.</summary>
         /// <param name="entryPoints">The entry points.</param>
-        /// <returns>returns the online menu</returns>
+        /// <returns>true if one of the online root menus is an entry point</returns>
         private bool HasOnlineMenu(IEnumerable<EntryPoint> entryPoints)
         {
             if (entryPoints == null || entryPoints.Count() == 0)
