@@ -504,16 +504,16 @@ namespace AIR20H.Ui
         /// </summary>
         public void Dispose()
         {
-            this.Disposable(true);
+            this.Dispose(true);
         }
 
         /// <summary>
         /// This function is used to dispose the services and External services in out modules.
         /// </summary>
-        /// <param name="IsDisposable">Bool value to check whether it has to be disposed or not</param>
-        private void Disposable(bool IsDisposable)
+        /// <param name="isDisposable">Bool value to check whether it has to be disposed or not</param>
+        private void Dispose(bool isDisposable)
         {
-            if (IsDisposable)
+            if (isDisposable)
             {
                 if (this._OnlineRootMenus != null)
                 {

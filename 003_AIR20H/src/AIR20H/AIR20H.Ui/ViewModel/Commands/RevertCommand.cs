@@ -9,7 +9,7 @@ namespace AIR20H.Ui.ViewModel.Commands
     internal class RevertCommand : ICommand, IDisposable
     {
         #region Private Fields
-        private EditContextManager deviceUiHostViewModel;
+        private EditContextManager editContextManager;
         private Dispatcher dispatcher;
         private EditContext _activeEditContext;
         private ILogger _Log;
@@ -19,12 +19,12 @@ namespace AIR20H.Ui.ViewModel.Commands
         public event EventHandler CanExecuteChanged;
         #endregion ICommand
 
-        public RevertCommand(Dispatcher dispatcher, EditContextManager deviceUiHostViewModel, ILogger _Log)
+        public RevertCommand(Dispatcher dispatcher, EditContextManager editContextManager, ILogger log)
         {
-            this.deviceUiHostViewModel = deviceUiHostViewModel;
-            this.deviceUiHostViewModel.ActiveEditContextChanged += ActiveEditContextChanged;
+            this.editContextManager = editContextManager;
+            this.editContextManager.ActiveEditContextChanged += ActiveEditContextChanged;
             this.dispatcher = dispatcher;
-            this._Log = _Log;
+            this._Log = log;
         }
 
         /// <summary>
@@ -141,10 +141,10 @@ namespace AIR20H.Ui.ViewModel.Commands
 
             if (isDisposable)
             {
-                if (deviceUiHostViewModel != null)
+                if (editContextManager != null)
                 {
-                    deviceUiHostViewModel.ActiveEditContextChanged -= ActiveEditContextChanged;
-                    deviceUiHostViewModel = null;
+                    editContextManager.ActiveEditContextChanged -= ActiveEditContextChanged;
+                    editContextManager = null;
                 }
                 if (_activeEditContext != null)
                 {
