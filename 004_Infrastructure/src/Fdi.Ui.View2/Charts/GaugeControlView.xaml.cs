@@ -11,7 +11,6 @@ using System.Windows.Data;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using Fdi.Ui.DataModel;
-using Color = System.Windows.Media.Colors;
 using System.Resources;
 
 namespace Fdi.Ui.View.Charts
@@ -20,7 +19,7 @@ namespace Fdi.Ui.View.Charts
     {
         private readonly IChartViewModel _viewModel;
         public ObservableCollection<CustomTuple<Path, PointerValues>> CollectionNeedle { get; set; }
-        private readonly List<ChartSeriesDataItem> _LegendItemsorce = new List<ChartSeriesDataItem>();
+        private readonly List<ChartSeriesDataItem> _LegendItemsSource = new List<ChartSeriesDataItem>();
         private int _defaultLineColorIndex;
         private bool _initialized;
         private bool _disposed;
@@ -103,8 +102,8 @@ namespace Fdi.Ui.View.Charts
                     {
                         gauge.BandRangeCollection.ToList().ForEach(b =>
                         {
-                            var load = newbandCollection.Where(nb => nb.Name == b.Name).FirstOrDefault();
-                            if (load == null || load.Parameters[0].Value != b.Limit || load.LineColor.Value != b.Color)
+                            var bandSource = newbandCollection.Where(nb => nb.Name == b.Name).FirstOrDefault();
+                            if (bandSource == null || bandSource.Parameters[0].Value != b.Limit || bandSource.LineColor.Value != b.Color)
                             {
                                 isBandRangeChanged = true;
                             }
@@ -275,7 +274,7 @@ namespace Fdi.Ui.View.Charts
             needle.SetBinding(Grid.VisibilityProperty, binding);
 
             CollectionNeedle.Add(new CustomTuple<Path, PointerValues>(needle, new PointerValues(double.NaN, double.NaN)));
-            _LegendItemsorce.Add(dataItem);
+            _LegendItemsSource.Add(dataItem);
         }
         private Path OnCreateShape(SolidColorBrush lineColorBrush, IChartSourceViewModel gaugeSource)
         {
@@ -293,18 +292,17 @@ namespace Fdi.Ui.View.Charts
                 Stretch = System.Windows.Media.Stretch.Fill,
                 Tag = 0
             };
-            gaugeSource.Tag = (object)path;
+            gaugeSource.Tag = path;
             return path;
         }
         private Transform OnLoadtransform(double value)
         {
-            var val = (double)value;
-            TransformGroup rotransformgroupsemaphore = new TransformGroup();
-            RotateTransform rotransform = new RotateTransform();
-            TranslateTransform translation = new TranslateTransform { X = val / 2 };
-            rotransformgroupsemaphore.Children.Add(rotransform);
-            rotransformgroupsemaphore.Children.Add(translation);
-            return rotransformgroupsemaphore;
+            TransformGroup transformGroup = new TransformGroup();
+            RotateTransform rotation = new RotateTransform();
+            TranslateTransform translation = new TranslateTransform { X = value / 2 };
+            transformGroup.Children.Add(rotation);
+            transformGroup.Children.Add(translation);
+            return transformGroup;
         }
         private void AddLimitLine(IChartSourceViewModel gaugeSource, CircularGaugeControl gauge)
         {
@@ -318,7 +316,7 @@ namespace Fdi.Ui.View.Charts
             Fdi.Ui.View.GaugeControl.BandRange range = new Fdi.Ui.View.GaugeControl.BandRange() { Name = gaugeSource.Name, Color = gaugeSource.LineColor.Value, Limit = gaugeSource.Parameters[0].Value };
             gauge.BandRangeCollection.Add(range);
             gauge.UpdateLayout();
-            _LegendItemsorce.Add(dataItem);
+            _LegendItemsSource.Add(dataItem);
         }
         private double OnLoadPointerValue(IChartParameterViewModel chartParameterViewModel)
         {
@@ -349,16 +347,16 @@ namespace Fdi.Ui.View.Charts
                 RangeIndicatorLightOffset = 70,
                 ScaleLabelSize = new Size(100, 15),
                 ScaleLabelFontSize = 10,
-                ScaleLabelForeground = Color.Black,
+                ScaleLabelForeground = Colors.Black,
                 MajorTickSize = new Size(8, 2),
                 MinorTickSize = new Size(4, 1),
-                MajorTickColor = Color.Black,
-                MinorTickColor = Color.Black,
+                MajorTickColor = Colors.Black,
+                MinorTickColor = Colors.Black,
                 ImageOffset = -50,
-                GaugeBackgroundColor = Color.Transparent,
+                GaugeBackgroundColor = Colors.Transparent,
                 PointerThickness = 3,
                 DialTextFontSize = 10,
-                DialTextColor = Color.Black,
+                DialTextColor = Colors.Black,
                 Radius = 85,
                 RangeIndicatorRadius = 77,
                 RangeExternalIndicatorRadius = 77,
@@ -374,13 +372,11 @@ namespace Fdi.Ui.View.Charts
                 {
                     if (setter.Property == CircularGaugeControl.GaugeTypeProperty)
                     {
-                        var t = (GaugeType)Enum.Parse(typeof(GaugeType), setter.Value.ToString());
-                        _GaugeType = t;
+                        _GaugeType = (GaugeType)Enum.Parse(typeof(GaugeType), setter.Value.ToString());
                     }
                     else if (setter.Property == CircularGaugeControl.LegendVisibilityProperty)
                     {
-                        var e = (Visibility)Enum.Parse(typeof(Visibility), setter.Value.ToString());
-                        _GaugeLegendVisibility = e;
+                        _GaugeLegendVisibility = (Visibility)Enum.Parse(typeof(Visibility), setter.Value.ToString());
                     }
                 }
             }
@@ -429,9 +425,9 @@ namespace Fdi.Ui.View.Charts
         private int GetMajorIntervalCount(int tickLabelMaxLength)
         {
             if (_viewModel.Height <= SizeT.Small)
-                return (int)2;
+                return 2;
             if (_viewModel.Height < SizeT.Middle)
-                return (int)(tickLabelMaxLength <= 5 ? 5 : 2);
+                return (tickLabelMaxLength <= 5 ? 5 : 2);
             if (_Gauge.GaugeType == GaugeType.HalfGauge)
                 return (tickLabelMaxLength <= 5 ? 8 : 5);
 
@@ -506,7 +502,7 @@ namespace Fdi.Ui.View.Charts
                 return;
 
             _LegendItems.Margin = new Thickness(2, 8, 2, 0);
-            _LegendItems.ItemsSource = _LegendItemsorce;
+            _LegendItems.ItemsSource = _LegendItemsSource;
 
             if (numberOfColumnsRequired == 1)
             {
@@ -546,11 +542,11 @@ namespace Fdi.Ui.View.Charts
                 _LegendItems = null;
                 CollectionNeedle = null;
             }
-            foreach (var series1 in _LegendItemsorce)
+            foreach (var legendItem in _LegendItemsSource)
             {
-                series1.Dispose();
+                legendItem.Dispose();
             }
-            _LegendItemsorce?.Clear();
+            _LegendItemsSource?.Clear();
 
             if (_disposed)
             {
