@@ -193,7 +193,7 @@ namespace Fdi.Ui.View
                 if (_viewModel.HorizontalAxis.Maximum.HasValue && _XYPointsCollection != null)
                 {
                     _XYPointsCollection.Clear();
-                    _XYPointsCollection.Add((double)_viewModel.HorizontalAxis.Maximum.Value);
+                    _XYPointsCollection.Add(_viewModel.HorizontalAxis.Maximum.Value);
                 }
             }
 
@@ -208,14 +208,14 @@ namespace Fdi.Ui.View
                     }
                     else
                     {
-                        Axis waveformXY = CreateYAxis(waveForm);
+                        Axis waveformYAxis = CreateYAxis(waveForm);
 
                         var lineColor = Palette.GetLineColor(waveForm.LineColor, ref _defaultLineColorIndex);
 
                         var waveFormUiInfo = new WaveformUiInfo
                         {
                             Color = lineColor,
-                            YAxis = waveformXY
+                            YAxis = waveformYAxis
                         };
 
                         if (waveForm.Tag == null) waveForm.Tag = waveFormUiInfo;
@@ -320,7 +320,6 @@ namespace Fdi.Ui.View
 
                     double[] keyPointsYArray = new double[waveformToAdd.KeyPoints.Count()];
 
-                    int keyPointsCount = waveformToAdd.KeyPoints.Count();
                     foreach (IWaveformCoordinateViewModel waveformCoordinate in waveformToAdd.KeyPoints)
                     {
                         if (waveformCoordinate != null)
@@ -335,7 +334,7 @@ namespace Fdi.Ui.View
             }
         }
 
-        private Layer CreateWaveformKeyPointPlot(IWaveformViewModel waveForm, WaveformUiInfo waveformUiInfo)
+        private Layer CreateWaveformDataPlot(IWaveformViewModel waveForm, WaveformUiInfo waveformUiInfo)
         {
             int indexAdd = 0;
             double[] dataSet = new double[waveForm.XyDataPoints.Count()];
@@ -444,8 +443,7 @@ namespace Fdi.Ui.View
             {
                 if (element != null)
                 {
-                    var element2 = element;
-                    double XValue = element2.CurrentValue;
+                    double XValue = element.CurrentValue;
                     var uiWaveForm = waveForm.Tag as WaveformUiInfo;
                     int XcolorRGBinInt = 1;
                     if (uiWaveForm != null && uiWaveForm.Color != null)
@@ -458,9 +456,9 @@ namespace Fdi.Ui.View
                         element.Tag = true;
                         element.PropertyChanged += new PropertyChangedEventHandler((s, e) =>
                         {
-                            if (e.PropertyName == "CurrentValue" && XValue != element2.CurrentValue)
+                            if (e.PropertyName == "CurrentValue" && XValue != element.CurrentValue)
                             {
-                                XValue = element2.CurrentValue;
+                                XValue = element.CurrentValue;
                                 CreateChart();
                             }
                         });
@@ -476,8 +474,7 @@ namespace Fdi.Ui.View
             {
                 if (element != null)
                 {
-                    var element2 = element;
-                    double YValue = element2.CurrentValue;
+                    double YValue = element.CurrentValue;
                     var uiWaveForm = waveform.Tag as WaveformUiInfo;
                     int YcolorRGBinInt = 1;
                     if (uiWaveForm != null && uiWaveForm.Color != null)
@@ -491,9 +488,9 @@ namespace Fdi.Ui.View
                         element.Tag = true;
                         element.PropertyChanged += new PropertyChangedEventHandler((s, e) =>
                         {
-                            if (e.PropertyName == "CurrentValue" && YValue != element2.CurrentValue)
+                            if (e.PropertyName == "CurrentValue" && YValue != element.CurrentValue)
                             {
-                                YValue = element2.CurrentValue;
+                                YValue = element.CurrentValue;
                                 CreateChart();
                             }
                         });
@@ -508,8 +505,7 @@ namespace Fdi.Ui.View
             {
                 if (waveformUiInfo.DataSeries == null)
                 {
-                    Layer waveFormToAdd = this.CreateWaveformKeyPointPlot(waveform, waveformUiInfo);
-                    waveformUiInfo.DataSeries = waveFormToAdd;
+                    waveformUiInfo.DataSeries = this.CreateWaveformDataPlot(waveform, waveformUiInfo);
                 }
                 else
                 {
@@ -521,7 +517,6 @@ namespace Fdi.Ui.View
                     int index = 0;
 
                     double[] array = new double[waveform.XyDataPoints.Count()];
-                    int xyPointsCount = waveform.XyDataPoints.Count();
 
                     foreach (IWaveformCoordinateViewModel waveformCoordinate in waveform.XyDataPoints)
                     {
@@ -601,7 +596,7 @@ namespace Fdi.Ui.View
 
         private Axis CreateYAxis(IWaveformViewModel waveform)
         {
-            Axis waveformXY = null;
+            Axis waveformYAxis = null;
             if (waveform.VerticalAxis == null && _AutoYaxis != null)
             {
                 if (this._AutoYAxisCount == 0)
@@ -624,16 +619,16 @@ namespace Fdi.Ui.View
                     {
                         if (!this._IsFirstItem)
                         {
-                            waveformXY = _XYChart.addAxis(Chart.Left, this._YAxisoffsetCount);
+                            waveformYAxis = _XYChart.addAxis(Chart.Left, this._YAxisoffsetCount);
                         }
 
-                        this._YAxislabelCollection.Add(new CustomTuple<string, Axis>(waveform.VerticalAxis?.AxisLabel, waveformXY));
+                        this._YAxislabelCollection.Add(new CustomTuple<string, Axis>(waveform.VerticalAxis?.AxisLabel, waveformYAxis));
 
                         if (waveform.VerticalAxis != null && this._IsFirstItem == false)
                         {
-                            waveformXY.setTitle(waveform.VerticalAxis.AxisLabel, "Arial", 9).setAlignment(Chart.Left);
+                            waveformYAxis.setTitle(waveform.VerticalAxis.AxisLabel, "Arial", 9).setAlignment(Chart.Left);
 
-                            chartViewer.syncLinearAxisWithViewPort(waveform.VerticalAxis.AxisLabel, waveformXY);
+                            chartViewer.syncLinearAxisWithViewPort(waveform.VerticalAxis.AxisLabel, waveformYAxis);
                             this._YAxisoffsetCount = this._YAxisoffsetCount + 60;
                             _XYChart.setPlotArea(_YAxisoffsetCount, 20, _XYChart.getWidth() - (_YAxisoffsetCount + 20), _XYChart.getHeight() - 70);
                         }
@@ -644,25 +639,25 @@ namespace Fdi.Ui.View
                         }
                         else
                         {
-                            _AutoYaxis = waveformXY;
+                            _AutoYaxis = waveformYAxis;
                         }
                     }
                     else
                     {
                         if (availAxis.Item2 != null)
                         {
-                            waveformXY = availAxis.Item2;
+                            waveformYAxis = availAxis.Item2;
                         }
                     }
                 }
                 else
                 {
-                    waveformXY = _XYChart.addAxis(Chart.Left, this._YAxisoffsetCount);
+                    waveformYAxis = _XYChart.addAxis(Chart.Left, this._YAxisoffsetCount);
                     this._YAxisoffsetCount = this._YAxisoffsetCount + 60;
                     _XYChart.setPlotArea(_YAxisoffsetCount, 20, _XYChart.getWidth() - (_YAxisoffsetCount + 20), _XYChart.getHeight() - 70);
                 }
             }
-            return waveformXY;
+            return waveformYAxis;
         }
 
         private void OnYAxisRangeUpdate(string axis, IAxisViewModel verticalAxis)
