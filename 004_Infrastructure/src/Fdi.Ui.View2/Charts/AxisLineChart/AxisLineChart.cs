@@ -58,10 +58,10 @@ public partial class AxisLineChart : ContentControl, IDisposable
     private bool _startSweepingData;
     private bool _isSweepChartDataInitialized;
     private string[] _SweepLabels;
-    private double _SwepIndex;
-    private bool _IsTimeChagedCalled;
+    private double _SweepIndex;
+    private bool _IsTimeChangedCalled;
     private List<Guid> _InvokeIdCollection;
-    private ObservableCollection<LocalVericalAxis> _VarticalAxisCollection;
+    private ObservableCollection<LocalVerticalAxis> _VerticalAxisCollection;
     private ResourceManager _ResourceManager;
     private ulong _DataSize = 10001;
     private DateTime _EndTime = DateTime.MinValue;
@@ -81,7 +81,7 @@ public partial class AxisLineChart : ContentControl, IDisposable
         _InvokeIdCollection = new List<Guid>();
         winformHost.Visibility = Visibility.Collapsed;
         _LegendCollection = new ObservableCollection<Legends>();
-        SystemEvents.TimeChanged += OnSystemTimeChaged;
+        SystemEvents.TimeChanged += OnSystemTimeChanged;
 
         var assembly = Assembly.GetExecutingAssembly();
         if (assembly != null)
@@ -108,14 +108,14 @@ public partial class AxisLineChart : ContentControl, IDisposable
 
     #region Chart-Methods
 
-    private void OnSystemTimeChaged(object sender, EventArgs e)
+    private void OnSystemTimeChanged(object sender, EventArgs e)
     {
-        if (_IsTimeChagedCalled || _CurrentIndex == 0)
+        if (_IsTimeChangedCalled || _CurrentIndex == 0)
         {
             return;
         }
 
-        _IsTimeChagedCalled = true;
+        _IsTimeChangedCalled = true;
         var lastTimeStamp = _TimeStamps[_CurrentIndex - 1];
         var elapsed = DateTime.Now.Subtract(lastTimeStamp);
         if (elapsed.TotalSeconds > 0)
@@ -183,7 +183,7 @@ public partial class AxisLineChart : ContentControl, IDisposable
         if (_CurrentIndex >= (ulong)_sweepLength)
         {
             _CurrentIndex = 0;
-            _SwepIndex = 0;
+            _SweepIndex = 0;
             _startSweepingData = true;
         }
 
@@ -248,8 +248,8 @@ public partial class AxisLineChart : ContentControl, IDisposable
 
         if (_startSweepingData)
         {
-            _XYChart.xAxis().addMark(_SwepIndex, 0x00de17).setWidth(2);
-            _SwepIndex++;
+            _XYChart.xAxis().addMark(_SweepIndex, 0x00de17).setWidth(2);
+            _SweepIndex++;
         }
 
         chartViewer.updateViewPort(true, false);
@@ -277,9 +277,9 @@ public partial class AxisLineChart : ContentControl, IDisposable
             return;
         }
 
-        if (_IsTimeChagedCalled)
+        if (_IsTimeChangedCalled)
         {
-            _IsTimeChagedCalled = false;
+            _IsTimeChangedCalled = false;
         }
 
         if (_CurrentIndex < _DataSize)
@@ -614,12 +614,12 @@ public partial class AxisLineChart : ContentControl, IDisposable
         return double.NaN;
     }
 
-    private LocalVericalAxis GetVerticalAxis(string axisName)
+    private LocalVerticalAxis GetVerticalAxis(string axisName)
     {
-        var verticalAxis = new LocalVericalAxis();
-        if (_VarticalAxisCollection != null)
+        var verticalAxis = new LocalVerticalAxis();
+        if (_VerticalAxisCollection != null)
         {
-            verticalAxis = _VarticalAxisCollection.Where(whr => whr.AxisName.Equals(axisName)).FirstOrDefault();
+            verticalAxis = _VerticalAxisCollection.Where(whr => whr.AxisName.Equals(axisName)).FirstOrDefault();
         }
 
         return verticalAxis;
@@ -627,17 +627,17 @@ public partial class AxisLineChart : ContentControl, IDisposable
 
     private void AddVerticalAxis(IAxisViewModel axisVM)
     {
-        if (_VarticalAxisCollection == null)
+        if (_VerticalAxisCollection == null)
         {
-            _VarticalAxisCollection = new ObservableCollection<LocalVericalAxis>();
+            _VerticalAxisCollection = new ObservableCollection<LocalVerticalAxis>();
         }
 
-        if (_VarticalAxisCollection.Any(any => any.AxisName.Equals(axisVM.Name)))
+        if (_VerticalAxisCollection.Any(any => any.AxisName.Equals(axisVM.Name)))
         {
             return;
         }
 
-        var verticalAxis = new LocalVericalAxis { AxisName = axisVM.Name };
+        var verticalAxis = new LocalVerticalAxis { AxisName = axisVM.Name };
         if (axisVM.Minimum.HasValue)
         {
             verticalAxis.AxisMinValue = axisVM.Minimum;
@@ -648,7 +648,7 @@ public partial class AxisLineChart : ContentControl, IDisposable
             verticalAxis.AxisMaxValue = axisVM.Maximum;
         }
 
-        _VarticalAxisCollection.Add(verticalAxis);
+        _VerticalAxisCollection.Add(verticalAxis);
     }
 
     private Axis OnCreateLinearAxis(IChartSourceViewModel source)
@@ -1042,11 +1042,11 @@ public partial class AxisLineChart : ContentControl, IDisposable
         winformHost.Visibility = Visibility.Visible;
     }
 
-    private void Dispose(bool isDisposable)
+    private void Dispose(bool disposing)
     {
-        if (isDisposable)
+        if (disposing)
         {
-            _IsDisposing = isDisposable;
+            _IsDisposing = disposing;
             if (chartViewer != null)
             {
                 chartViewer.ViewPortChanged -= OnViewPortChanged;
@@ -1095,13 +1095,13 @@ public partial class AxisLineChart : ContentControl, IDisposable
                 _InvokeIdCollection = null;
             }
 
-            if (_VarticalAxisCollection != null)
+            if (_VerticalAxisCollection != null)
             {
-                _VarticalAxisCollection.Clear();
-                _VarticalAxisCollection = null;
+                _VerticalAxisCollection.Clear();
+                _VerticalAxisCollection = null;
             }
 
-            SystemEvents.TimeChanged -= OnSystemTimeChaged;
+            SystemEvents.TimeChanged -= OnSystemTimeChanged;
 
             _AutoYaxis = null;
             _ViewPortTimeStamps = null;
@@ -1115,7 +1115,7 @@ public partial class AxisLineChart : ContentControl, IDisposable
 
     #region Nested Types
 
-    private class LocalVericalAxis : INotifyPropertyChanged
+    private class LocalVerticalAxis : INotifyPropertyChanged
     {
         private string _AxisName;
         private double? _AxisMinValue = 0;
