@@ -13,7 +13,7 @@ namespace Fdi.Ui.Tests
         [Fact]
         public void EveryResourceEddWindowBaseAsksForIsEmbeddedWithTheKeysOfEnglish()
         {
-            string source = File.ReadAllText(Path.Combine(Path.GetDirectoryName(ThisFile()), "../../005_Services/src/device-comm/fdi-ui/Fdi.Ui/DefaultDeviceWindowFactory/EddWindowBase.xaml.cs"));
+            string source = File.ReadAllText(Path.Combine(Path.GetDirectoryName(ThisFile()), "../../005_Services/src/Fdi.Ui/DefaultDeviceWindowFactory/EddWindowBase.xaml.cs"));
             string[] names = Regex.Matches(source, "\"(Fdi\\.Ui\\.Resources\\.Resources-[A-Z]+)\"").Cast<Match>().Select(m => m.Groups[1].Value).Distinct().ToArray();
             var assembly = typeof(UiEngine).Assembly;
 
