@@ -30,7 +30,7 @@ namespace Fdi.Ui.ViewModel.PendingAction
         /// The number of milliseconds to wait before indicating to the client controller that we want to send the
         /// delay response.
         /// </summary>
-        private readonly ulong _secondsToWait;
+        private readonly ulong _millisecondsToWait;
 
         /// <summary>
         /// The number of milliseconds still remaining before indicating to the client controller that we want to send
@@ -63,8 +63,8 @@ namespace Fdi.Ui.ViewModel.PendingAction
             this._pendingActionViewModel = pendingActionViewModel;
             this.Prompt = delayMessageRequest.Message;
 
-            ulong secondsToWait = 1000UL * delayMessageRequest.SecondsToWait;
-            this._remainingMilliseconds = this._secondsToWait = secondsToWait;
+            ulong millisecondsToWait = 1000UL * delayMessageRequest.SecondsToWait;
+            this._remainingMilliseconds = this._millisecondsToWait = millisecondsToWait;
 
             if (this._remainingMilliseconds == 0)
             {
@@ -140,7 +140,7 @@ namespace Fdi.Ui.ViewModel.PendingAction
         /// </summary>
         public ulong MillisecondsToWait
         {
-            get { return this._secondsToWait; }
+            get { return this._millisecondsToWait; }
         }
 
         /// <summary>
