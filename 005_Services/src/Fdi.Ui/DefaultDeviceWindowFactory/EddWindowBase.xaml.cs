@@ -17,7 +17,7 @@ namespace Fdi.Ui.DefaultDeviceWindowFactory
     {
         #region Instance fields and consts
 
-        private readonly ResourceManager ResourceManager;
+        private readonly ResourceManager _resourceManager;
 
         private readonly DeviceWindowFactory _windowFactory;
         private readonly IEditContext _editContext;
@@ -33,7 +33,7 @@ namespace Fdi.Ui.DefaultDeviceWindowFactory
         private bool _showOkApplyCancel;
         private bool _okOrCancelOrCloseButtonClicked;
         private EventHandler _progressCancelRequested;
-        private bool _IsActionEnabled;
+        private bool _isActionEnabled;
 
 
         #endregion Instance fields and consts
@@ -41,7 +41,7 @@ namespace Fdi.Ui.DefaultDeviceWindowFactory
         #region Constructors and destructor
         public EddWindowBase(DeviceWindowFactory windowFactory, IEditContext editContext, CultureInfo culture)
         {
-            ResourceManager = GetResourceManger(culture);
+            _resourceManager = GetResourceManger(culture);
 
             _invokeId = Guid.NewGuid();
 
@@ -100,10 +100,10 @@ namespace Fdi.Ui.DefaultDeviceWindowFactory
         
         public bool IsActionEnabled
         {
-            get { return _IsActionEnabled; }
+            get { return _isActionEnabled; }
             set
             {
-                _IsActionEnabled = value;
+                _isActionEnabled = value;
                 OnPropertyChanged("IsActionEnabled");
             }
         }
@@ -231,16 +231,16 @@ namespace Fdi.Ui.DefaultDeviceWindowFactory
             }
         }
 
-        private string _Title = string.Empty;
+        private string _title = string.Empty;
         public string Title
         {
             get
             {
-                return _Title;
+                return _title;
             }
             set
             {
-                txtTitle.Text = _Title = value;
+                txtTitle.Text = _title = value;
             }
         }
 
@@ -412,7 +412,7 @@ namespace Fdi.Ui.DefaultDeviceWindowFactory
 
         private string GetLocalizedString(string resourceKey)
         {
-            return ResourceManager.GetString(resourceKey);
+            return _resourceManager.GetString(resourceKey);
         }
 
         private void RaiseProgressCancelRequested()

@@ -23,7 +23,7 @@ namespace Fdi.Ui.DefaultUipManager
         private const string HOST_EXE_x86 = "uFdi.UipHost.x86.exe";
         private const string HOST_EXE_MSIL = "uFdi.UipHost.MSIL.exe";
 
-        private Thread _Thread;
+        private Thread _thread;
 
         private readonly ManualAsyncResult<IUipInfo> _asyncOpenDtmUiOperation;
 
@@ -262,10 +262,10 @@ namespace Fdi.Ui.DefaultUipManager
             // on. Call  is marshalled to Device Tool. Device Tool has also open connection on same STA.
             // Call dead locks since Dipatcher.Invoke is blocked, thus  unable to process
             // Device communication call.
-            _Thread = new Thread(
+            _thread = new Thread(
                 () => { StartUipHostProcess(serviceHost.UipServiceContractUri); });
-            _Thread.SetApartmentState(ApartmentState.STA);
-            _Thread.Start();
+            _thread.SetApartmentState(ApartmentState.STA);
+            _thread.Start();
         }
 
         private void StartUipHostProcess(Uri uipServiceContractUri)
