@@ -272,7 +272,7 @@ namespace Fdi.Ui.DefaultUipManager
         {
             string uipHostApplicationUserModelId = _uipManager.HostingSettings.UipHostApplicationUserModelId;
 
-            var localDataPath = _uipStartupInfo.HostProperties.FirstOrDefault(x => x.Key == "LocalClientDataPath")?.Value;
+            var localDataPath = _uipStartupInfo.HostProperties.FirstOrDefault(x => x.Key == UipStartupInfo.LocalClientDataPathKey)?.Value;
 
             string uipHostExe = UipStartupInfo.CpuInformation == "x86" ? HOST_EXE_x86 : HOST_EXE_MSIL;
             var uipHostExeFullPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), uipHostExe);
@@ -946,7 +946,7 @@ namespace Fdi.Ui.DefaultUipManager
             result.AsyncWaitHandle.WaitOne();
 
             // Throw failed exception.
-            bool res = ((ManualAsyncResult<bool>)asyncResult).Result;
+            bool res = result.Result;
         }
 
         private void RegisterClosedCallback(Action<Exception> uipClosedCallback)

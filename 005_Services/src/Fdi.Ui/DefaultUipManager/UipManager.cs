@@ -85,14 +85,11 @@ namespace Fdi.Ui.DefaultUipManager
                             return;
                         }
 
-                        UipStatus uipStatus = runningUip.Status;
-                        switch (uipStatus)
+                        switch (runningUip.Status)
                         {
                             case UipStatus.None:
                             case UipStatus.Created:
-                                IUipInfo uipInfoCopy = runningUip;
-
-                                asyncOpenDtmUiOperation.ReportCompletion(uipInfoCopy);
+                                asyncOpenDtmUiOperation.ReportCompletion(runningUip);
                                 break;
                             case UipStatus.Operational:
                                 this.ActivateUip(runningUip, asyncOpenDtmUiOperation);
@@ -128,8 +125,7 @@ namespace Fdi.Ui.DefaultUipManager
 
             manualAsyncResult.AsyncWaitHandle.WaitOne();
 
-            IUipInfo result = manualAsyncResult.Result;
-            return result;
+            return manualAsyncResult.Result;
         }
 
         public IAsyncResult BeginOpenDtmUiModal(Guid functionId, Context context, TraceEventTypes traceLevel, RegionInfo currentCountry, CultureInfo currentCulture, AsyncCallback asyncCallback, object asyncState)
@@ -284,8 +280,7 @@ namespace Fdi.Ui.DefaultUipManager
                     {
                         runningUip.UipServiceCallbackProxy.EndActivate(ar);
 
-                        IUipInfo uipInfoCopy = runningUip;
-                        asyncOpenDtmUiOperation.ReportCompletion(uipInfoCopy);
+                        asyncOpenDtmUiOperation.ReportCompletion(runningUip);
                     }
                     catch (Exception ex)
                     {

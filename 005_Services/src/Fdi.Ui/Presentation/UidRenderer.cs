@@ -252,7 +252,7 @@ namespace Fdi.Ui.Presentation {
         /// </summary>
         private void CreateRootMenuLayoutViewModelAndView(MenuT menuLayout, Action<bool> continuation) {
             var layoutViewmodelContext = new UidLayoutContext(0, false, false, false, _isMenuDisplay);
-            _rootMenuViewModel = new RootMenuViewModel((IUidRendererState)this, _editContext, _deviceInstanceUiManager.WindowFactory,
+            _rootMenuViewModel = new RootMenuViewModel(this, _editContext, _deviceInstanceUiManager.WindowFactory,
                 _deviceContext, layoutViewmodelContext, menuLayout, false, _rootLayoutSubscriptionHandle);
 
             _rootMenuView = _viewFactory.CreateRootMenuView(_rootMenuViewModel);
@@ -267,7 +267,7 @@ namespace Fdi.Ui.Presentation {
             _isModal = _isModal || (updatedLayout.StyleSpecified && (updatedLayout.Style == MenuStyleT.Dialog || updatedLayout.Style == MenuStyleT.EditDisplay));
 
             var layoutViewmodelContext = new UidLayoutContext(0, _isModal, false, false, _isMenuDisplay);
-            var layoutViewModel = new MenuLayoutViewModel((IUidRendererState)this, _deviceContext, layoutViewmodelContext, null, updatedLayout, false, _rootLayoutSubscriptionHandle);
+            var layoutViewModel = new MenuLayoutViewModel(this, _deviceContext, layoutViewmodelContext, null, updatedLayout, false, _rootLayoutSubscriptionHandle);
             _menuLayoutViewModel = layoutViewModel;
             _layoutView = _viewFactory.CreateUidLayoutView(layoutViewModel);
             if (_layoutView == null) {
@@ -285,7 +285,7 @@ namespace Fdi.Ui.Presentation {
         private void CreateRootTableViewModelAndView(MenuT updatedLayout, Action<bool> continuation) {
 
             var layoutViewmodelContext = new UidLayoutContext(0, _isModal, false, true, _isMenuDisplay);
-            _menuLayoutViewModel = new TableViewModel((IUidRendererState)this, _deviceContext, layoutViewmodelContext, null, updatedLayout, false, _rootLayoutSubscriptionHandle, false, false, false);
+            _menuLayoutViewModel = new TableViewModel(this, _deviceContext, layoutViewmodelContext, null, updatedLayout, false, _rootLayoutSubscriptionHandle, false, false, false);
             _layoutView = _viewFactory.CreateUidTableView((TableViewModel)_menuLayoutViewModel);
             Content = _layoutView;
             continuation(_layoutView != null);

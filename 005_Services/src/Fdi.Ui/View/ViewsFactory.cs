@@ -163,9 +163,7 @@ namespace Fdi.Ui.View
 		{
 			var asm = Assembly.LoadFrom(Path.Combine(Directory.GetParent(Assembly.GetExecutingAssembly().Location).FullName, "Fdi.Ui.View2.dll"));
 			var atype = asm.GetType("Fdi.Ui.View.DefaultViewFactory");
-			var obj = Activator.CreateInstance(atype);
-			DefaultViewFactory = (ViewsFactory)obj;
-			return (ViewsFactory)obj;
+			return DefaultViewFactory = (ViewsFactory)Activator.CreateInstance(atype);
 		}
 	}
 }

@@ -177,8 +177,7 @@ namespace Fdi.Ui.ViewModel.PendingAction
         /// </returns>
         internal override string CreateResponseUidXml()
         {
-            ResponseT actionResponseContent = new ResponseT();
-            return CreateResponseUidXmlHelper(ActionResponseType.DelayMessageResponse, actionResponseContent);
+            return CreateResponseUidXmlHelper(ActionResponseType.DelayMessageResponse, new ResponseT());
         }
         #endregion
     }
