@@ -9,123 +9,123 @@ namespace Fdi.Ui.View
 {
 	public abstract class ViewsFactory : IDisposable
     {
-		private static ViewsFactory DefaultViewFactory;
+		private static ViewsFactory _defaultViewFactory;
 		#region Public Methods
 
 		public virtual void SetLocalizedResources(LocalizedResources localizesResources, System.Globalization.CultureInfo currentCulture)
 		{
-			DefaultViewFactory.SetLocalizedResources(localizesResources, currentCulture);
+			_defaultViewFactory.SetLocalizedResources(localizesResources, currentCulture);
 		}
 
 		public virtual FrameworkElement CreateRootMenuView(IRootMenuViewModel viewModel)
 		{
 			
-			return DefaultViewFactory.CreateRootMenuView(viewModel);
+			return _defaultViewFactory.CreateRootMenuView(viewModel);
 		}
 
 		public virtual FrameworkElement CreateRootMenuItemView(IMenuItemViewModel viewModel)
 		{
-			return DefaultViewFactory.CreateRootMenuItemView(viewModel);
+			return _defaultViewFactory.CreateRootMenuItemView(viewModel);
 		}
 
 		public virtual FrameworkElement CreateUidLayoutView(IMenuLayoutViewModel viewModel)
 		{
-			return DefaultViewFactory.CreateUidLayoutView(viewModel);
+			return _defaultViewFactory.CreateUidLayoutView(viewModel);
 		}
 
 		public virtual FrameworkElement CreateInLayoutMenuView(IInLayoutMenuViewModel viewModel)
 		{
-			return DefaultViewFactory.CreateInLayoutMenuView(viewModel);
+			return _defaultViewFactory.CreateInLayoutMenuView(viewModel);
 		}
 
 		public virtual FrameworkElement CreateInLayoutMenuItemView(IMenuItemViewModel viewModel)
 		{
-			return DefaultViewFactory.CreateInLayoutMenuItemView(viewModel);
+			return _defaultViewFactory.CreateInLayoutMenuItemView(viewModel);
 		}
 
 		public virtual FrameworkElement CreateUidPluginView(IPluginViewModel viewModel)
 		{
-			return DefaultViewFactory.CreateUidPluginView(viewModel);
+			return _defaultViewFactory.CreateUidPluginView(viewModel);
 		}
 
 		public virtual FrameworkElement CreateUidImageView(IImageViewModel viewModel)
 		{
-			return DefaultViewFactory.CreateUidImageView(viewModel);
+			return _defaultViewFactory.CreateUidImageView(viewModel);
 		}
 
 		public virtual FrameworkElement CreateUidTextView(ITextViewModel viewModel)
 		{
-			return DefaultViewFactory.CreateUidTextView(viewModel);
+			return _defaultViewFactory.CreateUidTextView(viewModel);
 		}
 
 		public virtual ITabView CreateUidTabView(UidLayoutSettings layoutSettings)
 		{
-			return DefaultViewFactory.CreateUidTabView(layoutSettings);
+			return _defaultViewFactory.CreateUidTabView(layoutSettings);
 		}
 
 		public virtual FrameworkElement CreateUidPageView(IPageViewModel viewModel)
 		{
-			return DefaultViewFactory.CreateUidPageView(viewModel);
+			return _defaultViewFactory.CreateUidPageView(viewModel);
 		}
 
 		public virtual FrameworkElement CreateUidGroupView(IMenuLayoutViewModel viewModel)
 		{
-			return DefaultViewFactory.CreateUidGroupView(viewModel);
+			return _defaultViewFactory.CreateUidGroupView(viewModel);
 		}
 
 		public virtual FrameworkElement CreateUidChartView(IChartViewModel viewModel)
 		{
-			return DefaultViewFactory.CreateUidChartView(viewModel);
+			return _defaultViewFactory.CreateUidChartView(viewModel);
 		}
 
 		public virtual FrameworkElement CreateUidGraphView(IGraphViewModel viewModel)
 		{
-			return DefaultViewFactory.CreateUidGraphView(viewModel);
+			return _defaultViewFactory.CreateUidGraphView(viewModel);
 		}
 
 		public virtual FrameworkElement CreateUidParameterView(IParameterViewModelBase viewModel)
 		{
-			return DefaultViewFactory.CreateUidParameterView(viewModel);
+			return _defaultViewFactory.CreateUidParameterView(viewModel);
 		}
 
 		public virtual FrameworkElement CreateUidTableView(ITableViewModel viewModel)
 		{
-			return DefaultViewFactory.CreateUidTableView(viewModel);
+			return _defaultViewFactory.CreateUidTableView(viewModel);
 		}
 
 		public virtual FrameworkElement CreateUidTableItemView(IViewModelBase viewModel)
 		{
-			return DefaultViewFactory.CreateUidTableItemView(viewModel);
+			return _defaultViewFactory.CreateUidTableItemView(viewModel);
 		}
 
 		public virtual FrameworkElement CreateUidGridView(IGridViewModel viewModel)
 		{
-			return DefaultViewFactory.CreateUidGridView(viewModel);
+			return _defaultViewFactory.CreateUidGridView(viewModel);
 		}
 
 		public virtual FrameworkElement CreateUidActionView(IActionViewModel viewModel)
 		{
-			return DefaultViewFactory.CreateUidActionView(viewModel);
+			return _defaultViewFactory.CreateUidActionView(viewModel);
 		}
 
 		public virtual FrameworkElement CreateUidWindowButtonView(IWindowButtonViewModel viewModel)
 		{
-			return DefaultViewFactory.CreateUidWindowButtonView(viewModel);
+			return _defaultViewFactory.CreateUidWindowButtonView(viewModel);
 		}
 
 		public virtual FrameworkElement CreateUidActionAreaView(IUipActionAreaViewModel viewModel)
 		{
-			return DefaultViewFactory.CreateUidActionAreaView(viewModel);
+			return _defaultViewFactory.CreateUidActionAreaView(viewModel);
 		}
 
 		public virtual FrameworkElement CreatePendingActionView(IPendingActionViewModel viewModel)
 		{
-			return DefaultViewFactory.CreatePendingActionView(viewModel);
+			return _defaultViewFactory.CreatePendingActionView(viewModel);
 		}
 
 		public virtual FrameworkElement CreateSingleLayoutItemWindowView(ISingleLayoutItemWindowViewModel viewModel)
 		{
-			return DefaultViewFactory.CreateSingleLayoutItemWindowView(viewModel);
+			return _defaultViewFactory.CreateSingleLayoutItemWindowView(viewModel);
 		}
 		#endregion Public Methods
 
@@ -163,7 +163,7 @@ namespace Fdi.Ui.View
 		{
 			var asm = Assembly.LoadFrom(Path.Combine(Directory.GetParent(Assembly.GetExecutingAssembly().Location).FullName, "Fdi.Ui.View2.dll"));
 			var atype = asm.GetType("Fdi.Ui.View.DefaultViewFactory");
-			return DefaultViewFactory = (ViewsFactory)Activator.CreateInstance(atype);
+			return _defaultViewFactory = (ViewsFactory)Activator.CreateInstance(atype);
 		}
 	}
 }
