@@ -23,7 +23,7 @@ namespace Fdi.Ui.DefaultUipManager
         private const string HOST_EXE_x86 = "uFdi.UipHost.x86.exe";
         private const string HOST_EXE_MSIL = "uFdi.UipHost.MSIL.exe";
 
-        private Thread _Thread;
+        private Thread _thread;
 
         private readonly ManualAsyncResult<IUipInfo> _asyncOpenDtmUiOperation;
 
@@ -262,17 +262,17 @@ namespace Fdi.Ui.DefaultUipManager
             // on. Call  is marshalled to Device Tool. Device Tool has also open connection on same STA.
             // Call dead locks since Dipatcher.Invoke is blocked, thus  unable to process
             // Device communication call.
-            _Thread = new Thread(
+            _thread = new Thread(
                 () => { StartUipHostProcess(serviceHost.UipServiceContractUri); });
-            _Thread.SetApartmentState(ApartmentState.STA);
-            _Thread.Start();
+            _thread.SetApartmentState(ApartmentState.STA);
+            _thread.Start();
         }
 
         private void StartUipHostProcess(Uri uipServiceContractUri)
         {
             string uipHostApplicationUserModelId = _uipManager.HostingSettings.UipHostApplicationUserModelId;
 
-            var localDataPath = _uipStartupInfo.HostProperties.FirstOrDefault(x => x.Key == "LocalClientDataPath")?.Value;
+            var localDataPath = _uipStartupInfo.HostProperties.FirstOrDefault(x => x.Key == UipStartupInfo.LocalClientDataPathKey)?.Value;
 
             string uipHostExe = UipStartupInfo.CpuInformation == "x86" ? HOST_EXE_x86 : HOST_EXE_MSIL;
             var uipHostExeFullPath = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), uipHostExe);
@@ -946,7 +946,7 @@ namespace Fdi.Ui.DefaultUipManager
             result.AsyncWaitHandle.WaitOne();
 
             // Throw failed exception.
-            bool res = ((ManualAsyncResult<bool>)asyncResult).Result;
+            bool res = result.Result;
         }
 
         private void RegisterClosedCallback(Action<Exception> uipClosedCallback)
