@@ -5,11 +5,11 @@ namespace uFdiDtm.Host.SessionManager
 {
     public class DefaultSession : SessionBase
     {
+        int _RetryCount = 0;
 
-        int
-       _RetryCount = 0;
+        int _MaxInterval = 30000;
 
-        int _MaxInterval = 30000;    public DefaultSession(ResourceInfo resourceInfo, ref int activeSignalInterval)
+        public DefaultSession(ResourceInfo resourceInfo, ref int activeSignalInterval)
             : base(resourceInfo, ref activeSignalInterval)
         {
         }
