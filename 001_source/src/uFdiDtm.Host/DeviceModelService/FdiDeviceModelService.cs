@@ -25,7 +25,7 @@ namespace uFdiDtm.Host.DeviceModelService
     /// Implementation of IFdiDeviceModelService
     /// </summary>
     [ServiceBehavior(IncludeExceptionDetailInFaults = true, InstanceContextMode = InstanceContextMode.PerSession,
-        ConcurrencyMode = ConcurrencyMode.Multiple, MaxItemsInObjectGraph = 2147483647)]
+        ConcurrencyMode = ConcurrencyMode.Multiple, MaxItemsInObjectGraph = Int32.MaxValue)]
     internal class FdiDeviceModelService : IFdiDeviceModelService, IDisposable
     {
         private DeviceModelHandler _DeviceModelHandler = null;
@@ -2260,7 +2260,7 @@ namespace uFdiDtm.Host.DeviceModelService
 
 
 
-        #region PACKAGE API (part 2)
+        #region PACKAGE API
 
         /// <summary>
         /// Cancel the edit mode of the package
