@@ -2981,10 +2981,10 @@ namespace uFdiDtm.Host.DeviceModelService
         /// <summary>
         /// Releases the device model handler and trims the process working set.
         /// </summary>
-        /// <param name="isDisposable"></param>
-        private void Dispose(bool isDisposable)
+        /// <param name="disposing"></param>
+        private void Dispose(bool disposing)
         {
-            if (isDisposable)
+            if (disposing)
             {
                 if (DeviceModelHandler != null)
                 {
