@@ -135,11 +135,11 @@ namespace uFdiDtm.Host
             StopService(ref _DeviceModelServicesHost);
 
             //Cancel, Unregister left over resources
-            var _ActiveSession = _SessionManager.GetExistingSessions();
-            if (_ActiveSession != null)
+            var activeSessions = _SessionManager.GetExistingSessions();
+            if (activeSessions != null)
             {
                 //invoke server shutdown callback on active sessions
-                foreach (var session in _ActiveSession)
+                foreach (var session in activeSessions)
                 {
                     //Call this method on (clients)proxyhosts to unregister from service.
                     if ((session.ResourceInfo as ClientResourceInfo)?.ServiceCallback != null)
@@ -155,7 +155,7 @@ namespace uFdiDtm.Host
                     }
                 }
                 //unregister from active sessions.
-                foreach (var session in _ActiveSession)
+                foreach (var session in activeSessions)
                 {
                     _SessionHandler.Unregister(session.SessionId);
                 }
