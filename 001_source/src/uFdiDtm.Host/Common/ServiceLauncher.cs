@@ -76,6 +76,8 @@ namespace uFdiDtm.Host.Common
                 {
                     Logger.LogError("uFdiDtm.Host.ServiceDispatcher.ServiceLauncher.OpenServiceHost", exception.Message);
                     numberOfRetry--;
+                    if (serviceHost.State != CommunicationState.Created || numberOfRetry == 0)
+                        throw;
                 }
             }
         } 

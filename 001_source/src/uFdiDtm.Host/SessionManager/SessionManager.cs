@@ -149,13 +149,16 @@ namespace uFdiDtm.Host.SessionManager
             //checking if only single application allowed at a time.
             if (clientAppInfo.IsSingleClientOnly)
             {
-                var sessions = _SessionObjDictionary.Where(e => (e.Value != null && e.Value.ResourceInfo != null
-                                                        && e.Value.ResourceInfo.ClientAppInfo != null &&
-                                                        e.Value.ResourceInfo.ClientAppInfo.MachineName == clientAppInfo.MachineName));
-                //Return whether there is active sessions or not
-                if (sessions.Count() > 0)
+                lock (_LockObject)
                 {
-                    return sessions.First().Value == null;
+                    var sessions = _SessionObjDictionary.Where(e => (e.Value != null && e.Value.ResourceInfo != null
+                                                            && e.Value.ResourceInfo.ClientAppInfo != null &&
+                                                            e.Value.ResourceInfo.ClientAppInfo.MachineName == clientAppInfo.MachineName));
+                    //Return whether there is active sessions or not
+                    if (sessions.Count() > 0)
+                    {
+                        return sessions.First().Value == null;
+                    }
                 }
             }
 
@@ -167,10 +170,13 @@ namespace uFdiDtm.Host.SessionManager
         public IEnumerable<SessionBase> GetExistingSessions()
         {
             List<SessionBase> existingSessions = new List<SessionBase>();
-            var sessions = _SessionObjDictionary.Where(o => o.Value != null);
-            if (sessions.Count() > 0)
+            lock (_LockObject)
             {
-                existingSessions.AddRange(sessions.Select(o => o.Value));
+                var sessions = _SessionObjDictionary.Where(o => o.Value != null);
+                if (sessions.Count() > 0)
+                {
+                    existingSessions.AddRange(sessions.Select(o => o.Value));
+                }
             }
             return existingSessions;
         }
@@ -284,8 +290,9 @@ namespace uFdiDtm.Host.SessionManager
                         {
                             OnUnregisterLastSession();
                         }
-                        catch
+                        catch (Exception ex)
                         {
+                            Logger.LogError("uFdiDtm.Host.SessionManagement.SessionManager.CheckForServerUninitalization", ex.Message);
                         }
                     }
                 }

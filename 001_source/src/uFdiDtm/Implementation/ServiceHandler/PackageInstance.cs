@@ -117,8 +117,15 @@ namespace uFdiDtm.Implementation.ServiceHandler
                 if (work.Cancelled && !pending.IsCompleted)
                 {
                     // the reply is awaited all the same: under Mono only a call in progress leaves it to the callback channel
-                    this.Callback.CancelTransaction(work.Id);
-                    this.EndTransaction(pending);
+                    try
+                    {
+                        this.Callback.CancelTransaction(work.Id);
+                    }
+                    finally
+                    {
+                        this.EndTransaction(pending);
+                    }
+
                     throw new OperationCanceledException();
                 }
 
