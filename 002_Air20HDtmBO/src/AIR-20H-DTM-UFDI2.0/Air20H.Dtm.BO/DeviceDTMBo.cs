@@ -4,6 +4,7 @@ namespace AIR20H.Bo.DTMBO
     using Jigfdt;
     using Jigfdt.fdt100;
     using System;
+    using System.Collections.Concurrent;
     using System.Collections.Generic;
     using System.Linq;
     using System.Reflection;
@@ -37,13 +38,13 @@ namespace AIR20H.Bo.DTMBO
     public class DeviceDtmBo : UDeviceDtm, IUDtmUIConnector2
     {
         /// <summary>The activex map2</summary>
-        private Dictionary<string, IUDtmBOConnector2> _ActiveXMap2;
+        private IDictionary<string, IUDtmBOConnector2> _ActiveXMap2;
 
         /// <summary>The data change callback map</summary>
         private Dictionary<SubscriptionId, DataChangeCallback> _DataChangeCallbackMap;
 
         /// <summary>The invoke id map</summary>
-        private Dictionary<string, IAsyncResult> _InvokeIdMap;
+        private IDictionary<string, IAsyncResult> _InvokeIdMap;
 
         /// <summary>The device model
         /// </summary>
@@ -62,8 +63,8 @@ namespace AIR20H.Bo.DTMBO
             this._DtmInfo.ActivexProgId = "ZALVORIO Res-AIR20H.UI.V10";
             this._DtmInfo.DtmDevTypeID = typeof(DeviceDtmBo).GUID.ToString();
             this._DtmInfo.AppDataPath = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), @"ZALVORIO" + "\\AIR-20H-DTM" + "\\");
-            this._ActiveXMap2 = new Dictionary<string, IUDtmBOConnector2>();
-            this._InvokeIdMap = new Dictionary<string, IAsyncResult>();
+            this._ActiveXMap2 = new ConcurrentDictionary<string, IUDtmBOConnector2>();
+            this._InvokeIdMap = new ConcurrentDictionary<string, IAsyncResult>();
             this._DataChangeCallbackMap = new Dictionary<SubscriptionId, DataChangeCallback>();
         }
 
@@ -225,6 +226,7 @@ namespace AIR20H.Bo.DTMBO
             rSubKey = rkSubkey.CreateSubKey(hartCategoryId, RegistryKeyPermissionCheck.ReadWriteSubTree);
             rSubKey.SetValue(string.Empty, BusProtocols.HART.ToString());
             rSubKey.Close();
+            rkSubkey.Close();
         }
 
         /// <summary>This method will be called when DTM is unregistered.</summary>
@@ -235,6 +237,7 @@ namespace AIR20H.Bo.DTMBO
             StringBuilder sb = new StringBuilder(key);
             sb.Replace(@"HKEY_CLASSES_ROOT\", "");
             RegistryKey rkSubkey = Registry.ClassesRoot.OpenSubKey(sb.ToString(), true);
+            rkSubkey?.Close();
             Registry.ClassesRoot.DeleteSubKeyTree(sb.ToString());
         }
 
@@ -646,7 +649,7 @@ namespace AIR20H.Bo.DTMBO
                     }
                 }
 
-                data = persistedFields.Find(K => K.Key.Equals(@"OfflineData")).Value;
+                data = persistedFields.Find(K => K.Key.Equals(@"OfflineData"))?.Value;
 
                 if (data == null)
                 {
@@ -656,17 +659,16 @@ namespace AIR20H.Bo.DTMBO
 
                 var diOfflineData = uFdiDtm.Common.Utility.DataContractSerializer<DtmVariables>.Deserialize(data.ToString());
 
-                this._DeviceModel.BeginSetParameters(diOfflineData, error => { }, asyncResult =>
-                    {
-                        try
-                        {
-                            this._DeviceModel.EndSetParameters(asyncResult);
-                        }
-                        catch (Exception exception)
-                        {
-                            this._Log.Error(string.Format("DeviceDtmBo::(-) Import:Failed to set Offline parameters to the dtm instance data set. \n{0}", exception.ToString()));
-                        }
-                    }, null);
+                IAsyncResult asyncResult = this._DeviceModel.BeginSetParameters(diOfflineData, error => { }, callback => { }, null);
+                try
+                {
+                    this._DeviceModel.EndSetParameters(asyncResult);
+                }
+                catch (Exception exception)
+                {
+                    this._Log.Error(string.Format("DeviceDtmBo::(-) Import:Failed to set Offline parameters to the dtm instance data set. \n{0}", exception.ToString()));
+                    result = false;
+                }
             }
 
             this._Log.LeaveBlockMessage(string.Format("DeviceDtmBo::Import : Returning {0}", result));
@@ -1861,6 +1863,7 @@ namespace AIR20H.Bo.DTMBO
                         if (uipDownloadResult == null)
                         {
                             this._Log.Error("DeviceDtmBo::GetUipPackageStream : result is NULL.");
+                            this.InvokeUiResponse(fdiResponse);
                             return;
                         }
 

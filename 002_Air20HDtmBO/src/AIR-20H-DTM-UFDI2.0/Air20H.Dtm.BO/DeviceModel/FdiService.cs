@@ -63,6 +63,9 @@ namespace AIR20H.Bo.DTMBO.DeviceModel
         /// <summary>Held by the session call in progress.</summary>
         private readonly object _SessionLock = new object();
 
+        /// <summary>The channel factories of the proxies, closed with them.</summary>
+        private readonly List<ICommunicationObject> _ChannelFactories = new List<ICommunicationObject>();
+
         #endregion
 
         /// <summary>Initializes a new instance of the <see cref="FdiService" /> class.</summary>
@@ -106,11 +109,11 @@ namespace AIR20H.Bo.DTMBO.DeviceModel
         {
             var binding = ClientBinding.Create();
             var context = new InstanceContext(this);
-            this._SessionService = new DuplexChannelFactory<ISessionService>(context, binding, new EndpointAddress(SessionServicesAddress)).CreateChannel();
-            this._DeviceModelService = new DuplexChannelFactory<IFdiDeviceModelService>(context, binding, new EndpointAddress(DeviceModelServicesAddress)).CreateChannel();
+            this._SessionService = this.Kept(new DuplexChannelFactory<ISessionService>(context, binding, new EndpointAddress(SessionServicesAddress))).CreateChannel();
+            this._DeviceModelService = this.Kept(new DuplexChannelFactory<IFdiDeviceModelService>(context, binding, new EndpointAddress(DeviceModelServicesAddress))).CreateChannel();
             this._SessionId = this._SessionService.Register(clientAppInfo, ref activeSignalInterval);
             this._DeviceModelService.Initialize(this._SessionId);
-            this._ResponseService = new DuplexChannelFactory<IFdiDeviceModelService>(context, binding, new EndpointAddress(DeviceModelServicesAddress)).CreateChannel();
+            this._ResponseService = this.Kept(new DuplexChannelFactory<IFdiDeviceModelService>(context, binding, new EndpointAddress(DeviceModelServicesAddress))).CreateChannel();
             this._ResponseService.Initialize(this._SessionId);
             this._Log.Info(string.Format("FdiService::Connect: session {0}, signal interval {1} ms", this._SessionId, activeSignalInterval));
             return activeSignalInterval;
@@ -119,7 +122,7 @@ namespace AIR20H.Bo.DTMBO.DeviceModel
         /// <summary>Tells the server that the session is alive.</summary>
         public void SignalActiveSession() => this.SessionCall(() => this._SessionService.SignalActiveSession(this._SessionId));
 
-        /// <summary>Unregisters the session and closes both channels (aborted when the close is not answered in time).</summary>
+        /// <summary>Unregisters the session and closes the channels, then their factories (aborted when the close is not answered in time).</summary>
         public void Dispose()
         {
             try
@@ -134,7 +137,7 @@ namespace AIR20H.Bo.DTMBO.DeviceModel
                 this._Log.Exception("FdiService::Dispose: Unregister failed", exception);
             }
 
-            foreach (var channel in new object[] { this._ResponseService, this._DeviceModelService, this._SessionService }.OfType<ICommunicationObject>())
+            foreach (var channel in new object[] { this._ResponseService, this._DeviceModelService, this._SessionService }.OfType<ICommunicationObject>().Concat(this._ChannelFactories))
             {
                 try
                 {
@@ -342,6 +345,13 @@ namespace AIR20H.Bo.DTMBO.DeviceModel
         #endregion
 
         #region Local methods
+
+        /// <summary>Keeps a channel factory to close it at Dispose.</summary>
+        private T Kept<T>(T channelFactory) where T : ICommunicationObject
+        {
+            this._ChannelFactories.Add(channelFactory);
+            return channelFactory;
+        }
 
         /// <summary>Waits for the reply of a call begun here: its result, or its fault thrown.</summary>
         private static T Result<T>(IAsyncResult asyncResult) => (T)((Task<object>)((AsyncOperation)asyncResult).InnerResult).GetAwaiter().GetResult();
