@@ -155,7 +155,7 @@ namespace AIR20H.Ui
             }
             catch (Exception e)
             {
-                this._Log.Exception("UIDeviceModel :: AddDeviceRootMenuList: Exception Occured {e.Message}", e);
+                this._Log.Exception($"UIDeviceModel :: AddDeviceRootMenuList: Exception Occured {e.Message}", e);
                 this._Log.Error(e.Message);
             }
 
@@ -173,12 +173,12 @@ namespace AIR20H.Ui
 
             try
             {
-                retVal = true;
                 this._DeviceUiHost.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, (Action)(() =>
                 {
                     if(!_MenuType.Equals("OfflineMenuGroup"))
                     this._DeviceUiHost.IsEnabled = value;
                 }));
+                retVal = true;
             }
             catch (Exception e)
             {

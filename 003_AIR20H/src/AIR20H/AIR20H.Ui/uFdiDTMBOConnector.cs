@@ -117,7 +117,17 @@ namespace AIR20H.Ui
                 }
             };
 
-            callback.BeginInvoke(null, null);
+            callback.BeginInvoke(asyncResult =>
+            {
+                try
+                {
+                    callback.EndInvoke(asyncResult);
+                }
+                catch (Exception e)
+                {
+                    this._Log.Exception("uFDIDTMBOConnector :: NotifyUI: Failed to pass the response to the UI", e);
+                }
+            }, null);
         }
 
         /// <summary>

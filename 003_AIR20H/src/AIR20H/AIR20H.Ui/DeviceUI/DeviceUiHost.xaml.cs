@@ -398,13 +398,15 @@ namespace uFdiDtm.DeviceUI
         }
 
         /// <summary>
-        /// Makes the edit context the active one and renders the root menu in it.
+        /// Makes the edit context the active one and renders the root menu in it; a renderer that completed after the last close is closed first,
+        /// and one that completes when its edit context is no longer the active one is closed at once.
         /// </summary>
         /// <param name="rootMenuPath">The node path of the root menu</param>
         /// <param name="editContext">The edit context of the root menu, null when it could not be created</param>
         /// <param name="context">Online or Offline</param>
         private void CreateUidRenderer(string rootMenuPath, EditContext editContext, Context context)
         {
+            this.CloseUidRenderer();
             EditContext oldContext = this._EditContextManager.ActiveEditContext;
             this._EditContextManager.ActiveEditContext = editContext;
             if (oldContext != null)
@@ -426,7 +428,24 @@ namespace uFdiDtm.DeviceUI
                     {
                         try
                         {
-                            this._UidRenderer = this._DeviceInstanceUiManager.EndCreateUidRenderer(asyncResult);
+                            IUidRenderer uidRenderer = this._DeviceInstanceUiManager.EndCreateUidRenderer(asyncResult);
+                            if (this._EditContextManager.ActiveEditContext != editContext)
+                            {
+                                uidRenderer.BeginClose(false, closeResult =>
+                                {
+                                    try
+                                    {
+                                        uidRenderer.EndClose(closeResult);
+                                    }
+                                    catch (Exception e)
+                                    {
+                                        this._Log.Exception("DeviceUiHost::CreateUidRenderer: Failed to close the renderer of " + rootMenuPath, e);
+                                    }
+                                }, null);
+                                return;
+                            }
+
+                            this._UidRenderer = uidRenderer;
                             this._DeviceUiHostViewModel.MenuTreeView = this._UidRenderer.MenuTreeView;
                             this._DeviceUiHostViewModel.UidRenderer = this._UidRenderer;
                         }

@@ -224,17 +224,17 @@ namespace uFdiDtm.DeviceUI
 
         public DataValue EndInvokeAction(IAsyncResult asyncResult)
         {
-            lock (this._ActionRequestHandlers)
-            {
-                this._ActionRequestHandlers.Remove((Guid)((DmsRequest)asyncResult).UserData);
-            }
-
             try
             {
                 return (DataValue)this.End(asyncResult);
             }
             finally
             {
+                lock (this._ActionRequestHandlers)
+                {
+                    this._ActionRequestHandlers.Remove((Guid)((DmsRequest)asyncResult).UserData);
+                }
+
                 this.ActionInProgressChanged?.Invoke(false);
             }
         }

@@ -99,13 +99,14 @@ namespace AIR20H.Ui.ViewModel.Commands
                 return;
             }
             _activeEditContext.DeviceUiHostViewModel.IsShowProgressView = true;
+            EditContext editContext = _activeEditContext;
             try
             {
                 _activeEditContext.BeginCommit(delegate (IAsyncResult asyncResult)
                 {
                     try
                     {
-                        _activeEditContext.EndCommit(asyncResult);
+                        editContext.EndCommit(asyncResult);
                     }
                     catch (Exception ex)
                     {
@@ -114,7 +115,7 @@ namespace AIR20H.Ui.ViewModel.Commands
                     }
                     finally
                     {
-                        _activeEditContext.DeviceUiHostViewModel.IsShowProgressView = false;
+                        editContext.DeviceUiHostViewModel.IsShowProgressView = false;
                     }
                 }, null);
             }

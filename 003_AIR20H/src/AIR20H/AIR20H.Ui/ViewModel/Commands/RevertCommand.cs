@@ -96,13 +96,14 @@ namespace AIR20H.Ui.ViewModel.Commands
                 return;
             }
             _activeEditContext.DeviceUiHostViewModel.IsShowProgressView = true;
+            EditContext editContext = _activeEditContext;
             try
             {
                 _activeEditContext.BeginRevert(delegate (IAsyncResult asyncResult)
                 {
                     try
                     {
-                        _activeEditContext.EndRevert(asyncResult);
+                        editContext.EndRevert(asyncResult);
                     }
                     catch (Exception ex)
                     {
@@ -111,7 +112,7 @@ namespace AIR20H.Ui.ViewModel.Commands
                     }
                     finally
                     {
-                        _activeEditContext.DeviceUiHostViewModel.IsShowProgressView = false;
+                        editContext.DeviceUiHostViewModel.IsShowProgressView = false;
                     }
                 }, null);
             }
