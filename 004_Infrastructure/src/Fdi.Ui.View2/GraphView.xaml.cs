@@ -103,22 +103,24 @@ namespace Fdi.Ui.View
 
             _XYChart = new XYChart(500, 250);
             _XYChart.setPlotArea(_YAxisoffsetCount, 10, _XYChart.getWidth() - (_YAxisoffsetCount + 60), _XYChart.getHeight() - 70);
-            _viewModel.GraphUpdated += (s, e) =>
-            {
-                if (this._graphInitialized)
-                {
-                    return;
-                }
-
-                this.ProcessInitialGraphLayoutUpdate();
-                this._graphInitialized = true;
-            };
+            _viewModel.GraphUpdated += this.OnGraphUpdated;
             _viewModel.PropertyChanged += new PropertyChangedEventHandler(this.OnGraphPropertyChanged);
             if (viewModel.DeviceUiInstanceManager != null && viewModel.DeviceUiInstanceManager.WindowFactory != null)
                 viewModel.DeviceUiInstanceManager.WindowFactory.OverlayEventHandlerCallback += OnOverlayEventHandler;
 
             chartViewer.ViewPortChanged += ChartViewer_ViewPortChanged;
             chartViewer.Chart = _XYChart;
+        }
+
+        private void OnGraphUpdated(object sender, EventArgs e)
+        {
+            if (this._graphInitialized)
+            {
+                return;
+            }
+
+            this.ProcessInitialGraphLayoutUpdate();
+            this._graphInitialized = true;
         }
 
         private void ChartViewer_ViewPortChanged(object sender, WinViewPortEventArgs e)
@@ -676,7 +678,8 @@ namespace Fdi.Ui.View
                     if (verticalAxis.Maximum != null && verticalAxis.Minimum < verticalAxis.Maximum)
                         endValue = (double)verticalAxis.Maximum;
                 }
-                this._XYChart.yAxis().setTitle(verticalAxis.AxisLabel, "Arial", 9).setAlignment(Chart.Left);
+                if (this._IsFirstItem)
+                    this._XYChart.yAxis().setTitle(verticalAxis.AxisLabel, "Arial", 9).setAlignment(Chart.Left);
 
             }
             chartViewer.setFullRange(axis, startValue, endValue);
@@ -725,6 +728,7 @@ namespace Fdi.Ui.View
             PrintWindow(this.chartViewer.Handle, hdcBitmap.GetHdc(), 0);
             hdcBitmap.ReleaseHdc();
             hdcBitmap.Flush();
+            hdcBitmap.Dispose();
 
             IntPtr hBitmap = bmp.GetHbitmap();
             BitmapSource bmpSource;
@@ -838,6 +842,7 @@ namespace Fdi.Ui.View
                 {
 
                     this._viewModel.PropertyChanged -= new PropertyChangedEventHandler(this.OnGraphPropertyChanged);
+                    this._viewModel.GraphUpdated -= this.OnGraphUpdated;
                     if (this._viewModel.DeviceUiInstanceManager != null && this._viewModel.DeviceUiInstanceManager.WindowFactory != null)
                         this._viewModel.DeviceUiInstanceManager.WindowFactory.OverlayEventHandlerCallback -= OnOverlayEventHandler;
                     this._viewModel.VisibleWaveforms.CollectionChanged -= OnWaveformsCollectionChanged;

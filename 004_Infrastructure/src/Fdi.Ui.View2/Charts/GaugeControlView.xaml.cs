@@ -172,7 +172,10 @@ namespace Fdi.Ui.View.Charts
             foreach (var sourceGroup in sourcesGrouped)
             {
                 if (sourceGroup.Item1 != null)
+                {
+                    sourceGroup.Item1.PropertyChanged -= AxisPropertyChanged;
                     sourceGroup.Item1.PropertyChanged += AxisPropertyChanged;
+                }
                 //Guage Needle
                 CollectionNeedle = new ObservableCollection<CustomTuple<Path, PointerValues>>();
                 var gaugePanel = CreateGaugePanel();

@@ -301,6 +301,11 @@ namespace Fdi.Ui.View.GaugeControl
                 return;
             }
 
+            foreach (Path stalePointer in _PointerLayer.Children.OfType<Path>().Where(path => !_CurrentValueList.Any(pointer => pointer.Item1 == path)).ToList())
+            {
+                _PointerLayer.Children.Remove(stalePointer);
+            }
+
             foreach (CustomTuple<Path, PointerValues> pointer in _CurrentValueList)
             {
                 if (!_PointerLayer.Children.Contains(pointer.Item1))

@@ -95,8 +95,8 @@ public partial class AxisLineChart : ContentControl, IDisposable
         DataContext = viewModel;
         _viewModel = viewModel;
         _chartHeader.SetBinding(TextBlock.TextProperty, new Binding("Label"));
-        viewModel.ChartUpdated += (s, e) => { OnChartUpdated(); };
-        viewModel.ChartRefreshed += (s, e) => { OnChartDataRefreshed(); };
+        viewModel.ChartUpdated += OnChartUpdated;
+        viewModel.ChartRefreshed += OnChartDataRefreshed;
 
         if (viewModel.DeviceUiInstanceManager != null && viewModel.DeviceUiInstanceManager.WindowFactory != null)
         {
@@ -144,7 +144,7 @@ public partial class AxisLineChart : ContentControl, IDisposable
         OnClearHistory(_viewModel?.Sources);
     }
 
-    private void OnChartDataRefreshed()
+    private void OnChartDataRefreshed(object sender, EventArgs e)
     {
         Dispatcher.BeginInvoke(new Action(() =>
         {
@@ -189,7 +189,7 @@ public partial class AxisLineChart : ContentControl, IDisposable
 
         var startIndex = (int)Math.Floor(chartViewer.getValueAtViewPort("x", chartViewer.ViewPortLeft));
         var noOfPoints = (int)Math.Ceiling(chartViewer.getValueAtViewPort("x", chartViewer.ViewPortLeft + chartViewer.ViewPortWidth)) - startIndex + 1;
-        _SweepLabels[_CurrentIndex] = DateTime.Now.ToString("hh:mm:ss");
+        _SweepLabels[_CurrentIndex] = DateTime.Now.ToString("HH:mm:ss");
 
         _XYChart = new XYChart((int)ActualWidth - 100 - _YAxisoffsetCount, (int)ActualHeight - 30);
         _XYChart.setClipping(0);
@@ -263,7 +263,7 @@ public partial class AxisLineChart : ContentControl, IDisposable
         double offset = 0;
         for (var i = 0; i < _sweepLength; i++)
         {
-            _SweepLabels[i] = now.AddMilliseconds(offset).ToString("hh:mm:ss");
+            _SweepLabels[i] = now.AddMilliseconds(offset).ToString("HH:mm:ss");
             offset += _viewModel.CycleTime;
         }
 
@@ -428,7 +428,7 @@ public partial class AxisLineChart : ContentControl, IDisposable
         return labelsCount;
     }
 
-    private void OnChartUpdated()
+    private void OnChartUpdated(object sender, EventArgs e)
     {
         if (!_isChartInitialized)
         {
@@ -581,7 +581,7 @@ public partial class AxisLineChart : ContentControl, IDisposable
         }
         else
         {
-            ShiftYAxisDataPoints(values, parameter.Value);
+            ShiftYAxisDataPoints(values, GetParameterValue(parameter));
         }
 
         var viewPortValues = (double[])Chart.arraySlice(values, startIndex, noOfPoints);
@@ -784,7 +784,7 @@ public partial class AxisLineChart : ContentControl, IDisposable
             }
             else
             {
-                ShiftYAxisDataPoints(values, parameter.Value);
+                ShiftYAxisDataPoints(values, GetParameterValue(parameter));
             }
 
             var lineColor = Palette.GetLineColor(source.LineColor, ref _DefaultLineColorIndex);
@@ -868,7 +868,7 @@ public partial class AxisLineChart : ContentControl, IDisposable
         var noOfPoints = (int)Math.Ceiling(chartViewer.getValueAtViewPort("x", chartViewer.ViewPortLeft + chartViewer.ViewPortWidth)) - startIndex + 1;
         var timeStamps = (DateTime[])Chart.arraySlice(_TimeStamps, startIndex, noOfPoints);
         _StartTime = timeStamps[0];
-        _EndTime = timeStamps[0].AddMilliseconds(1000 * Math.Max(1, timeStamps.Length - 1));
+        _EndTime = timeStamps[0].AddMilliseconds(_viewModel.CycleTime * Math.Max(1, timeStamps.Length - 1));
         _XYChart.xAxis().setDateScale2(_StartTime, _EndTime, _LabelList);
 
         _IsFirstYaxisInitialize = false;
@@ -1012,6 +1012,7 @@ public partial class AxisLineChart : ContentControl, IDisposable
         PrintWindow(chartViewer.Handle, hdc, 0);
         gfx.ReleaseHdc();
         gfx.Flush();
+        gfx.Dispose();
         var hBitmap = bmp.GetHbitmap();
         var imageSrc = Imaging.CreateBitmapSourceFromHBitmap(hBitmap, IntPtr.Zero, Int32Rect.Empty,
             BitmapSizeOptions.FromEmptyOptions());
@@ -1056,8 +1057,8 @@ public partial class AxisLineChart : ContentControl, IDisposable
 
             if (_viewModel != null)
             {
-                _viewModel.ChartRefreshed -= (s, e) => { OnChartDataRefreshed(); };
-                _viewModel.ChartUpdated -= (s, e) => { OnChartUpdated(); };
+                _viewModel.ChartRefreshed -= OnChartDataRefreshed;
+                _viewModel.ChartUpdated -= OnChartUpdated;
 
                 ((INotifyCollectionChanged)_viewModel?.Sources).CollectionChanged -= OnSourcesChanged;
 
