@@ -22,6 +22,13 @@ namespace Fdi.Ui
 		protected UiEngineException(SerializationInfo info, StreamingContext context)
 			: base(info, context)
 		{
+			_errorCode = (UiEngineErrorCode)info.GetValue("ErrorCode", typeof(UiEngineErrorCode));
+		}
+
+		public override void GetObjectData(SerializationInfo info, StreamingContext context)
+		{
+			base.GetObjectData(info, context);
+			info.AddValue("ErrorCode", _errorCode);
 		}
 
 		public UiEngineErrorCode ErrorCode => _errorCode;

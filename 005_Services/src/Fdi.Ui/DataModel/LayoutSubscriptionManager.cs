@@ -504,6 +504,7 @@ namespace Fdi.Ui.DataModel
         {
             _retryTimer.Interval  = new TimeSpan(0, 0, 0, 0, 500);
             _retryTimer.IsEnabled = true;
+            _retryTimer.Tick -= OnSubscribeRetryTimerTick;
             _retryTimer.Tick += OnSubscribeRetryTimerTick;
             _retryTimer.Start();
         }

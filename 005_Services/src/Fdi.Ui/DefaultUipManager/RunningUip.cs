@@ -332,6 +332,16 @@ namespace Fdi.Ui.DefaultUipManager
                         _uipHostProcessConnectTimeoutTimer = null;
 
                         EnterHostProcessConnectTimeoutState();
+                        try
+                        {
+                            _uipHostProcess.Kill();
+                        }
+                        catch (Exception ex)
+                        {
+                            TraceError("Failed to end UIP host process after connect timeout. Exception: " + ex.Message);
+                        }
+
+                        _uipHostProcess.Dispose();
                         UiEngineException timeoutException = new UiEngineException(
                             UiEngineErrorCode.HostProcessInitializeTimeoutError);
                         DisposeServiceInstanceAndCloseServiceHostAfterFailure(timeoutException);
@@ -453,6 +463,9 @@ namespace Fdi.Ui.DefaultUipManager
             {
                 TraceError("Failed to create UIP host window. Exception: " + ex.Message);
                 _asyncOpenDtmUiOperation.ReportFailure(ex);
+
+                // Shutdown process to terminate the UIP
+                ShutdownUipHostProcess(() => { });
                 return;
             }
 
@@ -865,6 +878,10 @@ namespace Fdi.Ui.DefaultUipManager
                                 case UipState.UipServiceClosed:
                                     asyncResult.ReportFailure(
                                         new InvalidOperationException("Uip already closed"));
+                                    break;
+                                default:
+                                    asyncResult.ReportFailure(
+                                        new InvalidOperationException("Uip not yet operational"));
                                     break;
                             }
                         }));

@@ -86,7 +86,7 @@ namespace Fdi.Ui.Presentation {
             Trace = trace;
             TraceLevel = traceLevel;
             Context = context;
-            CurrentCountry = currentCountry ?? new RegionInfo(Thread.CurrentThread.CurrentUICulture.LCID);
+            CurrentCountry = currentCountry ?? new RegionInfo(CultureInfo.CreateSpecificCulture(Thread.CurrentThread.CurrentUICulture.Name).LCID);
             CurrentCulture = currentCulture ?? Thread.CurrentThread.CurrentUICulture;
 
             var defaultViewFactory = customViewFactory ?? ViewsFactory.GetDefaultViewFactory();
@@ -139,6 +139,9 @@ namespace Fdi.Ui.Presentation {
 
 
         private void OnRootLayoutUpdate(StatusCode statusCode, MenuT updatedLayout) {
+            if (_isCloseRequested) {
+                return;
+            }
             switch (statusCode) {
                 case StatusCode.MethodCallAborted:
                 case StatusCode.CommandExecuted:
@@ -593,6 +596,7 @@ namespace Fdi.Ui.Presentation {
 
             var windowInfo = _windowManager[menuReference.NodePath];
             if (windowInfo != null) {
+                Content = null;
                 windowInfo.DeviceWindow.Activate();
                 return;
             }

@@ -29,9 +29,10 @@ namespace Fdi.Ui.View
 				if (_dictionary.ContainsKey(key))
 				{
 					var weakReference = _dictionary[key];
-					if (weakReference.IsAlive)
+					var aliveLocalizedResources = weakReference.Target as LocalizedResources;
+					if (aliveLocalizedResources != null)
 					{
-						return weakReference.Target as LocalizedResources;
+						return aliveLocalizedResources;
 					}
 
 					//Recreate the localization data and set it in the weak reference instance

@@ -164,7 +164,10 @@ namespace Fdi.Ui.ViewModel.Layout
 				return;
 			}
 			if (_childMenuViewModels == null)
+			{
 				_childMenuViewModels = new ObservableCollection<IMenuItemViewModel>();
+				Children = new ReadOnlyObservableCollection<IMenuItemViewModel>(_childMenuViewModels);
+			}
 			_childMenuViewModels.Add(viewModel);
 
 			view = _rendererState.ViewFactory.CreateInLayoutMenuItemView(viewModel);

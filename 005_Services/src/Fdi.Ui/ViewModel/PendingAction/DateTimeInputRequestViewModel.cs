@@ -150,7 +150,7 @@ namespace Fdi.Ui.ViewModel.PendingAction
                         long ticks = checked((long)XmlConvert.ToUInt64(initialValue.Item.ToString()));
                         DateTime dt = DateTimeInputRequestViewModel.EddBaseDate;
                         dt = dt.AddTicks((ticks * TimeSpan.TicksPerMillisecond) / 32);
-                        TimeSpan ts = new TimeSpan(dt.Ticks);
+                        TimeSpan ts = dt - DateTimeInputRequestViewModel.EddBaseDate;
                         this._initialValue = ts;
                         this.DisplayValue = ts.ToString();
                         break;

@@ -152,6 +152,11 @@ namespace Fdi.Ui.ViewModel.PendingAction
         {
             _pendingActionViewModel.RendererState.Dispatcher.BeginInvoke((Action) (() =>
             {
+                if (_isDisposed)
+                {
+                    return;
+                }
+
                 if (!succeeded)
                 {
                     continuation(false);
