@@ -431,17 +431,7 @@ namespace uFdiDtm.DeviceUI
                             IUidRenderer uidRenderer = this._DeviceInstanceUiManager.EndCreateUidRenderer(asyncResult);
                             if (this._EditContextManager.ActiveEditContext != editContext)
                             {
-                                uidRenderer.BeginClose(false, closeResult =>
-                                {
-                                    try
-                                    {
-                                        uidRenderer.EndClose(closeResult);
-                                    }
-                                    catch (Exception e)
-                                    {
-                                        this._Log.Exception("DeviceUiHost::CreateUidRenderer: Failed to close the renderer of " + rootMenuPath, e);
-                                    }
-                                }, null);
+                                this.CloseUidRenderer(uidRenderer, null);
                                 return;
                             }
 
@@ -483,6 +473,16 @@ namespace uFdiDtm.DeviceUI
             this._UidRenderer = null;
             this._DeviceUiHostViewModel.MenuTreeView = null;
             this._DeviceUiHostViewModel.UidRenderer = null;
+            this.CloseUidRenderer(uidRenderer, closed);
+        }
+
+        /// <summary>
+        /// Closes a renderer.
+        /// </summary>
+        /// <param name="uidRenderer">The renderer to close</param>
+        /// <param name="closed">Runs once the renderer has closed</param>
+        private void CloseUidRenderer(IUidRenderer uidRenderer, Action closed)
+        {
             uidRenderer.BeginClose(false, asyncResult =>
             {
                 try
